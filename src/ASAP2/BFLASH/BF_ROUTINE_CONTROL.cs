@@ -1,0 +1,62 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Xml.Serialization;
+using bravelia.Helpers;
+
+namespace bravelia.ASAP2.BFLASH
+{
+    /// <summary>
+    /// Routine control identifier entry; it carries one identifier token.
+    /// </summary>
+    public sealed class BF_ROUTINE_CONTROL : A2LNODE
+    {
+        // IDENTIFIER
+        private const string IdentifierKey = "IDENTIFIER";
+
+        private ushort identifier;
+        
+        /// <summary>
+        /// 作成
+        /// </summary>
+        public BF_ROUTINE_CONTROL()
+        {            
+            Type = A2LType._BF_ROUTINE_CONTROL;
+        }
+
+        /// <summary>
+        /// 作成
+        /// </summary>
+        internal BF_ROUTINE_CONTROL(int a2lID)
+            : base(a2lID)
+        {            
+        }
+
+        /// <summary>
+        /// The identifier defines the Routine identifier that is used to identify the Routine within the server.
+        /// </summary>
+        [XmlAttribute]
+        public ushort Identifier
+        {
+            get { return identifier; }
+            set { identifier = value; }
+        }
+
+        internal override bool __n31447c7e324686ad65ed0203(A2LParser parser, ref List<string> tokens, int start)
+        {
+            int i = start;
+            // Only the first token is read; any later tokens are ignored.
+            Identifier = (ushort)tokens[i++].parse2IntVal();
+            return true;
+        }
+
+        internal override void __nc6baa66e7ce3d90f5f568a81(StreamWriter streamWriter, int num, int depth, HashSet<string> visited)
+        {
+            string sp = avq(this, true);
+            streamWriter.WriteLine();
+            // Written in hex under the IDENTIFIER keyword, while the parser takes the value
+            // positionally and does not expect the keyword.
+            writeValue(streamWriter, sp, IdentifierKey, toHex(Identifier));
+            base.__nc6baa66e7ce3d90f5f568a81(streamWriter, num, depth, visited);
+        }
+    }
+}

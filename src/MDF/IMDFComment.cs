@@ -1,0 +1,11 @@
+namespace bravelia.MDF
+{
+    /// <summary>
+    /// Block that carries a comment text.
+    /// </summary>
+    public interface IMDFComment : IMDFBlock
+    {
+        string Comment { get; }
+    }
+
+}

@@ -1,0 +1,15 @@
+namespace bravelia.MDF
+{
+    /// <summary>
+    /// Master channel synchronisation kind.
+    /// </summary>
+    public enum SyncType
+    {
+        None,
+        Time,
+        Angle,
+        Distance,
+        Index
+    }
+
+}

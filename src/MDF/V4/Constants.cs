@@ -1,0 +1,3 @@
+namespace bravelia.MDF.V4
+{
+}

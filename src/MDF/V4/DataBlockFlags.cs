@@ -1,0 +1,14 @@
+namespace bravelia.MDF.V4
+{
+    using System;
+
+    /// <summary>
+    /// Data list flag bits.
+    /// </summary>
+    [Flags]
+    public enum DataBlockFlags
+    {
+        EqualLength = 1
+    }
+
+}
