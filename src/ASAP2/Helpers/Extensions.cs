@@ -14,7 +14,7 @@ namespace bravelia.ASAP2.Helpers
     {
         private static bool mStrictParsing;
 
-        internal static T parseEnum<T>(string str, A2LParser parser,
+        internal static T parseEnum<T>(this string str, A2LParser parser,
             A2LNODE node = null, bool useReflection = false) where T : struct
         {
             if (useReflection)
@@ -66,7 +66,7 @@ namespace bravelia.ASAP2.Helpers
         /// <summary>
         /// conv. escaped string to unescaped string
         /// </summary>
-        public static string unescapeStr(string input)
+        public static string unescapeStr(this string input)
         {
             // The builder is created only at the first escape, so text without escapes comes back
             // as the same instance.

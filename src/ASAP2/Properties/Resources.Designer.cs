@@ -59,6 +59,14 @@ namespace bravelia.ASAP2.Properties
             }
         }
 
+        public static string strAuthor
+        {
+            get
+            {
+                return ResourceManager.GetString("strAuthor", resourceCulture);
+            }
+        }
+
         public static string strBinEPKNotFound
         {
             get
@@ -363,6 +371,46 @@ namespace bravelia.ASAP2.Properties
             }
         }
 
+        public static string strDG
+        {
+            get
+            {
+                return ResourceManager.GetString("strDG", resourceCulture);
+            }
+        }
+
+        public static string strDGBlocks
+        {
+            get
+            {
+                return ResourceManager.GetString("strDGBlocks", resourceCulture);
+            }
+        }
+
+        public static string strDL
+        {
+            get
+            {
+                return ResourceManager.GetString("strDL", resourceCulture);
+            }
+        }
+
+        public static string strDT
+        {
+            get
+            {
+                return ResourceManager.GetString("strDT", resourceCulture);
+            }
+        }
+
+        public static string strDZ
+        {
+            get
+            {
+                return ResourceManager.GetString("strDZ", resourceCulture);
+            }
+        }
+
         public static string strEmptySystemConstant
         {
             get
@@ -419,11 +467,27 @@ namespace bravelia.ASAP2.Properties
             }
         }
 
+        public static string strHD
+        {
+            get
+            {
+                return ResourceManager.GetString("strHD", resourceCulture);
+            }
+        }
+
         public static string strHexExt
         {
             get
             {
                 return ResourceManager.GetString("strHexExt", resourceCulture);
+            }
+        }
+
+        public static string strHL
+        {
+            get
+            {
+                return ResourceManager.GetString("strHL", resourceCulture);
             }
         }
 
@@ -755,6 +819,14 @@ namespace bravelia.ASAP2.Properties
             }
         }
 
+        public static string strMmdb
+        {
+            get
+            {
+                return ResourceManager.GetString("strMmdb", resourceCulture);
+            }
+        }
+
         public static string strModCommonCreated
         {
             get
@@ -891,6 +963,14 @@ namespace bravelia.ASAP2.Properties
             }
         }
 
+        public static string strODXInvalidReference
+        {
+            get
+            {
+                return ResourceManager.GetString("strODXInvalidReference", resourceCulture);
+            }
+        }
+
         public static string strODXModHtmlTbl
         {
             get
@@ -955,11 +1035,27 @@ namespace bravelia.ASAP2.Properties
             }
         }
 
+        public static string strProject
+        {
+            get
+            {
+                return ResourceManager.GetString("strProject", resourceCulture);
+            }
+        }
+
         public static string strQuotesUnbalanced
         {
             get
             {
                 return ResourceManager.GetString("strQuotesUnbalanced", resourceCulture);
+            }
+        }
+
+        public static string strRD
+        {
+            get
+            {
+                return ResourceManager.GetString("strRD", resourceCulture);
             }
         }
 
@@ -1008,6 +1104,14 @@ namespace bravelia.ASAP2.Properties
             get
             {
                 return ResourceManager.GetString("strStartCheckingLinks", resourceCulture);
+            }
+        }
+
+        public static string strSubject
+        {
+            get
+            {
+                return ResourceManager.GetString("strSubject", resourceCulture);
             }
         }
 
