@@ -308,10 +308,9 @@ namespace bravelia.Diagnose.ODX
             {
                 case DiagCodedTypeStd doct:
 
-                    // Swap when the host byte order equals the high-low flag. Little-endian hosts
-                    // therefore swap big-endian (high-low) data, and big-endian hosts swap
-                    // low-high data.
-                    ChangeEndianess = BitConverter.IsLittleEndian == doct.IS_HIGHLOW_BYTE_ORDER ;
+                    // The raw value is read most significant byte first, so only low-high data
+                    // is swapped.
+                    ChangeEndianess = !doct.IS_HIGHLOW_BYTE_ORDER;
                     BitLength = (int)doct.BIT_LENGTH;
                     Bitmask = BitLength.buildBitmask();
                     int byteLen = BitLength.getByteLenFromBitLen();
@@ -343,8 +342,7 @@ namespace bravelia.Diagnose.ODX
         {
             // BYTE_POSITION is added to the record's byte offset and then reduced by one.
             long offset = ByteOffset + ParValue.BYTE_POSITION - 1;
-            int byteLen = BitLength / 8;
-            byteLen += BitLength.getByteLenFromBitLen();
+            int byteLen = BitLength.getByteLenFromBitLen();
             // Too few bytes in the response leaves Value unchanged from any earlier decode, or
             // null if never decoded.
             if (data.Length - offset < byteLen)
@@ -362,11 +360,11 @@ namespace bravelia.Diagnose.ODX
 
             // BigInteger reads little-endian bytes, so reversing makes the first response byte the
             // most significant. For example, sub {0x12, 0x34} reads as 0x1234.
-            System.Numerics.BigInteger bi = new System.Numerics.BigInteger(sub.Reverse().ToArray());
+            System.Numerics.BigInteger bi = new System.Numerics.BigInteger(Enumerable.Reverse(sub).ToArray());
             // The shift drops the bits below the field. With two bytes, BIT_POSITION 0 and
             // BitLength 12, the shift is 16-0-12=4. 0x1234 shifts to 0x123, and the 12-bit mask
             // keeps 0x123.
-            int shift = (sub.Length * 8) - ParValue.BIT_POSITION - BitLength;
+            int shift = (int)((sub.Length * 8) - ParValue.BIT_POSITION - BitLength);
             bi >>= shift;
             // The mask is positive, so the masked result is never negative, even when the top byte
             // had its high bit set.

@@ -17,12 +17,19 @@ namespace bravelia.Diagnose.ODX
         /// them.
         /// </summary>
         public readonly DiagDataDictSpec DiagDataDictionarySpec = new DiagDataDictSpec();
+        [XmlIgnore]
         public readonly List<FunctClass> FunctClasses = new List<FunctClass>();
+        [XmlIgnore]
         public readonly List<COMParamRef> ComparamRefs = new List<COMParamRef>();
+        [XmlIgnore]
         public readonly List<DiagService> DiagServices = new List<DiagService>();
+        [XmlIgnore]
         public readonly List<ParamContainer> Requests = new List<ParamContainer>();
+        [XmlIgnore]
         public readonly List<ParamContainer> PosResponses = new List<ParamContainer>();
+        [XmlIgnore]
         public readonly List<ParamContainer> NegResponses = new List<ParamContainer>();
+        [XmlIgnore]
         public readonly List<ChartContainer> StateCharts = new List<ChartContainer>();
 
         #endregion Members

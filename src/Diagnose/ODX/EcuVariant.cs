@@ -12,6 +12,7 @@ namespace bravelia.Diagnose.ODX
     {
         #region Members
 
+        [XmlIgnore]
         public readonly List<EcuVariantPatternContainer> EcuVariantPatterns = new List<EcuVariantPatternContainer>();
 
         #endregion Members

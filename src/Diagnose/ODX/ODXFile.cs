@@ -45,9 +45,11 @@ namespace bravelia.Diagnose.ODX
                 XmlSerializerNamespaces ns = new();
                 ns.Add("xsi", XML_NS);
                 mSerializer.Serialize(writer, ODX, ns);
-                foreach (var odxRoot in ODX.ExternalReferences.Values)
+                foreach (var odxRoot in ODX.ExternalReferences)
                 {
-                    mSerializer.Serialize(writer, odxRoot, ns);
+                    // an XML file holds one document: a referenced one goes next to path, named by its DOCREF
+                    using (var extWriter = new XmlTextWriter(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path)), odxRoot.Key + ".odx"), Encoding.UTF8) { Formatting = Formatting.Indented, IndentChar = '\t', Indentation = 1 })
+                        mSerializer.Serialize(extWriter, odxRoot.Value, ns);
                 }
             }
         }

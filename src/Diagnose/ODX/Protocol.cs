@@ -87,6 +87,7 @@ namespace bravelia.Diagnose.ODX
         [XmlElement("COMPARAM-SPEC-REF"), Browsable(false)]
         public IdRef COMPARAM_SPEC_REF;
 
+        [XmlIgnore]
         public readonly List<COMParamRef> Parameters = new List<COMParamRef>();
 
         [XmlAttribute, ReadOnly(true)]
