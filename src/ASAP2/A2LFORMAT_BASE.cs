@@ -205,6 +205,11 @@ namespace bravelia.ASAP2
         }
 
         /// <summary>
+        /// The text of a raw value through the compu method (the verbal text for TAB_VERB).
+        /// </summary>
+        public string toStringValue(double rawValue) => RefCompuMethod.toStringValue(rawValue);
+
+        /// <summary>
         /// Byte offset of the layout entry at the given position: the sum of the sizes of all
         /// earlier entries, each aligned to its data type. Entries are assumed to be sorted by
         /// position, because the loop stops at the first entry at or after the target.

@@ -46,7 +46,7 @@ namespace bravelia.ASAP2
         internal override bool onInitFromParameter(A2LParser parser, ref List<string> parameterList, int startIndex)
         {
             Name = parameterList[startIndex];
-            Description = Extensions.unescapeStr(parameterList[startIndex + 1]);
+            Description = bravelia.ASAP2.Helpers.Extensions.unescapeStr(parameterList[startIndex + 1]);
             return true;
         }
 
@@ -324,7 +324,7 @@ namespace bravelia.ASAP2
             mRefModPar = modPar;
             if (mRefModPar == null)
             {
-                parser.onParserMessage(new ParserEventArgs(this, MessageType.Warning, string.Format(Properties.Resources.strPrjMissingModPar, Extensions.AppName)));
+                parser.onParserMessage(new ParserEventArgs(this, MessageType.Warning, string.Format(Properties.Resources.strPrjMissingModPar, bravelia.Helpers.Extensions.AppName)));
             }
             mRefVariantCoding = varCoding;
             mRefModCommon = modCommon;
@@ -432,7 +432,7 @@ namespace bravelia.ASAP2
             // In lenient parsing, constant names compare without regard to case.
             SystemConstants = new(parser.StrictParsing ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase);
             int i = startIndex;
-            Description = Extensions.unescapeStr(parameterList[i++]);
+            Description = bravelia.ASAP2.Helpers.Extensions.unescapeStr(parameterList[i++]);
             // Keywords come as key/value pairs. The loop stops when fewer than two tokens are
             // left.
             while (i < parameterList.Count - 1)
@@ -645,7 +645,7 @@ namespace bravelia.ASAP2
         {
             int i = startIndex;
             Name = parameterList[i++];
-            Description = Extensions.unescapeStr(parameterList[i++]);
+            Description = bravelia.ASAP2.Helpers.Extensions.unescapeStr(parameterList[i++]);
             PrgType = parameterList[i++].parseEnum<MEMORYPRG_TYPE>(parser, this, false);
             MemoryType = parameterList[i++].parseEnum<MEMORY_TYPE>(parser, this, false);
             MemoryAttribute = parameterList[i++].parseEnum<MEMORY_ATTRIBUTE>(parser, this, false);

@@ -12,7 +12,7 @@ namespace bravelia.ASAP2
 	/// <summary>
 	/// Base class for all ASAP2 nodes.
 	/// </summary>
-	public abstract class A2LNODE
+	public abstract partial class A2LNODE
 	{
 		#region CONSTANTS
 		protected internal const string RESOLUTION_MATCH = @"(\d+)(\w+)";
@@ -422,7 +422,7 @@ namespace bravelia.ASAP2
 		internal static A2LNODE create(A2LParser parser, A2LNODE parent, string a2lType, int startLine, bool inIFData)
 		{
 			A2LNODE node = null;
-			A2LType nType = a2lType.parseEnum<A2LType>(parser, strict: false);
+			A2LType nType = a2lType.parseEnum<A2LType>(parser, useReflection: false);
 
 			if (inIFData)
 			{

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Xml.Serialization;
 using bravelia.ASAP2.Helpers;
+using bravelia.Helpers;
 
 namespace bravelia.ASAP2
 {

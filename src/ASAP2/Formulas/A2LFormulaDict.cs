@@ -47,7 +47,7 @@ namespace bravelia.ASAP2.Formulas
         private const string strFormulaConstRef = "Constants.{0}";
 
         public A2LFormulaDict(bool strictParsing = true)
-            : base(strictParsing ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal)
+            : base(strictParsing ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase)
         { }
 
         public void add(A2LParser parser, string ident, string _formula)
@@ -132,7 +132,7 @@ namespace bravelia.ASAP2.Formulas
                     IncludeDebugInformation = false,
                     GenerateInMemory = true
                 };
-                parameters.ReferencedAssemblies.AddRange(new[] { "system.dll", Path.Combine(gacPath, "asap2if.dll") });
+                parameters.ReferencedAssemblies.AddRange(new[] { "System.dll", Path.Combine(gacPath, "asap2if.dll") });
 
                 var results = provider.CompileAssemblyFromSource(parameters, csSource);
                 if (results.Errors?.Count > 0)
@@ -163,7 +163,7 @@ namespace bravelia.ASAP2.Formulas
             return "public double eval(double " + parm + "){try{return " + code + ";} catch {return double.NaN;}}}";
         }
 
-        public void buildAssembly(A2LParser parser, IDictionary<string, string> systemConstants)
+        public void buildAssembly(A2LParser parser = null, IDictionary<string, string> systemConstants = null)
         {
             try
             {
@@ -273,7 +273,7 @@ namespace bravelia.ASAP2.Formulas
                 string c = mtSC[i].Groups[1].Value;
                 string rc = string.Format(strFormulaConstRef, c);
                 _ = newFormula.Replace("$(" + c + ")", rc);
-                contConsts[rc] = null;
+                contConsts[rc] = contConsts[c] = contConsts["Constants"] = null; // the regex below matches "Constants" and the name apart
             }
             nFormula = newFormula.ToString();
 

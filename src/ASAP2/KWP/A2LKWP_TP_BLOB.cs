@@ -98,7 +98,7 @@ namespace bravelia.ASAP2.KWP
             var accesses = new List<SECURITY_ACCESS>();
             // mEVersion is written here directly, so EVersion is set only when this branch is
             // taken.
-            if (Enum.TryParse(str, out mEVersion))
+            if ((mEVersion = str.parseEnum<KWP_VERSION>(parser)) != KWP_VERSION.NotSet)
             {
                 ByteOrder = parameterList[p++].parseEnum<BYTEORDER_TYPE>(parser, this, false);
                 // Keywords may repeat; DATA_ACCESS and K_LINE keep only the last occurrence, while

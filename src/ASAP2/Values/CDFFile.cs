@@ -231,7 +231,7 @@ public sealed class CDFFile : DataConservation
                             var srcValue = value.AxisValue![i];
                             object[] o2 = new object[srcValue.Length];
                             for (int j = 0; j < srcValue.Length; j++)
-                                o2[j] = compuMethod.ConversionType == CONVERSION_TYPE.TAB_VERB ? value.toSingleValue(j, -1, 0, raw: true) : srcValue[j];
+                                o2[j] = compuMethod.ConversionType == CONVERSION_TYPE.TAB_VERB ? value.toSingleValue(j, -1, i, raw: true) : srcValue[j];
 
                             // Whether to set a unit is decided from the first axis unit only. The
                             // unit actually written is the one for axis i.

@@ -44,8 +44,10 @@ namespace bravelia.ASAP2.XCP
 					EPType = parameterList[index-1].Substring(6).parseEnum<XCP_ENDPOINT>(parser, this);
 					switch (EPType)
 					{
-						// Only these two kinds are followed by an endpoint number; for all others
+						// Only these kinds are followed by an endpoint number; for all others
 						// EPNo stays 0xFF.
+						case XCP_ENDPOINT.IN:
+						case XCP_ENDPOINT.OUT:
 						case XCP_ENDPOINT.OUT_STIM_IP_DATA_ISO:
 						case XCP_ENDPOINT.OUT_EVENT_SERVICE_ONLY_INT:
 							EPNo = (byte)System.Math.Min(parameterList[index++].parse2IntVal(), 0xFF);

@@ -1,4 +1,6 @@
 using bravelia.ASAP2.Properties;
+using bravelia.Helpers;
+using bravelia.ASAP2.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
@@ -31,6 +33,9 @@ namespace bravelia.ASAP2.XCP
         }
 
         protected const string XCPPLusDesc = "Requires IF_DATA defined as XCPplus";
+        protected internal const string CATEGORY_DATA = "Data";
+        protected internal const string CATEGORY_DATA_XCPpLUS = "Data.XCPpLus";
+        protected internal const string A2LC_BLOCK = "BLOCK";
 
         /// <summary>
         /// Parses the supported communication modes starting at the given parameter index.

@@ -19,7 +19,7 @@ namespace bravelia.ASAP2.XCP
             Mode = src.Mode;
             MaxSectors = src.MaxSectors;
             MaxCTO = src.MaxCTO;
-            CommModesSupported = src.CommModesSupported.CommMode != XCP_COMM_MODE.NotSet ? src.CommModesSupported : common.CommModesSupported;
+            CommModesSupported = src.CommModesSupported.CommMode != XCP_BLOCK_MODE.NotSet ? src.CommModesSupported : common.CommModesSupported;
         }
 
         internal A2LXCP_PGM(int startLine) : base(startLine) { }

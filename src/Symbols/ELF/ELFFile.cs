@@ -263,7 +263,7 @@ namespace bravelia.Symbols.ELF
 
                             // Constructing a SymbolValue moves the stream position to the name;
                             // the next iteration sets it again explicitly.
-                            var symVal = new SymbolValue(symbol, str.Section, br);
+                            var symVal = new SymbolValue(symbol, target.Sections[(int)sectVal.Section.Link - 1].Section, br);
                             // Unnamed symbols are dropped. For duplicate names the later table or
                             // entry wins.
                             if (!String.IsNullOrEmpty(symVal.Name))
@@ -423,9 +423,9 @@ namespace bravelia.Symbols.ELF
                             continue;
                         if (addressRef is A2LRECORD_LAYOUT_REF)
                         {
+                            var end = Math.Max(dataSegLen == 0 ? 0 : dataSegStart + dataSegLen, updSymbol.Address + updSymbol.ByteSize);
                             dataSegStart = Math.Min(dataSegStart, updSymbol.Address);
-                            var end = dataSegStart + updSymbol.ByteSize;
-                            dataSegLen = Math.Max(dataSegLen, end - dataSegStart);
+                            dataSegLen = end - dataSegStart;
                         }
 
                         // Create sync object for A2L-file (synchronizer). This object contains infos to update the A2L-element later on

@@ -123,7 +123,7 @@ namespace bravelia.Symbols.ELF.DWARF {
               }
               break;
             case DW_FORM.strp: {
-                ulong hdrOfs = (ulong)readNum(br, (int)cuh.AddressSize, changeEndianess);
+                ulong hdrOfs = (ulong)readNum(br, cuh.Is64Bit ? 8 : 4, changeEndianess);
                 attr.Value = debugStr?.readUTF8String(br, hdrOfs);
               }
               break;
