@@ -22,7 +22,7 @@ namespace bravelia.Diagnose.Comm
         {
             CmdId = cmdId;
             RspId = rspId;
-            Type = useCANFD ? IsoTpType.CANFD : IsoTpType.Standard;
+            Type = useCANFD ? IsoTpType.CANFD : IsoTpType.CAN;
             P2Client = p2Client;
             P3Client = p3Client;
             UseFillByte = useFillByte;

@@ -55,7 +55,7 @@ namespace  bravelia.Diagnose.Comm
         private byte mResponseBS = 0;
         private byte mResponseSTMin = 0;
 
-        public IsoTpFSM(List<byte> dataToSend, bool awaitResponse, byte frameSize, byte blockSize, byte stMin)
+        public IsoTpFSM(List<byte> dataToSend, bool awaitResponse, byte frameSize, byte blockSize = 0, byte stMin = 0)
         {
             this.Request = dataToSend;
             this.mAwaitResponse = awaitResponse;

@@ -136,7 +136,10 @@ namespace bravelia.Diagnose.Comm.DoIp
 
                 foreach (System.Net.NetworkInformation.UnicastIPAddressInformation unicast in props.UnicastAddresses)
                 {
-                    if (unicast.DuplicateAddressDetectionState != System.Net.NetworkInformation.DuplicateAddressDetectionState.Preferred)
+                    System.Net.NetworkInformation.DuplicateAddressDetectionState dad;
+                    try { dad = unicast.DuplicateAddressDetectionState; }
+                    catch (NotImplementedException) { dad = System.Net.NetworkInformation.DuplicateAddressDetectionState.Preferred; } // Mono
+                    if (dad != System.Net.NetworkInformation.DuplicateAddressDetectionState.Preferred)
                     {
                         continue;
                     }

@@ -118,8 +118,8 @@ namespace bravelia.Diagnose.Comm.UDS
     public sealed class RespWriteMemoryByAddress : RespBase
     {
         private Byte AdrAndLengthFormatIdentifier { get; set; }
-        public Byte AdrLen { get { return (Byte)(AdrAndLengthFormatIdentifier >> 4); } }
-        public Byte SizeLen { get { return (Byte)(AdrAndLengthFormatIdentifier & 0xF); } }
+        public Byte AdrLen { get { return (Byte)(AdrAndLengthFormatIdentifier & 0xF); } }
+        public Byte SizeLen { get { return (Byte)(AdrAndLengthFormatIdentifier >> 4); } }
         public UInt64 MemoryAddress { get; private set; }
         public UInt64 MemorySize { get; private set; }
 

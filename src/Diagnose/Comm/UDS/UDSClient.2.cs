@@ -324,7 +324,7 @@ namespace bravelia.Diagnose.Comm.UDS
 		/// <summary>
 		/// Gets the maximal message length incl. USD service id and sub function.
 		/// </summary>
-		public long MaxMsgLen { get => mIsoTp.MaxMsgLen; }
+		public long MaxMsgLen { get => mIsoTp?.MaxMsgLen ?? 64 * 1024 - 12; } // DoIP: receive buffer less header and addresses
 		/// <summary>
 		/// Gets a value indicating whether [use C ANFD].
 		/// </summary>
@@ -413,7 +413,7 @@ namespace bravelia.Diagnose.Comm.UDS
 			{
 				// With no reply buffer (suppressed positive response) or a transport failure, the
 				// state is passed through and the response stays null.
-				if (MsgState.OK != state || null == res)
+				if (MsgState.Success != state || null == res)
 				{
 					return state;
 				}
@@ -592,7 +592,7 @@ namespace bravelia.Diagnose.Comm.UDS
 		/// <returns>
 		/// Returns the message state; the ECU response is provided as <c>RespData</c> object.
 		/// </returns>
-		public MsgState ReadDataByIdentifier(out RespData response, ushort[] identifiers)
+		public MsgState ReadDataByIdentifier(out RespData response, params ushort[] identifiers)
 		{
 			List<byte> data = new List<byte>();
 			foreach (ushort id in identifiers)
@@ -613,8 +613,8 @@ namespace bravelia.Diagnose.Comm.UDS
 			byte sizeParSize = getParSize(size);
 			// The requested size is bounded by the transport's maximum message length minus one
 			// byte for the response service id.
-			if (size > mIsoTp.MaxMsgLen - 1)
-				throw new ArgumentException($"Parameter must be <= {mIsoTp.MaxMsgLen - 1}", nameof(size));
+			if (size > MaxMsgLen - 1)
+				throw new ArgumentException($"Parameter must be <= {MaxMsgLen - 1}", nameof(size));
 
 			List<byte> data = new List<byte>();
 			// The format byte holds the size length in the high nibble and the address length in
@@ -748,8 +748,8 @@ namespace bravelia.Diagnose.Comm.UDS
 		{
 			byte adrParSize = getParSize(address);
 			byte sizeParSize = getParSize(size);
-			if (size > mIsoTp.MaxMsgLen - 1)
-				throw new ArgumentException($"Parameter must be <= {mIsoTp.MaxMsgLen - 1}", nameof(size));
+			if (size > MaxMsgLen - 1)
+				throw new ArgumentException($"Parameter must be <= {MaxMsgLen - 1}", nameof(size));
 
 			List<byte> da = new List<byte>();
 			da.Add((byte)((sizeParSize << 4) | adrParSize));
@@ -1040,7 +1040,7 @@ namespace bravelia.Diagnose.Comm.UDS
 
 		private void updateStates(MsgState result, RespBase response, byte subFunction)
 		{
-			if (MsgState.OK != result || null == response)
+			if (MsgState.Success != result || null == response)
 			{
 				return;
 			}

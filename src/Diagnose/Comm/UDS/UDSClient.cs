@@ -128,7 +128,7 @@ namespace bravelia.Diagnose.Comm.UDS
             {
                 // Outside the default session a tester present keeps the session open when no
                 // message was handled for the interval.
-                if (CurrentDiagSession != (int)SessionType.Default &&
+                if (CurrentDiagSession != (int)DiagnosticSessionType.Default &&
                     Environment.TickCount - mLastHandledMessage > Math.Max(TESTER_PRESENT_CYCLE, P3Client))
                 {
                     RespSFBase respSF;
