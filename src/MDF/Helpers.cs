@@ -9,7 +9,7 @@ using bravelia.MDF.V4;
 
 namespace bravelia.MDF {
 
-  internal static class Helpers {
+  internal static class MDFHelper {
 
     internal const long HEADER_POS = 64;
 
@@ -77,7 +77,12 @@ namespace bravelia.MDF {
 
     }
 
-    internal static DateTime DATE_TIME_1970 = new DateTime(1970, 1, 1);
+    internal static DateTime Epoch = new DateTime(1970, 1, 1);
+
+    internal static void getUTC8Bytes(out byte[] target, int maxLen, string text, bool preserveTermination = true) =>
+      createArrayFromString(out target, maxLen, text, preserveTermination);
+
+    internal static string fromUTC8String(byte[] valArray) => getString(ref valArray);
   }
 
   internal sealed class DataReader : IDisposable {
@@ -102,6 +107,10 @@ namespace bravelia.MDF {
 
     internal void Add(DZBLOCKV4 dzBlock, byte[] compressedData) {
       DecompressToFile(dzBlock, compressedData, mDecompressedStream);
+    }
+
+    internal void Add(byte[] record) {
+      mDecompressedStream.Write(record, 0, record.Length);
     }
 
     internal void Add(DTBLOCKV4 dtBlock, BinaryReader br) {

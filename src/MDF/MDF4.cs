@@ -105,11 +105,39 @@ namespace bravelia.MDF
         byte[] b;
         // All text fields share the width MaxLength, so records are fixed-length. For example,
         // texts "ab" and "abcd" give MaxLength 5, so each record is 8+5 bytes.
-        ASAP2.CONVERT.Write32Bytes(out b, _maxLength, a.Text, true);
+        MDFHelper.getUTC8Bytes(out b, _maxLength, a.Text, true);
         bw.Write(b);
       }
     }
   }
 
   #endregion
+}
+
+namespace bravelia.MDF
+{
+  /// <summary>
+  /// Block ids and sizes of the version 4 channel block and the blocks it links to.
+  /// </summary>
+  public static class MDF4
+  {
+    public static class Ch
+    {
+      public const string CA = "CA";
+    }
+
+    public static class CN
+    {
+      public const string Id = "CN";
+      /// <summary>
+      /// Header, 8 links and the fixed data section.
+      /// </summary>
+      public const long SizeFixedLinks = 160;
+      public const int MinLinks = 8;
+      public const string DataTable = "SD";
+      public const string DataList = "HL";
+      public const string Data = "DL";
+      public const string DataZipped = "DZ";
+    }
+  }
 }

@@ -18,7 +18,7 @@ namespace bravelia.MDF
         #region Fields
 
         private readonly A2LFormulaDict formulaDict = new A2LFormulaDict();
-        private BufferedFileReader fileReader = null;
+        private DataReader fileReader = null;
         private readonly IDictionary<long, IMDFBlock> dictBlocks = new Dictionary<long, IMDFBlock>();
 
         public readonly string SourceFile;
@@ -50,7 +50,7 @@ namespace bravelia.MDF
                 if (progressHandler != null)
                     progressHandler(this, new ProgressArgs(0));
 
-                this.fileReader = new BufferedFileReader(path, true);
+                this.fileReader = new DataReader(path, true);
                 this.fileReader.Position = 64L;
                 IHDBLOCK hdblock;
                 if (idblock.Type != MDFType.V4)
@@ -79,7 +79,7 @@ namespace bravelia.MDF
                 foreach (var chn in this.OpenChannels)
                 {
                     if (chn is CNBLOCKV4 chnf4)
-                        chnf4.setMinMaxRanges(this.dictBlocks);
+                        chnf4.setAttachments(this.dictBlocks);
 
                     if (chn.CDBlock is IDependencyBlock dependencyBlock)
                         dependencyBlock.createDependencies(this.dictBlocks);
@@ -225,7 +225,7 @@ namespace bravelia.MDF
             var record = new byte[cnBlock.CGBlock.getRecordSize()];
             var recordPos = cnBlock.getReadPosition(recordIndex);
             cnBlock.CGBlock.DGBlock.readData(recordPos, record);
-            return getData(cnBlock, format, formulaDict, record);
+            return readValue(cnBlock, format, formulaDict, record);
         }
 
         /// <summary>
@@ -293,10 +293,10 @@ namespace bravelia.MDF
                     var recordPos = masterChn.getReadPosition(index);
                     masterChn.CGBlock.DGBlock.readData(recordPos, record);
 
-                    var masterVal = masterChn.NoOfBits == 0 ? getMasterValueFast(masterChn, index) : getData(masterChn, ValueObjectFormat.PHYSICAL, formulaDict, record);
+                    var masterVal = masterChn.NoOfBits == 0 ? getMasterValueFast(masterChn, index) : readValue(masterChn, ValueObjectFormat.PHYSICAL, formulaDict, record);
                     foreach (var c in count)
                     {
-                        double value = getData(c.Value, format, formulaDict, record);
+                        double value = readValue(c.Value, format, formulaDict, record);
                         if (Values[c.Key] == null)
                             Values[c.Key] = new DataPoint[maximum - minimum + 1];
 
@@ -340,10 +340,10 @@ namespace bravelia.MDF
                     var recordPos = masterChn.getReadPosition(index);
                     masterChn.CGBlock.DGBlock.readData(recordPos, record);
 
-                    float masterVal = Convert.ToSingle(getData(masterChn, ValueObjectFormat.PHYSICAL, formulaDict, record));
+                    float masterVal = Convert.ToSingle(readValue(masterChn, ValueObjectFormat.PHYSICAL, formulaDict, record));
                     foreach (var c in count)
                     {
-                        float value = Convert.ToSingle(getData(c.Value, format, formulaDict, record));
+                        float value = Convert.ToSingle(readValue(c.Value, format, formulaDict, record));
                         if (Values[c.Key] == null)
                             Values[c.Key] = new DataPointF[maximum - minimum + 1];
 
@@ -394,7 +394,7 @@ namespace bravelia.MDF
 
                     double value = double.NaN;
                     if (cnBlock.SignalType < SignalType.STRING)
-                        value = cnBlock == masterChn && masterChn.NoOfBits == 0 ? getMasterValueFast(masterChn, index) : getData(cnBlock, cnBlock == masterChn ? ValueObjectFormat.PHYSICAL : format, formulaDict, record);
+                        value = cnBlock == masterChn && masterChn.NoOfBits == 0 ? getMasterValueFast(masterChn, index) : readValue(cnBlock, cnBlock == masterChn ? ValueObjectFormat.PHYSICAL : format, formulaDict, record);
 
                     channelValues[i][index - minimum] = value;
                 }
@@ -423,9 +423,9 @@ namespace bravelia.MDF
                 var recordPos = masterChn.getReadPosition(index);
                 masterChn.CGBlock.DGBlock.readData(recordPos, record);
 
-                var xval = masterChn.NoOfBits == 0 ? getMasterValueFast(masterChn, index) : getData(masterChn, ValueObjectFormat.PHYSICAL, formulaDict, record);
+                var xval = masterChn.NoOfBits == 0 ? getMasterValueFast(masterChn, index) : readValue(masterChn, ValueObjectFormat.PHYSICAL, formulaDict, record);
 
-                var value = getData(cnBlock, format, formulaDict, record);
+                var value = readValue(cnBlock, format, formulaDict, record);
 
                 yield return new DataPoint(xval, value);
             }
@@ -434,7 +434,7 @@ namespace bravelia.MDF
         public IEnumerable<DataPoint[]> enumArraySamples(CNBLOCKV4 cnBlock, ValueObjectFormat format = ValueObjectFormat.PHYSICAL, double startTime = double.MinValue, double endTime = double.MaxValue)
         {
             var cABlock = cnBlock.CABlock;
-            if (cABlock == null || cABlock.Type != ArrayType.VALUE_ARRAY)
+            if (cABlock == null || cABlock.Type != CAType.Array)
                 throw new ArgumentException($"{cnBlock.Name}: Channel is no value array ({cABlock?.Type}).");
 
             if (cnBlock.CGBlock.RecordCount == 0)
@@ -456,12 +456,12 @@ namespace bravelia.MDF
                 var recordPos = masterChn.getReadPosition(index);
                 masterChn.CGBlock.DGBlock.readData(recordPos, record);
 
-                var masterVal = masterChn.NoOfBits == 0 ? getMasterValueFast(masterChn, index) : getData(masterChn, ValueObjectFormat.PHYSICAL, formulaDict, record);
+                var masterVal = masterChn.NoOfBits == 0 ? getMasterValueFast(masterChn, index) : readValue(masterChn, ValueObjectFormat.PHYSICAL, formulaDict, record);
 
                 var arrayValues = new DataPoint[dimSize];
                 for (var i = 0; i < arrayValues.Length; i++)
                 {
-                    var val = getData(cnBlock, format, formulaDict, record, (int)(i * (long)cnBlock.NoOfBits / Const.BITS_PER_BYTE));
+                    var val = readValue(cnBlock, format, formulaDict, record, (int)(i * (long)cnBlock.NoOfBits / Const.BITS_PER_BYTE));
                     arrayValues[i] = new DataPoint(masterVal, val);
                 }
 
@@ -487,7 +487,7 @@ namespace bravelia.MDF
 
                         switch (chn.ChannelType)
                         {
-                            case ChannelType.SIGNAL:
+                            case ChannelType.Data:
                                 for (var index = 0L; index < (long)chn.CGBlock.RecordCount; index++)
                                 {
                                     var comment = readChannelValue(chn, index);
@@ -538,7 +538,7 @@ namespace bravelia.MDF
 
                     if (i == 0)
                     {
-                        var masterVal = chn.NoOfBits == 0 ? getMasterValueFast(chn, index) : getData(chn, ValueObjectFormat.PHYSICAL, formulaDict, record);
+                        var masterVal = chn.NoOfBits == 0 ? getMasterValueFast(chn, index) : readValue(chn, ValueObjectFormat.PHYSICAL, formulaDict, record);
                         rdRecord.Timestamp = limitsX.Max = masterVal;
 
                         if (index == 0)
@@ -550,7 +550,7 @@ namespace bravelia.MDF
                         var index2 = chn.CGBlock.CNBlocks.IndexOf(chn);
 
                         long count = record.Length - startOffset;
-                        if (index2 + 1 < chn.CGBlock.CNBlocks.Count - 1)
+                        if (index2 + 1 < chn.CGBlock.CNBlocks.Count)
                         {
                             var nextChn = chn.CGBlock.CNBlocks[index2 + 1];
                             var startOffset2 = (int)nextChn.AddOffset + (nextChn.BitOffset / Const.BITS_PER_BYTE);
@@ -639,7 +639,7 @@ namespace bravelia.MDF
                         if (x > 0 && curChannel.SignalType >= SignalType.STRING)
                             break;
 
-                        double val = x == 0 && curChannel.NoOfBits == 0 ? getMasterValueFast(curChannel, recordIndex) : getData(curChannel, x == 0 ? ValueObjectFormat.PHYSICAL : format, formulaDict, record);
+                        double val = x == 0 && curChannel.NoOfBits == 0 ? getMasterValueFast(curChannel, recordIndex) : readValue(curChannel, x == 0 ? ValueObjectFormat.PHYSICAL : format, formulaDict, record);
 
                         if (x == 0)
                         {
@@ -682,7 +682,7 @@ namespace bravelia.MDF
             double val = raw;
             if (cnBlock.CCBlock != null)
             {
-                if (cnBlock.CCBlock.ConversionType == ConversionType.FORMULA)
+                if (cnBlock.CCBlock.ConversionType == ConversionType.TextFormula)
                     val = dictFormulas[cnBlock.Name].toPhysical(raw);
                 else
                     val = cnBlock.CCBlock.toPhysical(raw, virtualChannel);
@@ -693,10 +693,10 @@ namespace bravelia.MDF
 
         private static bool isMotorola(BYTEORDER_TYPE byteOrder)
         {
-            if (byteOrder == BYTEORDER_TYPE.MOTOROLA && BitConverter.IsLittleEndian)
+            if (byteOrder == BYTEORDER_TYPE.MSB_FIRST && BitConverter.IsLittleEndian)
                 return true;
 
-            if (byteOrder == BYTEORDER_TYPE.INTEL && BitConverter.IsLittleEndian == false)
+            if (byteOrder == BYTEORDER_TYPE.MSB_LAST && BitConverter.IsLittleEndian == false)
                 return true;
 
             return false;
@@ -719,13 +719,13 @@ namespace bravelia.MDF
                 case SignalType.SINT_BE:
                 case SignalType.FLOAT_BE:
                 case SignalType.STRING_UTF16_BE:
-                    return isMotorola(BYTEORDER_TYPE.MOTOROLA);
+                    return isMotorola(BYTEORDER_TYPE.MSB_FIRST);
 
                 case SignalType.UINT_LE:
                 case SignalType.SINT_LE:
                 case SignalType.FLOAT_LE:
                 case SignalType.STRING_UTF16_LE:
-                    return isMotorola(BYTEORDER_TYPE.INTEL);
+                    return isMotorola(BYTEORDER_TYPE.MSB_LAST);
 
                 default:
                     throw new NotSupportedException(signalType.ToString());
@@ -736,7 +736,7 @@ namespace bravelia.MDF
 
         private static ICNBLOCK getMasterChannel(ICGBLOCK cgBlock)
         {
-            return cgBlock.CNBlocks.FirstOrDefault(x => x.ChannelType == ChannelType.MASTER || x.ChannelType == ChannelType.VIRTUAL_MASTER);
+            return cgBlock.CNBlocks.FirstOrDefault(x => x.ChannelType == ChannelType.Master || x.ChannelType == ChannelType.VirtualMaster);
         }
 
         private double getMasterValueFast(ICNBLOCK masterChn, long recordIndex)
@@ -840,7 +840,7 @@ namespace bravelia.MDF
             // 2. is a normal or composition channel block containing as array
             foreach (var cnBlock in channelBlocks)
             {
-                if (cnBlock is CNBLOCKV4 cnV4 && cnV4.CABlock is CABLOCKV4 caBlock && caBlock.Type == ArrayType.VALUE_ARRAY)
+                if (cnBlock is CNBLOCKV4 cnV4 && cnV4.CABlock is CABLOCKV4 caBlock && caBlock.Type == CAType.Array)
                 {
                     this.OpenArrays.Add(cnV4);
                     for (var dim = 0ul; dim < caBlock.DimSize; dim++)
@@ -851,7 +851,7 @@ namespace bravelia.MDF
                     this.OpenChannels.Add(cnBlock);
                 }
 
-                if (cnBlock.CCBlock?.ConversionType == ConversionType.FORMULA)
+                if (cnBlock.CCBlock?.ConversionType == ConversionType.TextFormula)
                     this.formulaDict.add(null, cnBlock.Name, cnBlock.CCBlock.Formula);
 
                 addOpenChannels(cnBlock.CNBlocks);
@@ -864,7 +864,7 @@ namespace bravelia.MDF
         private static string ReadTextUTF8(byte[] text, Encoding encoding)
         {
             var utf8Val = UTF8Encoding.Convert(encoding, UTF8Encoding.UTF8, text); // Default to UTF8
-            return Encoding.UTF8.GetString(utf8Val);
+            return Encoding.UTF8.GetString(utf8Val).Split('\0')[0]; // zero terminated
         }
         #endregion
         #endregion
@@ -888,7 +888,7 @@ namespace bravelia.MDF
                         var cgChannels = new HashSet<ICNBLOCK>();
                         foreach (var cg in OpenChannels)
                         {
-                            if (cg.ChannelType != ChannelType.SIGNAL || channels == null ||
+                            if (cg.ChannelType != ChannelType.Data || channels == null ||
                                 (channels != null && channels.Contains(cg)))
                             {
                                 if (cg.CGBlock == Cg)
@@ -922,8 +922,8 @@ namespace bravelia.MDF
                             {
                                 switch (chn.ChannelType)
                                 {
-                                    case ChannelType.VIRTUAL_MASTER:
-                                    case ChannelType.MASTER:
+                                    case ChannelType.VirtualMaster:
+                                    case ChannelType.Master:
                                         var value1 = this.getMasterValueFast(chn, lastIndex);
                                         if (double.IsNaN(value1))
                                             return false;

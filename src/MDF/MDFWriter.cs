@@ -33,7 +33,7 @@ namespace bravelia.MDF
         private const Int32 AnnotationChannelGroupHandle = Int32.MinValue;
 
         private Dictionary< Int32, MDFChannelGroup > mChannelGroups = new Dictionary< Int32, MDFChannelGroup >();
-        private Dictionary< IDGBLOCK, List< RawDataHelper > > mIdgBlockData = new Dictionary< IDGBLOCK, List< RawDataHelper > >();
+        private Dictionary< IDGBLOCK, List< DataStream > > mIdgBlockData = new Dictionary< IDGBLOCK, List< DataStream > >();
 
         private AnnotationList mAnnotationList;
         private Int32 mHandle = AnnotationChannelGroupHandle;
@@ -64,11 +64,11 @@ namespace bravelia.MDF
             {
                 case MDFType.V4:
                     mIDBlock = new IDBLOCKV4( LibraryIdentification, ( UInt16 )410 );
-                    mHDBlock = new HDBLOCKV4( DateTime.Now, TimeQualityType.local_PC_reference_timer, author, organization, project, subject, headerComment );
+                    mHDBlock = new HDBLOCKV4( DateTime.Now, TimeQualityType.LocalPC, author, project, subject, String.Empty, headerComment );
                     break;
                 case MDFType.V3:
                     mIDBlock = new V3.IDBLOCK( LibraryIdentification, ( UInt16 )Encoding.Default.CodePage, ( UInt16 )330, FPFormatType.IEEE_754 );
-                    mHDBlock = new V3.HDBLOCK( DateTime.Now, TimeQualityType.local_PC_reference_timer, author, organization, project, subject, headerComment, "" );
+                    mHDBlock = new V3.HDBLOCK( DateTime.Now, TimeQualityType.LocalPC, author, organization, project, subject, headerComment, "" );
                     break;
 
                 default:
@@ -130,46 +130,46 @@ namespace bravelia.MDF
         {
             switch( byteOrderType )
             {
-                case BYTEORDER_TYPE.INTEL:
+                case BYTEORDER_TYPE.MSB_LAST:
                     switch( dataType )
                     {
                         case DATA_TYPE.UBYTE:
                         case DATA_TYPE.UWORD:
                         case DATA_TYPE.ULONG:
-                        case DATA_TYPE.ULONGLONG:
+                        case DATA_TYPE.A_UINT64:
                             return SignalType.UINT_LE;
 
                         case DATA_TYPE.SBYTE:
                         case DATA_TYPE.SWORD:
                         case DATA_TYPE.SLONG:
-                        case DATA_TYPE.SLONGLONG:
+                        case DATA_TYPE.A_INT64:
                             return SignalType.SINT_LE;
 
-                        case DATA_TYPE.FLOAT:
-                        case DATA_TYPE.DOUBLE:
-                        case DATA_TYPE.A_FLOAT:
+                        case DATA_TYPE.FLOAT32_IEEE:
+                        case DATA_TYPE.FLOAT64_IEEE:
+                        case DATA_TYPE.FLOAT16_IEEE:
                             return SignalType.FLOAT_LE;
                     }
                     break;
 
-                case BYTEORDER_TYPE.MOTOROLA:
+                case BYTEORDER_TYPE.MSB_FIRST:
                     switch( dataType )
                     {
                         case DATA_TYPE.UBYTE:
                         case DATA_TYPE.UWORD:
                         case DATA_TYPE.ULONG:
-                        case DATA_TYPE.ULONGLONG:
+                        case DATA_TYPE.A_UINT64:
                             return SignalType.UINT_BE;
 
                         case DATA_TYPE.SBYTE:
                         case DATA_TYPE.SWORD:
                         case DATA_TYPE.SLONG:
-                        case DATA_TYPE.SLONGLONG:
+                        case DATA_TYPE.A_INT64:
                             return SignalType.SINT_BE;
 
-                        case DATA_TYPE.FLOAT:
-                        case DATA_TYPE.DOUBLE:
-                        case DATA_TYPE.A_FLOAT:
+                        case DATA_TYPE.FLOAT32_IEEE:
+                        case DATA_TYPE.FLOAT64_IEEE:
+                        case DATA_TYPE.FLOAT16_IEEE:
                             return SignalType.FLOAT_BE;
                     }
                     break;
@@ -255,10 +255,10 @@ namespace bravelia.MDF
 
             if( mdfType != MDFType.V4 )
             {
-                return new CNBLOCK( defaultType, ChannelType.VARIABLE_LENGTH_DATA, "VlsdSize", "", 0, 0, sizeof( Double ) * 8, cc, "", "", "" );
+                return new CNBLOCK( defaultType, ChannelType.Master, "VlsdSize", "", 0, 0, sizeof( Double ) * 8, cc, "", "", "" );
             }
 
-            return new CNBLOCKV4( defaultType, ChannelType.VARIABLE_LENGTH_DATA, "VlsdSize", "", 0, 0, sizeof( Double ) * 8, cc,
+            return new CNBLOCKV4( defaultType, ChannelType.Master, "VlsdSize", "", 0, 0, sizeof( Double ) * 8, cc,
                 SyncType.Time, ChannelFlags.None, 0, 0 );
         }
 
@@ -281,7 +281,7 @@ namespace bravelia.MDF
 
             switch( conversionType )
             {
-                case ConversionType.Linear:
+                case ConversionType.ParametricLinear:
                     cc.Params = coeffs ?? RationalCoeffs.IdentityCoeffs;
                     cc.recalcCoeffs();
                     break;
@@ -290,8 +290,9 @@ namespace bravelia.MDF
                     cc.Params = coeffs ?? RationalCoeffs.IdentityCoeffs;
                     cc.recalcCoeffs();
 
-                    // Non-identity rational coefficients are reordered and two of them are scaled
-                    // by 1e4 before storing. Cloning first keeps the caller's array unchanged,
+                    // Non-identity rational coefficients are reordered and two of them are negated
+                    // before storing (A2L physical to raw becomes the file's raw to physical).
+                    // Cloning first keeps the caller's array unchanged,
                     // because p still points to the original values when they are swapped.
                     if( !cc.Params.SequenceEqual( RationalCoeffs.IdentityCoeffs ) )
                     {
@@ -299,8 +300,8 @@ namespace bravelia.MDF
                         cc.Params = ( Double[] )cc.Params.Clone();
                         cc.Params[ 1 ] = p[ 5 ];
                         cc.Params[ 5 ] = p[ 1 ];
-                        cc.Params[ 2 ] *= 1e4;
-                        cc.Params[ 4 ] *= 1e4;
+                        cc.Params[ 2 ] *= -1;
+                        cc.Params[ 4 ] *= -1;
                     }
 
                     break;
@@ -318,11 +319,11 @@ namespace bravelia.MDF
             ICCBLOCK cc;
             if( Type != MDFType.V4 )
             {
-                cc = new CCBLOCK( ConversionType.Algebraic, unit, min, max );
+                cc = new CCBLOCK( ConversionType.TextFormula, unit, min, max );
             }
             else
             {
-                cc = new CCBLOCKV4( ConversionType.Algebraic, unit, min, max );
+                cc = new CCBLOCKV4( ConversionType.TextFormula, unit, min, max );
             }
 
             cc.Formula = formula;
@@ -339,11 +340,11 @@ namespace bravelia.MDF
             ICCBLOCK cc;
             if( Type != MDFType.V4 )
             {
-                cc = new CCBLOCK( ConversionType.ValueToText, unit, min, max );
+                cc = new CCBLOCK( ConversionType.TextTable, unit, min, max );
             }
             else
             {
-                cc = new CCBLOCKV4( ConversionType.ValueToText, unit, min, max );
+                cc = new CCBLOCKV4( ConversionType.TextTable, unit, min, max );
             }
 
             foreach( var v in textTable )
@@ -364,11 +365,11 @@ namespace bravelia.MDF
             ICCBLOCK cc;
             if( Type != MDFType.V4 )
             {
-                cc = new CCBLOCK( ConversionType.Range, unit, min, max );
+                cc = new CCBLOCK( ConversionType.TextRange, unit, min, max );
             }
             else
             {
-                cc = new CCBLOCKV4( ConversionType.Range, unit, min, max );
+                cc = new CCBLOCKV4( ConversionType.TextRange, unit, min, max );
             }
 
             cc.DefaultText = defaultText;
@@ -391,12 +392,14 @@ namespace bravelia.MDF
             ICCBLOCK cc;
             if( Type != MDFType.V4 )
             {
-                cc = new CCBLOCK( ConversionType.BitfieldText, unit, min, max );
+                cc = new CCBLOCK( ConversionType.TextRange, unit, min, max );
             }
             else
             {
-                cc = new CCBLOCKV4( ConversionType.BitfieldText, unit, min, max );
+                cc = new CCBLOCKV4( ConversionType.TextRange, unit, min, max );
             }
+
+            cc.DefaultText = defaultBitText;
 
             foreach( var v in bitTable )
             {
@@ -447,7 +450,7 @@ namespace bravelia.MDF
                     // Only the coefficients at indices 2 and 1, in that order, are passed as the
                     // two linear parameters. Any other entries of the coefficient set are not used
                     // here.
-                    cc = createConversion( measurement.Unit, measurement.LowerLimit, measurement.UpperLimit, ConversionType.Linear,
+                    cc = createConversion( measurement.Unit, measurement.LowerLimit, measurement.UpperLimit, ConversionType.ParametricLinear,
                         new Double[] { coeffs.Coeffs[ 2 ], coeffs.Coeffs[ 1 ] } );
                     break;
 
@@ -484,7 +487,7 @@ namespace bravelia.MDF
 
                 case CONVERSION_TYPE.TAB_INTP:
                 case CONVERSION_TYPE.TAB_NOINTP:
-                    var tableType = compuMethod.ConversionType == CONVERSION_TYPE.TAB_INTP ? ConversionType.TableInterpolation : ConversionType.Table;
+                    var tableType = compuMethod.ConversionType == CONVERSION_TYPE.TAB_INTP ? ConversionType.TabInt : ConversionType.Tab;
                     var valuePairs = new Dictionary< Double, Double >();
                     foreach( var v in ( ( A2LCOMPU_TAB )( Object )compuMethod.RefCompuTab ).Values )
                     {
@@ -513,7 +516,7 @@ namespace bravelia.MDF
 
             foreach( var cn in cg.CNBlocks )
             {
-                if( cn.ChannelType == ChannelType.VARIABLE_LENGTH_DATA )
+                if( cn.ChannelType == ChannelType.Master )
                 {
                     // A variable-length channel adds nothing to the offset, so its width is
                     // subtracted to cancel it out. For the 64-bit VLSD channel the offset starts
@@ -599,8 +602,8 @@ namespace bravelia.MDF
                     if( dl == null && rawDatas.Count > 1 )
                     {
                         // gZIPed data will be written within DZBLOCKs --> DL/HL-Block
-                        dl = new DLBLOCKV4( DataBlockFlags.EqualLengthExceptLast, rawDatas.Count );
-                        hl = new HLBLOCKV4( rd.ZipType, DataBlockFlags.EqualLengthExceptLast );
+                        dl = new DLBLOCKV4( DataBlockFlags.EqualLength, rawDatas.Count );
+                        hl = new HLBLOCKV4( rd.ZipType, DataBlockFlags.EqualLength );
 
                         // make room for DL and HL block
                         e.Bw.BaseStream.Position += ( dl.BlockSize + hl.BlockSize );
@@ -613,9 +616,9 @@ namespace bravelia.MDF
                     {
                         BLOCKBASEV4 dz;
 
-                        if( rd.ZipType != ZipType.Transposition )
+                        if( rd.ZipType != ZipType.None )
                         {
-                            dz = new DZBLOCKV4( ( UInt64 )fsData.Length, rd.UncompressedSize, rd.ZipType, rd.ZipParameter, "" );
+                            dz = new DZBLOCKV4( ( UInt64 )fsData.Length, rd.UncompressedSize, rd.ZipType, rd.ZipParameter );
                         }
 
                         // for uncompressed data we can use only DT-blocks
@@ -642,7 +645,7 @@ namespace bravelia.MDF
                 if( rawDatas.Count > 1 )
                 {
                     var aPosition = ll.ToArray();
-                    dl.setDataLinks( ( UInt64 )fullDataLength, ref aPosition );
+                    dl.oq( ( UInt64 )fullDataLength, ref aPosition );
                     var end = e.Bw.BaseStream.Position;
 
                     // Rewinds to the space reserved earlier, writes HL then DL there, and returns
@@ -667,7 +670,7 @@ namespace bravelia.MDF
                 var dt = new DTBLOCKV4( mAnnotationList.Count * ( mAnnotationList.MaxLength + 8 ) );
                 dt.writeBlock( e.Bw, true );
 
-                mAnnotationList.write( e.Bw );
+                mAnnotationList.Write( e.Bw );
                 // The list is cleared after writing, so annotations are emitted only once even if
                 // the handler is raised again.
                 mAnnotationList = null;
@@ -708,7 +711,7 @@ namespace bravelia.MDF
             // write annotations to file
             else if( mAnnotationList != null )
             {
-                mAnnotationList.write( e.Bw );
+                mAnnotationList.Write( e.Bw );
             }
         }
 
@@ -823,7 +826,7 @@ namespace bravelia.MDF
                 return;
             }
 
-            if( !mChannelGroups.TryGetValue( handle, out var cgHelper ) )
+            if( !mChannelGroups.TryGetValue( handle >= 0 ? handle + 1 : handle, out var cgHelper ) )
             {
                 throw new ArgumentException( String.Format( Resources.strMDFHandleNotAllocated, handle ) );
             }
@@ -864,7 +867,7 @@ namespace bravelia.MDF
                 switch( coeffs.Length )
                 {
                     case 2:
-                        cc = createConversion( unit, lowerLimit, upperLimit, ConversionType.Linear, coeffs );
+                        cc = createConversion( unit, lowerLimit, upperLimit, ConversionType.ParametricLinear, coeffs );
                         break;
 
                     case 6:
@@ -879,11 +882,11 @@ namespace bravelia.MDF
             ICNBLOCK cn;
             if( Type != MDFType.V4 )
             {
-                cn = new CNBLOCK( signalType, ChannelType.FixedLength, name, description, ( UInt32 )noOfRecords * 8, ( UInt32 )dummy, ( UInt32 )bitCount, cc, "", "", "" );
+                cn = new CNBLOCK( signalType, ChannelType.Data, name, description, ( UInt32 )noOfRecords * 8, ( UInt32 )dummy, ( UInt32 )bitCount, cc, "", "", "" );
             }
             else
             {
-                cn = new CNBLOCKV4( signalType, ChannelType.FixedLength, name, description, ( UInt32 )noOfRecords * 8, ( UInt32 )dummy, ( UInt32 )bitCount, cc,
+                cn = new CNBLOCKV4( signalType, ChannelType.Data, name, description, ( UInt32 )noOfRecords * 8, ( UInt32 )dummy, ( UInt32 )bitCount, cc,
                     SyncType.None, ChannelFlags.None, 0, 0 );
             }
 
@@ -944,11 +947,11 @@ namespace bravelia.MDF
             ICNBLOCK cn;
             if( Type != MDFType.V4 )
             {
-                cn = new CNBLOCK( signalType, ChannelType.FixedLength, name, description, offset, 0, nBits, null, "", "", "" );
+                cn = new CNBLOCK( signalType, ChannelType.Data, name, description, offset, 0, nBits, null, "", "", "" );
             }
             else
             {
-                cn = new CNBLOCKV4( signalType, ChannelType.FixedLength, name, description, offset, 0, nBits, null,
+                cn = new CNBLOCKV4( signalType, ChannelType.Data, name, description, offset, 0, nBits, null,
                     SyncType.None, ChannelFlags.None, 0, 0 );
             }
 
@@ -1106,11 +1109,11 @@ namespace bravelia.MDF
                     ICNBLOCK cn;
                     if( Type != MDFType.V4 )
                     {
-                        cn = new CNBLOCK( signalType, ChannelType.FixedLength, name, measurement.Description, ( UInt32 )( offset * 8 ), msBitOffset, msNoOfBits, cc, "", "", "" );
+                        cn = new CNBLOCK( signalType, ChannelType.Data, name, measurement.Description, ( UInt32 )( offset * 8 ), msBitOffset, msNoOfBits, cc, "", "", "" );
                     }
                     else
                     {
-                        cn = new CNBLOCKV4( signalType, ChannelType.FixedLength, name, measurement.Description, ( UInt32 )( offset * 8 ), msBitOffset, msNoOfBits, cc,
+                        cn = new CNBLOCKV4( signalType, ChannelType.Data, name, measurement.Description, ( UInt32 )( offset * 8 ), msBitOffset, msNoOfBits, cc,
                             SyncType.None, ChannelFlags.None, 0, 0 );
                     }
 
@@ -1126,7 +1129,7 @@ namespace bravelia.MDF
                 }
             }
 
-            return handle;
+            return daqListNo;
         }
 
         /// <summary>
@@ -1178,11 +1181,11 @@ namespace bravelia.MDF
                 ICNBLOCK cn;
                 if( Type != MDFType.V4 )
                 {
-                    cn = new CNBLOCK( signalType, ChannelType.FixedLength, name, measurement.Description, ( UInt32 )( offset * 8 ), msBitOffset, msNoOfBits, cc, "", "", "" );
+                    cn = new CNBLOCK( signalType, ChannelType.Data, name, measurement.Description, ( UInt32 )( offset * 8 ), msBitOffset, msNoOfBits, cc, "", "", "" );
                 }
                 else
                 {
-                    cn = new CNBLOCKV4( signalType, ChannelType.FixedLength, name, measurement.Description, ( UInt32 )( offset * 8 ), msBitOffset, msNoOfBits, cc,
+                    cn = new CNBLOCKV4( signalType, ChannelType.Data, name, measurement.Description, ( UInt32 )( offset * 8 ), msBitOffset, msNoOfBits, cc,
                         SyncType.None, ChannelFlags.None, 0, 0 );
                 }
 
@@ -1196,7 +1199,7 @@ namespace bravelia.MDF
                     throw new ArgumentException( String.Format( Resources.strMDFRecordSizeExeeded, Type, MDFSize.MaxRecordSizeV3 ) );
                 }
             }
-            return handle;
+            return daqListNo;
         }
 
         /// <summary>
@@ -1279,20 +1282,20 @@ namespace bravelia.MDF
                 return result;
             }
 
-            List< RawDataHelper > ll;
-            RawDataHelper r = null;
+            List< DataStream > ll;
+            DataStream r = null;
 
             // on first data entry...
             if( cgBlock.RecordCount == 0 )
             {
-                // Without compression, the Transposition zip type marks plain data, which is later
+                // Without compression, the None zip type marks plain data, which is later
                 // written as DT blocks. With Deflate, the record size is passed as the zip
                 // parameter.
-                var zipType = ( ZipType )( Compress ? ZipType.Deflate : ZipType.Transposition );
+                var zipType = ( ZipType )( Compress ? ZipType.Deflate : ZipType.None );
                 var paramBytes = ( UInt32 )( zipType == ZipType.Deflate ? cgBlock.getRecordSize() : 0 );
 
                 // add an IDG block for each channel group
-                mIdgBlockData[ cgBlock.DGBlock ] = new List< RawDataHelper >() { new RawDataHelper( zipType, paramBytes ) };
+                mIdgBlockData[ cgBlock.DGBlock ] = new List< DataStream >() { new DataStream( zipType, paramBytes ) };
             }
 
             ll = mIdgBlockData[ cgBlock.DGBlock ];
@@ -1302,7 +1305,7 @@ namespace bravelia.MDF
             // detects its own counter overflow.
             cg.LastTimestamp = parseTimeStamps( timestamp, cg.LastTimestamp );
 
-            r.write( cg.LastTimestamp, data, ( Int32 )cgBlock.RecordSize - 8 );
+            r.addData( cg.LastTimestamp, data, ( Int32 )cgBlock.RecordSize - 8 );
 
             if( readBackValues != null )
             {
@@ -1321,10 +1324,10 @@ namespace bravelia.MDF
             // A compressed chunk is rotated before it could grow past 0xffffffff minus one record.
             // The new helper is built from the old one and appended, which produces several DZ
             // blocks.
-            if( r.ZipType != ZipType.Transposition && r.Size > ( Int64 )( 0xffffffff - cgBlock.RecordSize ) )
+            if( r.ZipType != ZipType.None && r.Size > ( Int64 )( 0xffffffff - cgBlock.RecordSize ) )
             {
                 r.close( true );
-                ll.Add( new RawDataHelper( r ) );
+                ll.Add( new DataStream( r ) );
             }
 
             cgBlock.RecordCount++;
@@ -1386,13 +1389,13 @@ namespace bravelia.MDF
                 ICNBLOCK cn;
                 if( Type != MDFType.V4 )
                 {
-                    cn = new CNBLOCK( SignalType.STRING, ChannelType.FixedLength, "Comment", String.Empty, recordSize, 0, 0,
+                    cn = new CNBLOCK( SignalType.STRING, ChannelType.Data, "Comment", String.Empty, recordSize, 0, 0,
                         new CCBLOCK( ConversionType.None, String.Empty, Double.NaN, Double.NaN ),
                         "", "", "" );
                 }
                 else
                 {
-                    cn = new CNBLOCKV4( SignalType.STRING, ChannelType.FixedLength, "Comment", String.Empty, recordSize, 0, 0,
+                    cn = new CNBLOCKV4( SignalType.STRING, ChannelType.Data, "Comment", String.Empty, recordSize, 0, 0,
                         ( ICCBLOCK )null,
                         SyncType.None, ChannelFlags.None, 0, 0 );
                 }

@@ -234,15 +234,15 @@ namespace bravelia.MDF.V3
 
             // Adds the bytes a record ID takes in each record. Example: RecordSize 8 with 2-byte
             // IDs gives 10; the single-byte ID stored before and after the data gives 8 + 2 = 10.
-            if (recIdType == RecordIDType.BeforeRecord)
+            if (recIdType == RecordIDType.Before8Bit)
                 size += sizeof(byte);
-            else if (recIdType == RecordIDType.BeforeRecord_ID_ONLY_2)
+            else if (recIdType == RecordIDType.Before16Bit)
                 size += sizeof(ushort);
-            else if (recIdType == RecordIDType.BeforeRecord_ID_ONLY_4)
+            else if (recIdType == RecordIDType.Before32Bit)
                 size += sizeof(uint);
-            else if (recIdType == RecordIDType.BeforeRecord_ID_ONLY_8)
+            else if (recIdType == RecordIDType.Before64Bit)
                 size += sizeof(ulong);
-            else if (recIdType == RecordIDType.BeforeRecord_ID_ONLY)
+            else if (recIdType == RecordIDType.BeforeAndAfter8Bit)
                 size += 2 * sizeof(byte); // record ID before and after the data bytes
 
             return size;

@@ -400,7 +400,7 @@ namespace bravelia.MDF.V3
             if (chType == 0)
                 channelType = ChannelType.Data;
             else if (chType == 1)
-                channelType = ChannelType.CMOSignal;
+                channelType = ChannelType.Master;
 
             // char [NAME] ASCII signal name (e.g. "EngineTemperatur") make sure that the name does not contain
             // control characters (ASCII codes 0 to 31), variant names are extended by the full
@@ -409,12 +409,12 @@ namespace bravelia.MDF.V3
             // The fixed-size name field is always read in full, keeping later fields aligned even
             // when the name is shorter.
             br.Read(name, 0, name.Length);
-            this.Name = A.GetString(name);
+            this.Name = MDFHelper.fromUTC8String(name);
 
             // char [DESC] Additional description (e.g. unit "Degrees Centigrade")
             byte[] desc = new byte[Constants.cn_len_desc];
             br.Read(desc, 0, desc.Length);
-            this.description = A.GetString(desc);
+            this.description = MDFHelper.fromUTC8String(desc);
 
             this.BitOffset = br.ReadUInt16(); // uint16_t [2=INT] Start offset in bits to determine the first bit of the signal within the record.
             this.noOfBits = br.ReadUInt16(); // uint16_t [2=INT] Number of Bits. Determines the number of bits used for the signal.
@@ -491,7 +491,7 @@ namespace bravelia.MDF.V3
 
             // Only these two channel types have a code in the version 3 block; the writer maps
             // anything else to 0, so other types are rejected here.
-            if (channelType != ChannelType.Data && channelType != ChannelType.CMOSignal)
+            if (channelType != ChannelType.Data && channelType != ChannelType.Master)
                 throw new System.NotSupportedException(string.Format(Messages.Not_supported_ChannelType, channelType));
             this.channelType = channelType;
 
@@ -565,13 +565,13 @@ namespace bravelia.MDF.V3
             bw.Write(pointerToComment); // uint32_t [4=LINK] Pointer to TXBLOCK (comment) (NULL if pointer is NULL)
 
             // Channel type
-            bw.Write((ushort)((this.ChannelType == ChannelType.CMOSignal) ? 1 : 0));
+            bw.Write((ushort)((this.ChannelType == ChannelType.Master) ? 1 : 0));
 
             byte[] s;
-            A.FixedLength(out s, Constants.cn_len_name, Name, true);
+            MDFHelper.getUTC8Bytes(out s, Constants.cn_len_name, Name, true);
             bw.Write(s);
 
-            A.FixedLength(out s, Constants.cn_len_desc, Description, true);
+            MDFHelper.getUTC8Bytes(out s, Constants.cn_len_desc, Description, true);
             bw.Write(s);
 
             bw.Write(BitOffset);
@@ -612,8 +612,8 @@ namespace bravelia.MDF.V3
 
             // Only layouts with a single-byte leading ID are skipped here; the 2, 4 and 8 byte ID
             // layouts add to the record size but no offset is added.
-            if (recIdType == RecordIDType.BeforeRecord ||
-                recIdType == RecordIDType.BeforeRecord_ID_ONLY)
+            if (recIdType == RecordIDType.Before8Bit ||
+                recIdType == RecordIDType.BeforeAndAfter8Bit)
                 pos += sizeof(byte); // skip the leading record ID
 
             return pos;
@@ -644,16 +644,16 @@ namespace bravelia.MDF.V3
                 case SignalV3Type.BYTE_ARRAY:
                     return SignalType.BYTE_ARRAY;
                 case SignalV3Type.UINT:
-                    if (byteOrder == Helpers.BYTEORDER_TYPE.BigEndian)
+                    if (byteOrder == Helpers.BYTEORDER_TYPE.MSB_FIRST)
                         return SignalType.UINT_BE;
                     return SignalType.UINT_LE;
                 case SignalV3Type.SINT:
-                    if (byteOrder == Helpers.BYTEORDER_TYPE.BigEndian)
+                    if (byteOrder == Helpers.BYTEORDER_TYPE.MSB_FIRST)
                         return SignalType.SINT_BE;
                     return SignalType.SINT_LE;
                 case SignalV3Type.FLOAT:
                 case SignalV3Type.DOUBLE:
-                    if (byteOrder == Helpers.BYTEORDER_TYPE.BigEndian)
+                    if (byteOrder == Helpers.BYTEORDER_TYPE.MSB_FIRST)
                         return SignalType.FLOAT_BE;
                     return SignalType.FLOAT_LE;
                 default:

@@ -20,7 +20,7 @@ namespace bravelia.MDF.V3
         uint _FirstTRBlock;
         string _Comment = string.Empty;
         private BinaryReader _Reader = null;
-        private Converter _RawData = null;
+        private CGDataProvider _RawData = null;
 
         readonly RecordIDType _RecordIDType;
         readonly List<ICGBLOCK> _CGBlocks = new List<ICGBLOCK>();
@@ -50,13 +50,13 @@ namespace bravelia.MDF.V3
             switch (idc)
             {
                 case 0:
-                    _RecordIDType = RecordIDType.UShort;
+                    _RecordIDType = RecordIDType.None;
                     break;
                 case 1:
-                    _RecordIDType = RecordIDType.Byte;
+                    _RecordIDType = RecordIDType.Before8Bit;
                     break;
                 case 2:
-                    _RecordIDType = RecordIDType.ULong;
+                    _RecordIDType = RecordIDType.BeforeAndAfter8Bit;
                     break;
             }
 
@@ -70,7 +70,7 @@ namespace bravelia.MDF.V3
                 // The block is registered before the next link is followed.
                 dict[offs] = block;
                 CGBlocks.Add(block);
-                offs = block._NextCGBlock;
+                offs = block.pointerToNextChannelGroup;
             }
 
             // Read TR-Block if exists
@@ -91,7 +91,7 @@ namespace bravelia.MDF.V3
         /// that converter's channel group and reads raw data from the converter instead of the
         /// file.
         /// </summary>
-        private DGBLOCK(IDGBLOCK parent, Converter raw)
+        private DGBLOCK(IDGBLOCK parent, CGDataProvider raw)
             : base(BLOCK_ID.DG, 28)
         {
             _RecordIDType = parent.RecordIDType;
@@ -187,13 +187,13 @@ namespace bravelia.MDF.V3
             ushort cidc = 0;
             switch (RecordIDType)
             {
-                case RecordIDType.UShort:
+                case RecordIDType.None:
                     cidc = 0;
                     break;
-                case RecordIDType.Byte:
+                case RecordIDType.Before8Bit:
                     cidc = 1;
                     break;
-                case RecordIDType.ULong:
+                case RecordIDType.BeforeAndAfter8Bit:
                     cidc = 2;
                     break;
             }
@@ -234,7 +234,7 @@ namespace bravelia.MDF.V3
         private int getIDByteSize()
         {
             // ULong maps to 1 here, so it is read as a single byte.
-            if (this.RecordIDType == RecordIDType.ULong)
+            if (this.RecordIDType == RecordIDType.BeforeAndAfter8Bit)
                 return 1;
             return (int)this.RecordIDType;
         }
@@ -255,12 +255,12 @@ namespace bravelia.MDF.V3
             }
 
             // 1. Get all channels
-            Dictionary<ulong, Converter> dict = new Dictionary<ulong, Converter>();
+            Dictionary<ulong, CGDataProvider> dict = new Dictionary<ulong, CGDataProvider>();
             try
             {
                 foreach (ICGBLOCK cg in CGBlocks)
                 {
-                    dict[cg.RecordID] = new Converter(cg);
+                    dict[cg.RecordID] = new CGDataProvider(cg);
                     // Counts are reset because readRecord is expected to count the records again
                     // while they are sorted.
                     cg.RecordCount = 0; // reset
@@ -283,11 +283,11 @@ namespace bravelia.MDF.V3
                         case 4: recordID = _Reader.ReadUInt32(); break;
                         case 8: recordID = _Reader.ReadUInt64(); break;
                     }
-                    if (dict.TryGetValue(recordID, out Converter raw))
+                    if (dict.TryGetValue(recordID, out CGDataProvider raw))
                     {
                         // Rewinds to the record start so the record is copied with its ID.
                         _Reader.BaseStream.Position = offset;
-                        if (!raw.readRecord(_Reader, raw.CGBlock.getRecordSize()))
+                        if (!raw.Add(_Reader, raw.CGBlock.getRecordSize()))
                             break;
                     }
                     else
@@ -301,8 +301,8 @@ namespace bravelia.MDF.V3
             catch (IOException) { }
 
             // Record types with no records are dropped from the result.
-            foreach (Converter r in dict.Values)
-                if (r.hasData())
+            foreach (CGDataProvider r in dict.Values)
+                if (r.IsFull())
                     ret.Add(new DGBLOCK(this, r));
 
             return ret;

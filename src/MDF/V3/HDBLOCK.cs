@@ -100,8 +100,8 @@ namespace bravelia.MDF.V3
             string comment, string cmnttags = "")
             : base(BLOCK_ID.HD, 208)
         {
-            _Date = Encoding.ASCII.GetBytes(startTime.ToString(MDFConstants.DATEFORMAT));
-            _Time = Encoding.ASCII.GetBytes(startTime.ToString(MDFConstants.TIMEFORMAT));
+            _Date = Encoding.ASCII.GetBytes(startTime.ToString(Constants.DATEFORMAT));
+            _Time = Encoding.ASCII.GetBytes(startTime.ToString(Constants.TIMEFORMAT));
 
             TimeSpan span = startTime.Subtract(MDFHelper.Epoch);
             // Ticks are 100 ns, so times 100 gives nanoseconds; one second after the epoch is
@@ -131,7 +131,7 @@ namespace bravelia.MDF.V3
                 // an unparsable text falls back to the epoch.
                 if (_TimeStamp > 0)
                     return TimeStamp;
-                if (!DateTime.TryParseExact(Date + " " + Time, MDFConstants.DATETIMEFORMAT,
+                if (!DateTime.TryParseExact(Date + " " + Time, Constants.DATETIMEFORMAT,
                     CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out DateTime dt))
                     return TimeStamp;
                 return dt;

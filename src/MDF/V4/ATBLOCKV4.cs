@@ -36,9 +36,9 @@ namespace bravelia.MDF.V4
             creatorIndex = br.ReadUInt16();                               // creatorIndex
             br.ReadUInt32(); //Reserved
 
-            fileName = new TextBlockV4(br, fileNameLink).Text;        // embedded or external filename
-            mimeType = new TextBlockV4(br, mimeTypeLink).Text;
-            Comment = new TextBlockV4(br, commentLink).Text;
+            fileName = new TXBLOCKV4(br, fileNameLink).Text;        // embedded or external filename
+            mimeType = new TXBLOCKV4(br, mimeTypeLink).Text;
+            Comment = new TXBLOCKV4(br, commentLink).Text;
         }
 
         // flags

@@ -82,7 +82,7 @@ namespace bravelia.MDF.V4
             switch (r)
             {
                 case 0:
-                    _cc_type = ConversionType.Identical;
+                    _cc_type = ConversionType.None;
                     break;
                 case 1:
                     _cc_type = ConversionType.ParametricLinear;
@@ -100,7 +100,7 @@ namespace bravelia.MDF.V4
                     _cc_type = ConversionType.Tab;
                     break;
                 case 6:
-                    _cc_type = ConversionType.ValueRangeToValue;
+                    _cc_type = ConversionType.TabRange;
                     break;
                 case 7:
                     _cc_type = ConversionType.TextTable;
@@ -121,7 +121,7 @@ namespace bravelia.MDF.V4
 			// For ParametricLinear and Rational this count is the number of parameters; for Tab
 			// and TabInt it is twice the number of pairs, e.g. 6 for three key/value pairs.
 			TabSize = br.ReadUInt16();
-			if ((this.Flags & ConversionFlags.Limits) > 0) {
+			if ((this.Flags & ConversionFlags.LimitRangeValid) > 0) {
 				Min = br.ReadDouble();
 				Max = br.ReadDouble();
 			} else {
@@ -131,8 +131,8 @@ namespace bravelia.MDF.V4
 			}
 			int cc_val_count = 0;
 			switch (ConversionType) {
-                case ConversionType.Identical:
-                case ConversionType.ValueRangeToValue:
+                case ConversionType.None:
+                case ConversionType.TabRange:
                 case ConversionType.TextToValue:
                 case ConversionType.TextToText:
                     break;
@@ -142,7 +142,7 @@ namespace bravelia.MDF.V4
                     break;
                 case ConversionType.TextFormula:
 					if (links.Length > 4)
-						Formula = new BASETEXTTYPEV4(br, links[4]).Text;
+						Formula = new TXBLOCKV4(br, links[4]).Text;
                     break;
                 case ConversionType.TabInt:
                 case ConversionType.Tab:
@@ -161,7 +161,7 @@ namespace bravelia.MDF.V4
 						tab[i] = br.ReadDouble();
 					string[] vals = new string[links.Length - 4];
 					for (int i = 0; i < vals.Length; i++)
-						vals[i] = new BASETEXTTYPEV4(br, links[i + 4]).Text;
+						vals[i] = new TXBLOCKV4(br, links[i + 4]).Text;
 					for (int i = 0; i < TabSize; i++)
 						KeyValuePairs[tab[i]] = vals[i];
 					// The default is taken from the last text link; with exactly TabSize links it
@@ -179,7 +179,7 @@ namespace bravelia.MDF.V4
                         throw new InvalidDataException();
                     vals = new string[links.Length - 4];
                     for (int i = 0; i < vals.Length; i++)
-                        vals[i] = new BASETEXTTYPEV4(br, links[i + 4]).Text;
+                        vals[i] = new TXBLOCKV4(br, links[i + 4]).Text;
                     // The last text is kept out of the map because it is the default for values
                     // outside every range.
                     for (int i = 0; i < vals.Length - 1; i++)
@@ -195,9 +195,9 @@ namespace bravelia.MDF.V4
 			// Parameters are read only after all type-specific data; the same call also yields the
 			// coefficients that toPhysical uses.
 			if (cc_val_count > 0) Params = ConversionHelper.getParamsVal(br, cc_val_count, out _rationalCoeffs);
-            Name = new BASETEXTTYPEV4(br, _linkTX).Text;
-			_unit = new BASETEXTTYPEV4(br, _linkUnit).Text;
-			_comment = new BASETEXTTYPEV4(br, _linkComment).Text;
+            Name = new TXBLOCKV4(br, _linkTX).Text;
+			_unit = new TXBLOCKV4(br, _linkUnit).Text;
+			_comment = new TXBLOCKV4(br, _linkComment).Text;
 			// A zero link means no inverse conversion.
 			if (_linkDefault > 0) {
 				br.BaseStream.Position = _linkDefault;
@@ -209,13 +209,13 @@ namespace bravelia.MDF.V4
         /// Builds a new block for writing; limits are kept only when both min and max are given.
         /// </summary>
         public CCBLOCKV4(ConversionType conversionType, string unit, double min = double.NaN, double max = double.NaN)
-            : base("##CC", 80, 4)
+            : base("CC", 80, 4)
         {
             _cc_type = conversionType;
             _unit = unit;
             if (!Double.IsNaN(min) && !Double.IsNaN(max))
             {
-                Flags |= ConversionFlags.Limits;
+                Flags |= ConversionFlags.LimitRangeValid;
                 Min = min;
                 Max = max;
             }
@@ -300,8 +300,8 @@ namespace bravelia.MDF.V4
                 case 0:
                     switch (this.ConversionType)
                     {
-                        case ConversionType.Identical:
-                        case ConversionType.ValueRangeToValue:
+                        case ConversionType.None:
+                        case ConversionType.TabRange:
                         case ConversionType.TextToValue:
                         case ConversionType.TextToText:
                             break;
@@ -315,7 +315,7 @@ namespace bravelia.MDF.V4
                         case ConversionType.TextFormula:
                             BlockSize += 8;
                             bw.BaseStream.Position = start + BlockSize;
-                            linkList.Add(new BASETEXTTYPEV4(Formula, false).writeBlock(bw, true));
+                            linkList.Add(new TXBLOCKV4(Formula, false).writeBlock(bw, true));
                             break;
                         case ConversionType.TabInt:
                         case ConversionType.Tab:
@@ -332,15 +332,17 @@ namespace bravelia.MDF.V4
 							BlockSize += TabSize * 2 * 8 + 8;
                             bw.BaseStream.Position = start + BlockSize;
                             foreach (object v in KeyValuePairs.Values)
-                                linkList.Add(new BASETEXTTYPEV4((string)v, false).writeBlock(bw, true));
-                            linkList.Add(new BASETEXTTYPEV4(DefaultText, false).writeBlock(bw, true));
+                                linkList.Add(new TXBLOCKV4((string)v, false).writeBlock(bw, true));
+                            linkList.Add(new TXBLOCKV4(DefaultText, false).writeBlock(bw, true));
 							break;
                         case ConversionType.TextRange:
-                            // The space reserved is 24 bytes per range plus one more entry; no
-                            // range values or texts are written for this type.
-                            TabSize = (ushort)(KeyValuePairs.Count + 1);
-                            BlockSize += TabSize * 24;
+                            // A min/max pair per range, a text per range and the default text.
+                            TabSize = (ushort)(KeyValuePairs.Count * 2);
+                            BlockSize += TabSize * 8 + (KeyValuePairs.Count + 1) * 8;
                             bw.BaseStream.Position = start + BlockSize;
+                            foreach (object k in KeyValuePairs.Keys)
+                                linkList.Add(new TXBLOCKV4(Convert.ToString(k, System.Globalization.CultureInfo.InvariantCulture), false).writeBlock(bw, true));
+                            linkList.Add(new TXBLOCKV4(DefaultText, false).writeBlock(bw, true));
                             break;
                         case ConversionType.Polynomial:
 						case ConversionType.Exponential:
@@ -355,15 +357,15 @@ namespace bravelia.MDF.V4
             {
                 // An empty name, unit or comment keeps its previous link value, which stays zero
                 // for a newly built block.
-                _linkTX = new BASETEXTTYPEV4(Name, false).writeBlock(bw, true);
+                _linkTX = new TXBLOCKV4(Name, false).writeBlock(bw, true);
             }
             if (!String.IsNullOrEmpty(Unit))
             {
-                _linkUnit = new BASETEXTTYPEV4(Unit, false).writeBlock(bw, true);
+                _linkUnit = new TXBLOCKV4(Unit, false).writeBlock(bw, true);
             }
             if (!String.IsNullOrEmpty(Comment))
             {
-                _linkComment = new BASETEXTTYPEV4(Comment, false).writeBlock(bw, true);
+                _linkComment = new TXBLOCKV4(Comment, false).writeBlock(bw, true);
             }
             if (InvCCBlock != null)
             {
@@ -401,7 +403,7 @@ namespace bravelia.MDF.V4
             byte cc_type = 0;
             switch (ConversionType)
             {
-                case ConversionType.Identical:
+                case ConversionType.None:
                     cc_type = (byte)0;
                     break;
                 case ConversionType.ParametricLinear:
@@ -419,7 +421,7 @@ namespace bravelia.MDF.V4
                 case ConversionType.Tab:
                     cc_type = (byte)5;
                     break;
-                case ConversionType.ValueRangeToValue:
+                case ConversionType.TabRange:
                     cc_type = (byte)6;
                     break;
                 case ConversionType.TextTable:
@@ -439,13 +441,13 @@ namespace bravelia.MDF.V4
             bw.Write(Precision);
             // Limits are flagged whenever both values are set, even if the flag was not set when
             // the block was built or read.
-            if (!Double.IsNaN(Min) && !Double.IsNaN(Max)) Flags |= ConversionFlags.Limits;
+            if (!Double.IsNaN(Min) && !Double.IsNaN(Max)) Flags |= ConversionFlags.LimitRangeValid;
             bw.Write((UInt16)Flags);
             // Written into the reference count field, so a reread block reports the number of
             // extra links there.
             bw.Write((UInt16)linkList.Count);
             bw.Write(TabSize);
-            if ((Flags & ConversionFlags.Limits) > 0) {
+            if ((Flags & ConversionFlags.LimitRangeValid) > 0) {
                 bw.Write(Min);
                 bw.Write(Max);
             } else {
@@ -468,6 +470,13 @@ namespace bravelia.MDF.V4
 					for (int i = 0; i < KeyValuePairs.Count; i++)
                         bw.Write((double)KeyValuePairs.Keys[i]);
 					break;
+                case ConversionType.TextRange:
+                    foreach (sRange r in KeyValuePairs.Values)
+                    {
+                        bw.Write(r.Min);
+                        bw.Write(r.Max);
+                    }
+                    break;
 			}
             // Returns past the linked blocks written earlier so the next block does not overwrite
             // them.
@@ -529,8 +538,8 @@ namespace bravelia.MDF.V4
 						}
 						res = result;
 						break;
-					case ConversionType.Identical:
-					case ConversionType.ValueRangeToValue:
+					case ConversionType.None:
+					case ConversionType.TabRange:
 					case ConversionType.TextToValue:
 					case ConversionType.TextToText:
 					case ConversionType.TextFormula:

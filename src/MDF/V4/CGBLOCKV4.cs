@@ -64,14 +64,14 @@ namespace bravelia.MDF.V4
                 // resolve links to it.
                 metadataMap[currentCNLink] = cnBlock;
                 CNBlocks.Add(cnBlock);
-                currentCNLink = cnBlock.qk;
+                currentCNLink = cnBlock.nextCNPos;
             }
             // Channels are sorted by their byte position in the record, not by the order of the
             // chain. Bit offsets are truncated to whole bytes, so channels in the same byte
             // compare equal.
             CNBlocks.Sort((e, i) => (e.AddOffset + e.BitOffset / 8).CompareTo(i.AddOffset + i.BitOffset / 8));
 
-            AcquisitionName = new TextBlockV4(br, txNameLink).Text;
+            AcquisitionName = new TXBLOCKV4(br, txNameLink).Text;
             if (acqSourceLink > 0)
             {
                 br.BaseStream.Position = acqSourceLink;
@@ -85,10 +85,10 @@ namespace bravelia.MDF.V4
                 br.BaseStream.Position = currentSRLink;
                 SRBLOCKV4 srBlock = new SRBLOCKV4(br);
                 SRBlocks.Add(srBlock);
-                currentSRLink = srBlock.nq;
+                currentSRLink = srBlock.nextDataBlock;
             }
 
-            Comment = new TextBlockV4(br, commentLink).Text;
+            Comment = new TXBLOCKV4(br, commentLink).Text;
         }
 
         public CGBLOCKV4(IDGBLOCK dgBlock, string comment = null)
@@ -167,7 +167,7 @@ namespace bravelia.MDF.V4
             firstCNLink = (CNBlocks.Count > 0) ? bw.BaseStream.Position : 0;
             for ( int i = 0; i < CNBlocks.Count; i++) CNBlocks[i].writeBlock(bw, i == CNBlocks.Count - 1);
             //Source Information
-            if (!string.IsNullOrEmpty(AcquisitionName)) acqNameLink = new TextBlockV4(AcquisitionName).writeBlock(bw);
+            if (!string.IsNullOrEmpty(AcquisitionName)) acqNameLink = new TXBLOCKV4(AcquisitionName).writeBlock(bw);
             if (AcquisitionSource != null)
             {
                 acqSourceLink = AcquisitionSource.writeBlock(bw);
@@ -177,7 +177,7 @@ namespace bravelia.MDF.V4
             firstSRLink = (SRBlocks.Count > 0) ? bw.BaseStream.Position : 0;
             for (int i = 0; i < SRBlocks.Count; i++) SRBlocks[i].writeBlock(bw, i == SRBlocks.Count - 1);
 
-            if (!string.IsNullOrEmpty(Comment)) commentLink = new TextBlockV4(Comment).writeBlock(bw);
+            if (!string.IsNullOrEmpty(Comment)) commentLink = new TXBLOCKV4(Comment).writeBlock(bw);
 
             long end = bw.BaseStream.Position;
             // The next CG link points to where the following group will start, right after
@@ -214,11 +214,11 @@ namespace bravelia.MDF.V4
             uint recSize = RecordSize + InvalSize;
             switch (DGBlock.RecordIDType)
             {
-                case RecordIDType.ID1: recSize += 1; break;
-                case RecordIDType.ID2: recSize += 2; break;
-                case RecordIDType.ID4: recSize += 4; break;
-                case RecordIDType.ID8: recSize += 8; break;
-                case RecordIDType.IDC2: recSize += 2; break;
+                case RecordIDType.Before8Bit: recSize += 1; break;
+                case RecordIDType.Before16Bit: recSize += 2; break;
+                case RecordIDType.Before32Bit: recSize += 4; break;
+                case RecordIDType.Before64Bit: recSize += 8; break;
+                case RecordIDType.BeforeAndAfter8Bit: recSize += 2; break;
             }
             return recSize;
         }

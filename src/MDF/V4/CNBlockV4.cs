@@ -18,7 +18,7 @@ public sealed class CNBLOCKV4 : BLOCKBASEV4, ICNBLOCK, IMDFComment, IMDFBlock, I
     // 1: link section
     internal long nextCNPos;
     private string? unit;
-    private DataBlockCache? lastHL = null;
+    private DataReader? lastHL = null;
     private CNcomment? link_cn_md_comment;
 
     private IList<long> cnOffsets = [];
@@ -156,7 +156,7 @@ public sealed class CNBLOCKV4 : BLOCKBASEV4, ICNBLOCK, IMDFComment, IMDFBlock, I
 
         // Each range pair occupies sixteen bytes whether or not its flag is set, so the unused
         // pair is skipped to keep later fields aligned.
-        if ((Flags & ChannelFlags.HasPhysicalRange) > 0)
+        if ((Flags & ChannelFlags.ValueRangeValid) > 0)
         {
             MinRaw = br.ReadDouble();
             MaxRaw = br.ReadDouble();
@@ -165,7 +165,7 @@ public sealed class CNBLOCKV4 : BLOCKBASEV4, ICNBLOCK, IMDFComment, IMDFBlock, I
         {
             br.BaseStream.Position += 2 * 8; // reserved (2 * 8 bytes)
         }
-        if ((Flags & ChannelFlags.HasLimitRange) > 0)
+        if ((Flags & ChannelFlags.LimitRangeValid) > 0)
         {
             Min = br.ReadDouble();
             Max = br.ReadDouble();
@@ -174,7 +174,7 @@ public sealed class CNBLOCKV4 : BLOCKBASEV4, ICNBLOCK, IMDFComment, IMDFBlock, I
         {
             br.BaseStream.Position += 2 * 8; // reserved (2 * 8 bytes)
         }
-        if ((Flags & ChannelFlags.HasExtendedLimitRange) > 0)
+        if ((Flags & ChannelFlags.ExtendedLimitRangeValid) > 0)
         {
             MinEx = br.ReadDouble();
             MaxEx = br.ReadDouble();
@@ -245,13 +245,13 @@ public sealed class CNBLOCKV4 : BLOCKBASEV4, ICNBLOCK, IMDFComment, IMDFBlock, I
         }
 
         // Channel section
-        Name = new QBLOCKV4(br, name_address).Text;
-        unit = new QBLOCKV4(br, unit_address).Text;
-        Comment = new QBLOCKV4(br, commentTextAddress).Text;
+        Name = new TXBLOCKV4(br, name_address).Text;
+        unit = new TXBLOCKV4(br, unit_address).Text;
+        Comment = new TXBLOCKV4(br, commentTextAddress).Text;
         // Falls back to a plain comment holding the raw text when the comment is not parseable
         // XML; an empty comment leaves no comment object.
         link_cn_md_comment = !string.IsNullOrEmpty(Comment) ?
-            CNcomment.FromXml(Comment) ?? new CNcomment() { TX = Comment } : null;
+            CNcomment.create(Comment) ?? new CNcomment() { TX = Comment } : null;
 
         // Channel source info section
         if (sourceInfoAddress > 0)
@@ -309,8 +309,8 @@ public sealed class CNBLOCKV4 : BLOCKBASEV4, ICNBLOCK, IMDFComment, IMDFBlock, I
                         sd_block = new DZBLOCKV4(br, out byte[]? d);
                         // Compressed data goes into the per-channel cache, created on first use
                         // and released in Dispose.
-                        lastHL ??= new DataBlockCache();
-                        lastHL.setPointerChanged((DZBLOCKV4)sd_block, d);
+                        lastHL ??= new DataReader();
+                        lastHL.Add((DZBLOCKV4)sd_block, d);
                         break;
                     default:
                         break;
@@ -600,11 +600,11 @@ public sealed class CNBLOCKV4 : BLOCKBASEV4, ICNBLOCK, IMDFComment, IMDFBlock, I
         if (CCBlock != null)
             ccPos = ((IMDFBlock)CCBlock).writeBlock(bw);
         if (!string.IsNullOrEmpty(Name))
-            namePos = new QBLOCKV4(Name, false).writeBlock(bw);
+            namePos = new TXBLOCKV4(Name, false).writeBlock(bw);
         if (!string.IsNullOrEmpty(Unit))
-            unitPos = new QBLOCKV4(Unit, false).writeBlock(bw);
+            unitPos = new TXBLOCKV4(Unit, false).writeBlock(bw);
         if (!string.IsNullOrEmpty(Comment))
-            commentPos = new QBLOCKV4(Comment, true).writeBlock(bw);
+            commentPos = new TXBLOCKV4(Comment, true).writeBlock(bw);
 
         // fix link positions
         long ppos = bw.BaseStream.Position;
@@ -665,7 +665,7 @@ public sealed class CNBLOCKV4 : BLOCKBASEV4, ICNBLOCK, IMDFComment, IMDFBlock, I
             Max = CCBlock.Max;
         }
         if (!double.IsNaN(Min) && !double.IsNaN(Max))
-            Flags |= ChannelFlags.HasLimitRange;
+            Flags |= ChannelFlags.LimitRangeValid;
 
         bw.Write((uint)Flags);
         bw.Write(InvalBitPos);

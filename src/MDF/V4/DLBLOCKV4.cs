@@ -21,7 +21,7 @@ namespace bravelia.MDF.V4
         /// created on the first DZ block, so a caller that passes null gets back a live instance
         /// when compressed data is present.
         /// </summary>
-        internal DLBLOCKV4(BinaryReader br, ref Blake3 blake3)
+        internal DLBLOCKV4(BinaryReader br, ref DataReader blake3)
         {
             reader = br;
             readData(br, out long[] links);
@@ -45,19 +45,19 @@ namespace bravelia.MDF.V4
                 br.BaseStream.Position = link;
                 switch (block.Id)
                 {
-                    case MDFv4BlockType.DT:
+                    case DT:
                         {
                             DTBLOCKV4 dtblock = new DTBLOCKV4(br);
                             DataBlocks.Add(dtblock);
-                            blake3?.ComputeHash(dtblock, br);
+                            blake3?.Add(dtblock, br);
                             break;
                         }
-                    case MDFv4BlockType.DZ:
+                    case DZ:
                         {
                             DZBLOCKV4 dzblock = new DZBLOCKV4(br, out byte[] dzdata);
                             DataBlocks.Add(dzblock);
-                            blake3 = blake3 ?? new Blake3();
-                            blake3.ComputeHash(dzblock, dzdata);
+                            blake3 = blake3 ?? new DataReader();
+                            blake3.Add(dzblock, dzdata);
                             break;
                         }
                     default:

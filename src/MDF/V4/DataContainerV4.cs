@@ -22,7 +22,7 @@ namespace bravelia.MDF.V4
         internal protected BinaryReader mBr = null;
 
         readonly List<BLOCKBASEV4> blocks = new();
-        internal DataProvider masterDataProvider;
+        internal DataReader masterDataProvider;
 
         protected internal DataContainerV4(string id, long structSize, int noLinks)
             : base(id, structSize, noLinks)
@@ -87,7 +87,7 @@ namespace bravelia.MDF.V4
                     {
                         DLBLOCKV4 dl = new DLBLOCKV4(br, ref masterDataProvider);
                         Blocks.Add(dl);
-                        ll = dl.StartOffset;
+                        ll = dl.oh;
                     }
                     else if (id == Resources.strDZ)
                     {
@@ -96,8 +96,8 @@ namespace bravelia.MDF.V4
                         Blocks.Add(dz);
                         // Compressed blocks hand their raw bytes to a single provider. A provider
                         // is created on the first DZ block, and later DZ blocks add to it.
-                        masterDataProvider ??= new DataProvider();
-                        masterDataProvider.SetDataTable(dz, input);
+                        masterDataProvider ??= new DataReader();
+                        masterDataProvider.Add(dz, input);
                     }
                     else
                     {
@@ -105,7 +105,7 @@ namespace bravelia.MDF.V4
                     }
                 }
                 // The provider is initialised once, after the whole chain is collected.
-                masterDataProvider?.Init(true);
+                masterDataProvider?.createReader(true);
             }
             finally
             {
@@ -144,9 +144,9 @@ namespace bravelia.MDF.V4
                 return mBr;
             }
             if (id == Resources.strDL)
-                return ((DLBLOCKV4)Blocks[0]).getReader(offset, out masSize);
+                return ((DLBLOCKV4)Blocks[0]).os(offset, out masSize);
             if (id == Resources.strHL)
-                return ((HLBLOCKV4)Blocks[0]).DLBlocks[0].getReader(offset, out masSize);
+                return ((HLBLOCKV4)Blocks[0]).DLBlocks[0].os(offset, out masSize);
             throw new NotSupportedException(id);
         }
 
@@ -242,10 +242,10 @@ namespace bravelia.MDF.V4
                 CGBLOCKV4 cgBlock = new CGBLOCKV4(this, br, mdfBlockLookUp);
                 mdfBlockLookUp[cgLink] = cgBlock;
                 CGBlocks.Add(cgBlock);
-                cgLink = cgBlock.NextCGBlock;
+                cgLink = cgBlock.pc;
             }
 
-            this.comment = new CommentData(br, comment).Text;
+            this.comment = new TXBLOCKV4(br, comment).Text;
         }
 
         [Category("Data")]
@@ -279,7 +279,7 @@ namespace bravelia.MDF.V4
 
             long dataStart = 0, comment = 0;
             if (!string.IsNullOrEmpty(Comment))
-                comment = new CommentData(Comment, false).writeBlock(bw, true);
+                comment = new TXBLOCKV4(Comment, false).writeBlock(bw, true);
 
             // CG - BLOCK
             long cgStart = CGBlocks.Count > 0 ? bw.BaseStream.Position : 0;
@@ -353,7 +353,7 @@ namespace bravelia.MDF.V4
                 while (length - recIdSize > readerPos)
                 {
                     ulong recID = 0;
-                    long pos = mBr.BaseStream.Position;
+                    long pos = rdr.BaseStream.Position;
 
                     switch (recIdSize)
                     {
@@ -374,7 +374,7 @@ namespace bravelia.MDF.V4
                     if (!ids_cgBlock.TryGetValue(recID, out CGDataProvider dp))
                         break;
 
-                    if ((((CGBLOCKV4)dp.CGBlock).Flags & CGFlags.VLSD) > 0)
+                    if ((((CGBLOCKV4)dp.CGBlock).Flags & ChannelGroupFlags.VLSD) > 0)
                     {
                         // Variable-length records carry a 4-byte length after the ID and are
                         // skipped, not split out.
@@ -388,7 +388,7 @@ namespace bravelia.MDF.V4
                     }
 
                     long cgLength = dp.CGBlock.getRecordSize();
-                    mBr.BaseStream.Position = pos;
+                    rdr.BaseStream.Position = pos;
                     if (!dp.Add(rdr, cgLength))
                         break;
                     readerPos += cgLength;
@@ -418,7 +418,7 @@ namespace bravelia.MDF.V4
         readonly ZipType zipType;
         readonly List<DLBLOCKV4> dlBlocks = new List<DLBLOCKV4>();
 
-        internal HLBLOCKV4(BinaryReader br, ref DataProvider masterDataProvider)
+        internal HLBLOCKV4(BinaryReader br, ref DataReader masterDataProvider)
         {
             readData(br, out long[] links);
             flags = (DataBlockFlags)br.ReadUInt16();
@@ -431,7 +431,7 @@ namespace bravelia.MDF.V4
                 br.BaseStream.Position = nextDL;
                 DLBLOCKV4 dlBlock = new DLBLOCKV4(br, ref masterDataProvider);
                 DLBlocks.Add(dlBlock);
-                nextDL = dlBlock.StartOffset;
+                nextDL = dlBlock.oh;
             }
         }
 
@@ -523,7 +523,7 @@ namespace bravelia.MDF.V4
             switch (ZipType)
             {
                 case ZipType.Deflate:
-                case ZipType.TransPosed:
+                case ZipType.TransposeAndDeflate:
                     long available = Math.Max(0L, br.BaseStream.Length - br.BaseStream.Position);
                     // The read is capped at the bytes left in the stream and at int.MaxValue. A
                     // truncated file therefore gives a shorter array instead of an exception. Zip
@@ -537,7 +537,7 @@ namespace bravelia.MDF.V4
         }
 
         public DZBLOCKV4(ulong compressedSize, long uncompressedSize, ZipType zipType, uint zipParameter, string blockType = "DT")
-            : base(Resources.strDV, 0x30 + (long)compressedSize, 0)
+            : base(Resources.strDZ, 0x30 + (long)compressedSize, 0)
         {
             size = uncompressedSize;
             length = compressedSize;

@@ -111,7 +111,7 @@ namespace bravelia.MDF.V4
                 br.BaseStream.Position = fhLink;
                 FHBLOCKV4 fhBlock = new FHBLOCKV4(br);
                 FHBlocks.Add(fhBlock);
-                fhLink = fhBlock.FHLink;
+                fhLink = fhBlock.mNextFHAddr;
             }
 
             // CH-Blocks
@@ -121,7 +121,7 @@ namespace bravelia.MDF.V4
                 br.BaseStream.Position = chLink;
                 CHBLOCKV4 chBlock = new CHBLOCKV4(br);
                 CHBlocks.Add(chBlock);
-                chLink = chBlock.NextCHBlock;
+                chLink = chBlock.mNextCHAddr;
             }
 
             // AT-Blocks
@@ -132,7 +132,7 @@ namespace bravelia.MDF.V4
                 ATBLOCKV4 atBlock = new ATBLOCKV4(br);
                 mdfBlockLookUp[atLink] = atBlock;
                 ATBlocks.Add(atBlock);
-                atLink = atBlock.NextATBlock;
+                atLink = atBlock.pv;
             }
 
             // EV-Blocks
@@ -143,11 +143,11 @@ namespace bravelia.MDF.V4
                 EVBLOCKV4 evBlock = new EVBLOCKV4(br);
                 mdfBlockLookUp[evLink] = evBlock;
                 EVBlocks.Add(evBlock);
-                evLink = evBlock.NextEVBlock;
+                evLink = evBlock.nextEVAddr;
             }
 
             // Comment handling
-            Comment = new CommentData(br, comNext).Text;
+            Comment = new TXBLOCKV4(br, comNext).Text;
         }
 
         /// <summary>
@@ -157,7 +157,7 @@ namespace bravelia.MDF.V4
         /// </summary>
         internal HDBLOCKV4(DateTime time, TimeQualityType timeQuality, string author, string project, string subject, string mmdbVersion, string comment) : base(Resources.strHD, 0x68, 6)
         {
-            TimeSpan ts = time.Subtract(Helper.ReferenceDate);
+            TimeSpan ts = time.Subtract(MDFHelper.Epoch);
             // One tick is 100 ns, so the tick count is multiplied by 100 to store nanoseconds
             // since the reference date. For example, 1 second is 10,000,000 ticks, stored as
             // 1,000,000,000. A time earlier than the reference date gives negative ticks, and the
@@ -187,7 +187,7 @@ namespace bravelia.MDF.V4
         public DateTime RecordingTime
         {
             // Dividing by 100 turns nanoseconds back into ticks, which drops any sub-100 ns part.
-            get { return Helper.ReferenceDate.AddTicks((long)(time / 100)); }
+            get { return MDFHelper.Epoch.AddTicks((long)(time / 100)); }
         }
 
         [Category("Data")]
@@ -270,7 +270,7 @@ namespace bravelia.MDF.V4
             long dgNext = 0, fhNext = 0, chNext = 0, atNext = 0, evNext = 0, comNext = 0;
             // COMMENT
             if (!string.IsNullOrEmpty(Comment))
-                comNext = new CommentData(Comment, false).writeBlock(bw, true);
+                comNext = new TXBLOCKV4(Comment, false).writeBlock(bw, true);
 
             // DG-BLOCK(S)
             if (DGBlocks.Count > 0)

@@ -23,11 +23,11 @@ namespace bravelia.MDF.V4
         {
             Byte[] buffer = new byte[8];
             br.Read(buffer, 0, buffer.Length);
-            fileID = ASAP2Converter.convertLatin1ByteArrayToString(buffer);
+            fileID = MDFHelper.fromUTC8String(buffer);
             br.Read(buffer, 0, buffer.Length);
-            formatID = ASAP2Converter.convertLatin1ByteArrayToString(buffer);
+            formatID = MDFHelper.fromUTC8String(buffer);
             br.Read(buffer, 0, buffer.Length);
-            programID = ASAP2Converter.convertLatin1ByteArrayToString(buffer);
+            programID = MDFHelper.fromUTC8String(buffer);
             br.ReadUInt32(); // default byte order
             version = br.ReadUInt16();
             br.BaseStream.Position += 30;
@@ -51,7 +51,7 @@ namespace bravelia.MDF.V4
         public IMDFBlock Parent { get { return null; } }
 
         [Browsable(false)]
-        public MDFType Type { get { return MDFType.IDBLOCK; } }
+        public MDFType Type { get { return MDFType.V4; } }
 
         [Browsable(false)]
         public Int64 BlockSize { get { return 64; } }
@@ -83,11 +83,11 @@ namespace bravelia.MDF.V4
         public Int64 writeBlock(BinaryWriter bw, Boolean isLast = true)
         {
             Byte[] bytes;
-            ASAP2Converter.convertLatin1StringTo8Byte(out bytes, FileID, false);
+            MDFHelper.getUTC8Bytes(out bytes, 8, FileID, false);
             bw.Write(bytes);
-            ASAP2Converter.convertLatin1StringTo8Byte(out bytes, FormatId, false);
+            MDFHelper.getUTC8Bytes(out bytes, 8, FormatId, false);
             bw.Write(bytes);
-            ASAP2Converter.convertLatin1StringTo8Byte(out bytes, ProgramId, false);
+            MDFHelper.getUTC8Bytes(out bytes, 8, ProgramId, false);
             bw.Write(bytes);
             bw.Write((UInt32)0); // Byte order / 0=little endian (Intel), 1=big endian
             bw.Write(Version);
@@ -272,7 +272,7 @@ namespace bravelia.MDF.V4
             br.BaseStream.Position = offSetAddr;
             Int64[] linkList;
             readData(br, out linkList);
-            Int32 size = (Int32)(BlockSize - 34);
+            Int32 size = (Int32)(BlockSize - 24);
             if (size > 0)
             {
                 mData = new byte[size];
@@ -282,14 +282,14 @@ namespace bravelia.MDF.V4
         }
 
         protected RDSDBLOCKV4(String text, bool asMDBlock) :
-            base(asMDBlock ? "MD" : "TX", 34, 0)
+            base(asMDBlock ? "MD" : "TX", 24, 0)
         {
             this.mData = Encoding.UTF8.GetBytes(text);
             this.BlockSize += this.Data.Length + 1;
         }
 
         internal RDSDBLOCKV4(Byte[] data, Boolean isTX)
-            : base(isTX ? "TX" : "MD", 34 + data.Length, 0)
+            : base(isTX ? "TX" : "MD", 24 + data.Length, 0)
         {
             mData = data;
         }
@@ -354,13 +354,13 @@ namespace bravelia.MDF.V4
             daylightSaveTime = (TimeFlagsType)br.ReadByte();
             br.ReadUInt16();
             br.ReadByte();
-            mComment = new MDBLOCK(br, mdCommentAddr).Text;
+            mComment = new TXBLOCKV4(br, mdCommentAddr).Text;
         }
 
         internal FHBLOCKV4
             (String userName, UInt64 initTimeStamp, Int16 utcOffset = 0,
             Int16 dstOffset = 0, TimeFlagsType flags = TimeFlagsType.LocalTime) :
-            base("FH", 35, 2)
+            base("FH", 56, 2)
         {
             var Value = new FHcomment 
             {
@@ -381,7 +381,7 @@ namespace bravelia.MDF.V4
 
         #region PROPERTIES
 
-        public DateTime TimeStamp { get { return ASAP2Converter.T0.AddTicks((Int64)(mTimeStamp / 100)); } }
+        public DateTime TimeStamp { get { return MDFHelper.Epoch.AddTicks((Int64)(mTimeStamp / 100)); } }
 
         [Category("Data")]
         public Int16 UTCOffset { get { return utcOffsetV4; } }
@@ -406,7 +406,7 @@ namespace bravelia.MDF.V4
             // write link to comment
             Int64 mdBlockStart = 0;
             if (!String.IsNullOrEmpty(Comment))
-                mdBlockStart = new MDBLOCK(Comment, true).writeBlock(bw);
+                mdBlockStart = new TXBLOCKV4(Comment, true).writeBlock(bw);
 
             Int64 tmpPos = bw.BaseStream.Position;
             if(!isLast)
@@ -478,8 +478,8 @@ namespace bravelia.MDF.V4
                 Dependencies.Add(new DependencyType(mLinks[j], mLinks[j + 1], mLinks[j + 2]));
             }
 
-            Name = new MDBLOCK(br, mdNameAddr).Text;
-            Comment = new MDBLOCK(br, mdCommentAddr).Text;
+            Name = new TXBLOCKV4(br, mdNameAddr).Text;
+            Comment = new TXBLOCKV4(br, mdCommentAddr).Text;
 
             // jump to next element (will return to 0 if last elem)
             Int64 tmpPos = firstChildAddr;
@@ -517,7 +517,7 @@ namespace bravelia.MDF.V4
         {
             for (Int32 i = Dependencies.Count - 1; i >= 0; i--)
             {
-                if (!Dependencies[i].resolveBlocks(references))
+                if (!Dependencies[i].Connect(references))
                     Dependencies.RemoveAt(i);
             }
             foreach (CHBLOCKV4 chg in CHBlocks)
@@ -574,8 +574,8 @@ namespace bravelia.MDF.V4
             syncBaseValue = br.ReadInt64();
             syncFactor = br.ReadDouble();
 
-            Name = new MDBLOCK(br, nameLink).Text;
-            Comment = new MDBLOCK(br, cmLink).Text;
+            Name = new TXBLOCKV4(br, nameLink).Text;
+            Comment = new TXBLOCKV4(br, cmLink).Text;
         }
 
         [Category("Data")]

@@ -47,9 +47,9 @@ namespace bravelia.MDF.V4
             Source = (SourceType)br.ReadByte();
             Bus = (BusType)br.ReadByte();
             Flags = (SourceFlags)br.ReadByte();
-            Name = new TextBlockV4(br, nameLink).Text;
-            Path = new TextBlockV4(br, pathLink).Text;
-            Comment = new TextBlockV4(br, commentLink).Text;
+            Name = new TXBLOCKV4(br, nameLink).Text;
+            Path = new TXBLOCKV4(br, pathLink).Text;
+            Comment = new TXBLOCKV4(br, commentLink).Text;
         }
 
         internal SIBLOCKV4(SourceType type, BusType bus = BusType.NONE, string name = null, string path = null, string comment = null, SourceFlags flags = SourceFlags.None)
@@ -128,9 +128,9 @@ namespace bravelia.MDF.V4
             long path = 0;
             long comment = 0;
             // Empty or null strings get no text block, and their link is written as 0.
-            if (!string.IsNullOrEmpty(Name)) node = new TextBlockV4(Name).writeBlock(bw);
-            if (!string.IsNullOrEmpty(Path)) path = new TextBlockV4(Path).writeBlock(bw);
-            if (!string.IsNullOrEmpty(Comment)) comment = new TextBlockV4(Comment).writeBlock(bw);
+            if (!string.IsNullOrEmpty(Name)) node = new TXBLOCKV4(Name).writeBlock(bw);
+            if (!string.IsNullOrEmpty(Path)) path = new TXBLOCKV4(Path).writeBlock(bw);
+            if (!string.IsNullOrEmpty(Comment)) comment = new TXBLOCKV4(Comment).writeBlock(bw);
 
             long end = bw.BaseStream.Position;
 

@@ -83,12 +83,12 @@ namespace bravelia.MDF.V4
 
             // The next-SR link is set to the end of this block's data unless this is the last
             // block in the chain.
-            if (!isLast) nq = end;
+            if (!isLast) nextDataBlock = end;
 
             bw.BaseStream.Position = o;
             // write block
             base.writeBlock(bw);
-            bw.Write(nq);
+            bw.Write(nextDataBlock);
             // rate not supported
             bw.Write(dataLink);
             bw.Write(NrOfRedSamples);

@@ -1,0 +1,59 @@
+using System;
+using System.IO;
+using bravelia.ASAP2.Helpers;
+
+namespace bravelia.Common
+{
+    /// <summary>
+    /// Arithmetic of rational conversions y = (c0·x² + c1·x + c2) / (c3·x² + c4·x + c5).
+    /// </summary>
+    public static class ConversionHelper
+    {
+        /// <summary>
+        /// Reads count conversion parameters as a measurement file stores them (raw to physical:
+        /// 2 = linear P1 + P2·x, 6 = rational). The coefficients returned describe the opposite
+        /// direction for the rational case, because rational conversions are evaluated with the
+        /// inverse flag set (see <see cref="calcValue"/>).
+        /// </summary>
+        public static double[] getParamsVal(BinaryReader br, int count, out RationalCoeffs coeffs)
+        {
+            var p = new double[count];
+            for (int i = 0; i < count; i++)
+                p[i] = br.ReadDouble();
+            coeffs = Calculate(p);
+            coeffs.Inverse = count == 6;
+            return p;
+        }
+
+        /// <summary>
+        /// Builds the coefficients from 2 linear parameters (offset, factor: y = p0 + p1·x) or 6
+        /// rational coefficients (taken as they are).
+        /// </summary>
+        public static RationalCoeffs Calculate(double[] p)
+        {
+            switch (p?.Length)
+            {
+                case 2:
+                    return new RationalCoeffs(new[] { 0d, p[1], p[0], 0d, 0d, 1d });
+                case 6:
+                    return new RationalCoeffs((double[])p.Clone());
+                default:
+                    throw new ArgumentException("2 or 6 coefficients expected", nameof(p));
+            }
+        }
+
+        /// <summary>
+        /// Evaluates the conversion at x, or with inverse the value whose conversion gives x.
+        /// Solving needs a linear numerator and denominator, otherwise NaN is returned.
+        /// </summary>
+        public static double calcValue(double x, RationalCoeffs c, bool inverse)
+        {
+            var k = c.Coeffs;
+            if (inverse == c.Inverse)
+                return (k[0] * x * x + k[1] * x + k[2]) / (k[3] * x * x + k[4] * x + k[5]);
+            if (k[0] != 0 || k[3] != 0)
+                return double.NaN;
+            return (k[2] - k[5] * x) / (k[4] * x - k[1]);
+        }
+    }
+}

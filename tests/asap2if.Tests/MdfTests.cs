@@ -1,0 +1,242 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using bravelia.ASAP2;
+using bravelia.Helpers;
+using bravelia.MDF;
+using bravelia.MDF.V3;
+using bravelia.MDF.V4;
+using Xunit;
+
+namespace bravelia.Tests
+{
+    public class MdfTests : IDisposable
+    {
+        private readonly string mDir = Path.Combine(Path.GetTempPath(), "mdft_" + Guid.NewGuid().ToString("N"));
+
+        public MdfTests() => Directory.CreateDirectory(mDir);
+
+        public void Dispose() => Directory.Delete(mDir, true);
+
+        // record: time(8) | UWORD linear | SWORD rational | UBYTE text table | UBYTE text range | SLONG big endian | FLOAT32
+        private static byte[] payload(int i)
+        {
+            var d = new List<byte>();
+            d.AddRange(BitConverter.GetBytes((ushort)(10 * i)));
+            d.AddRange(BitConverter.GetBytes((short)(4 + 2 * i)));
+            d.Add((byte)(i % 2));
+            d.Add((byte)i);
+            d.AddRange(Enumerable.Reverse(BitConverter.GetBytes(-123456 * i)));
+            d.AddRange(BitConverter.GetBytes(1.5f * i));
+            return d.ToArray();
+        }
+
+        private static double[] expected(int i) => new[] { 1 + 5.0 * i, i, i % 2, i, -123456.0 * i, 1.5 * i };
+
+        private string write(MDFType type, bool compress, int n, bool annotate = true)
+        {
+            var path = Path.Combine(mDir, $"{type}{compress}.mf4");
+            using (var w = new MDFWriter("Me", "Org", "Proj", "Subj", "Hello", type, compress))
+            {
+                int h = w.createChannelGroup("group");
+                w.addMeasurement(h, "lin", "km/h", 0, 1000, DATA_TYPE.UWORD, BYTEORDER_TYPE.MSB_LAST, "linear", new[] { 1d, 0.5 });
+                // A2L RAT_FUNC: raw = 2·phys + 4
+                w.addMeasurement(h, "rat", "V", -100, 100, DATA_TYPE.SWORD, BYTEORDER_TYPE.MSB_LAST, "rational", new[] { 0d, 2, 4, 0, 0, 1 });
+                w.addMeasurement(h, "txt", "", 0, 1, DATA_TYPE.UBYTE, BYTEORDER_TYPE.MSB_LAST, new Dictionary<double, string> { { 0, "off" }, { 1, "on" } });
+                w.addMeasurement(h, "rng", "", 0, 255, DATA_TYPE.UBYTE, BYTEORDER_TYPE.MSB_LAST,
+                    new Dictionary<double, sRange> { { 1, new sRange { Min = 0, Max = 9 } } }, "none");
+                w.addMeasurement(h, "big", "", double.NaN, double.NaN, DATA_TYPE.SLONG, BYTEORDER_TYPE.MSB_FIRST);
+                w.addMeasurement(h, "flt", "", double.NaN, double.NaN, DATA_TYPE.FLOAT32_IEEE, BYTEORDER_TYPE.MSB_LAST);
+                var readBack = new List<double>();
+                for (int i = 0; i < n; i++)
+                {
+                    Assert.True(w.addDataEntry(h, 100 + i * 0.125, payload(i), readBack));
+                    Assert.Equal(expected(i), readBack);
+                }
+                if (annotate)
+                    w.addAnnotation(100.25, "marker");
+                Assert.True(w.save(path));
+            }
+            return path;
+        }
+
+        [Theory]
+        [InlineData(MDFType.V3, false)]
+        [InlineData(MDFType.V4, false)]
+        [InlineData(MDFType.V4, true)]
+        public void WriteThenRead(MDFType type, bool compress)
+        {
+            const int N = 40;
+            var progress = new List<int>();
+            using (var r = MDFReader.open(write(type, compress, N), (s, e) => progress.Add(e.Percent)))
+            {
+                Assert.Equal(type, r.ID.Type);
+                Assert.Equal(100, progress.Last());
+                if (type == MDFType.V3)
+                    Assert.Equal("Proj", ((HDBLOCK)r.Header).Project);
+                else
+                    Assert.Contains(">Proj</e>", ((HDBLOCKV4)r.Header).Comment);
+
+                var cg = r.Header.DGBlocks.SelectMany(x => x.CGBlocks).Single(x => x.CNBlocks.Count == 7);
+                if (compress)
+                    Assert.IsType<DZBLOCKV4>(((DGBLOCKV4)cg.DGBlock).Blocks[0]);
+                Assert.Equal((ulong)N, cg.RecordCount);
+                var ch = cg.CNBlocks.Skip(1).ToDictionary(x => x.Name);
+                Assert.Equal(ChannelType.Master, cg.CNBlocks[0].ChannelType);
+
+                Assert.Equal("km/h", ch["lin"].Unit);
+                Assert.Equal(ConversionType.ParametricLinear, ch["lin"].CCBlock.ConversionType);
+                Assert.Equal("on", ch["txt"].CCBlock.KeyValuePairs[1d]);
+                Assert.Equal(ConversionType.TextRange, ch["rng"].CCBlock.ConversionType);
+                Assert.Equal(9d, ((sRange)ch["rng"].CCBlock.KeyValuePairs["1"]).Max);
+                Assert.Equal("none", ch["rng"].CCBlock.DefaultText);
+
+                var names = new[] { "lin", "rat", "txt", "rng", "big", "flt" };
+                for (int i = 0; i < N; i += 13)
+                {
+                    Assert.Equal(expected(i), names.Select(x => r.getData(ValueObjectFormat.Physical, ch[x], i)));
+                    Assert.Equal(10.0 * i, r.getData(ValueObjectFormat.Raw, ch["lin"], i));
+                }
+
+                // time window 1.0 .. 2.0 s: records 8 .. 16
+                var samples = r.enumSamples(ch["lin"], ValueObjectFormat.Physical, 1.0, 2.0).ToArray();
+                Assert.Equal(new[] { 1.0, 1 + 5.0 * 8 }, new[] { samples[0].X, samples[0].Y });
+                Assert.Equal(2.0, samples.Last().X);
+                Assert.Equal(N * 0.125 - 0.125, r.getLength());
+
+                r.getDataF(new[] { ch["flt"] }, out var f);
+                Assert.Equal(new DataPointF(0.25f, 3f), f[0][2]);
+                Assert.True(r.getRawData(0, 0.25, ch["big"], out var raw, out var lx));
+                Assert.Equal(Enumerable.Reverse(BitConverter.GetBytes(-246912)), raw[2].Data); // second to last channel: its own 4 bytes
+                Assert.Equal(0.25, lx.Max);
+
+                // unmanaged buffers: the second channel of the group takes the x values of the first
+                var chans = new[] { ch["lin"], ch["rat"] };
+                var max = new uint[] { 5, 5 };
+                var pts = chans.Select(x => Marshal.AllocHGlobal(5 * DataPoint.Size)).ToArray();
+                try
+                {
+                    Assert.True(r.getData(ValueObjectFormat.Physical, double.MinValue, double.MaxValue, chans, max, pts, out var limX, out var limY));
+                    Assert.Equal(5u, max[1]);
+                    var p = MDFReader.getDatafromMemory(pts[1], 4);
+                    Assert.Equal(new[] { 0.5, 4.0 }, new[] { p.X, p.Y });
+                    Assert.Equal(new DataLimits(1, 21), limY[0]);
+                }
+                finally
+                {
+                    foreach (var x in pts)
+                        Marshal.FreeHGlobal(x);
+                }
+
+                var a = Assert.Single(r.getAnnotations());
+                Assert.Equal(("marker", 0.25), (a.Text, a.Timestamp));
+            }
+        }
+
+        [Fact]
+        public void TextBlocksUseTheMdf4Header()
+        {
+            var bytes = File.ReadAllBytes(write(MDFType.V4, false, 1, false));
+            var text = System.Text.Encoding.ASCII.GetString(bytes);
+            int i = text.IndexOf("##TX");
+            Assert.True(i > 0);
+            int end = Array.IndexOf(bytes, (byte)0, i + 24);
+            Assert.Equal(end + 1 - i, BitConverter.ToInt64(bytes, i + 8));
+        }
+
+        [Theory]
+        [InlineData(MDFType.V3)]
+        [InlineData(MDFType.V4)]
+        public void ToCSV(MDFType type)
+        {
+            var path = Path.Combine(mDir, "csv" + type);
+            using (var w = new MDFWriter(type: type))
+            {
+                int h = w.createChannelGroup();
+                w.addMeasurement(h, "Speed", "km/h", 0, 100, DATA_TYPE.UBYTE, BYTEORDER_TYPE.MSB_LAST, null, new[] { 1d, 0.5 });
+                w.addMeasurement(h, "Gear", "", 0, 9, DATA_TYPE.UBYTE, BYTEORDER_TYPE.MSB_LAST);
+                for (int i = 0; i < 3; i++)
+                    w.addDataEntry(h, 5 + i * 0.25, new[] { (byte)(10 * i), (byte)i });
+                w.save(path);
+            }
+            using (var r = MDFReader.open(path))
+            {
+                var csv = Path.Combine(mDir, "out.csv");
+                Assert.True(r.ToCSV(csv, 1, r.OpenChannels.Where(x => x.Name == "Speed").ToList()));
+                Assert.Equal(new[] { "\"Speed\"(km/h),\"VlsdSize\"()", "1,0", "6,0.2", "11,0.5" }, File.ReadAllLines(csv));
+                Assert.True(r.ToCSV(csv, 2));
+                Assert.Equal("\"Gear\"(),\"Speed\"(km/h),\"VlsdSize\"()", File.ReadLines(csv).First());
+            }
+        }
+
+        private const string A2l = @"ASAP2_VERSION 1 71
+/begin PROJECT P """"
+ /begin MODULE M """"
+  /begin MOD_COMMON """" BYTE_ORDER MSB_LAST /end MOD_COMMON
+  /begin COMPU_METHOD Lin """" LINEAR ""%6.2"" ""km/h"" COEFFS_LINEAR 0.5 -10 /end COMPU_METHOD
+  /begin COMPU_METHOD Form """" FORM ""%6.2"" """" /begin FORMULA ""X1 * 2 + 1"" /end FORMULA /end COMPU_METHOD
+  /begin COMPU_METHOD Tab """" TAB_INTP ""%6.1"" """" COMPU_TAB_REF TabT /end COMPU_METHOD
+  /begin COMPU_TAB TabT """" TAB_INTP 2 0 0 100 50 /end COMPU_TAB
+  /begin COMPU_METHOD Verb """" TAB_VERB ""%4.0"" """" COMPU_TAB_REF VT /end COMPU_METHOD
+  /begin COMPU_VTAB VT """" TAB_VERB 2 0 ""off"" 1 ""on"" /end COMPU_VTAB
+  /begin COMPU_METHOD VerbR """" TAB_VERB ""%4.0"" """" COMPU_TAB_REF VR /end COMPU_METHOD
+  /begin COMPU_VTAB_RANGE VR """" 2 0 9 ""low"" 10 255 ""high"" DEFAULT_VALUE ""none"" /end COMPU_VTAB_RANGE
+  /begin MEASUREMENT Speed """" UWORD Lin 1 100 -10 32757.5 ECU_ADDRESS 0x8000 /end MEASUREMENT
+  /begin MEASUREMENT Temp """" SBYTE Form 1 100 -300 300 ECU_ADDRESS 0x8002 /end MEASUREMENT
+  /begin MEASUREMENT Lvl """" UBYTE Tab 1 100 0 50 ECU_ADDRESS 0x8003 /end MEASUREMENT
+  /begin MEASUREMENT Sw """" UBYTE Verb 1 100 0 1 ECU_ADDRESS 0x8004 /end MEASUREMENT
+  /begin MEASUREMENT Rng """" UBYTE VerbR 1 100 0 255 ECU_ADDRESS 0x8005 /end MEASUREMENT
+  /begin MEASUREMENT Arr """" SWORD NO_COMPU_METHOD 1 100 -100 100 ECU_ADDRESS 0x8010 MATRIX_DIM 3 /end MEASUREMENT
+ /end MODULE
+/end PROJECT
+";
+
+        [Theory]
+        [InlineData(MDFType.V3)]
+        [InlineData(MDFType.V4)]
+        public void RecordA2LMeasurements(MDFType type)
+        {
+            var a2l = Path.Combine(mDir, "m.a2l");
+            File.WriteAllText(a2l, A2l);
+            var parser = new A2LParser();
+            Assert.True(parser.parse(a2l));
+            var m = parser.Project.MeasDict;
+            var path = Path.Combine(mDir, "a2l.mdf");
+            using (var w = new MDFWriter(type: type))
+            {
+                int h = w.addMeasurements(2, new A2LCONVERSION_REF[] { m["Speed"], m["Temp"], m["Lvl"], m["Sw"], m["Rng"] });
+                int h2 = w.addMeasurements(0, new[] { new DAQMeasurement(m["Arr"], 2) }, 1);
+                Assert.Equal((2, 0), (h, h2));
+                if (type == MDFType.V4)
+                    w.addSourceInformation(h, SourceType.ECU, BusType.CAN, "ECU1");
+                for (int i = 0; i < 3; i++)
+                {
+                    Assert.True(w.addDataEntry(h, i, new byte[] { (byte)(100 * i), 0, (byte)(sbyte)(-i), (byte)(40 * i), (byte)(i % 2), (byte)(20 * i) }));
+                    Assert.True(w.addDataEntry(h2, i, BitConverter.GetBytes((short)-i)));
+                }
+                Assert.True(w.save(path));
+            }
+            using (var r = MDFReader.open(path))
+            {
+                var ch = r.OpenChannels.Where(x => x.ChannelType == ChannelType.Data).ToDictionary(x => x.Name);
+                Assert.Equal(new[] { 90.0, -3, 40, 0, 40 }, new[] { "Speed", "Temp", "Lvl", "Sw", "Rng" }.Select(x => r.getData(ValueObjectFormat.Physical, ch[x], 2)));
+                Assert.Equal(-2, r.getData(ValueObjectFormat.Physical, ch["Arr[3]"], 2));
+                Assert.Equal("on", ch["Sw"].CCBlock.KeyValuePairs[1d]);
+                Assert.Equal(10d, ((sRange)ch["Rng"].CCBlock.KeyValuePairs["high"]).Min);
+                Assert.Equal("none", ch["Rng"].CCBlock.DefaultText);
+                if (type == MDFType.V4)
+                    Assert.Equal("ECU1", ((CGBLOCKV4)ch["Speed"].CGBlock).AcquisitionSource.Name);
+            }
+        }
+
+        [Fact]
+        public void OpenReturnsNullForOtherFiles()
+        {
+            var path = Path.Combine(mDir, "x.mf4");
+            File.WriteAllText(path, "no measurement data");
+            Assert.Null(MDFReader.open(path));
+        }
+    }
+}
