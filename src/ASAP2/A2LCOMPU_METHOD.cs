@@ -109,8 +109,8 @@ namespace bravelia.ASAP2
 						mRatFunc = new double[6];
 						for (int j = 0; j < 6; j++)
 							mRatFunc[j] = parameterList[i++].parse2DoubleVal(false);
-						// Inverted into raw -> physical; exact when a and d are 0.
-						Coeffs = new RationalCoeffs(new double[] { 0, -mRatFunc[5], mRatFunc[2], 0, mRatFunc[4], -mRatFunc[1] });
+						// As the A2L gives them (physical -> raw); MDFWriter turns them round itself.
+						Coeffs = new RationalCoeffs(mRatFunc);
 						break;
 					case A2LC_CoeffsLinear:
 						double a = parameterList[i++].parse2DoubleVal(false);
@@ -151,8 +151,6 @@ namespace bravelia.ASAP2
 				case CONVERSION_TYPE.RAT_FUNC:
 					if (mRatFunc == null)
 						return rawValue;
-					if (mRatFunc[0] == 0 && mRatFunc[3] == 0)
-						return calcRational(Coeffs.Coeffs, rawValue);
 					// (a - d·x)·p² + (b - e·x)·p + (c - f·x) = 0
 					double qa = mRatFunc[0] - mRatFunc[3] * rawValue;
 					double qb = mRatFunc[1] - mRatFunc[4] * rawValue;

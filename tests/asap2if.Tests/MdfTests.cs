@@ -188,6 +188,8 @@ namespace bravelia.Tests
   /begin MEASUREMENT Lvl """" UBYTE Tab 1 100 0 50 ECU_ADDRESS 0x8003 /end MEASUREMENT
   /begin MEASUREMENT Sw """" UBYTE Verb 1 100 0 1 ECU_ADDRESS 0x8004 /end MEASUREMENT
   /begin MEASUREMENT Rng """" UBYTE VerbR 1 100 0 255 ECU_ADDRESS 0x8005 /end MEASUREMENT
+  /begin COMPU_METHOD Rat """" RAT_FUNC ""%6.2"" """" COEFFS 0 2 4 0 0 1 /end COMPU_METHOD
+  /begin MEASUREMENT Rat """" UBYTE Rat 1 100 -2 125 ECU_ADDRESS 0x8006 /end MEASUREMENT
   /begin MEASUREMENT Arr """" SWORD NO_COMPU_METHOD 1 100 -100 100 ECU_ADDRESS 0x8010 MATRIX_DIM 3 /end MEASUREMENT
  /end MODULE
 /end PROJECT
@@ -206,14 +208,14 @@ namespace bravelia.Tests
             var path = Path.Combine(mDir, "a2l.mdf");
             using (var w = new MDFWriter(type: type))
             {
-                int h = w.addMeasurements(2, new A2LCONVERSION_REF[] { m["Speed"], m["Temp"], m["Lvl"], m["Sw"], m["Rng"] });
+                int h = w.addMeasurements(2, new A2LCONVERSION_REF[] { m["Speed"], m["Temp"], m["Lvl"], m["Sw"], m["Rng"], m["Rat"] });
                 int h2 = w.addMeasurements(0, new[] { new DAQMeasurement(m["Arr"], 2) }, 1);
                 Assert.Equal((2, 0), (h, h2));
                 if (type == MDFType.V4)
                     w.addSourceInformation(h, SourceType.ECU, BusType.CAN, "ECU1");
                 for (int i = 0; i < 3; i++)
                 {
-                    Assert.True(w.addDataEntry(h, i, new byte[] { (byte)(100 * i), 0, (byte)(sbyte)(-i), (byte)(40 * i), (byte)(i % 2), (byte)(20 * i) }));
+                    Assert.True(w.addDataEntry(h, i, new byte[] { (byte)(100 * i), 0, (byte)(sbyte)(-i), (byte)(40 * i), (byte)(i % 2), (byte)(20 * i), (byte)(24 * i) }));
                     Assert.True(w.addDataEntry(h2, i, BitConverter.GetBytes((short)-i)));
                 }
                 Assert.True(w.save(path));
@@ -221,7 +223,7 @@ namespace bravelia.Tests
             using (var r = MDFReader.open(path))
             {
                 var ch = r.OpenChannels.Where(x => x.ChannelType == ChannelType.Data).ToDictionary(x => x.Name);
-                Assert.Equal(new[] { 90.0, -3, 40, 0, 40 }, new[] { "Speed", "Temp", "Lvl", "Sw", "Rng" }.Select(x => r.getData(ValueObjectFormat.Physical, ch[x], 2)));
+                Assert.Equal(new[] { 90.0, -3, 40, 0, 40, 22 }, new[] { "Speed", "Temp", "Lvl", "Sw", "Rng", "Rat" }.Select(x => r.getData(ValueObjectFormat.Physical, ch[x], 2)));
                 Assert.Equal(-2, r.getData(ValueObjectFormat.Physical, ch["Arr[3]"], 2));
                 Assert.Equal("on", ch["Sw"].CCBlock.KeyValuePairs[1d]);
                 Assert.Equal(10d, ((sRange)ch["Rng"].CCBlock.KeyValuePairs["high"]).Min);

@@ -191,7 +191,7 @@ namespace bravelia.Comm.XCP
             foreach (var item in this)
             {
                 if (item.DAQNo == daqList.DAQNo) break;
-                firstPID += (byte)((DAQListXCP)item).ODTDict.Count;
+                firstPID += (byte)item.ODTs.Count;
             }
             return firstPID;
         }

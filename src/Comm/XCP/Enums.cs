@@ -118,7 +118,7 @@ namespace bravelia.Comm.XCP
     /// <summary>
     /// Codes from the top of the byte range, 0xFF downward; 0xFB and 0xFC have no member here.
     /// </summary>
-    public enum XCPonCAN : byte
+    public enum XCPonCANCmd : byte
     {
         GetSlaveID = 0xFF,
         GetDAQID = 0xFE,

@@ -52,7 +52,7 @@ namespace bravelia.Comm.XCP
                             // payload only.
                             frameBytes.AddRange(frameBytes.Count <= 0 ? frame.Data : frame.Data.Skip(1));
                             // With nothing to collect, the first reply frame is enough.
-                            if (cntBytesToWait == 0) return true; // true if the first response is expected. Return. Otherweise collect.
+                            if (cntBytesToWait == 0 || frame.Data[0] == (byte)PIDSlaveMaster.ERR) return true; // true if the first response is expected. Return. Otherweise collect.
                         }
                     }
                     finally { mLastResponses.Clear(); }
@@ -85,7 +85,7 @@ namespace bravelia.Comm.XCP
                 switch (frame.Data[0])
                 {
                     case 0xFD:
-                        if (frame.Data[1] == (byte)XCP_EV_CODE.CMD_PENDING)
+                        if (frame.Data[1] == (byte)EventCodes.CmdPending)
                             PendingReceived.Set();
                         mMaster.onEventReceived(frame);
                         break;

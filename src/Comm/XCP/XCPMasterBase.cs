@@ -9,15 +9,7 @@ using bravelia.Helpers;
 
 namespace bravelia.Comm.XCP {
 
-    public enum XCPType {
-        CAN,
-        SxI,
-        USB,
-        TCPIP,
-        UDP
-    }
-
-    public abstract class XCPMasterBase : CommMaster {
+    public abstract partial class XCPMasterBase : CommMaster {
 
         // can be used for diagnose
         public CmdResult LastErrorResponse { get; private set; } = CmdResult.OK;
@@ -389,6 +381,8 @@ namespace bravelia.Comm.XCP {
             // The length byte is taken from bytes.Length, so the payload counts bytes and not AG
             // elements. Lengths above 255 wrap around.
             var cmd = new CmdShortDownload((byte)bytes.Length, addressExtension, address);
+            if (ChangeEndianess)
+                cmd.changeEndianness();
             var frame = XCPFrame.toByteArray<CmdShortDownload>(mFrameFmt, Ctr, cmd, bytes);
             return sendFrame(frame, out RespBase response);
         }
@@ -831,11 +825,11 @@ namespace bravelia.Comm.XCP {
             // Short or failed replies return the result unchanged and keep the defaults: not
             // fixed, and the MaxValue CAN id. A short reply with an OK result therefore returns OK
             // with those defaults.
-            if (result != CmdResult.OK || respData.Length < 8)
+            if (result != CmdResult.OK || respData.Length < 7)
                 return result;
             // Byte 1 flags a fixed id, and bytes 4 to 7 hold the CAN id in slave byte order.
-            isFixed = respData[1] == 1;
-            respCANID = BitConverter.ToUInt32(respData, 4);
+            isFixed = respData[0] == 1;
+            respCANID = BitConverter.ToUInt32(respData, 3);
             if (ChangeEndianess)
                 respCANID = respCANID.changeEndianess();
             return CmdResult.OK;

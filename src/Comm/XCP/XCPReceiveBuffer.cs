@@ -98,6 +98,10 @@ namespace bravelia.Comm.XCP
                 {
                     lenData = lenData.changeEndianess();
                 }
+                if ( mFrameFmt == XCP_HEADER_LEN.BYTE || mFrameFmt == XCP_HEADER_LEN.CTR_BYTE || mFrameFmt == XCP_HEADER_LEN.FILL_BYTE )
+                {
+                    lenData = tempData[0];
+                }
 
                 // Example: payload 5, 4-byte header, 1-byte checksum gives 10 bytes in total.
                 int requiredLen = lenData + mLenCtrSize + mChkSize;
@@ -127,6 +131,7 @@ namespace bravelia.Comm.XCP
                         mChecksumFailureLogged = true;
                         mLogger.Error( chkError );
                     }
+                    mFramingState = FramingState.NotInSync;
                     return false;
                 }
 

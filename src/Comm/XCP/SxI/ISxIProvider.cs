@@ -1,6 +1,7 @@
 using System;
 using bravelia.ASAP2.XCP;
 using bravelia.ASAP2.Helpers;
+using bravelia.Helpers;
 using System.Collections.Generic;
 using System.IO.Ports;
 
