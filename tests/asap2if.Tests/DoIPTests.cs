@@ -16,6 +16,11 @@ using Xunit;
 namespace bravelia.Tests
 {
     // the entity listens on the fixed DoIP port 13400, so all DoIP tests share one and run in sequence
+    // DoIP's connect and query timeouts are short (200 ms): run apart from the other classes
+    [CollectionDefinition(nameof(DoIPTests), DisableParallelization = true)]
+    public class DoIPCollection { }
+
+    [Collection(nameof(DoIPTests))]
     public class DoIPTests : IClassFixture<DoIPTests.Entity>
     {
         public sealed class Entity : IDisposable
