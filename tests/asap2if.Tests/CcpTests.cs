@@ -59,7 +59,8 @@ namespace bravelia.Tests
 
         public CcpTests()
         {
-            Settings.Default.CCPTimeoutFact = 40; // the 25 ms CRM timeout of CCP 2.1 becomes 1 s
+            lock (Settings.Default) // Mono's first write loads the settings unlocked, racing other classes' first read
+                Settings.Default.CCPTimeoutFact = 40; // the 25 ms CRM timeout of CCP 2.1 becomes 1 s
             string path = Path.Combine(mDir, Guid.NewGuid().ToString("N") + ".a2l");
             File.WriteAllText(path, A2L);
             var parser = new A2LParser();

@@ -289,6 +289,8 @@ namespace bravelia.Tests
                 {
                     Settings.Default.RefreshCharacteristics = false;
                     master.addAdaptiveCharacteristics(mProject, null);
+                    mMaster.Dispose(); // leaves the kernel thread, which may still be refreshing into df
+                    mMaster = null;
                 }
             }
         }
