@@ -33,7 +33,7 @@ namespace bravelia.ASAP2
 		public void reduce(int gap)
 		{
 			Sort((x, y) => x.Start.CompareTo(y.Start));
-			for (int i = Count - 1; i >= 1; i--)
+			for (int i = 1; i < Count; )
 			{
 				MemoryRange cur = this[i], pre = this[i - 1];
 				if ((long)cur.Start - pre.Next <= gap)
@@ -41,6 +41,8 @@ namespace bravelia.ASAP2
 					pre.Next = Math.Max(pre.Next, cur.Next);
 					RemoveAt(i);
 				}
+				else
+					i++;
 			}
 		}
 	}

@@ -192,6 +192,9 @@ namespace bravelia.Tests
 			var list = new MemoryRangeList { new MemoryRange(0x20, 0x30), new MemoryRange(0, 0x10), new MemoryRange(0x18, 0x1C) };
 			list.reduce(8);
 			Assert.Equal(new[] { (0u, 0x30u) }, list.Select(r => (r.Start, r.Next)));
+			list = new MemoryRangeList { new MemoryRange(0, 100), new MemoryRange(10, 20), new MemoryRange(50, 60) };
+			list.reduce(8); // a range after one nested in a larger range merges too
+			Assert.Equal(new[] { (0u, 100u) }, list.Select(r => (r.Start, r.Next)));
 
 			var val = prj.CharDict["Val"];
 			Assert.Equal(0x1000u, val.getAddress());

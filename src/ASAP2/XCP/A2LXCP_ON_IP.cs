@@ -32,17 +32,6 @@ namespace bravelia.ASAP2.XCP
         public uint MaxBitRate { get; set; }
 
         protected A2LXCP_ON_IP(int startLine) : base(startLine) { }
-        protected A2LXCP_ON_IP(A2LXCP_ON_IP src) : base(src)
-        {
-            Version = src.Version;
-            Port = src.Port;
-            HostName = src.HostName;
-            Address = src.Address;
-            MaxBitRate = src.MaxBitRate;
-            TransportLayerInstance = src.TransportLayerInstance;
-            MaxBusLoad = src.MaxBusLoad;
-            OptionalTLCmds = new OptionalCommandSet(src.OptionalTLCmds);
-        }
 
         /// <summary>
         /// The host to connect to: the address if given, else the host name.

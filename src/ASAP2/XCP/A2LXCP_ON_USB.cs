@@ -34,19 +34,6 @@ namespace bravelia.ASAP2.XCP
 
         internal A2LXCP_ON_USB(int startLine) : base(startLine) { }
 
-        public A2LXCP_ON_USB(A2LXCP_ON_USB src) : base(src)
-        {
-            Version = src.Version;
-            VendorId = src.VendorId;
-            ProductId = src.ProductId;
-            InterfaceNo = src.InterfaceNo;
-            HeaderLen = src.HeaderLen;
-            AlternateSettingNo = src.AlternateSettingNo;
-            InterfaceStringDescriptor = src.InterfaceStringDescriptor;
-            TransportLayerInstance = src.TransportLayerInstance;
-            MaxBusLoad = src.MaxBusLoad;
-        }
-
         internal override bool onInitFromParameter(A2LParser parser, ref List<string> parameterList, int startIndex)
         {
             int i = startIndex;

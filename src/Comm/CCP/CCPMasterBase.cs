@@ -178,21 +178,9 @@ namespace bravelia.Comm.CCP
         /// <summary>
         /// The value's bytes in the ECU's byte order.
         /// </summary>
-        private byte[] toECU(uint value)
-        {
-            byte[] bytes = BitConverter.GetBytes(value);
-            if (ChangeEndianess)
-                Array.Reverse(bytes);
-            return bytes;
-        }
+        private byte[] toECU(uint value) => BitConverter.GetBytes(ChangeEndianess ? value.changeEndianess() : value);
 
-        private byte[] toECU(ushort value)
-        {
-            byte[] bytes = BitConverter.GetBytes(value);
-            if (ChangeEndianess)
-                Array.Reverse(bytes);
-            return bytes;
-        }
+        private byte[] toECU(ushort value) => BitConverter.GetBytes(ChangeEndianess ? value.changeEndianess() : value);
 
         private static byte[] join(byte[] head, byte[] tail)
         {

@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using bravelia.ASAP2.Helpers;
 using bravelia.ASAP2.XCP;
 using bravelia.Helpers;
 
@@ -26,7 +25,6 @@ namespace bravelia.Comm.XCP
     public sealed class RespError : RespBase
     {
         public byte Code;
-        public CmdResult ErrorCode => (CmdResult)Code;
     }
 
     /// <summary>RES resource commModeBasic maxCTO maxDTO16 protocolVersion transportVersion</summary>
@@ -57,7 +55,7 @@ namespace bravelia.Comm.XCP
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public sealed class RespGetCommModeInfo : RespBase
     {
-        public const byte MasterBlockMode = 0x01, Interleaved = 0x02;
+        public const byte MasterBlockMode = 0x01;
         public byte Reserved1;
         public byte CommModeOptional;
         public byte Reserved2;
@@ -100,7 +98,6 @@ namespace bravelia.Comm.XCP
         public byte Type;
         public ushort Reserved;
         public uint Checksum;
-        public ChecksumType ChecksumType => (ChecksumType)Type;
         public override void changeEndianness() { Checksum = Checksum.changeEndianess(); }
     }
 
@@ -118,7 +115,6 @@ namespace bravelia.Comm.XCP
     {
         public byte MaxSegments;
         public byte Properties;
-        public PAGProperties PAGProperties => (PAGProperties)Properties;
     }
 
     /// <summary>RES maxPages addressExtension maxMapping compressionMethod encryptionMethod (mode 1)</summary>
@@ -251,7 +247,7 @@ namespace bravelia.Comm.XCP
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public sealed class RespProgramStart : RespBase
     {
-        public const byte MasterBlockMode = 0x01, Interleaved = 0x02, SlaveBlockMode = 0x40;
+        public const byte MasterBlockMode = 0x01;
         public byte Reserved;
         public byte CommModePGM;
         public byte MaxCTOPGM;

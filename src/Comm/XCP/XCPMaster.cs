@@ -66,7 +66,6 @@ namespace bravelia.Comm.XCP
             EventHandler<XCPErrorArgs> onXCPErrorReceived = null)
             : base(connectBehavior, xcpCAN, protocolLayer, canProvider?.GetType().Name)
         {
-            CANInterface = xcpCAN;
             init(protocolLayer, checksum, pag, daq, pgm, onConnectionStateChanged, onXCPEventReceived, onXCPErrorReceived);
             Communicator = new XCPonCAN(this, canProvider, xcpCAN);
             CommKernel.RegisterClient(this);
@@ -95,7 +94,6 @@ namespace bravelia.Comm.XCP
             EventHandler<XCPErrorArgs> onXCPErrorReceived = null)
             : base(connectBehavior, xcpUSB, protocolLayer)
         {
-            init(protocolLayer, checksum, pag, daq, pgm, onConnectionStateChanged, onXCPEventReceived, onXCPErrorReceived);
             // The XCP on USB communicator is not there yet.
             throw new NotSupportedException(xcpUSB.ToString());
         }
@@ -125,11 +123,6 @@ namespace bravelia.Comm.XCP
         public event EventHandler<XCPEventArgs> XCPEventReceived;
         public event EventHandler<XCPErrorArgs> XCPErrorReceived;
         public event EventHandler<XCPServiceRequestArgs> XCPServiceRequestReceived;
-
-        /// <summary>
-        /// The CAN settings of an XCP on CAN master.
-        /// </summary>
-        public A2LXCP_ON_CAN CANInterface { get; }
 
         /// <summary>
         /// The response to the last successful CONNECT.

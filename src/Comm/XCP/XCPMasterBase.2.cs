@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using bravelia.ASAP2.XCP;
+using bravelia.Helpers;
 
 namespace bravelia.Comm.XCP
 {
@@ -82,16 +83,7 @@ namespace bravelia.Comm.XCP
             Buffer.BlockCopy(pdu, 0, bytes, 0, pdu.Length);
             respData = new byte[Math.Max(0, pdu.Length - size)];
             Buffer.BlockCopy(pdu, pdu.Length - respData.Length, respData, 0, respData.Length);
-            var resp = new T();
-            var handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-            try
-            {
-                Marshal.PtrToStructure(handle.AddrOfPinnedObject(), resp);
-            }
-            finally
-            {
-                handle.Free();
-            }
+            bytes.convertToReference(out T resp);
             return resp;
         }
     }

@@ -53,9 +53,7 @@ namespace bravelia.MDF.V3
                 case ConversionType.Polynomial:
                 case ConversionType.Exponential:
                 case ConversionType.Logarithmic:
-                    parameters = new double[count];
-                    for (int i = 0; i < count; i++)
-                        parameters[i] = br.ReadDouble();
+                    parameters = MDFHelper.getCCParameters(br, count, conversionType);
                     break;
                 case ConversionType.TabInt:
                 case ConversionType.Tab:

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Text;
 
 namespace bravelia.Comm.XCP.Messages
 {
@@ -20,10 +19,5 @@ namespace bravelia.Comm.XCP.Messages
         /// The bytes after the service request code.
         /// </summary>
         public byte[] Data { get; }
-
-        /// <summary>
-        /// The text of a Text request (zero terminated).
-        /// </summary>
-        public string Text => Code == ServiceRequestCode.Text ? Encoding.ASCII.GetString(Data).TrimEnd('\0') : string.Empty;
     }
 }
