@@ -30,8 +30,10 @@ namespace bravelia.Tests
             $"<DIAG-SERVICE ID='DS_{name}'><SHORT-NAME>{name}</SHORT-NAME><FUNCT-CLASS-REFS><FUNCT-CLASS-REF ID-REF='FC1'/></FUNCT-CLASS-REFS><REQUEST-REF ID-REF='{rq}'/>" +
             (pr == null ? "" : $"<POS-RESPONSE-REFS><POS-RESPONSE-REF ID-REF='{pr}'/></POS-RESPONSE-REFS>") +
             "<NEG-RESPONSE-REFS><NEG-RESPONSE-REF ID-REF='NR'/></NEG-RESPONSE-REFS></DIAG-SERVICE>";
-        static string Scale(int key, string text) =>
-            $"<COMPU-SCALE><LOWER-LIMIT>{key}</LOWER-LIMIT><UPPER-LIMIT>{key}</UPPER-LIMIT><COMPU-CONST><VT>{text}</VT></COMPU-CONST></COMPU-SCALE>";
+        static string Scale(int key, string text, int upper = -1) =>
+            $"<COMPU-SCALE><LOWER-LIMIT>{key}</LOWER-LIMIT><UPPER-LIMIT>{(upper < 0 ? key : upper)}</UPPER-LIMIT><COMPU-CONST><VT>{text}</VT></COMPU-CONST></COMPU-SCALE>";
+        static string Lin(string coeffs) =>
+            $"<COMPU-INTERNAL-TO-PHYS><COMPU-SCALES><COMPU-SCALE><COMPU-RATIONAL-COEFFS>{coeffs}</COMPU-RATIONAL-COEFFS></COMPU-SCALE></COMPU-SCALES></COMPU-INTERNAL-TO-PHYS>";
 
         // second document: the comparam subset the protocol refers to by DOCREF
         static readonly string Subset = Root + "<COMPARAM-SUBSET ID='ISO_15765_2'><SHORT-NAME>ISO_15765_2</SHORT-NAME><COMPARAMS>" +
@@ -42,8 +44,9 @@ namespace bravelia.Tests
             "<ADMIN-DATA><LANGUAGE>en</LANGUAGE><DOC-REVISIONS><DOC-REVISION><TEAM-MEMBER-REF ID-REF='TM1'/><REVISION-LABEL>1.0</REVISION-LABEL><STATE>RELEASE</STATE>" +
             "<DATE>2024-01-02T00:00:00</DATE><MODIFICATIONS><MODIFICATION><CHANGE>created</CHANGE><REASON>new</REASON></MODIFICATION></MODIFICATIONS></DOC-REVISION></DOC-REVISIONS></ADMIN-DATA>" +
             "<COMPANY-DATAS><COMPANY-DATA ID='CD1'><SHORT-NAME>ACME</SHORT-NAME><TEAM-MEMBERS><TEAM-MEMBER ID='TM1'><SHORT-NAME>JD</SHORT-NAME></TEAM-MEMBER></TEAM-MEMBERS></COMPANY-DATA></COMPANY-DATAS>" +
+            // the protocol's own COMPARAM-REFs need no PROTOCOL-SNREF; only P2Max names it
             "<PROTOCOLS><PROTOCOL ID='PR1' TYPE='ISO_15765_3'><SHORT-NAME>UDS_CAN</SHORT-NAME><COMPARAM-REFS>" +
-            string.Concat(CPs.Select(c => c.Split('=')).Select(c => $"<COMPARAM-REF ID-REF='ISO_15765_2.{c[0]}' DOCREF='ISO_15765_2' DOCTYPE='COMPARAM-SUBSET'><VALUE>{c[1]}</VALUE><PROTOCOL-SNREF SHORT-NAME='UDS_CAN'/></COMPARAM-REF>")) +
+            string.Concat(CPs.Select(c => c.Split('=')).Select(c => $"<COMPARAM-REF ID-REF='ISO_15765_2.{c[0]}' DOCREF='ISO_15765_2' DOCTYPE='COMPARAM-SUBSET'><VALUE>{c[1]}</VALUE>{(c[0] == "CP_P2Max" ? "<PROTOCOL-SNREF SHORT-NAME='UDS_CAN'/>" : "")}</COMPARAM-REF>")) +
             "</COMPARAM-REFS></PROTOCOL></PROTOCOLS>" +
             "<BASE-VARIANTS><BASE-VARIANT ID='BV1'><SHORT-NAME>ECU</SHORT-NAME><FUNCT-CLASSS><FUNCT-CLASS ID='FC1'><SHORT-NAME>Diag</SHORT-NAME></FUNCT-CLASS></FUNCT-CLASSS>" +
             "<DIAG-DATA-DICTIONARY-SPEC><DTC-DOPS><DTC-DOP ID='DTCDOP'><SHORT-NAME>DTCs</SHORT-NAME>" + Std(24) +
@@ -62,6 +65,25 @@ namespace bravelia.Tests
             "<ECU-VARIANTS><ECU-VARIANT ID='EV1'><SHORT-NAME>ECU_A</SHORT-NAME><PARENT-REFS><PARENT-REF xsi:type='BASE-VARIANT-REF' ID-REF='BV1'>" +
             "<NOT-INHERITED-DIAG-COMMS><NOT-INHERITED-DIAG-COMM><DIAG-COMM-SNREF SHORT-NAME='SendKey'/></NOT-INHERITED-DIAG-COMM></NOT-INHERITED-DIAG-COMMS>" +
             "</PARENT-REF></PARENT-REFS></ECU-VARIANT></ECU-VARIANTS></DIAG-LAYER-CONTAINER></ODX>";
+
+        // second ECU: a record of value rules, a write service and three security levels; its ECU variant drops send-key level 2
+        static readonly int[] Levels = { 1, 2, 3, 4, 0x11, 0x12 };
+        static readonly string Rules = Root + "<DIAG-LAYER-CONTAINER ID='DLC_R'><SHORT-NAME>DLC_R</SHORT-NAME><BASE-VARIANTS><BASE-VARIANT ID='BV_R'><SHORT-NAME>Brake</SHORT-NAME>" +
+            "<FUNCT-CLASSS><FUNCT-CLASS ID='FC1'><SHORT-NAME>Diag</SHORT-NAME></FUNCT-CLASS></FUNCT-CLASSS><DIAG-DATA-DICTIONARY-SPEC><DATA-OBJECT-PROPS>" +
+            Dop("I8", Std(8, "A_INT32")) + Dop("U8", Std(8)) + Dop("Temp", Std(8), "LINEAR", Lin("<COMPU-NUMERATOR><V>-40</V><V>0.5</V></COMPU-NUMERATOR>")) +
+            Dop("Volt", Std(16), "LINEAR", Lin("<COMPU-NUMERATOR><V>0</V><V>1</V></COMPU-NUMERATOR><COMPU-DENOMINATOR><V>1000</V></COMPU-DENOMINATOR>")) +
+            Dop("B4", Std(4)) + Dop("B1", Std(1)) + Dop("Code", Std(16, "A_ASCIISTRING")) +
+            Dop("State", Std(8), "TEXTTABLE", "<COMPU-INTERNAL-TO-PHYS><COMPU-SCALES>" + Scale(0, "Off") + Scale(2, "Running", 200) + "</COMPU-SCALES></COMPU-INTERNAL-TO-PHYS>") +
+            "</DATA-OBJECT-PROPS><STRUCTURES>" + Pc("STRUCTURE", "ST", Val("Signed", 0, "I8") + Val("Temp", 1, "Temp")) + "</STRUCTURES></DIAG-DATA-DICTIONARY-SPEC><DIAG-COMMS>" +
+            Svc("ReadData", "RQ_Rd", "PR_Rd") + Svc("WriteData", "RQ_Wr") + string.Concat(Levels.Select(l => Svc($"Level{l}", $"RQ_SA{l}"))) + "</DIAG-COMMS><REQUESTS>" +
+            Pc("REQUEST", "RQ_Rd", Cc(0, 0x22) + Cc(1, 0x0300, 16)) + Pc("REQUEST", "RQ_Wr", Cc(0, 0x2E) + Cc(1, 0x0300, 16)) +
+            string.Concat(Levels.Select(l => Pc("REQUEST", $"RQ_SA{l}", Cc(0, 0x27) + Cc(1, l)))) + "</REQUESTS><POS-RESPONSES>" +
+            Pc("POS-RESPONSE", "PR_Rd", Cc(0, 0x62) + Cc(1, 0x0300, 16) + Val("Block", 3, "ST") + Val("Counter", 5, "U8") + Val("Volt", 6, "Volt") + Val("Span", 6, "B4", 6) +
+                Val("Nibble", 8, "B4") + Val("Bit7", 8, "B1", 7) + Val("State", 9, "State") + Val("Code", 10, "Code")) +
+            "</POS-RESPONSES><NEG-RESPONSES>" + Pc("NEG-RESPONSE", "NR", Cc(0, 0x7F)) + "</NEG-RESPONSES></BASE-VARIANT></BASE-VARIANTS>" +
+            "<ECU-VARIANTS><ECU-VARIANT ID='EV_R'><SHORT-NAME>Brake_A</SHORT-NAME><PARENT-REFS><PARENT-REF xsi:type='BASE-VARIANT-REF' ID-REF='BV_R'>" +
+            "<NOT-INHERITED-DIAG-COMMS><NOT-INHERITED-DIAG-COMM><DIAG-COMM-SNREF SHORT-NAME='Level2'/></NOT-INHERITED-DIAG-COMM></NOT-INHERITED-DIAG-COMMS></PARENT-REF></PARENT-REFS>" +
+            "</ECU-VARIANT></ECU-VARIANTS></DIAG-LAYER-CONTAINER></ODX>";
         #endregion
 
         readonly string mDir = Path.Combine(Path.GetTempPath(), "odxtest_" + Guid.NewGuid().ToString("N"));
@@ -94,18 +116,19 @@ namespace bravelia.Tests
         [Fact]
         public void PdxFolder_ResolvesReferencesAcrossDocuments()
         {
-            File.WriteAllText(Path.Combine(mDir, "comparams.odx-cs"), Subset);
-            File.WriteAllText(Path.Combine(mDir, "ecu.odx-d"), Main);
+            // document IDs of any look: the container's is no "_<number>", the subset's is
+            File.WriteAllText(Path.Combine(mDir, "comparams.odx-cs"), Subset.Replace("ID='ISO_15765_2'", "ID='_8'"));
+            File.WriteAllText(Path.Combine(mDir, "ecu.odx-d"), Main.Replace("ID='_1'", "ID='DLC_Brake'").Replace("DOCREF='ISO_15765_2'", "DOCREF='_8'"));
             File.WriteAllText(Path.Combine(mDir, "index.xml"), "<CATALOG/>");
 
             var root = ODXFile.getPDXRoot(mDir, out IDictionary<string, ODXRoot> subODXs);
-            Assert.Equal("_1", root.DIAG_LAYER_CONTAINER.ID);
-            Assert.Equal(new[] { "ISO_15765_2" }, subODXs.Keys);
+            Assert.Equal("DLC_Brake", root.DIAG_LAYER_CONTAINER.ID);
+            Assert.Equal(new[] { "_8" }, subODXs.Keys);
 
-            var subset = subODXs["ISO_15765_2"];
+            var subset = subODXs["_8"];
             var odx = ODXFile.open(root, subODXs).ODX;
             Assert.Equal(0, odx.CountErrors);
-            Assert.Same(subset, odx.ExternalReferences["ISO_15765_2"]);
+            Assert.Same(subset, odx.ExternalReferences["_8"]);
             Assert.All(odx.PhysicalProtocol.Parameters, p => Assert.Same(subset, ((ComParam)p.IdRef).Odx));
         }
 
@@ -147,11 +170,40 @@ namespace bravelia.Tests
             var v = rec.ResponseParamInfo.ToDictionary(p => p.Name, p => p.Value);
             Assert.Equal(0x1234 * 0.5, v["HighLow"]); // high-low, LINEAR factor 0.5
             Assert.Equal((double)0x1234, v["LowHigh"]); // low-high bytes 34 12
-            Assert.Equal((double)0x123, v["Bits12"]); // 12 bits of 0x1234, bit position 0
-            Assert.Equal((double)0x234, v["Bits12Pos4"]); // bit position 4
+            Assert.Equal((double)0x234, v["Bits12"]); // 12 bits of 0x1234, bit position 0 (from the least significant bit)
+            Assert.Equal((double)0x123, v["Bits12Pos4"]); // bit position 4
             Assert.Equal(-2d, v["Signed"]); // declared A_INT32, 16 bits -> A_INT16
             Assert.Equal("ABCD", v["Text"]);
             Assert.Equal(BaseDataType.A_INT16, rec.ResponseParamInfo.Single(p => p.Name == "Signed").DataType);
+        }
+
+        [Fact]
+        public void Values_FollowOdxDecodingRules()
+        {
+            var rec = ODXFile.open(S(Rules)).ODX.getService(0x22, (ushort)0x0300).Identifiers.Single();
+
+            rec.toPhysical(new byte[] { 0x03, 0x00, 0xFE, 180, 7, 0x32, 0x64, 0x82, 5, 0x42, 0x37 });
+            var v = rec.ResponseParamInfo.ToDictionary(p => p.Name, p => p.Value);
+            Assert.Equal(-2d, v["Block.Signed"]); // 8-bit A_INT32 -> A_INT8, in a structure at byte 3
+            Assert.Equal(50d, v["Block.Temp"]); // (-40 + 0.5 * 180)
+            Assert.Equal(7d, v["Counter"]); // byte 5: the structure's position is not carried on
+            Assert.Equal(12.9, v["Volt"]); // (0 + 1 * 12900) / 1000
+            Assert.Equal(9d, v["Span"]); // bits 6..9 of 0x3264, across two bytes
+            Assert.Equal(2d, v["Nibble"]); // low 4 bits of 0x82
+            Assert.Equal(1d, v["Bit7"]); // bit 7 of 0x82
+            Assert.Equal("Running", v["State"]); // 5 lies in 2..200
+            Assert.Equal("B7", v["Code"]); // 16-bit string stays a string
+        }
+
+        [Fact]
+        public void Lookups_WriteServiceAndSeedLevels()
+        {
+            var odx = ODXFile.open(S(Rules)).ODX;
+
+            Assert.Equal("WriteData", odx.getService(0x2E, (ushort)0x0300).SHORT_NAME);
+            // request-seed (odd) levels once each, though both variants list them; Brake_A lacks send-key 2
+            Assert.Equal(new byte[] { 1, 3, 0x11 }, odx.getSecurityAccessRequests().Select(s => s.Subfunction));
+            Assert.Equal(new byte[] { 1, 3, 0x11 }, odx.getSecurityAccessRequests("Brake_A").Select(s => s.Subfunction));
         }
 
         [Fact]
@@ -174,6 +226,8 @@ namespace bravelia.Tests
                 new TeamMember { SHORT_NAME = "MM" }, new CompanyData { SHORT_NAME = "Other" });
             var path = Path.Combine(mDir, "saved.odx");
             file.save(path);
+            // the two NRC scales keep their limits; the LINEAR scale, which had none, gets none
+            Assert.Equal(4, System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(path), "<(LOWER|UPPER)-LIMIT>").Count);
 
             var reopened = ODXFile.open(path).ODX; // the referenced document was saved next to it
             Assert.Equal(0, reopened.CountErrors);

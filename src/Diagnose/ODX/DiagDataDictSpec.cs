@@ -314,12 +314,12 @@ namespace bravelia.Diagnose.ODX
                     BitLength = (int)doct.BIT_LENGTH;
                     Bitmask = BitLength.buildBitmask();
                     int byteLen = BitLength.getByteLenFromBitLen();
-                    switch (byteLen)
+                    switch (type <= BaseDataType.A_INT64 ? byteLen : 0)
                     {
                         case 1:
-                            // For 1- and 2-byte widths the declared type is replaced. An even
+                            // For 1- and 2-byte widths a declared integer type is replaced. An even
                             // underlying enum value picks the unsigned variant and an odd one the
-                            // signed. Other widths keep the declared type.
+                            // signed. Other widths and types keep the declared type.
                             type = ((int)type % 2 == 0) ? BaseDataType.A_UINT8 : BaseDataType.A_INT8;
                             break;
                         case 2:
@@ -342,7 +342,8 @@ namespace bravelia.Diagnose.ODX
         {
             // BYTE_POSITION is added to the record's byte offset and then reduced by one.
             long offset = ByteOffset + ParValue.BYTE_POSITION - 1;
-            int byteLen = BitLength.getByteLenFromBitLen();
+            // The field spans the bytes holding BIT_POSITION and BitLength bits above it.
+            int byteLen = ((int)ParValue.BIT_POSITION + BitLength).getByteLenFromBitLen();
             // Too few bytes in the response leaves Value unchanged from any earlier decode, or
             // null if never decoded.
             if (data.Length - offset < byteLen)
@@ -361,10 +362,10 @@ namespace bravelia.Diagnose.ODX
             // BigInteger reads little-endian bytes, so reversing makes the first response byte the
             // most significant. For example, sub {0x12, 0x34} reads as 0x1234.
             System.Numerics.BigInteger bi = new System.Numerics.BigInteger(Enumerable.Reverse(sub).ToArray());
-            // The shift drops the bits below the field. With two bytes, BIT_POSITION 0 and
-            // BitLength 12, the shift is 16-0-12=4. 0x1234 shifts to 0x123, and the 12-bit mask
-            // keeps 0x123.
-            int shift = (int)((sub.Length * 8) - ParValue.BIT_POSITION - BitLength);
+            // BIT_POSITION counts from the least significant bit, so the shift drops the bits
+            // below the field. With BIT_POSITION 4 and BitLength 12, 0x1234 shifts to 0x123, and
+            // the 12-bit mask keeps 0x123.
+            int shift = (int)ParValue.BIT_POSITION;
             bi >>= shift;
             // The mask is positive, so the masked result is never negative, even when the top byte
             // had its high bit set.
@@ -383,7 +384,7 @@ namespace bravelia.Diagnose.ODX
                     return;
 
                 case BaseDataType.A_UINT8: numVal = (byte)bi; break;
-                case BaseDataType.A_INT8: numVal = (sbyte)bi; break;
+                case BaseDataType.A_INT8: numVal = (sbyte)(byte)bi; break;
                 case BaseDataType.A_UINT16:
                 case BaseDataType.A_INT16:
                     ushort shortVal = (ushort)bi;
@@ -442,14 +443,11 @@ namespace bravelia.Diagnose.ODX
                     break;
 
                 case CMCategory.TEXTTABLE:
-                    string text;
-                    // Convert.ToInt64 rounds a fractional value to the nearest integer before the
-                    // lookup, with halves going to even.
-                    long key = Convert.ToInt64(numVal);
-                    if (compuMethod.TextTable.TryGetValue(key, out text))                
-                        Value = text;                    
-                    else
-                        Value = numVal;
+                    // The value falls in the scale whose LOWER-LIMIT..UPPER-LIMIT holds it; a scale
+                    // without an UPPER-LIMIT holds its LOWER-LIMIT only.
+                    var scale = compuMethod.COMPU_INTERNAL_TO_PHYS.COMPU_SCALES?.FirstOrDefault(s =>
+                        s.LowerLimit <= numVal && numVal <= (s.UPPER_LIMITSpecified ? s.UpperLimit : s.LowerLimit));
+                    Value = scale != null ? scale.COMPU_CONST[0] : numVal;
                     break;
 
                 case CMCategory.IDENTICAL:

@@ -241,11 +241,11 @@ namespace bravelia.Diagnose.ODX
                             {
                                 case Structure s:
                                     {
-                                        // The offset is passed by ref and is not restored after
-                                        // the nested call, so later siblings see the advanced
-                                        // value.
+                                        // The structure's byte position is added for its own
+                                        // parameters and taken off again for later siblings.
                                         byteOffset += (int)pv.BYTE_POSITION;
                                         initParams(s, paramInfo, ref byteOffset, path);
+                                        byteOffset -= (int)pv.BYTE_POSITION;
                                         continue;
                                     }
                                 case DataObjectProp dop:
@@ -313,10 +313,10 @@ namespace bravelia.Diagnose.ODX
                                                     // A value above 255 throws OverflowException and
                                                     // leaves SID at 0xFF without a message.
                                                     SID = Convert.ToByte(pcc.CODED_VALUE);
-                                                    // Identifiers is created only for SID 0x22, so
-                                                    // identifiers from later parameters are collected
-                                                    // only for that service.
-                                                    if (SID == 0x22) Identifiers = new List<IdentifierRecord>();
+                                                    // Identifiers is created only for SIDs 0x22 and
+                                                    // 0x2E, so identifiers from later parameters are
+                                                    // collected only for those services.
+                                                    if (SID == 0x22 || SID == 0x2E) Identifiers = new List<IdentifierRecord>();
                                                 }
                                                 catch (OverflowException) { }
                                                 continue;
@@ -339,8 +339,8 @@ namespace bravelia.Diagnose.ODX
                                                 try
                                                 {
                                                     var id = Convert.ToUInt16(pcc.CODED_VALUE);
-                                                    // Identifiers is null unless SID was 0x22 earlier in
-                                                    // the parameter order, in which case nothing is
+                                                    // Identifiers is null unless SID was 0x22 or 0x2E
+                                                    // earlier in the parameter order; then nothing is
                                                     // added.
                                                     Identifiers?.Add(new IdentifierRecord(id, ToString(), mResponseParamInfo));
                                                     continue;

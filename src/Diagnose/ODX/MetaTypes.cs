@@ -86,14 +86,20 @@ namespace bravelia.Diagnose.ODX
         public System.Xml.XmlNode DESC { get; set; }
 
         /// <summary>
-        /// Empty or missing text becomes 0, so an omitted limit is indistinguishable from an
-        /// explicit 0. Output is written invariant-culture so it round-trips.
+        /// Empty or missing text becomes 0; a missing limit leaves its ...Specified false, so it
+        /// stays missing on save. Output is written invariant-culture so it round-trips.
         /// </summary>
         [XmlElement("LOWER-LIMIT"), Browsable(false)]
         public string LOWER_LIMIT { get { return LowerLimit.ToString(System.Globalization.CultureInfo.InvariantCulture); } set { LowerLimit = string.IsNullOrEmpty(value) ? 0 : value.parse2DoubleVal(true); } }
 
+        [XmlIgnore, Browsable(false)]
+        public bool LOWER_LIMITSpecified { get; set; }
+
         [XmlElement("UPPER-LIMIT"), Browsable(false)]
         public string UPPER_LIMIT { get { return UpperLimit.ToString(System.Globalization.CultureInfo.InvariantCulture); } set { UpperLimit = string.IsNullOrEmpty(value) ? 0 : value.parse2DoubleVal(true); } }
+
+        [XmlIgnore, Browsable(false)]
+        public bool UPPER_LIMITSpecified { get; set; }
 
         [XmlIgnore]
         public double LowerLimit { get; set; }

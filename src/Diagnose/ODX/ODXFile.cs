@@ -404,14 +404,13 @@ namespace bravelia.Diagnose.ODX
                         var odx = (ODXRoot)mSerializer.Deserialize(fs);
                         var docId = odx.getDocRefId();
                         if (string.IsNullOrEmpty(docId)) continue;
-                        var isSubId = docId.Length > 1 && int.TryParse(docId.Substring(1), out _);
                         odx.SourceFile = path;
                         if (lowName == searchFile || (string.IsNullOrEmpty(searchFile) && root == null
-                            && !string.IsNullOrEmpty(odx.DIAG_LAYER_CONTAINER?.ID) && isSubId))
+                            && !string.IsNullOrEmpty(odx.DIAG_LAYER_CONTAINER?.ID)))
                         {
                             root = odx;
                         }
-                        else if (!isSubId) { subODXs[docId] = odx; }
+                        else { subODXs[docId] = odx; }
                     }
                 }
                 catch

@@ -627,7 +627,8 @@ namespace bravelia.Diagnose.ODX
         /// </summary>
         public List<DiagService> getSecurityAccessRequests(string variantName = null)
         {
-            List<DiagService> diagServices = new List<DiagService>(getServices(0x27, variantName));
+            // a service inherited by several variants is listed once
+            List<DiagService> diagServices = new List<DiagService>(getServices(0x27, variantName).Distinct());
 
             // order on ServiceRequest subfunction
             diagServices.Sort((x, y) =>
@@ -635,10 +636,8 @@ namespace bravelia.Diagnose.ODX
                 return x.Subfunction.CompareTo(y.Subfunction);
             });
 
-            // Removes the element after each kept one, so items at indices 0, 2, 4 remain. With
-            // subfunctions 1,2,3,4 this keeps 1 and 3.
-            for (int i = 0; i < diagServices.Count - 1; i++)
-                diagServices.RemoveAt(i + 1);
+            // Request-seed subfunctions are odd, send-key ones even: with 1,2,3,4 this keeps 1 and 3.
+            diagServices.RemoveAll(x => (x.Subfunction & 1) == 0);
 
             return diagServices;
         }

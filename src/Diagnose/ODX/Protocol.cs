@@ -35,14 +35,15 @@ namespace bravelia.Diagnose.ODX
         public string Description { get { return DESC == null ? string.Empty : DESC.InnerXml; } set { DESC = ODXFile.buildXmlNodeFromHtmlText(DESC, value); } }
 
         [XmlIgnore]
-        public Protocol Protocol { get; private set; }
+        public Protocol Protocol { get; internal set; }
 
         [XmlIgnore]
-        public Id IdRef { get; private set; }
+        public Id IdRef { get; internal set; }
 
         /// <summary>
-        /// Without a protocol short name this reference is left unattached and no warning is
-        /// raised; an unknown name warns and leaves Protocol null.
+        /// Without a protocol short name this reference is left to the protocol owning it
+        /// (Protocol.buildRefs) and no warning is raised; an unknown name warns and leaves Protocol
+        /// null.
         /// </summary>
         public void buildRefs(ODXRoot odx)
         {
@@ -131,6 +132,17 @@ namespace bravelia.Diagnose.ODX
         }
         public void buildRefs(ODXRoot odx)
         {
+            // The protocol's own COMPARAM-REFs carry no PROTOCOL-SNREF; those with one are added
+            // by COMParamRef.buildRefs.
+            if (COMPARAM_REFS != null)
+                foreach (var p in COMPARAM_REFS)
+                    if (string.IsNullOrEmpty(p.PROTOCOL_SNREF?.SHORT_NAME))
+                    {
+                        p.Protocol = this;
+                        Parameters.Add(p);
+                        if ((p.IdRef = odx.getValue<Id>(p, true)) == null)
+                            odx.onFailedRefMessage(p, p, MessageType.Error);
+                    }
         }
 
         /// <summary>
@@ -159,8 +171,8 @@ namespace bravelia.Diagnose.ODX
             P2Client = P3Client = uint.MaxValue;
             foreach (var p in Parameters)
             {
-                // Parameters holds references only from buildRefs of this protocol, so this check
-                // skips nothing unless another owner is assigned.
+                // Parameters holds the protocol's own references and those naming it by
+                // PROTOCOL-SNREF, so this check skips nothing unless another owner is assigned.
                 if (p.Protocol != this)
                     continue;
                 var name = p.ToString();

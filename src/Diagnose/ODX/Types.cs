@@ -154,10 +154,10 @@ namespace bravelia.Diagnose.ODX {
     /// exception in the quadratic path, returns the raw value unchanged.
     /// </summary>
     public double toPhysical(double rawValue) {
-      // Two coefficients are used as an offset and then a factor, so with [10, 0.5] a raw 30 gives
-      // (30 + 10) * 0.5 = 20.
+      // Two coefficients are an offset and a factor over the first denominator (1 if absent), so
+      // with [10, 0.5] a raw 30 gives (10 + 0.5 * 30) / 1 = 25.
       if (NUMERATOR?.Length == 2) {
-        return (rawValue + NUMERATOR[0]) * NUMERATOR[1];
+        return (NUMERATOR[0] + NUMERATOR[1] * rawValue) / (DENOMINATOR?[0] ?? 1);
       } else if(NUMERATOR?.Length == 3) {
         if (DENOMINATOR?.Length == 3) {
           try { 
