@@ -1,5 +1,6 @@
 // Stand-in for a DoIP entity (ISO 13400-2) on 127.0.0.1: TCP port 13400 for routing activation
-// and diagnostic messages (acknowledged, then answered by the UdsServer of the UDS ECU stand-in),
+// and diagnostic messages (acknowledged, then answered by the UdsServer of the UDS ECU stand-in;
+// a reply over 4 KiB is written in two parts),
 // UDP port 13400 for vehicle identification, entity status and diagnostic power mode, and
 // vehicle announcements sent to a given loopback port.
 using System;
@@ -121,11 +122,23 @@ namespace bravelia.Stubs
                                     rsp = msg(ver, 0x8003, head.Concat(new[] { nack }));
                                     break;
                                 }
-                                s.Write(msg(ver, 0x8002, head.Concat(new byte[] { 0x00 })), 0, 13);
+                                byte[] ack = msg(ver, 0x8002, head.Concat(new byte[] { 0x00 }));
                                 byte[] uds;
                                 lock (Server) uds = Server.handle(p.Skip(4).ToArray());
                                 if (uds != null)
                                     rsp = msg(ver, 0x8001, head.Concat(uds));
+                                if (rsp == null || rsp.Length <= 4096)
+                                {
+                                    s.Write(ack, 0, ack.Length);
+                                    break;
+                                }
+                                // a long reply arrives as a TCP stack may deliver it: the ACK with
+                                // the reply's first half, then, in a later read, the rest
+                                rsp = ack.Concat(rsp).ToArray();
+                                s.Write(rsp, 0, rsp.Length / 2);
+                                Thread.Sleep(100);
+                                s.Write(rsp, rsp.Length / 2, rsp.Length - rsp.Length / 2);
+                                rsp = null;
                                 break;
                             }
                         case 0x8002: // tester acknowledges our diagnostic message

@@ -98,6 +98,35 @@ namespace bravelia.Tests
         }
 
         [Fact]
+        public void SuppressedPositiveResponse_AckEndsWait()
+        {
+            var doip = new DoIPClient(Lo, Lo);
+            Assert.Equal(ResponseState.Ok, doip.RoutingActivation(out _));
+            using (var uds = new UDSClient(doip, 1000, 1000))
+            {
+                // 3E 80: the entity sends only the diagnostic message ACK, which ends the wait
+                Assert.Equal(MsgState.Success, uds.TesterPresent(out _, awaitResponse: false));
+                // 11 87: the ACK, then a negative response, which is not awaited
+                Assert.Equal(MsgState.Success, uds.EcuReset(out _, (ResetType)0x07, awaitResponse: false));
+            }
+        }
+
+        [Fact]
+        public void LongReply_InTwoTcpWrites()
+        {
+            var doip = new DoIPClient(Lo, Lo);
+            Assert.Equal(ResponseState.Ok, doip.RoutingActivation(out _));
+            using (var uds = new UDSClient(doip, 5000, 1000))
+            {
+                // the longest reply: 62 F1 A0 and the data fill MaxMsgLen; the ACK comes with its first half
+                byte[] data = Enumerable.Range(0, (int)uds.MaxMsgLen - 3).Select(i => (byte)(i * 7)).ToArray();
+                mEntity.Server.Dids[0xF1A0] = data;
+                Assert.Equal(MsgState.Success, uds.ReadDataByIdentifier(out RespData read, 0xF1A0));
+                Assert.Equal(new byte[] { 0xF1, 0xA0 }.Concat(data), read.Data);
+            }
+        }
+
+        [Fact]
         public void Nacks()
         {
             using (var client = new DoIPClient(Lo, Lo))

@@ -203,6 +203,17 @@ namespace bravelia.Tests
         }
 
         [Fact]
+        public void SuppressedPositiveResponse_SessionFollows()
+        {
+            Session(DiagnosticSessionType.ExtendedDiagnostic);
+            // 11 81 and 10 83: no reply, the client follows the ECU's session all the same
+            Assert.Equal(MsgState.Success, mUds.EcuReset(out _, ResetType.HardReset, awaitResponse: false));
+            Assert.Equal((byte)DiagnosticSessionType.Default, mUds.CurrentDiagSession);
+            Assert.Equal(MsgState.Success, mUds.DiagnosticSessionControl(out _, DiagnosticSessionType.ExtendedDiagnostic, awaitResponse: false));
+            Assert.Equal((byte)DiagnosticSessionType.ExtendedDiagnostic, mUds.CurrentDiagSession);
+        }
+
+        [Fact]
         public void PolledIdentifier_DecodedFromOdxRecord()
         {
             const string std16 = "<DIAG-CODED-TYPE xsi:type='STANDARD-LENGTH-TYPE' BASE-DATA-TYPE='A_UINT32'><BIT-LENGTH>16</BIT-LENGTH></DIAG-CODED-TYPE>";

@@ -597,7 +597,8 @@ namespace bravelia.Diagnose.Comm.DoIp
         #region BASIC COMMANDS
         /// <summary>
         /// Request and response are also logged to the UDS queue; resData is only appended to on
-        /// success.
+        /// success. Without resData (positive response suppressed) the diagnostic message ACK ends
+        /// the wait.
         /// </summary>
         public MsgState DiagnoseRequest(int p2Client, List<byte> reqData, List<byte> resData)
         {
@@ -614,6 +615,7 @@ namespace bravelia.Diagnose.Comm.DoIp
             // checked in OnResponseReceived.
             SrcDstFrame req = new SrcDstFrame(mVersion, (DoIPType)0x8001, SrcAdr, DstAdr, comm.Socket.SocketType, comm.Socket.LocalEndPoint, reqData.ToArray(), true);
 
+            comm.Event.AckEnds = null == resData;
             ResponseState state = sendAndWaitTcp(comm, req, p2Client, RemoteEp, out DiagnosticMessage resp);
 
             switch (state)
@@ -622,12 +624,13 @@ namespace bravelia.Diagnose.Comm.DoIp
                     {
                         byte[] bytes = resp.Frame.Data;
                         UDSFrameQueue.Instance.enqueueFrame(new UDSFrame(DstAdr, bytes, false));
-                        resData.AddRange(bytes);
+                        resData?.AddRange(bytes);
                         return MsgState.Success;
                     }
-                // An Ack means no diagnostic reply arrived, so both Ack and Nack count as a
-                // generic error.
+                // An Ack ends the wait only when no reply is awaited; otherwise it, like a Nack,
+                // counts as a generic error.
                 case ResponseState.Ack:
+                    return null == resData ? MsgState.Success : MsgState.ErrGeneric;
                 case ResponseState.Nack:
                     return MsgState.ErrGeneric;
                 case ResponseState.Timeout:

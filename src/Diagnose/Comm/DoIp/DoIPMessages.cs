@@ -178,12 +178,14 @@ namespace bravelia.Diagnose.Comm.DoIp
         {
             public readonly ManualResetEvent Ev = new ManualResetEvent(false);
             public ResponseState State;
+            /// <summary>Set when no reply is awaited, so the diagnostic message ACK ends the wait.</summary>
+            public Boolean AckEnds;
             
             public BaseFrame Request { get; private set; }
             public BaseFrame Response { get; private set; }
 
             public void Restart(BaseFrame request) { Request = request; Response = null; Ev.Reset(); }
-            public void OnReceived(ResponseState state, BaseFrame frame) { State = state; Response = frame; if (state == ResponseState.Nack || state == ResponseState.Ok) Ev.Set(); }
+            public void OnReceived(ResponseState state, BaseFrame frame) { State = state; Response = frame; if (state == ResponseState.Nack || state == ResponseState.Ok || AckEnds && state == ResponseState.Ack) Ev.Set(); }
             public void Dispose() { Ev.Dispose(); }
         }
         
@@ -226,7 +228,14 @@ namespace bravelia.Diagnose.Comm.DoIp
                     SentFrom = new IPEndPoint(ipAny, 0);
                     Socket.BeginReceiveFrom(Buffer, 0, Buffer.Length, SocketFlags.None, ref SentFrom, receive, this);
                 }
-                else Socket.BeginReceive(Buffer, 0, Buffer.Length, SocketFlags.None, receive, this);
+                else
+                {
+                    // The partial message tryAcquire kept at Offset..Len moves to the front and the
+                    // next read appends to it.
+                    Array.Copy(Buffer, Offset, Buffer, 0, Len - Offset);
+                    Len -= Offset; Offset = 0;
+                    Socket.BeginReceive(Buffer, Len, Buffer.Length - Len, SocketFlags.None, receive, this);
+                }
             }
 
             public Boolean

@@ -1008,7 +1008,7 @@ namespace bravelia.Diagnose.Comm.UDS
 			// depending on the constructor.
 			MsgState state = null == mIsoTp ? DoIPClient.DiagnoseRequest((int)P2Client, tx, rx) : mIsoTp.sendRequest(mCANProvider, tx, rx);
 			state = handleResponse(state, out response, tx, rx);
-			updateStates(state, response, subFunction);
+			updateStates(state, response, service, subFunction);
 			return state;
 		}
 
@@ -1034,25 +1034,25 @@ namespace bravelia.Diagnose.Comm.UDS
 			state = handleResponse(state, out response, tx, rx);
 			// For services without a sub-function the first data byte, or 0xFF when there is no
 			// data, is passed as the sub-function value for state tracking.
-			updateStates(state, response, null == data ? (byte)0xff : data[0]);
+			updateStates(state, response, service, null == data ? (byte)0xff : data[0]);
 			return state;
 		}
 
-		private void updateStates(MsgState result, RespBase response, byte subFunction)
+		private void updateStates(MsgState result, RespBase response, SID service, byte subFunction)
 		{
-			if (MsgState.Success != result || null == response)
+			if (MsgState.Success != result)
 			{
 				return;
 			}
 			// The time of the last successful exchange is recorded for every positive or negative
-			// reply that was parsed.
+			// reply that was parsed and for every request whose positive response was suppressed.
 			mLastHandledMessage = Environment.TickCount;
 
-			switch (response.ServiceID)
+			switch (service)
 			{
-				// The tracked session changes only when the unit answers DiagnosticSessionControl
-				// positively; a negative reply carries a non-zero error code and leaves it
-				// unchanged.
+				// The tracked session changes when the unit answers DiagnosticSessionControl
+				// positively or the positive response was suppressed; a negative reply carries a
+				// non-zero error code and leaves it unchanged.
 				case SID.DiagnosticSessionControl:
 					if (null == response || 0 == response.ErrorCode)
 					{
