@@ -193,15 +193,15 @@ namespace bravelia.ASAP2
         public override int getSize()
         {
             var axisdescr = getNodeList<A2LAXIS_DESCR>(false);
-            // For ASCII and VAL_BLK this is the size of one element, which is then multiplied by
-            // the element count. For example, 2 bytes times 24 elements gives 48 bytes. For other
-            // types it is the whole layout, including the axes.
+            // For ASCII and VAL_BLK this is the layout with one function value, to which the
+            // further elements are added: only the FNC_VALUES repeat. For other types it is the
+            // whole layout, including the axes.
             int len = getOffsetToPosition(int.MaxValue, RefRecordLayout, axisdescr, 0);
             switch (CharType)
             {
                 case CHAR_TYPE.ASCII:
                 case CHAR_TYPE.VAL_BLK:
-                    len *= getNumberOfElements();
+                    len += (getNumberOfElements() - 1) * RefRecordLayout.FncValues.DataType.getSizeInByte();
                     break;
             }
             return len;

@@ -60,8 +60,9 @@ namespace bravelia.ASAP2
 		public string StatusStringRef { get; set; }
 
 		/// <summary>
-		/// The raw to physical coefficients of LINEAR and RAT_FUNC (phys = (c0·x² + c1·x + c2) /
-		/// (c3·x² + c4·x + c5), x raw; LINEAR a b is { 0, a, b, 0, 0, 1 }), null for other types.
+		/// The coefficients of LINEAR and RAT_FUNC, null for other types. RAT_FUNC holds them as the
+		/// A2L gives them, physical to raw (raw = (c0·p² + c1·p + c2) / (c3·p² + c4·p + c5), p
+		/// physical); LINEAR a b is { 0, a, b, 0, 0, 1 }, raw to physical (phys = a·x + b, x raw).
 		/// </summary>
 		[XmlIgnore, Category(CONSTANTS.CAT_DATA), DefaultValue(null)]
 		public RationalCoeffs Coeffs { get; private set; }

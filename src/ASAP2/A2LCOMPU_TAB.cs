@@ -150,7 +150,7 @@ namespace bravelia.ASAP2
 		/// The raw ranges (both ends included) of the texts, in file order.
 		/// </summary>
 		[XmlIgnore, Category(CONSTANTS.CAT_DATA)]
-		public Dictionary<string, sRange> Verbs { get; } = new Dictionary<string, sRange>();
+		public List<KeyValuePair<string, sRange>> Verbs { get; } = new List<KeyValuePair<string, sRange>>();
 
 		/// <summary>
 		/// COMPU_VTAB_RANGE has no conversion type parameter: name, description, count.
@@ -166,7 +166,7 @@ namespace bravelia.ASAP2
 			{
 				double min = parameterList[i++].parse2DoubleVal(false);
 				double max = parameterList[i++].parse2DoubleVal(false);
-				Verbs[parameterList[i++].unescapeStr()] = new sRange { Min = min, Max = max };
+				Verbs.Add(new KeyValuePair<string, sRange>(parameterList[i++].unescapeStr(), new sRange { Min = min, Max = max }));
 			}
 			while (i < parameterList.Count)
 			{
@@ -190,13 +190,14 @@ namespace bravelia.ASAP2
 		}
 
 		/// <summary>
-		/// The lower end of the range of a text; throws ArgumentException for an unknown text.
+		/// The lower end of the first range of a text; throws ArgumentException for an unknown text.
 		/// </summary>
 		public double toRaw(string text)
 		{
-			if (!Verbs.TryGetValue(text, out sRange range))
+			int idx = Verbs.FindIndex(v => v.Key == text);
+			if (idx < 0)
 				throw new ArgumentException($"{text} not defined in {Name}");
-			return range.Min;
+			return Verbs[idx].Value.Min;
 		}
 	}
 }

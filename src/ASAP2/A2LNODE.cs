@@ -1045,10 +1045,13 @@ namespace bravelia.ASAP2
 					// loop.
 					foreach (var k in project.DefFunctionDict.Where((x) => (object)x.Value == namedNode).ToList())
 						project.DefFunctionDict?.Remove(k.Key);
+					project.FuncDict.Remove(namedNode.Name);
+					foreach (A2LREFBASE func in project.FuncDict.Values)
+						foreach (A2LSUB_FUNCTION rf in func.enumChildNodes<A2LSUB_FUNCTION>())
+							rf.deleteNode(namedNode);
 					break;
 
 				case A2LType.MEASUREMENT:
-					project.MeasDict.Remove(namedNode.Name);
 					//is measurement in reference objects referenced?
 					foreach (var o in project.CharDict.Values)
 					{
@@ -1071,6 +1074,8 @@ namespace bravelia.ASAP2
 								axisPts.InputQuantity = null;
 						}
 					}
+					// removed only now, so RefMeasurement above still resolves the name
+					project.MeasDict.Remove(namedNode.Name);
 
 					eo();
 					break;

@@ -39,14 +39,14 @@ namespace bravelia.ASAP2
         {
             get
             {
-                // Built once, on first read: the record's own ALIGNMENT values win, then the
-                // module's MOD_COMMON alignments, then the built-in defaults. The setter clears
-                // the cache, so the next read picks up the new source.
+                // Built once, on first read: the record's own ALIGNMENT values win (0 = not set by
+                // the record), then the module's MOD_COMMON alignments, then the built-in
+                // defaults. The setter clears the cache, so the next read picks up the new source.
                 if (mAlignmentCache == null)
-                    if (Alignments_ != null)
-                        mAlignmentCache = Alignments_;
-                    else
-                        mAlignmentCache = this.getParent<A2LMODULE>().RefModCommon?.Alignments ?? mDefaultAlignments;
+                {
+                    var inherited = this.getParent<A2LMODULE>().RefModCommon?.Alignments ?? mDefaultAlignments;
+                    mAlignmentCache = Alignments_?.Select((a, i) => a != 0 ? a : inherited[i]).ToArray() ?? inherited;
+                }
                 return mAlignmentCache;
             }
             set
@@ -255,11 +255,11 @@ namespace bravelia.ASAP2
                 {
                     case "ALIGNM":
                         {
-                            // The first ALIGNMENT keyword copies the effective alignments (own,
-                            // module or default) before changing them, so the values not given
-                            // here are kept.
+                            // The first ALIGNMENT keyword starts the record's own alignments
+                            // as not set (0), so the values not given here come from MOD_COMMON
+                            // (linked after loading) or the defaults.
                             if (this.Alignments_ == null)
-                                Alignments = (int[])this.Alignments.Clone();
+                                Alignments = new int[mDefaultAlignments.Length];
                             switch (parameter)
                             {
                                 case A2LC_AlByte: Alignments_[0] = (int)parameterList[pIdx++].parse2IntVal(); break;

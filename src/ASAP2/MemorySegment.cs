@@ -160,9 +160,9 @@ namespace bravelia.ASAP2
 			if (address >= Address && address < upperB)
 				return true;
 			// The all-ones address is kept as it is, so adding len cannot move it further;
-			// otherwise the end address may equal the segment end.
+			// otherwise the end address (exclusive) may equal the segment end, not its start.
 			long addrTo = address == 0xFFFF_FFFF ? 0xFFFF_FFFF : address + len;
-			return addrTo >= Address && addrTo <= upperB;
+			return addrTo > Address && addrTo <= upperB;
 		}
 
 		public double getUsageInPercent(MemoryRangeList ranges) => Size == 0 ? 0 : getUsedBytes(ranges) * 100d / Size;

@@ -24,7 +24,7 @@ namespace bravelia.Tests
    /begin MEMORY_SEGMENT Code """" CODE FLASH INTERN 0x1100 0x100 -1 -1 -1 -1 -1 /end MEMORY_SEGMENT
    /begin MEMORY_SEGMENT Ram """" DATA RAM INTERN 0x8000 0x100 -1 -1 -1 -1 -1 /end MEMORY_SEGMENT
   /end MOD_PAR
-  /begin MOD_COMMON """" BYTE_ORDER MSB_LAST ALIGNMENT_BYTE 1 ALIGNMENT_WORD 2 ALIGNMENT_LONG 4 /end MOD_COMMON
+  /begin MOD_COMMON """" BYTE_ORDER MSB_LAST ALIGNMENT_BYTE 1 ALIGNMENT_WORD 2 ALIGNMENT_LONG 4 ALIGNMENT_FLOAT64_IEEE 8 /end MOD_COMMON
   /begin COMPU_METHOD Lin """" LINEAR ""%6.2"" ""km/h"" COEFFS_LINEAR 0.5 -10 /end COMPU_METHOD
   /begin COMPU_METHOD Rat """" RAT_FUNC ""%6.1"" ""V"" COEFFS 0 4 8 0 0 2 /end COMPU_METHOD
   /begin COMPU_METHOD Tab """" TAB_INTP ""%6.1"" """" COMPU_TAB_REF TabT /end COMPU_METHOD
@@ -34,7 +34,7 @@ namespace bravelia.Tests
   /begin COMPU_METHOD Verb """" TAB_VERB ""%4.0"" """" COMPU_TAB_REF VT /end COMPU_METHOD
   /begin COMPU_VTAB VT """" TAB_VERB 2 0 ""OFF"" 1 ""ON"" DEFAULT_VALUE ""ERR"" /end COMPU_VTAB
   /begin COMPU_METHOD VerbR """" TAB_VERB ""%4.0"" """" COMPU_TAB_REF VR /end COMPU_METHOD
-  /begin COMPU_VTAB_RANGE VR """" 2 0 9 ""LOW"" 10 20 ""HIGH"" /end COMPU_VTAB_RANGE
+  /begin COMPU_VTAB_RANGE VR """" 3 0 9 ""LOW"" 10 20 ""HIGH"" 250 255 ""LOW"" /end COMPU_VTAB_RANGE
   /begin COMPU_METHOD Form """" FORM ""%6.2"" """"
    /begin FORMULA ""$(OFFS) + X1 * 2"" FORMULA_INV ""(X1 - $(OFFS)) / 2"" /end FORMULA
   /end COMPU_METHOD
@@ -45,6 +45,9 @@ namespace bravelia.Tests
   /begin RECORD_LAYOUT RL_CRVP NO_AXIS_PTS_X 1 UBYTE AXIS_PTS_X 2 UWORD INDEX_INCR DIRECT FNC_VALUES 3 SWORD ROW_DIR DIRECT ALIGNMENT_WORD 1 /end RECORD_LAYOUT
   /begin RECORD_LAYOUT RL_MAP FNC_VALUES 1 ULONG COLUMN_DIR DIRECT /end RECORD_LAYOUT
   /begin RECORD_LAYOUT RL_AX AXIS_PTS_X 1 UWORD INDEX_INCR DIRECT /end RECORD_LAYOUT
+  /begin RECORD_LAYOUT RL_RES RESERVED 1 BYTE FNC_VALUES 2 ULONG ROW_DIR DIRECT /end RECORD_LAYOUT
+  /begin RECORD_LAYOUT RL_RES2 FNC_VALUES 1 ULONG ROW_DIR DIRECT RESERVED 2 BYTE /end RECORD_LAYOUT
+  /begin RECORD_LAYOUT RL_F64 NO_AXIS_PTS_X 1 UWORD AXIS_PTS_X 2 ULONG INDEX_INCR DIRECT FNC_VALUES 3 FLOAT64_IEEE ROW_DIR DIRECT ALIGNMENT_LONG 2 /end RECORD_LAYOUT
   /begin CHARACTERISTIC Val """" VALUE 0x1000 RL_U8 0 Lin 0 100 EXTENDED_LIMITS -5 115 /end CHARACTERISTIC
   /begin CHARACTERISTIC Blk """" VAL_BLK 0x1001 RL_U16 0 NO_COMPU_METHOD 0 65535 NUMBER 3 /end CHARACTERISTIC
   /begin CHARACTERISTIC Str """" ASCII 0x1010 RL_U8 0 NO_COMPU_METHOD 0 255 NUMBER 8 /end CHARACTERISTIC
@@ -55,10 +58,15 @@ namespace bravelia.Tests
    /begin AXIS_DESCR STD_AXIS NO_INPUT_QUANTITY Lin 4 0 100 /end AXIS_DESCR
   /end CHARACTERISTIC
   /begin CHARACTERISTIC Map """" MAP 0x1060 RL_MAP 0 NO_COMPU_METHOD 0 1000
-   /begin AXIS_DESCR COM_AXIS NO_INPUT_QUANTITY NO_COMPU_METHOD 3 0 10 AXIS_PTS_REF Ax /end AXIS_DESCR
+   /begin AXIS_DESCR COM_AXIS Speed NO_COMPU_METHOD 3 0 10 AXIS_PTS_REF Ax /end AXIS_DESCR
    /begin AXIS_DESCR FIX_AXIS NO_INPUT_QUANTITY NO_COMPU_METHOD 2 0 1 FIX_AXIS_PAR_DIST 0 1 2 /end AXIS_DESCR
   /end CHARACTERISTIC
-  /begin AXIS_PTS Ax """" 0x1078 NO_INPUT_QUANTITY RL_AX 0 NO_COMPU_METHOD 3 0 10 /end AXIS_PTS
+  /begin AXIS_PTS Ax """" 0x1078 Speed RL_AX 0 NO_COMPU_METHOD 3 0 10 /end AXIS_PTS
+  /begin CHARACTERISTIC BlkR """" VAL_BLK 0x10B0 RL_RES 0 NO_COMPU_METHOD 0 100 NUMBER 3 /end CHARACTERISTIC
+  /begin CHARACTERISTIC BlkR2 """" VAL_BLK 0x10C0 RL_RES2 0 NO_COMPU_METHOD 0 100 NUMBER 3 /end CHARACTERISTIC
+  /begin CHARACTERISTIC CrvD """" CURVE 0x10D0 RL_F64 0 NO_COMPU_METHOD 0 100
+   /begin AXIS_DESCR STD_AXIS NO_INPUT_QUANTITY NO_COMPU_METHOD 2 0 10 /end AXIS_DESCR
+  /end CHARACTERISTIC
   /begin TYPEDEF_CHARACTERISTIC TD ""typedef"" VALUE RL_U16 0 Lin 0 100 /end TYPEDEF_CHARACTERISTIC
   /begin INSTANCE Inst """" TD 0x10A0 /end INSTANCE
   /begin MEASUREMENT Speed """" UWORD Lin 1 100 -10 32757.5 ECU_ADDRESS 0x8000 /end MEASUREMENT
@@ -67,6 +75,7 @@ namespace bravelia.Tests
    /begin DEF_CHARACTERISTIC Val Crv /end DEF_CHARACTERISTIC
    /begin IN_MEASUREMENT Speed /end IN_MEASUREMENT
   /end FUNCTION
+  /begin FUNCTION Top """" /begin SUB_FUNCTION F /end SUB_FUNCTION /end FUNCTION
   /begin GROUP G """" /begin REF_MEASUREMENT Speed Arr /end REF_MEASUREMENT /end GROUP
   /begin VARIANT_CODING
    /begin VAR_CRITERION Car """" Sedan Wagon /end VAR_CRITERION
@@ -110,7 +119,7 @@ namespace bravelia.Tests
 			var speed = prj.MeasDict["Speed"];
 			Assert.Same(speed, prj.findNode<A2LMEASUREMENT>("Speed"));
 			Assert.Equal("P/M/Speed", speed.getContext('/'));
-			Assert.Equal(new[] { "Val", "Blk", "Str", "Crv", "CrvP", "Map", "Inst" }, module.getNodeList<A2LCHARACTERISTIC>().Select(x => x.Name));
+			Assert.Equal(new[] { "Val", "Blk", "Str", "Crv", "CrvP", "Map", "BlkR", "BlkR2", "CrvD", "Inst" }, module.getNodeList<A2LCHARACTERISTIC>().Select(x => x.Name));
 			var lin = prj.CompDict["Lin"];
 			Assert.Contains(speed, lin.getRefNodes());
 			Assert.Contains(prj.CharDict["Val"], lin.getRefNodes());
@@ -133,7 +142,10 @@ namespace bravelia.Tests
 			Assert.Same(speed, crvAxis.RefMeasurement);
 			Assert.True(A2LNODE.deleteFromModel(speed));
 			Assert.False(prj.MeasDict.ContainsKey("Speed"));
+			// every input quantity naming it goes, whether resolved before or not
 			Assert.Null(crvAxis.InputQuantity);
+			Assert.Null(((A2LAXIS_PTS)prj.CharDict["Ax"]).InputQuantity);
+			Assert.Null(prj.CharDict["Map"].getNode<A2LAXIS_DESCR>().InputQuantity);
 			Assert.DoesNotContain("Speed", prj.FuncDict["F"].getNode<A2LIN_MEASUREMENT>().References);
 			Assert.Equal(new[] { "Arr" }, prj.GroupDict["G"].getNode<A2LREF_MEASUREMENT>().References);
 			Assert.Null(prj.findNode<A2LMEASUREMENT>("Speed"));
@@ -151,6 +163,11 @@ namespace bravelia.Tests
 			Assert.True(A2LNODE.deleteFromModel(val));
 			Assert.False(prj.DefFunctionDict.ContainsKey(val));
 			Assert.Equal(new[] { "Crv" }, prj.FuncDict["F"].getNode<A2LDEF_CHARACTERISTIC>().References);
+
+			// a deleted function leaves its dictionary and the SUB_FUNCTION list of its parent
+			Assert.True(A2LNODE.deleteFromModel(prj.FuncDict["F"]));
+			Assert.False(prj.FuncDict.ContainsKey("F"));
+			Assert.Empty(prj.FuncDict["Top"].getNode<A2LSUB_FUNCTION>().References);
 
 			// addChild raises Added
 			module.addChild(speed);
@@ -173,6 +190,12 @@ namespace bravelia.Tests
 			Assert.Equal(24, size("Map"));
 			Assert.Equal(6, size("Ax"));
 			Assert.Equal(24, prj.CharDict["Map"].getMemorySize());
+			// a VAL_BLK repeats only its FNC_VALUES: 1 reserved byte, pad, 3 ULONG / 3 ULONG, 1 reserved byte
+			Assert.Equal(16, size("BlkR"));
+			Assert.Equal(13, size("BlkR2"));
+			// the layout sets only ALIGNMENT_LONG 2, FLOAT64 aligns to 8 as MOD_COMMON says:
+			// count UWORD, 2 ULONG axis points, pad to 16, 2 FLOAT64 values
+			Assert.Equal(32, size("CrvD"));
 
 			var arr = prj.MeasDict["Arr"];
 			Assert.Equal(6, arr.getArraySize());
@@ -181,13 +204,23 @@ namespace bravelia.Tests
 			Assert.Equal(BYTEORDER_TYPE.MSB_LAST, arr.ByteOrder);
 
 			var ranges = module.getMemoryRanges().Select(r => (r.Start, r.Next)).ToList();
-			Assert.Equal(new[] { (0x1000u, 0x1007u), (0x1010u, 0x102Au), (0x1040u, 0x1051u), (0x1060u, 0x107Eu), (0x10A0u, 0x10A2u) }, ranges);
+			Assert.Equal(new[] { (0x1000u, 0x1007u), (0x1010u, 0x102Au), (0x1040u, 0x1051u), (0x1060u, 0x107Eu), (0x10A0u, 0x10A2u), (0x10B0u, 0x10CDu), (0x10D0u, 0x10F0u) }, ranges);
 
 			var all = module.createInitialMemorySegments(false);
 			// touching segments of other program types stay apart; data segments first
 			Assert.Equal(new long[] { 0x1000, 0x8000, 0x1100 }, all.Select(s => s.Address));
 			Assert.Equal(MEMORYPRG_TYPE.CODE, all[2].PrgType);
 			Assert.Equal(new long[] { 0x1000, 0x1100 }, module.createInitialMemorySegments(true).Select(s => s.Address));
+
+			// the end address is exclusive: 4 bytes ending where a segment starts are not in it
+			using (var lo = new MemorySegment(0x3FF00, 0x100, MEMORYPRG_TYPE.DATA))
+			using (var hi = new MemorySegment(0x40000, 0x100, MEMORYPRG_TYPE.DATA))
+			{
+				var segs = new MemorySegmentList(new[] { lo, hi });
+				Assert.Same(lo, segs.findMemSeg(0x3FFFC, 4));
+				Assert.Same(hi, segs.findMemSeg(0x40000, 4));
+				Assert.Null(new MemorySegmentList(new[] { hi }).findMemSeg(0x3FFFC, 4));
+			}
 
 			var list = new MemoryRangeList { new MemoryRange(0x20, 0x30), new MemoryRange(0, 0x10), new MemoryRange(0x18, 0x1C) };
 			list.reduce(8);
@@ -225,6 +258,10 @@ namespace bravelia.Tests
 			Assert.Throws<ArgumentException>(() => ((A2LCOMPU_VTAB)cm["Verb"].RefCompuTab).toRaw("x"));
 			Assert.Equal("HIGH", cm["VerbR"].toStringValue(12));
 			Assert.Equal(10, ((A2LCOMPU_VTAB_RANGE)cm["VerbR"].RefCompuTab).toRaw("HIGH"));
+			// a text may name several ranges
+			Assert.Equal("LOW", cm["VerbR"].toStringValue(1));
+			Assert.Equal("LOW", cm["VerbR"].toStringValue(252));
+			Assert.Equal(0, ((A2LCOMPU_VTAB_RANGE)cm["VerbR"].RefCompuTab).toRaw("LOW"));
 			// FORM with a system constant, compiled at load
 			Assert.Equal(20, cm["Form"].toPhysical(5));
 			Assert.Equal(5, cm["Form"].toRaw(20));
