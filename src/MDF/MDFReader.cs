@@ -900,7 +900,7 @@ namespace bravelia.MDF
                             continue;
 
                         var sortedList = new List<ICNBLOCK>(cgChannels);
-                        sortedList.Sort((a, b) => a.Name.CompareTo(b.Name));
+                        sortedList.Sort(MDFHelper.sortByMasterThenName);
 
                         StringBuilder line = new StringBuilder();
                         foreach (var chn in sortedList)

@@ -13,6 +13,7 @@ using bravelia.ASAP2;
 using bravelia.MDF.V3;
 using bravelia.MDF.V4;
 
+using bravelia.ASAP2.Formulas;
 using bravelia.ASAP2.Helpers;
 using bravelia.ASAP2.Properties;
 
@@ -42,6 +43,7 @@ namespace bravelia.MDF
         private volatile Boolean isSaved;
         private volatile Boolean isDisposed;
         private Double mStartTimeSeconds = Double.NaN;
+        private A2LFormulaDict mFormulaDict = new A2LFormulaDict();
 
         #endregion Fields
 
@@ -64,7 +66,7 @@ namespace bravelia.MDF
             {
                 case MDFType.V4:
                     mIDBlock = new IDBLOCKV4( LibraryIdentification, ( UInt16 )410 );
-                    mHDBlock = new HDBLOCKV4( DateTime.Now, TimeQualityType.LocalPC, author, project, subject, String.Empty, headerComment );
+                    mHDBlock = new HDBLOCKV4( DateTime.Now, TimeQualityType.LocalPC, author, organization, project, subject, String.Empty, headerComment );
                     break;
                 case MDFType.V3:
                     mIDBlock = new V3.IDBLOCK( LibraryIdentification, ( UInt16 )Encoding.Default.CodePage, ( UInt16 )330, FPFormatType.IEEE_754 );
@@ -202,14 +204,10 @@ namespace bravelia.MDF
                 mask = mask >> 1;
             }
 
-            // The zero-bit count is reduced to whole bytes, so a mask starting at bit 12 yields a
-            // shift of 1 (12 / 8). The bit position inside that byte is dropped.
-            bitShift = bitShift / 8;
-
             UInt32 bitCount = 0;
 
             // Only the first run of set bits is counted, so a mask of 0x0F0 gives 4 bits and a
-            // shift of 0 (4 / 8).
+            // shift of 4.
             while( ( mask & 0x1 ) == 0x1 )
             {
                 bitCount++;
@@ -505,7 +503,7 @@ namespace bravelia.MDF
         }
 
         // Reads back the values of each channel from the raw record data.
-        private static void parseDataReadBack( ICGBLOCK cg, Byte[] data, List< Double > values, Boolean clear = true )
+        private static void parseDataReadBack( ICGBLOCK cg, Byte[] data, List< Double > values, A2LFormulaDict formulas, Boolean clear = true )
         {
             if( clear )
             {
@@ -536,7 +534,7 @@ namespace bravelia.MDF
                         // Each value is read at the offset accumulated so far. This loop never
                         // advances the offset, so every fixed-length channel reads from the same
                         // position.
-                        values.Add( MDFReader.readValue( cn, ValueObjectFormat.Physical, null, data, offset, true ) );
+                        values.Add( MDFReader.readValue( cn, ValueObjectFormat.Physical, formulas, data, offset, true ) );
                         continue;
                 }
 
@@ -1087,9 +1085,8 @@ namespace bravelia.MDF
                     cc = createConversion( measurement2 );
                 }
 
-                // Signals narrower than a byte still take a full byte, and partial trailing bytes
-                // are not counted: 12 bits gives 1 byte.
-                var msByteSize = Math.Max( ( UInt32 )1, ( UInt32 )msNoOfBits / 8 );
+                // A measurement takes the full size of its data type, whatever its bit mask.
+                var msByteSize = Math.Max( ( UInt32 )1, ( UInt32 )( ( measurement as A2LMEASUREMENT )?.DataType.getSizeInBit() ?? ( Int32 )msNoOfBits ) / 8 );
 
                 // Every element of an array measurement gets its own channel with the same bit
                 // offset, laid out one after another.
@@ -1109,7 +1106,7 @@ namespace bravelia.MDF
                     ICNBLOCK cn;
                     if( Type != MDFType.V4 )
                     {
-                        cn = new CNBLOCK( signalType, ChannelType.Data, name, measurement.Description, ( UInt32 )( offset * 8 ), msBitOffset, msNoOfBits, cc, "", "", "" );
+                        cn = new CNBLOCK( signalType, ChannelType.Data, name, measurement.Description, ( UInt32 )( offset * 8 ) + msBitOffset, 0, msNoOfBits, cc, "", "", "" );
                     }
                     else
                     {
@@ -1174,14 +1171,14 @@ namespace bravelia.MDF
 
                 var cc = createConversion( measurement );
 
-                var msByteSize = Math.Max( ( UInt32 )1, ( UInt32 )msNoOfBits / 8 );
+                var msByteSize = ( UInt32 )measurement.DataType.getSizeInByte();
 
                 var name = arraySize != 1 ? String.Format( "{0}[{1}]", measurement.Name, daqMeasurement.Index + arrayIndexBase ) : measurement.Name;
 
                 ICNBLOCK cn;
                 if( Type != MDFType.V4 )
                 {
-                    cn = new CNBLOCK( signalType, ChannelType.Data, name, measurement.Description, ( UInt32 )( offset * 8 ), msBitOffset, msNoOfBits, cc, "", "", "" );
+                    cn = new CNBLOCK( signalType, ChannelType.Data, name, measurement.Description, ( UInt32 )( offset * 8 ) + msBitOffset, 0, msNoOfBits, cc, "", "", "" );
                 }
                 else
                 {
@@ -1309,7 +1306,14 @@ namespace bravelia.MDF
 
             if( readBackValues != null )
             {
-                parseDataReadBack( cgBlock, data, readBackValues );
+                // Formulas not yet compiled are compiled at their group's first read-back.
+                foreach( var cn in cgBlock.CNBlocks.Where( x => x.CCBlock?.ConversionType == ConversionType.TextFormula && !mFormulaDict.ContainsKey( x.Name ) ) )
+                {
+                    mFormulaDict.add( null, cn.Name, cn.CCBlock.Formula );
+                }
+
+                mFormulaDict.buildAssembly();
+                parseDataReadBack( cgBlock, data, readBackValues, mFormulaDict );
             }
 
             // Min of the time channel's conversion is set from the first record and Max from each

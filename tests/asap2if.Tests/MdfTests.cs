@@ -165,9 +165,9 @@ namespace bravelia.Tests
             {
                 var csv = Path.Combine(mDir, "out.csv");
                 Assert.True(r.ToCSV(csv, 1, r.OpenChannels.Where(x => x.Name == "Speed").ToList()));
-                Assert.Equal(new[] { "\"Speed\"(km/h),\"VlsdSize\"()", "1,0", "6,0.2", "11,0.5" }, File.ReadAllLines(csv));
+                Assert.Equal(new[] { "\"VlsdSize\"(),\"Speed\"(km/h)", "0,1", "0.2,6", "0.5,11" }, File.ReadAllLines(csv));
                 Assert.True(r.ToCSV(csv, 2));
-                Assert.Equal("\"Gear\"(),\"Speed\"(km/h),\"VlsdSize\"()", File.ReadLines(csv).First());
+                Assert.Equal("\"VlsdSize\"(),\"Gear\"(),\"Speed\"(km/h)", File.ReadLines(csv).First());
             }
         }
 
@@ -230,6 +230,101 @@ namespace bravelia.Tests
                 Assert.Equal("none", ch["Rng"].CCBlock.DefaultText);
                 if (type == MDFType.V4)
                     Assert.Equal("ECU1", ((CGBLOCKV4)ch["Speed"].CGBlock).AcquisitionSource.Name);
+            }
+        }
+
+        private A2LParser parse(string body)
+        {
+            var a2l = Path.Combine(mDir, "t.a2l");
+            File.WriteAllText(a2l, "ASAP2_VERSION 1 71 /begin PROJECT P \"\" /begin MODULE M \"\" /begin MOD_COMMON \"\" BYTE_ORDER MSB_LAST /end MOD_COMMON\n"
+                + body + "\n/end MODULE /end PROJECT");
+            var parser = new A2LParser();
+            Assert.True(parser.parse(a2l));
+            return parser;
+        }
+
+        // three measurements sharing bytes through BIT_MASK, each recorded in a slot of its data type
+        [Theory]
+        [InlineData(MDFType.V3)]
+        [InlineData(MDFType.V4)]
+        public void MaskedChannelsReadTheirBits(MDFType type)
+        {
+            var m = parse(@"
+  /begin MEASUREMENT Hi """" UBYTE NO_COMPU_METHOD 1 100 0 15 ECU_ADDRESS 0x8000 BIT_MASK 0xF0 /end MEASUREMENT
+  /begin MEASUREMENT Lo """" UBYTE NO_COMPU_METHOD 1 100 0 15 ECU_ADDRESS 0x8000 BIT_MASK 0x0F /end MEASUREMENT
+  /begin MEASUREMENT Mid """" UWORD NO_COMPU_METHOD 1 100 0 15 ECU_ADDRESS 0x8000 BIT_MASK 0x0F00 /end MEASUREMENT").Project.MeasDict;
+            var path = Path.Combine(mDir, "mask.mdf");
+            var readBack = new List<double>();
+            using (var w = new MDFWriter(type: type))
+            {
+                int h = w.addMeasurements(0, new A2LCONVERSION_REF[] { m["Hi"], m["Lo"], m["Mid"] });
+                int h2 = w.addMeasurements(1, new[] { new DAQMeasurement(m["Mid"]) });
+                Assert.True(w.addDataEntry(h, 0, new byte[] { 0x5A, 0x5A, 0x00, 0x0A }, readBack));
+                Assert.True(w.addDataEntry(h2, 0, new byte[] { 0x00, 0x0A }));
+                Assert.True(w.save(path));
+            }
+            Assert.Equal(new[] { 5.0, 10, 10 }, readBack);
+            using (var r = MDFReader.open(path))
+                Assert.Equal(new[] { 5.0, 10, 10, 10 }, r.OpenChannels.Where(x => x.ChannelType == ChannelType.Data).OrderBy(x => x.Name).Select(x => r.getData(ValueObjectFormat.Physical, x, 0)));
+        }
+
+        // TAB_NOINTP gives the A2L's own table value between keys; a FORM channel reads back while writing
+        [Theory]
+        [InlineData(MDFType.V3)]
+        [InlineData(MDFType.V4)]
+        public void ConversionsFollowTheA2L(MDFType type)
+        {
+            var m = parse(@"
+  /begin COMPU_METHOD Tab """" TAB_NOINTP ""%6.1"" """" COMPU_TAB_REF TabT /end COMPU_METHOD
+  /begin COMPU_TAB TabT """" TAB_NOINTP 3 0 0 20 100 50 200 /end COMPU_TAB
+  /begin COMPU_METHOD Form """" FORM ""%6.2"" """" /begin FORMULA ""X1 * 2 + 1"" /end FORMULA /end COMPU_METHOD
+  /begin MEASUREMENT T """" UBYTE Tab 1 100 0 200 ECU_ADDRESS 0x8000 /end MEASUREMENT
+  /begin MEASUREMENT F """" UBYTE Form 1 100 0 600 ECU_ADDRESS 0x8001 /end MEASUREMENT").Project.MeasDict;
+            var raws = new byte[] { 20, 30, 35, 40, 60 };
+            var tab = raws.Select(x => m["T"].RefCompuMethod.toPhysical(x)).ToArray();
+            Assert.Equal(new[] { 100.0, 100, 100, 200, 200 }, tab);
+            var path = Path.Combine(mDir, "conv.mdf");
+            using (var w = new MDFWriter(type: type))
+            {
+                int h = w.addMeasurements(0, new A2LCONVERSION_REF[] { m["T"], m["F"] });
+                var readBack = new List<double>();
+                for (int i = 0; i < raws.Length; i++)
+                {
+                    Assert.True(w.addDataEntry(h, i, new[] { raws[i], raws[i] }, readBack));
+                    Assert.Equal(new[] { tab[i], raws[i] * 2 + 1 }, readBack);
+                }
+                Assert.Equal((ulong)raws.Length, w[h].RecordCount);
+                Assert.True(w.save(path));
+            }
+            using (var r = MDFReader.open(path))
+                Assert.Equal(tab, raws.Select((x, i) => r.getData(ValueObjectFormat.Physical, r.OpenChannels.Single(c => c.Name == "T"), i)));
+        }
+
+        // the MDF4 HD block has a reserved byte after hd_flags; its XML comment, organization included, is an MD block
+        [Fact]
+        public void Mdf4HeaderLayout()
+        {
+            var path = Path.Combine(mDir, "hd.mf4");
+            using (var w = new MDFWriter("Me", "Org", "Proj"))
+            {
+                w.addDataEntry(w.createChannelGroup(), 0, new byte[0]);
+                Assert.True(w.save(path));
+            }
+            var bytes = File.ReadAllBytes(path);
+            var md = (int)BitConverter.ToInt64(bytes, 0x40 + 24 + 5 * 8);
+            Assert.Equal("##MD", System.Text.Encoding.ASCII.GetString(bytes, md, 4));
+            Assert.Contains(">Org</e>", System.Text.Encoding.UTF8.GetString(bytes, md, (int)BitConverter.ToInt64(bytes, md + 8)));
+
+            // start angle and distance as another tool writes them: flags at HD+86, values at HD+88 and HD+96
+            bytes[0x40 + 86] = 3;
+            Array.Copy(BitConverter.GetBytes(1.5), 0, bytes, 0x40 + 88, 8);
+            Array.Copy(BitConverter.GetBytes(250.0), 0, bytes, 0x40 + 96, 8);
+            File.WriteAllBytes(path, bytes);
+            using (var r = MDFReader.open(path))
+            {
+                var hd = (HDBLOCKV4)r.Header;
+                Assert.Equal((1.5, 250.0), (hd.StartAngle, hd.StartDistance));
+                Assert.Contains(">Proj</e>", hd.Comment);
             }
         }
 

@@ -134,7 +134,7 @@ namespace bravelia.MDF.V3
 
         /// <summary>
         /// Conversions without a numeric result (texts, formula, polynomial, exponential,
-        /// logarithmic) return the raw value, and so does a Tab key not found.
+        /// logarithmic) return the raw value, and so does an empty Tab.
         /// </summary>
         public double toPhysical(double raw, bool useInversed = false)
         {
@@ -147,8 +147,13 @@ namespace bravelia.MDF.V3
                     case ConversionType.Rational:
                         return ConversionHelper.calcValue(raw, coeffs, !useInversed);
                     case ConversionType.Tab:
-                        if (pairs.TryGetValue(raw, out object obj))
-                            return (double)obj;
+                        // The value of the nearest key, the lower one at equal distance.
+                        int n = 0;
+                        for (int i = 1; i < pairs.Count; i++)
+                            if (Math.Abs((double)pairs.Keys[i] - raw) < Math.Abs((double)pairs.Keys[n] - raw))
+                                n = i;
+                        if (pairs.Count > 0)
+                            return (double)pairs.Values[n];
                         break;
                     case ConversionType.TabInt:
                         if (pairs.Count == 0)

@@ -494,8 +494,8 @@ namespace bravelia.MDF.V4
         }
 
 		/// <summary>
-		/// Returns the raw value unchanged for text conversions, for a Tab key that is not found,
-		/// and when any conversion throws.
+		/// Returns the raw value unchanged for text conversions, for an empty Tab, and when any
+		/// conversion throws.
 		/// </summary>
 		public double toPhysical(double rawValue, bool useInversed = false)
 		{
@@ -510,9 +510,13 @@ namespace bravelia.MDF.V4
 						// ParametricLinear.
 						return ConversionHelper.calcValue(rawValue, _rationalCoeffs, !useInversed);
 					case ConversionType.Tab:
-						object obj;
-						if (KeyValuePairs.TryGetValue(rawValue, out obj))
-							return (double)obj;
+						// The value of the nearest key, the lower one at equal distance.
+						int n = 0;
+						for (int i = 1; i < KeyValuePairs.Count; i++)
+							if (Math.Abs((double)KeyValuePairs.Keys[i] - rawValue) < Math.Abs((double)KeyValuePairs.Keys[n] - rawValue))
+								n = i;
+						if (KeyValuePairs.Count > 0)
+							return (double)KeyValuePairs.Values[n];
 						break;
 					case ConversionType.TabInt:
 						// Linear interpolation over keys sorted ascending; values below the first

@@ -333,10 +333,10 @@ public sealed class CNBLOCKV4 : BLOCKBASEV4, ICNBLOCK, IMDFComment, IMDFBlock, I
         Comment = link_cn_md_comment.serialize();
         sync_Type = syncType;
         NoOfBits = bitCount;
-        // Bit and byte offset are added and divided by eight; with byte offset 2 and bit offset 10
-        // the additional offset is 1.
+        // byteOffset is the start of the channel's bytes in bits and bitOffset the shift of its
+        // bit mask; their sum splits into byte and bit: 16 and 10 give byte 3, bit 2.
         add_offset = (bitOffset + byteOffset) / 8;
-        this.bitOffset = (byte)(byteOffset % 8);
+        this.bitOffset = (byte)((bitOffset + byteOffset) % 8);
         Flags = channel_flags;
         invalid_bit_pos = invalBitPos;
         this.precision = precision;

@@ -73,6 +73,7 @@ namespace bravelia.MDF.V4
             timeFlags = (TimeFlagsType)br.ReadByte();
             timeQuality = (TimeQualityType)br.ReadByte();
             byte flags = br.ReadByte();
+            br.ReadByte(); // reserved
             // Bit 0 says the start angle is valid and bit 1 says the start distance is valid. Each
             // double is always read, so the eight bytes are consumed whether it is valid or not.
             // Without that, the reader would fall out of step with the block layout.
@@ -152,10 +153,10 @@ namespace bravelia.MDF.V4
 
         /// <summary>
         /// Builds a new header for writing. Its comment is an XML header comment carrying the
-        /// author, project, subject and database version, and it starts with one file history
-        /// entry.
+        /// author, department, project, subject and database version, and it starts with one file
+        /// history entry.
         /// </summary>
-        internal HDBLOCKV4(DateTime time, TimeQualityType timeQuality, string author, string project, string subject, string mmdbVersion, string comment) : base(Resources.strHD, 0x68, 6)
+        internal HDBLOCKV4(DateTime time, TimeQualityType timeQuality, string author, string department, string project, string subject, string mmdbVersion, string comment) : base(Resources.strHD, 0x68, 6)
         {
             TimeSpan ts = time.Subtract(MDFHelper.Epoch);
             // One tick is 100 ns, so the tick count is multiplied by 100 to store nanoseconds
@@ -173,6 +174,7 @@ namespace bravelia.MDF.V4
             EType[] docProps = new[]
             {
                 new EType() { name = Resources.strAuthor, Text = author },
+                new EType() { name = "department", Text = department },
                 new EType() { name = Resources.strProject, Text = project },
                 new EType() { name = Resources.strSubject, Text = subject },
                 new EType() { name = Resources.strMmdb, Text = mmdbVersion }
@@ -270,7 +272,7 @@ namespace bravelia.MDF.V4
             long dgNext = 0, fhNext = 0, chNext = 0, atNext = 0, evNext = 0, comNext = 0;
             // COMMENT
             if (!string.IsNullOrEmpty(Comment))
-                comNext = new TXBLOCKV4(Comment, false).writeBlock(bw, true);
+                comNext = new TXBLOCKV4(Comment, true).writeBlock(bw, true);
 
             // DG-BLOCK(S)
             if (DGBlocks.Count > 0)
@@ -326,6 +328,7 @@ namespace bravelia.MDF.V4
                 flags |= 2;
 
             bw.Write(flags);
+            bw.Write((byte)0); // reserved
             // An invalid start value is written as 0.0 with its flag bit cleared. On reading, that
             // bit keeps it as NaN.
             bw.Write(double.IsNaN(StartAngle) ? 0.0 : StartAngle);
