@@ -9,8 +9,8 @@ using bravelia.ASAP2.XCP;
 namespace bravelia.Comm
 {
     /// <summary>
-    /// Base for a DAQ list: packs measurements into ODTs of limited byte and entry count and stores
-    /// completed samples.
+    /// Base for a DAQ list: packs measurements into ODTs of limited byte and entry count, in entries
+    /// of limited size, and stores completed samples.
     /// </summary>
     public abstract class DAQList
     {
@@ -29,6 +29,7 @@ namespace bravelia.Comm
         private readonly ushort mMaxDTO;
         private readonly byte mMaxODT;
         private readonly byte mMaxODTEntries;
+        private readonly byte mMaxODTEntrySize = byte.MaxValue;
         private readonly int mDataOffsetFirstPID;
         private readonly int mDataOffset;
 
@@ -43,13 +44,14 @@ namespace bravelia.Comm
             DAQNo = daqNo;
             FirstPID = firstPID;
         }
-        protected internal DAQList(ushort daqNo, ushort evtNo, ushort maxDTO, byte maxODT, byte maxODTEntries, int dataOffsetFirstPid, int dataOffset, string timeCycle)
+        protected internal DAQList(ushort daqNo, ushort evtNo, ushort maxDTO, byte maxODT, byte maxODTEntries, int dataOffsetFirstPid, int dataOffset, string timeCycle, byte maxODTEntrySize = byte.MaxValue)
         {
             DAQNo = daqNo;
             EvtNo = evtNo;
             mMaxDTO = maxDTO;
             mMaxODT = maxODT;
             mMaxODTEntries = maxODTEntries;
+            mMaxODTEntrySize = maxODTEntrySize;
             mDataOffsetFirstPID = dataOffsetFirstPid;
             mDataOffset = dataOffset;
             TimeCycle = timeCycle;
@@ -90,8 +92,8 @@ namespace bravelia.Comm
                 int elementOffset = measurementSize * i;
                 // Element address, e.g. base 0x1000, 4-byte type, index 2 gives 0x1008.
                 uint address = (uint)(m.Address + elementOffset);
-                // A measurement may be split across several ODTs; partDataOffset counts bytes
-                // already placed.
+                // A measurement may be split into entries of at most the entry size and across
+                // several ODTs; partDataOffset counts bytes already placed.
                 for (byte partDataOffset = 0; partDataOffset < measurementSize;)
                 {
                     if (odtList == null || odtList.FreeBytes == 0 || odtList.FreeEntries == 0)
@@ -100,7 +102,7 @@ namespace bravelia.Comm
                         if (odtList == null) return IsMeasurementFitting;
                     }
                     var length = measurementSize - partDataOffset;
-                    byte size = (byte)Math.Min(length, odtList.FreeBytes);
+                    byte size = (byte)Math.Min(Math.Min(length, odtList.FreeBytes), mMaxODTEntrySize);
                     // For CCP, a multi-byte value must not start with an odd-sized first part;
                     // with 3 free bytes, a 4-byte value takes 2, not 3.
                     if (isCCP && partDataOffset == 0 && measurementSize > 1 && size % 2 != 0)

@@ -324,10 +324,10 @@ namespace bravelia.Comm
             lock (mSync)
             {
                 this.Add(new DAQRecord(timeStamp, data));
-                // Once more than one record is stored, each add drops the oldest tenth (rounded
-                // down). Example: when the count reaches 25, 2 records are removed, leaving 23.
-                // This bounds how much the store grows.
-                if (Count > 1)
+                // Once more than MaxFrames records are stored, the add drops the oldest tenth
+                // (rounded down): at 100001 records, 10000 are removed, leaving 90001. This
+                // bounds how much the store grows.
+                if (Count > FrameQueue<Frame>.MaxFrames)
                 {
                     this.RemoveRange(0, Count / 10);
                 }

@@ -128,6 +128,23 @@ namespace bravelia.Tests
         }
 
         [Fact]
+        public void StatusAndWritingWithoutPageCommands()
+        {
+            // neither GET_ACTIVE_CAL_PAGE nor SELECT_CAL_PAGE listed (both optional)
+            mTp.OptionalCmds.Remove((byte)CommandCode.GetActiveCALPage);
+            mTp.OptionalCmds.Remove((byte)CommandCode.SelectCALPage);
+            connect();
+            Assert.Equal(SessionState.RUN | SessionState.CAL, mMaster.StatusResponse.SessionState); // asked after SET_S_STATUS
+            Assert.Equal(ECUPage.NotSet, mMaster.ActivePage); // not known, not Flash
+
+            byte[] data = { 0x11, 0x22, 0x33 };
+            Assert.True(mMaster.writeSync(0, 0x20010, data));
+            Assert.Equal(data, mSlave.memory(0x20010, 3));
+            Assert.True(mMaster.readSync(3, 0, 0x20010, out byte[] read));
+            Assert.Equal(data, read);
+        }
+
+        [Fact]
         public void ChecksumAndFlashProgram()
         {
             connect();

@@ -51,7 +51,7 @@ namespace bravelia.Tests
     OPTIONAL_CMD PROGRAM_MAX OPTIONAL_CMD WRITE_DAQ_MULTIPLE OPTIONAL_CMD GET_SEED OPTIONAL_CMD UNLOCK
   /end PROTOCOL_LAYER
   /begin DAQ DYNAMIC 8 2 0 OPTIMISATION_TYPE_DEFAULT ADDRESS_EXTENSION_FREE IDENTIFICATION_FIELD_TYPE_@ID
-    GRANULARITY_ODT_ENTRY_SIZE_DAQ_BYTE 8 NO_OVERLOAD_INDICATION PRESCALER_SUPPORTED
+    GRANULARITY_ODT_ENTRY_SIZE_DAQ_BYTE @SIZE NO_OVERLOAD_INDICATION PRESCALER_SUPPORTED
     /begin TIMESTAMP_SUPPORTED 1 SIZE_DWORD UNIT_1US /end TIMESTAMP_SUPPORTED
     /begin EVENT ""10ms"" ""10ms"" 0 DAQ 1 10 6 0 /end EVENT
     /begin EVENT ""20ms"" ""20ms"" 1 DAQ 1 20 6 0 /end EVENT
@@ -95,7 +95,7 @@ namespace bravelia.Tests
             mTransport = type == XCPType.UDP ? new XcpSlaveUdp(mSlave) : (XcpSlaveEthernet)new XcpSlaveTcp(mSlave);
 
             string path = Path.Combine(mDir, "xcp.a2l");
-            File.WriteAllText(path, A2L.Replace("@ID", idField));
+            File.WriteAllText(path, A2L.Replace("@ID", idField).Replace("@SIZE", mSlave.MaxOdtEntrySize.ToString()));
             var parser = new A2LParser();
             Assert.True(parser.parse(path));
             mProject = parser.Project;
@@ -362,12 +362,36 @@ namespace bravelia.Tests
             lock (samples)
                 Assert.True(times.Zip(times.Skip(1), (a, b) => b - a).All(d => d > 0.002 && d < 0.5), "timestamps 10 ms apart");
 
+            waitFor(() => { lock (samples) return samples[0] > 9; });
+
             Assert.True(master.stopMeasurements(false));
             Thread.Sleep(100);
             int count;
             lock (samples) count = samples[0] + samples[1];
             Thread.Sleep(200);
             lock (samples) Assert.Equal(count, samples[0] + samples[1]);
+            // the list keeps every sample, not only the last 9
+            var x = new List<double>();
+            var y = new List<double>();
+            master.DAQs.getODTEntry(speed).getData(ValueObjectFormat.Physical, x, y);
+            lock (samples) Assert.Equal(samples[0], y.Count);
+        }
+
+        [Fact]
+        public void DaqEntriesWithinMaxOdtEntrySize()
+        {
+            // A2L and slave: MAX_ODT_ENTRY_SIZE_DAQ 2; the slave refuses a larger entry with ERR_OUT_OF_RANGE
+            var master = start(setup: s => s.MaxOdtEntrySize = 2);
+            mSlave.write(Ram, BitConverter.GetBytes((ushort)200));
+            mSlave.write(Ram + 0x10, BitConverter.GetBytes(0x12345678u));
+            Assert.True(master.internalConnect());
+            var speed = mProject.MeasDict["speed"];
+            var temp = mProject.MeasDict["temp"];
+            master.configureMeasurements(new[] { new DAQMeasurement(speed, 0, new ushort[] { 0 }), new DAQMeasurement(temp, 0, new ushort[] { 0 }) });
+            Assert.True(master.startMeasurements(false)); // speed in one entry, temp in two entries of 2 bytes
+            waitFor(() => master.getDAQRawValue(temp, out double v) && v == 0x12345678);
+            Assert.True(master.getDAQRawValue(speed, out double raw) && raw == 200);
+            Assert.True(master.stopMeasurements(false));
         }
 
         [Fact]

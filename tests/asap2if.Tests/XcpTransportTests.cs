@@ -130,6 +130,26 @@ namespace bravelia.Tests
             }
         }
 
+        [Fact]
+        public void CanGetDAQIDInTheSlavesByteOrder()
+        {
+            var can = medium<A2LXCP_ON_CAN>();
+            can.getSettings(out var pl, out var chk, out var pag, out var daq, out var pgm);
+            var slaveBE = newSlave(64, 64);
+            slaveBE.BigEndian = true;
+            using (var bus = new LoopbackCANProvider())
+            using (var slave = new XcpSlaveOnCAN(slaveBE, bus, can))
+            using (var master = new XCPMaster(ConnectBehaviourType.Manual, can, bus, pl, chk, pag, daq, pgm))
+            {
+                var cmds = new List<byte[]>();
+                bus.registerClient(0x7E0, (s, e) => { lock (cmds) cmds.Add(e.Frame.Data); });
+                Assert.True(master.internalConnect());
+                master.GetDAQID(0x0102, out _, out _);
+                lock (cmds)
+                    Assert.Equal(new byte[] { 0xF2, 0xFE, 0x01, 0x02 }, cmds.Last().Take(4)); // TRANSPORT_LAYER_CMD GET_DAQ_ID, list 0x0102 big-endian
+            }
+        }
+
         /// <summary>
         /// With the A2L's LEN/CTR words and with a one byte LEN and CTR.
         /// </summary>

@@ -110,7 +110,8 @@ namespace bravelia.Comm.CCP
         }
 
         /// <summary>
-        /// Actual CCP calibration page of the CCP server
+        /// Actual CCP calibration page of the CCP server; NotSet while no GET_ACTIVE_CAL_PAGE
+        /// answer tells it
         /// </summary>
         public sealed override ECUPage ActivePage
         {
@@ -118,7 +119,7 @@ namespace bravelia.Comm.CCP
             {
                 RespGetActiveCALPage resp = GetResponse<RespGetActiveCALPage>(CommandCode.GetActiveCALPage);
                 if (resp is null)
-                    return ECUPage.Flash;
+                    return ECUPage.NotSet;
 
                 A2LCCP_DEFINED_PAGES page = mCCPIf.findPage(resp.Extension, resp.Address);
                 if (page is null)
@@ -277,12 +278,6 @@ namespace bravelia.Comm.CCP
                         if (respId.LengthOfID > 0 && readSync(respId.LengthOfID, 0, uint.MaxValue, out byte[] binIDStr))
                             ExchangeIDStr = Encoding.Default.GetString(binIDStr).Trim('\0');
 
-                        if (isAllowedRequest(CommandCode.GetSStatus) && GetStatus(out RespGetSStatus _) != CmdResult.OK)
-                        {
-                            curState = false;
-                            return;
-                        }
-
                         // The same library is passed for DAQ, CAL and PGM, so every protected
                         // resource is unlocked with one seed and key implementation.
                         if (isAllowedRequest(CommandCode.Unlock) && respId.Protection != ResourceType.None && mSeedAndKeyDLL is not null)
@@ -290,6 +285,13 @@ namespace bravelia.Comm.CCP
 
                         if (isAllowedRequest(CommandCode.SetSStatus))
                             SetStatus(SessionState.RUN | SessionState.CAL); // status DAQ can be set by sender demand
+
+                        // Asked after SET_S_STATUS, so StatusResponse holds the status set.
+                        if (isAllowedRequest(CommandCode.GetSStatus) && GetStatus(out RespGetSStatus _) != CmdResult.OK)
+                        {
+                            curState = false;
+                            return;
+                        }
 
                         if (isAllowedRequest(CommandCode.GetActiveCALPage))
                             _ = GetActiveCALPage(out RespGetActiveCALPage _);
@@ -382,8 +384,6 @@ namespace bravelia.Comm.CCP
                 if (address != uint.MaxValue)
                 {
                     ECUPage page = ActivePage;
-                    if (page == ECUPage.NotSet)
-                        return false;
 
                     if (Settings.Default.CCPAddressTranslation)
                         address = mCCPIf.computeAddress(addressExtension, address, page);

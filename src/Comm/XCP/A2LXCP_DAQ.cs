@@ -22,8 +22,8 @@ namespace bravelia.Comm.XCP
         {
             Evt = evt;
         }
-        public DAQListXCP(ushort daqNo, A2LXCP_EVENT evt, ushort maxDTO, byte maxODT, byte maxODTEntries, int dataOffsetFirstPid, int dataOffset) :
-            base(daqNo, evt.Id, maxDTO, maxODT, maxODTEntries, dataOffsetFirstPid, dataOffset, A2LXCP_NODE.getCycleTime(evt.TimeUnit, evt.TimeCycle))
+        public DAQListXCP(ushort daqNo, A2LXCP_EVENT evt, ushort maxDTO, byte maxODT, byte maxODTEntries, int dataOffsetFirstPid, int dataOffset, byte maxODTEntrySize) :
+            base(daqNo, evt.Id, maxDTO, maxODT, maxODTEntries, dataOffsetFirstPid, dataOffset, A2LXCP_NODE.getCycleTime(evt.TimeUnit, evt.TimeCycle), maxODTEntrySize)
         {
             Evt = evt;
         }
@@ -142,7 +142,7 @@ namespace bravelia.Comm.XCP
             return this.FirstOrDefault(x => x.DAQNo == daq) as DAQListXCP;
         }
 
-        internal int configure(ushort maxDTO, int dataOffsetFirstPid, int dataOffset, bool absolutePIDMode, IDictionary<ushort, DAQAndEvt> daqAndEvtMap, IList<DAQMeasurement> measurements)
+        internal int configure(ushort maxDTO, byte maxODTEntrySize, int dataOffsetFirstPid, int dataOffset, bool absolutePIDMode, IDictionary<ushort, DAQAndEvt> daqAndEvtMap, IList<DAQMeasurement> measurements)
         {
             int odtCount = 0;
             foreach (var kv in daqAndEvtMap)
@@ -154,7 +154,7 @@ namespace bravelia.Comm.XCP
                 var daqList = kv.Value.DAQList;
                 if (daqList.Active)
                 {
-                    var tmp = new DAQListXCP(daqNo, kv.Value.Evt, maxDTO, daqList.MaxODT, daqList.MaxODTEntries, dataOffsetFirstPid, dataOffset);
+                    var tmp = new DAQListXCP(daqNo, kv.Value.Evt, maxDTO, daqList.MaxODT, daqList.MaxODTEntries, dataOffsetFirstPid, dataOffset, maxODTEntrySize);
                     Add(tmp);
                     odtCount += tmp.ODTs.Count;
                 }

@@ -646,7 +646,7 @@ namespace bravelia.Comm.XCP
                 // The first ODT of a sample carries the timestamp after the identification field.
                 int idFieldSize = mDAQ.getIDFieldSize();
                 int tsSize = mTimestamp is null ? 0 : (int)mTimestamp.Size;
-                ((DAQDictXCP)DAQs).configure(SlaveConnected ? MaxDTO : mProtocolLayer.MaxDTO, idFieldSize + tsSize, idFieldSize,
+                ((DAQDictXCP)DAQs).configure(SlaveConnected ? MaxDTO : mProtocolLayer.MaxDTO, mDAQ.MaxODTEntrySize, idFieldSize + tsSize, idFieldSize,
                     mDAQ.IDField == XCP_ID_FIELD_TYPE.ABSOLUTE, mDAQ.DAQAndEvtMap, new List<DAQMeasurement>(measurements));
             }
         }

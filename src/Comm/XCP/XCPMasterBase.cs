@@ -818,9 +818,8 @@ namespace bravelia.Comm.XCP {
         public CmdResult GetDAQID(ushort daqListNo, out Boolean isFixed, out uint respCANID) {
             isFixed = false;
             respCANID = UInt32.MaxValue;
-            // The list number is passed in host byte order here, with no endianness swap, unlike
-            // SetDAQID.
-            byte[] bytes = BitConverter.GetBytes(daqListNo);
+            // The list number goes out in the slave's byte order, as in SetDAQID.
+            byte[] bytes = BitConverter.GetBytes(ChangeEndianess ? daqListNo.changeEndianess() : daqListNo);
             var result = TransportLayerCmd(0xFE, bytes, out Byte[] respData);
             // Short or failed replies return the result unchanged and keep the defaults: not
             // fixed, and the MaxValue CAN id. A short reply with an OK result therefore returns OK
