@@ -11,7 +11,7 @@ using Xunit;
 namespace bravelia.Tests
 {
 	/// <summary>
-	/// ELF symbols, DWARF 2 variables and A2L address matching on an ELF that gcc builds from a small C file.
+	/// ELF symbols, DWARF 2 and 4 variables and A2L address matching on an ELF that gcc builds from a small C file.
 	/// </summary>
 	public class ElfTests
 	{
@@ -28,15 +28,19 @@ unsigned int gCal2 = 0x12345678;
 double gMeas;
 void _start(void) { }
 ";
-		static readonly Lazy<string> Elf = new Lazy<string>(() =>
+		// counterVal is named twice, so gcc puts it into .debug_str (DW_FORM_strp)
+		static readonly Lazy<string> Elf = new Lazy<string>(() => build("-g -gdwarf-2 -gstrict-dwarf -fno-merge-debug-strings"));
+		static readonly Lazy<string> Elf4 = new Lazy<string>(() => build("-gdwarf-4 -Wl,-Tdata=0x90000000"));
+		static readonly Lazy<string> Elf5 = new Lazy<string>(() => build("-g"));
+
+		static string build(string flags)
 		{
 			var dir = Path.Combine(Path.GetTempPath(), "elftest_" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(dir);
 			File.WriteAllText(Path.Combine(dir, "t.c"), Source);
-			// counterVal is named twice, so gcc puts it into .debug_str (DW_FORM_strp)
-			run("gcc", "-g -gdwarf-2 -gstrict-dwarf -fno-merge-debug-strings -nostdlib -o t t.c", dir);
+			run("gcc", flags + " -nostdlib -o t t.c", dir);
 			return Path.Combine(dir, "t");
-		});
+		}
 
 		static string run(string file, string args, string dir)
 		{
@@ -182,12 +186,53 @@ void _start(void) { }
   /begin MEASUREMENT E """" SLONG NO_COMPU_METHOD 1 100 0 100 ECU_ADDRESS 0x{1:X} SYMBOL_LINK ""gArr[3]"" 0 /end MEASUREMENT
   /begin MEASUREMENT _start """" ULONG NO_COMPU_METHOD 1 100 0 100 ECU_ADDRESS 0x{0:X} /end MEASUREMENT", gS + 8, gArr)));
 
-				var list = elf.getValuesToSynchronize(parser, out _, out _);
+				var list = elf.getValuesToSynchronize(parser, out var start, out var len);
 				Assert.Equal(UpdateType.Matched, result(list, "F").Type);
 				Assert.Equal(UpdateType.AddrMismatch, result(list, "E").Type);
 				Assert.Equal(gArr + 12, result(list, "E").Address);
 				// under DWARF the symbol table is not searched: the function _start is no variable
 				Assert.Equal(UpdateType.NotMatched, result(list, "_start").Type);
+				// no characteristics: no range
+				Assert.Equal(Tuple.Create(UInt64.MaxValue, 0ul), Tuple.Create(start, len));
+			}
+		}
+
+		[Fact]
+		public void DwarfFourIsReadAndFiveLeftUnset()
+		{
+			using (var elf = ELFFile.open(Elf4.Value))
+			{
+				elf.analyzeDwarf(null, true, 3);
+				Assert.Equal(addr(elf, "gS") + 8, elf.Dwarf.Symbols["gS.in.f"].Address);
+				Assert.Equal(addr(elf, "gMat") + 10, elf.Dwarf.Symbols["gMat[5]"].Address);
+			}
+			// DWARF 5's unit header is not read: Dwarf stays unset, so the symbol table is searched
+			using (var elf = ELFFile.open(Elf5.Value))
+			{
+				elf.analyzeDwarf();
+				Assert.Null(elf.Dwarf);
+			}
+		}
+
+		[Fact]
+		public void SynchronizeAddsSymbolLinkOffsetAndCoversWholeObjects()
+		{
+			using (var elf = ELFFile.open(Elf4.Value))
+			{
+				elf.analyzeDwarf(null, true, 3);
+				ulong gArr = addr(elf, "gArr"), gMat = addr(elf, "gMat");
+				var parser = parse(a2l(string.Format(@"
+  /begin MEASUREMENT A """" ULONG NO_COMPU_METHOD 1 100 0 100 ECU_ADDRESS 0x{0:X} SYMBOL_LINK ""gArr[0]"" 4 /end MEASUREMENT
+  /begin MEASUREMENT B """" ULONG NO_COMPU_METHOD 1 100 0 100 ECU_ADDRESS 0x1234 SYMBOL_LINK ""gArr[0]"" 4 /end MEASUREMENT
+  /begin CHARACTERISTIC C """" VALUE 0x{1:X} RL16 0 NO_COMPU_METHOD 0 100 SYMBOL_LINK ""gMat[5]"" 0 /end CHARACTERISTIC", gArr + 4, gMat + 10)));
+
+				var list = elf.getValuesToSynchronize(parser, out var start, out var len);
+				Assert.Equal(UpdateType.Matched, result(list, "A").Type);
+				Assert.Equal(UpdateType.AddrMismatch, result(list, "B").Type);
+				Assert.Equal(gArr + 4, result(list, "B").Address);
+				// .data lies at 0x90000000; the start is aligned down to 4 and the range still ends after gMat[5]
+				Assert.Equal(0x90000000ul, gArr & 0xF0000000ul);
+				Assert.Equal(Tuple.Create(gMat + 8, 4ul), Tuple.Create(start, len));
 			}
 		}
 	}

@@ -354,7 +354,6 @@ namespace bravelia.Symbols.ELF
                 // Data found
                 if (Dwarf.Symbols.TryGetValue(rawSymbolName, out var value))
                 {
-                    offset = 0;
                     return value;
                 }
                 // No data found
@@ -430,12 +429,12 @@ namespace bravelia.Symbols.ELF
 
                         // Create sync object for A2L-file (synchronizer). This object contains infos to update the A2L-element later on
                         var asapSize = addressRef.getMemorySize();
-                        // Matched only if both the start address (calibration address plus offset)
-                        // and the byte size equal the symbol's. Example: address 0x1000, offset 4,
-                        // symbol at 0x1004 with the same size gives Matched.
-                        if ((long)(ulong)addressRef.Address + offset == (long)updSymbol.Address && asapSize == (long)updSymbol.ByteSize)
+                        // Matched only if both the calibration address equals the symbol's address plus
+                        // offset and the byte size equals the symbol's. Example: symbol at 0x1000,
+                        // offset 4, address 0x1004 with the same size gives Matched.
+                        if ((long)(ulong)addressRef.Address == (long)updSymbol.Address + offset && asapSize == (long)updSymbol.ByteSize)
                         {
-                            list.Add(new UpdateData(addressRef, UpdateType.Matched, (ulong)addressRef.Address + (ulong)offset, (ulong)asapSize));
+                            list.Add(new UpdateData(addressRef, UpdateType.Matched, (ulong)addressRef.Address, (ulong)asapSize));
                             continue;
                         }
 
@@ -449,8 +448,12 @@ namespace bravelia.Symbols.ELF
                 }
             }
 
-            // Aligned down to 4 through an int cast, so the start is expected to fit in 32 bits.
-            dataSegStart = (ulong)((int)dataSegStart).alignDown(4);
+            // Aligned down to 4, the length grown by the bytes the start moves down.
+            if (dataSegStart != UInt64.MaxValue)
+            {
+                dataSegLen += dataSegStart & 3;
+                dataSegStart &= ~3ul;
+            }
 
             // Fix Address-Sync objects with INSTANCEs
             syncFromUpdatedAddresses(list, updaterAddrRefs);

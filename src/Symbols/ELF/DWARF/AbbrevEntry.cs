@@ -680,8 +680,8 @@ namespace bravelia.Symbols.ELF.DWARF
             Is64Bit = is64;
 
             Version = (ushort)DWARFInfo.readNum(br, 2, changeEndianess);
-            // Only version 0 is rejected here; no upper limit is checked.
-            if (Version < 1)
+            // Only versions 2 to 4 share this header layout; version 5 and later are rejected.
+            if (Version < 2 || Version > 4)
                 throw new NotSupportedException(string.Format("Unsupported DWARF Version {0}", Version));
             bytesDone += 2;
 

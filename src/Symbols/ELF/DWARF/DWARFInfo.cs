@@ -95,8 +95,10 @@ namespace bravelia.Symbols.ELF.DWARF {
           switch (attr.FORM) {
             case DW_FORM.ref_addr:
             case DW_FORM.addr:
-            case DW_FORM.sec_offset:
               attr.Value = readNum(br, (int)cuh.AddressSize, changeEndianess);
+              break;
+            case DW_FORM.sec_offset:
+              attr.Value = readNum(br, cuh.Is64Bit ? 8 : 4, changeEndianess);
               break;
             case DW_FORM.block: {
                 int size = (int)decodeLEB128(br);
@@ -158,7 +160,6 @@ namespace bravelia.Symbols.ELF.DWARF {
               attr.Value = readNum(br, 8, changeEndianess);
               break;
             case DW_FORM.data8:
-              if (!cuh.Is64Bit) throw new NotSupportedException("file format error!");
               attr.Value = (uint)readNum(br, 8, changeEndianess);
               break;
             case DW_FORM.sdata:
