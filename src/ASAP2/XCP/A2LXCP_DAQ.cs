@@ -35,6 +35,7 @@ public sealed class A2LXCP_DAQ
         AdrExt = src.AdrExt;
         IDField = src.IDField;
         ODTEntrySize = src.ODTEntrySize;
+        MaxODTEntrySize = src.MaxODTEntrySize;
         OverloadInd = src.OverloadInd;
         DAQAlternatingSupported = src.DAQAlternatingSupported;
         PrescalerSupported = src.PrescalerSupported;
