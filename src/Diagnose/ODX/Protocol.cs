@@ -35,10 +35,10 @@ namespace bravelia.Diagnose.ODX
         public string Description { get { return DESC == null ? string.Empty : DESC.InnerXml; } set { DESC = ODXFile.buildXmlNodeFromHtmlText(DESC, value); } }
 
         [XmlIgnore]
-        public Protocol Protocol { get; internal set; }
+        public Protocol Protocol { get; private set; }
 
         [XmlIgnore]
-        public Id IdRef { get; internal set; }
+        public Id IdRef { get; private set; }
 
         /// <summary>
         /// Without a protocol short name this reference is left to the protocol owning it
@@ -55,6 +55,14 @@ namespace bravelia.Diagnose.ODX
                 odx.onFailedRefMessage(this, PROTOCOL_SNREF, MessageType.Warning);
                 return;
             }
+            attach(odx, prot);
+        }
+
+        /// <summary>
+        /// Registers this reference with its protocol and resolves the parameter it refers to.
+        /// </summary>
+        internal void attach(ODXRoot odx, Protocol prot)
+        {
             Protocol = prot;
             // Registering here is what lets Protocol.initData see this parameter, so buildRefs
             // must run before initData.
@@ -137,12 +145,7 @@ namespace bravelia.Diagnose.ODX
             if (COMPARAM_REFS != null)
                 foreach (var p in COMPARAM_REFS)
                     if (string.IsNullOrEmpty(p.PROTOCOL_SNREF?.SHORT_NAME))
-                    {
-                        p.Protocol = this;
-                        Parameters.Add(p);
-                        if ((p.IdRef = odx.getValue<Id>(p, true)) == null)
-                            odx.onFailedRefMessage(p, p, MessageType.Error);
-                    }
+                        p.attach(odx, this);
         }
 
         /// <summary>
