@@ -29,10 +29,15 @@ namespace bravelia.Stubs
         /// <summary>
         /// Compiles seedkey.c into outDir and returns the library's path.
         /// </summary>
-        public static string build(string outDir)
+        public static string build(string outDir) => compile(outDir, "seedkey.c", "libseedkey.so");
+
+        /// <summary>
+        /// Compiles a C stand-in of stubs/ into the shared library outDir/library and returns its path.
+        /// </summary>
+        public static string compile(string outDir, string source, string library)
         {
-            string lib = Path.Combine(outDir, "libseedkey.so");
-            string src = Path.Combine(Path.GetDirectoryName(sourceFile()), "seedkey.c");
+            string lib = Path.Combine(outDir, library);
+            string src = Path.Combine(Path.GetDirectoryName(sourceFile()), source);
             var psi = new ProcessStartInfo("gcc", $"-shared -fPIC -o \"{lib}\" \"{src}\"") { UseShellExecute = false, RedirectStandardError = true };
             using (var p = Process.Start(psi))
             {

@@ -14,7 +14,7 @@ using Xunit;
 namespace bravelia.Tests
 {
     /// <summary>
-    /// XCP on CAN (FD) and on SxI against the XCP slave stand-in: connect, read and write memory,
+    /// XCP on CAN (FD), on SxI and on USB against the XCP slave stand-in: connect, read and write memory,
     /// one DAQ measurement.
     /// </summary>
     public class XcpTransportTests
@@ -41,6 +41,10 @@ namespace bravelia.Tests
   /begin XCP_ON_SxI 0x0100 115200 HEADER_LEN_CTR_WORD CHECKSUM_BYTE
     /begin FRAMING 0x01 0x00 /end FRAMING
   /end XCP_ON_SxI
+  /begin XCP_ON_USB 0x0100 0x1234 0x5678 0 HEADER_LEN_CTR_WORD
+    /begin OUT_EP_CMD_STIM 0x01 BULK_TRANSFER 0x40 0 MESSAGE_PACKING_SINGLE ALIGNMENT_8_BIT /end OUT_EP_CMD_STIM
+    /begin IN_EP_RESERR_DAQ_EVSERV 0x81 BULK_TRANSFER 0x40 0 MESSAGE_PACKING_SINGLE ALIGNMENT_8_BIT /end IN_EP_RESERR_DAQ_EVSERV
+  /end XCP_ON_USB
 /end IF_DATA
 /end MODULE
 /end PROJECT
@@ -163,6 +167,24 @@ namespace bravelia.Tests
             using (var port = new SxIProviderStub("COM9", sxi, newSlave(8, 8)))
             using (var master = new XCPMaster(ConnectBehaviourType.Manual, sxi, port, pl, chk, pag, daq, pgm))
                 runJobs(master, port.Slave);
+        }
+
+        /// <summary>
+        /// XCP on USB: the device stand-in (usbxcp.c, loaded in place of libusb-1.0) carries the
+        /// bulk transfers to the slave on UDP.
+        /// </summary>
+        [Fact]
+        public void UsbConnectReadWriteDaq()
+        {
+            var usb = medium<A2LXCP_ON_USB>();
+            usb.getSettings(out var pl, out var chk, out var pag, out var daq, out var pgm);
+            SeedKeyLibrary.compile(Path.GetDirectoryName(typeof(XCPMaster).Assembly.Location), "usbxcp.c", "libusb-1.0.so.0");
+            using (var slave = new XcpSlaveUdp(newSlave(8, 8)))
+            {
+                Environment.SetEnvironmentVariable("XCP_USB_STUB", $"{usb.VendorId:X}:{usb.ProductId:X}:{slave.Port}");
+                using (var master = new XCPMaster(ConnectBehaviourType.Manual, usb, pl, chk, pag, daq, pgm))
+                    runJobs(master, slave.Slave);
+            }
         }
 
         /// <summary>

@@ -86,7 +86,7 @@ namespace bravelia.Comm.XCP
         }
 
         /// <summary>
-        /// XCP on USB.
+        /// XCP on USB: the device with the A2L's vendor and product id, through libusb-1.0.
         /// </summary>
         public XCPMaster(ConnectBehaviourType connectBehavior, A2LXCP_ON_USB xcpUSB,
             A2LXCP_PROTOCOL_LAYER protocolLayer, A2LXCP_CHECKSUM checksum, A2LXCP_PAG pag, A2LXCP_DAQ daq, A2LXCP_PGM pgm,
@@ -94,8 +94,9 @@ namespace bravelia.Comm.XCP
             EventHandler<XCPErrorArgs> onXCPErrorReceived = null)
             : base(connectBehavior, xcpUSB, protocolLayer)
         {
-            // The XCP on USB communicator is not there yet.
-            throw new NotSupportedException(xcpUSB.ToString());
+            init(protocolLayer, checksum, pag, daq, pgm, onConnectionStateChanged, onXCPEventReceived, onXCPErrorReceived);
+            Communicator = new XCPonUSB(this, xcpUSB);
+            CommKernel.RegisterClient(this);
         }
 
         private void init(A2LXCP_PROTOCOL_LAYER protocolLayer, A2LXCP_CHECKSUM checksum, A2LXCP_PAG pag, A2LXCP_DAQ daq, A2LXCP_PGM pgm,
