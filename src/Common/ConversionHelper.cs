@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using bravelia.ASAP2.Helpers;
 
@@ -54,6 +55,19 @@ namespace bravelia.Common
             if (k[0] != 0 || k[3] != 0)
                 return double.NaN;
             return (k[2] - k[5] * x) / (k[4] * x - k[1]);
+        }
+
+        /// <summary>
+        /// A table without interpolation at x: the value of the nearest key, the lower one at equal
+        /// distance; x itself for an empty table.
+        /// </summary>
+        public static double tabValue(double x, SortedList<object, object> pairs)
+        {
+            int n = 0;
+            for (int i = 1; i < pairs.Count; i++)
+                if (Math.Abs((double)pairs.Keys[i] - x) < Math.Abs((double)pairs.Keys[n] - x))
+                    n = i;
+            return pairs.Count > 0 ? (double)pairs.Values[n] : x;
         }
     }
 }

@@ -147,14 +147,7 @@ namespace bravelia.MDF.V3
                     case ConversionType.Rational:
                         return ConversionHelper.calcValue(raw, coeffs, !useInversed);
                     case ConversionType.Tab:
-                        // The value of the nearest key, the lower one at equal distance.
-                        int n = 0;
-                        for (int i = 1; i < pairs.Count; i++)
-                            if (Math.Abs((double)pairs.Keys[i] - raw) < Math.Abs((double)pairs.Keys[n] - raw))
-                                n = i;
-                        if (pairs.Count > 0)
-                            return (double)pairs.Values[n];
-                        break;
+                        return ConversionHelper.tabValue(raw, pairs);
                     case ConversionType.TabInt:
                         if (pairs.Count == 0)
                             break;

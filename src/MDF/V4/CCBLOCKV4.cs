@@ -510,14 +510,7 @@ namespace bravelia.MDF.V4
 						// ParametricLinear.
 						return ConversionHelper.calcValue(rawValue, _rationalCoeffs, !useInversed);
 					case ConversionType.Tab:
-						// The value of the nearest key, the lower one at equal distance.
-						int n = 0;
-						for (int i = 1; i < KeyValuePairs.Count; i++)
-							if (Math.Abs((double)KeyValuePairs.Keys[i] - rawValue) < Math.Abs((double)KeyValuePairs.Keys[n] - rawValue))
-								n = i;
-						if (KeyValuePairs.Count > 0)
-							return (double)KeyValuePairs.Values[n];
-						break;
+						return ConversionHelper.tabValue(rawValue, KeyValuePairs);
 					case ConversionType.TabInt:
 						// Linear interpolation over keys sorted ascending; values below the first
 						// key or above the last key clamp to the nearest end value. Example: keys
