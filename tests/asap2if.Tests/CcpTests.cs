@@ -174,6 +174,8 @@ namespace bravelia.Tests
                 Assert.True(mMaster.startMeasurements(true)); // START_STOP select, START_STOP_ALL
                 Assert.True(received.Wait(5000));
             }
+            // the values are stored after the event is raised
+            Assert.True(SpinWait.SpinUntil(() => mMaster.getDAQRawValue(meas[0], out double v) && !double.IsNaN(v), 5000));
             Assert.Equal(new double[] { 0x1234, 0x89ABCDEF, 0x10002 }, meas.Select(m => mMaster.getDAQRawValue(m, out double v) ? v : double.NaN));
             Assert.True(mMaster.stopMeasurements(true));
             Assert.False(mSlave.DaqRunning);
