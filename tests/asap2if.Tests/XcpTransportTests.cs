@@ -14,9 +14,17 @@ using Xunit;
 namespace bravelia.Tests
 {
     /// <summary>
+    /// The USB test sets the process environment for the device stand-in, which other threads
+    /// read (e.g. when starting gcc), so these tests run apart from the parallel classes.
+    /// </summary>
+    [CollectionDefinition(nameof(XcpTransportTests), DisableParallelization = true)]
+    public class XcpTransportCollection { }
+
+    /// <summary>
     /// XCP on CAN (FD), on SxI and on USB against the XCP slave stand-in: connect, read and write memory,
     /// one DAQ measurement.
     /// </summary>
+    [Collection(nameof(XcpTransportTests))]
     public class XcpTransportTests
     {
         private const uint CalBase = 0x10000, RamBase = 0x20000;
