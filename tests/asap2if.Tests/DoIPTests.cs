@@ -108,6 +108,9 @@ namespace bravelia.Tests
                 Assert.Equal(MsgState.Success, uds.TesterPresent(out _, awaitResponse: false));
                 // 11 87: the ACK, then a negative response, which is not awaited
                 Assert.Equal(MsgState.Success, uds.EcuReset(out _, (ResetType)0x07, awaitResponse: false));
+                // the request after it gets its own reply, not the 7F 11 12 that came before its ACK
+                Assert.Equal(MsgState.Success, uds.TesterPresent(out RespSFBase tp));
+                Assert.Equal(0, tp.SubFunction);
             }
         }
 

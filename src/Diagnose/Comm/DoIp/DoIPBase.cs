@@ -598,7 +598,8 @@ namespace bravelia.Diagnose.Comm.DoIp
         /// <summary>
         /// Request and response are also logged to the UDS queue; resData is only appended to on
         /// success. Without resData (positive response suppressed) the diagnostic message ACK ends
-        /// the wait.
+        /// the wait; a reply that still follows it is dropped, as the next request takes only a
+        /// diagnostic message that comes after its own ACK.
         /// </summary>
         public MsgState DiagnoseRequest(int p2Client, List<byte> reqData, List<byte> resData)
         {

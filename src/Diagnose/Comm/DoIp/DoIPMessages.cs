@@ -180,12 +180,25 @@ namespace bravelia.Diagnose.Comm.DoIp
             public ResponseState State;
             /// <summary>Set when no reply is awaited, so the diagnostic message ACK ends the wait.</summary>
             public Boolean AckEnds;
+            /// <summary>
+            /// Set by the diagnostic message ACK of the request now waiting: the entity sends it before the
+            /// reply, so a diagnostic message that comes before it belongs to an earlier request and is dropped.
+            /// </summary>
+            private Boolean mAcked;
             
             public BaseFrame Request { get; private set; }
             public BaseFrame Response { get; private set; }
 
-            public void Restart(BaseFrame request) { Request = request; Response = null; Ev.Reset(); }
-            public void OnReceived(ResponseState state, BaseFrame frame) { State = state; Response = frame; if (state == ResponseState.Nack || state == ResponseState.Ok || AckEnds && state == ResponseState.Ack) Ev.Set(); }
+            public void Restart(BaseFrame request) { lock (this) { Request = request; Response = null; mAcked = false; Ev.Reset(); } }
+            public void OnReceived(ResponseState state, BaseFrame frame)
+            {
+                lock (this)
+                {
+                    if (state == ResponseState.Ack) mAcked = true;
+                    else if (frame.Type == DoIPType.DiagnosticMessage && !mAcked) return;
+                    State = state; Response = frame; if (state == ResponseState.Nack || state == ResponseState.Ok || AckEnds && state == ResponseState.Ack) Ev.Set();
+                }
+            }
             public void Dispose() { Ev.Dispose(); }
         }
         
