@@ -70,7 +70,7 @@ namespace bravelia.ASAP2
                     if (mByteOrderCache == BYTEORDER_TYPE.NOT_SET)
                     {
                         A2LMODULE module = getParent<A2LMODULE>();
-                        mByteOrderCache = module.RefModCommon.BYTE_ORDER;
+                        mByteOrderCache = module.RefModCommon?.BYTE_ORDER ?? BYTEORDER_TYPE.NOT_SET;
                     }
                 }
                 return mByteOrderCache;
@@ -87,13 +87,13 @@ namespace bravelia.ASAP2
         [XmlAttribute(), Category(Cat_Data), TypeConverter(typeof(TCFormatRef))]
         public string Format
         {
-            // An empty own format counts as unset; the compu method's format is then stored into
-            // mFormat, so later changes of the compu method are not seen.
+            // An empty own format counts as unset; the compu method's format is then returned
+            // without being stored into mFormat.
             get
             {
                 if (mFormat?.Length > 0)
                     return mFormat;
-                return mFormat = RefCompuMethod?.Format;
+                return RefCompuMethod?.Format;
             }
             set => mFormat = value;
         }
