@@ -42,6 +42,7 @@ namespace bravelia.ASAP2
                     else
                         References.RemoveAt(i);
                 }
+                list.Reverse();
                 return list.ToArray();
             }
         }
