@@ -38,7 +38,7 @@ namespace bravelia.ASAP2
         {
             // EndLine equals startLine so the whole declaration line shows in the edit control.
             EndLine = startLine;    // Set EndLine to startLine to display the whole line in edit control
-            Type = A2LType.MEMORY_SEGMENT;
+            Type = A2LType.MEMORY_LAYOUT;
             PrgType = parameterList[offset++].parseEnum<PRG_TYPE>(parser);
             Address = (uint)parameterList[offset++].parse2IntVal();
             Size = (uint)parameterList[offset++].parse2IntVal();
