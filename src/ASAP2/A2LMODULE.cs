@@ -463,18 +463,16 @@ namespace bravelia.ASAP2
                         }
                         SystemConstants[value] = constValue;
                         break;
-                    case "MEMORY_SEGMENT":
+                    case "MEMORY_LAYOUT":
                         // In strict parsing, the entry's remaining tokens are later read as if
                         // they were keyword/value pairs.
                         if (parser.StrictParsing) break;    // memory layout is not part of a2l specification
                         Childs ??= [];
-                        // The layout constructor reads from i and leaves i past the tokens it
-                        // consumed. The step forward here and the step back by two afterwards
-                        // bring the pointer to the next keyword pair.
-                        i++;    // move pointer to line start
+                        // The layout constructor reads from i, the program type taken as value,
+                        // and leaves i on the next keyword.
+                        i--;    // move pointer to line start
                         A2LMEMORY_LAYOUT memLayout = new(parser, StartLine, parameterList, ref i);
                         Childs.Add(memLayout);
-                        i -= 2;    // return pointer to line start
                         break;
                     // Unknown key: only one token is consumed, so the value token is read as the
                     // next key.
