@@ -147,18 +147,18 @@ namespace bravelia.ASAP2.BFLASH
                 }
                 else
                 {
-                    writeArray(writer, indent, KEYWORDS.ALL, Preselected.ToArray(), false);
+                    writeArray(writer, indent, KEYWORDS.DID, Preselected.ToArray(), false);
                 }
             }
             if (DIDs != null && DIDs.Length > 0)
             {
                 // DIDs are written after the keyword in hex, with the preselect marker appended
-                // directly after each marked value.
+                // as a separate token after each marked value.
                 StringBuilder sb = new StringBuilder(KEYWORDS.PRESELECTED);
                 foreach (var item in DIDs)
                 {
                     sb.Append(string.Format(" 0x{0:X}", item.Value));
-                    if (item.Preselect) { sb.Append(KEYWORDS.PRESELECT); }
+                    if (item.Preselect) { sb.Append(" ").Append(KEYWORDS.PRESELECT); }
                 }
                 writeValue(writer, indent, null, sb.ToString());
             }
