@@ -44,7 +44,9 @@ namespace bravelia.ASAP2.BFLASH
         internal override bool __n31447c7e324686ad65ed0203(A2LParser parser, ref List<string> tokens, int start)
         {
             int i = start;
-            // Only the first token is read; any later tokens are ignored.
+            // An optional IDENTIFIER keyword is skipped; only the value token is read and any later tokens are ignored.
+            if (tokens[i] == IdentifierKey)
+                i++;
             Identifier = (ushort)tokens[i++].parse2IntVal();
             return true;
         }
@@ -53,8 +55,8 @@ namespace bravelia.ASAP2.BFLASH
         {
             string sp = avq(this, true);
             streamWriter.WriteLine();
-            // Written in hex under the IDENTIFIER keyword, while the parser takes the value
-            // positionally and does not expect the keyword.
+            // Written in hex under the IDENTIFIER keyword, which the parser skips
+            // before reading the value.
             writeValue(streamWriter, sp, IdentifierKey, toHex(Identifier));
             base.__nc6baa66e7ce3d90f5f568a81(streamWriter, num, depth, visited);
         }
