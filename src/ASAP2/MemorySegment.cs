@@ -184,7 +184,7 @@ namespace bravelia.ASAP2
 				{
 					if (range.Start < fromAddr)
 					{
-						bytes += range.Next - fromAddr;
+						bytes += Math.Min(range.Next, toAddr) - fromAddr;
 					}
 					else if (range.Next > toAddr)
 					{
