@@ -173,9 +173,9 @@ namespace bravelia.ASAP2.XCP
             // 300 becomes 255, not 44.
             MaxCTO = (byte)Math.Min(parameterList[i++].parse2IntVal(), byte.MaxValue);
             MaxDTO = (ushort)Math.Min(parameterList[i++].parse2IntVal(), ushort.MaxValue);
-            // The loop stops one short of the last entry, so the final parameter is never read as
-            // a keyword.
-            while (i < parameterList.Count - 1)
+            // The loop runs up to and including the last entry, so the final parameter is also
+            // read as a keyword.
+            while (i < parameterList.Count)
             {
                 // Unknown tokens fall through the switch and are skipped one at a time, which
                 // keeps parsing aligned with the known keywords.
