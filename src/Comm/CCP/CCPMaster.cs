@@ -465,7 +465,7 @@ namespace bravelia.Comm.CCP
 
                 address = mapAddress(address);
 
-                if (Settings.Default.CCPAddressTranslation)
+                if (address != uint.MaxValue && Settings.Default.CCPAddressTranslation)
                     address = mCCPIf.computeAddress(addressExtension, address, page);
 
                 CmdResult res = CmdResult.OK;
@@ -592,6 +592,8 @@ namespace bravelia.Comm.CCP
 
             // get addresses for setting (select) page
             A2LCCP_DEFINED_PAGES actPage = mCCPIf.findCALPage(resp.Extension, resp.Address, page, out uint _);
+            if (actPage is null)
+                return false;
 
             // reset actual state
             lock (mResponseDict)
@@ -653,7 +655,7 @@ namespace bravelia.Comm.CCP
             // check protect status
             _ = ExchangeID(out RespExchangeID respId);
 
-            if ((respId.Protection & resource) != 0)
+            if (respId is null || (respId.Protection & resource) != 0)
                 return CmdResult.Generic;	// failed unlock
             return CmdResult.OK;
         }
@@ -818,13 +820,28 @@ namespace bravelia.Comm.CCP
                 {
                     daqLists = DAQs.ToList();
                     // If no measurement is running, nothing is sent. The finally block clears the
-                    // running flag even when STOP_ALL fails, so received frames are then ignored.
+                    // running flag even when stopping fails, so received frames are then ignored.
                     if (!mIsDAQRunning)
                         return true;
                 }
 
-                if (StartStopAll(StartStopMode.Stop) != CmdResult.OK)
-                    return false;
+                if (isAllowedRequest(CommandCode.StartStopAll))
+                {
+                    if (StartStopAll(StartStopMode.Stop) != CmdResult.OK)
+                        return false;
+                }
+                else
+                {
+                    foreach (DAQList daqList in daqLists)
+                    {
+                        if (daqList.ODTs.Count == 0)
+                            continue;
+                        A2LCCP_RASTER raster = SourceAndRasterMap[daqList.DAQNo].Raster;
+                        if (StartStop(StartStopMode.Stop, (byte)daqList.DAQNo, (byte)(daqList.ODTs.Count - 1),
+                            raster.EvtChnNo.Value, 1) != CmdResult.OK)
+                            return false;
+                    }
+                }
 
                 mLogger.Debug($"{daqLists.Count} DAQ lists stopped");
                 return true;
