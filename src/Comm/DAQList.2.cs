@@ -156,8 +156,13 @@ namespace bravelia.Comm
                         {
                             measurements.RemoveAt(measurements.Count - 1);
                             odtEntries.Remove(odt.Address);
+                            mDAQPosition = odt.DAQPosition;
                         }
                         odtList.RemoveAt(index);
+                        // The removed part gives back what ODTList.Add counted for it.
+                        odtList.FreeBytes += odt.Size;
+                        odtList.FreeEntries++;
+                        odtList.DataLength -= odt.Size;
                     }
                     // An ODT left empty by the rollback is discarded.
                     if (odtList.Count == 0) 
