@@ -256,7 +256,7 @@ namespace bravelia.Comm
             {
                 // When appending, the search continues just after the last x value already
                 // collected, so no samples are duplicated.
-                start = xValues[xValues.Count - 1] + double.Epsilon;
+                start = xValues[xValues.Count - 1];
             }
             if (end < start) { return; }
             IEnumerable<DAQRecord> records;
@@ -264,6 +264,7 @@ namespace bravelia.Comm
             {
                 this.findTimeIndex(end, start, out int endIndex, out int startIndex);
                 if (startIndex < 0 || endIndex < 0) { return; }
+                if (append && xValues.Count > 0 && base[startIndex].TimeStamp <= start) { startIndex++; }
                 // Records are copied under the lock, so the value decoding below runs without
                 // holding it.
                 records = this.Skip(startIndex).Take(endIndex - startIndex + 1).ToList();
