@@ -265,8 +265,8 @@ namespace bravelia.Comm.XCP
         None = 0,
         ResponseFmtSendOnInitTrigger = 0x01,
         ResponseFmtSendOnAllTrigger = 0x02,
-        TimeSyncBridgeEnable = 0x04,
-        TimeSyncBridgeDisable = 0x08,
+        TimeSyncBridgeEnable = 0x08,
+        TimeSyncBridgeDisable = 0x04,
         SetClusterId = 0x10
     }
 
