@@ -78,6 +78,10 @@ namespace bravelia.Comm.XCP.SxI
 
         public override bool open()
         {
+            mCancelEvent.Set();
+            mReceiveTask?.Wait();
+            mReceiveTask?.Dispose();
+            mReceiveTask = null;
             try
             {
                 mSync.EnterWriteLock();
@@ -139,7 +143,7 @@ namespace bravelia.Comm.XCP.SxI
                     mSync.EnterReadLock();
                     // Drains everything available into one chunk; exceptions such as a closed or
                     // null port are swallowed and the loop retries.
-                    while ( mSerialPort.BytesToRead > 0 )
+                    while ( readOffset < buffer.Length && mSerialPort.BytesToRead > 0 )
                     {
                         int read = mSerialPort.Read( buffer, readOffset, buffer.Length - readOffset );
                         readOffset += read;
