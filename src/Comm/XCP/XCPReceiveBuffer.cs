@@ -120,7 +120,7 @@ namespace bravelia.Comm.XCP
 
                 // The frame is consumed before the checksum test, so a corrupt frame is discarded
                 // rather than retried.
-                mBuffer.RemoveRange( 0, requiredLen );
+                mBuffer.RemoveRange( 0, mOffsetBytes + requiredLen );
                 if ( mChkType > ChecksumSxI.NoChecksum && !testChksum( tempData, requiredLen ) )
                 {
                     string chkError = string.Format( "Unexpected ({0}) checksum for {1}!", mChkType, BitConverter.ToString( tempData, 0, requiredLen ) );
