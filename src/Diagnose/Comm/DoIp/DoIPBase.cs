@@ -148,8 +148,11 @@ namespace bravelia.Diagnose.Comm.DoIp
                     {
                         continue;
                     }
-                    // Add throws on a repeated address, which would abort the whole refresh.
-                    result.Add(unicast.Address, ni);
+                    // A repeated address keeps its first interface instead of aborting the whole refresh.
+                    if (!result.ContainsKey(unicast.Address))
+                    {
+                        result.Add(unicast.Address, ni);
+                    }
                 }
             }
             return result;
@@ -379,10 +382,11 @@ namespace bravelia.Diagnose.Comm.DoIp
         #region ENTITY ANNOUNCEMENT
         /// <summary>
         /// Static callback for the broadcast listener; all exceptions are swallowed so one bad
-        /// datagram cannot end the listener thread, but it also ends receiving.
+        /// datagram cannot end the listener thread, and receiving is posted again if it was not yet.
         /// </summary>
         private static void announcementReceiver(IAsyncResult ar)
         {
+            bool receivePosted = false;
             try
             {
                 Communicator comm = (Communicator)ar.AsyncState;
@@ -404,6 +408,7 @@ namespace bravelia.Diagnose.Comm.DoIp
                     }
                     // receive more data (only to remove late data)
                     comm.beginReceive(announcementReceiver);
+                    receivePosted = true;
                 }
 
                 foreach (BaseFrame frame in recvFrames)
@@ -459,6 +464,17 @@ namespace bravelia.Diagnose.Comm.DoIp
             }
             catch
             {
+                Communicator listener = ar.AsyncState as Communicator;
+                if (!receivePosted && listener != null && listener == mVehicleAnnouncemnts)
+                {
+                    try
+                    {
+                        listener.beginReceive(announcementReceiver);
+                    }
+                    catch
+                    {
+                    }
+                }
             }
         }
 
