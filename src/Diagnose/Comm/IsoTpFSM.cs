@@ -162,7 +162,7 @@ namespace  bravelia.Diagnose.Comm
 
                             if (this.Request.Count == this.SentDataBytes + len)
                             {
-                                this.State = MsgState.PendingRcv;
+                                this.State = (this.mAwaitResponse) ? MsgState.PendingRcv : MsgState.Success;
                             }
                             else
                             {
