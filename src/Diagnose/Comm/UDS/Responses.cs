@@ -104,7 +104,11 @@ namespace bravelia.Diagnose.Comm.UDS
             if (!base.Initialize(response, ref offset)) return false;
             StatusAvailabilityMask = (DTCStatusMaskType)response[offset++];
             var list = new List<DTCAndStatusRecord>();
-            while (offset < response.Count) list.Add(new DTCAndStatusRecord(response, ref offset));
+            while (offset < response.Count)
+            {
+                SeverityDTCs = (UInt16)response.arrayToNum(ref offset, 2);
+                list.Add(new DTCAndStatusRecord(response, ref offset));
+            }
             DTCs = list.ToArray();
             return true;
         }
