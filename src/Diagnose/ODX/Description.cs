@@ -164,10 +164,9 @@ namespace bravelia.Diagnose.ODX {
     public DiagService DiagCommRef { get; set; }
 
     public void buildRefs(ODXRoot odx) {
-      // A reference lacking a short name is skipped and then reported below as failed.
-      if (DIAG_COMM_SNREF != null && DIAG_COMM_SNREF.SHORT_NAME != null) {
-        // The dictionary indexer throws KeyNotFoundException for an unknown short name rather than
-        // yielding null.
+      // A reference lacking a short name or naming no known service is skipped and then reported
+      // below as failed.
+      if (DIAG_COMM_SNREF != null && DIAG_COMM_SNREF.SHORT_NAME != null && odx.mDiagCommSNDict.ContainsKey(DIAG_COMM_SNREF.SHORT_NAME)) {
         DiagCommRef = odx.mDiagCommSNDict[DIAG_COMM_SNREF.SHORT_NAME];
       }
       if (DiagCommRef == null) {
