@@ -105,6 +105,11 @@ namespace bravelia.Diagnose.ODX
                 DiagServices.AddRange(DIAG_COMMS);
             }
 
+            if (STATE_CHARTS != null)
+            {
+                StateCharts.AddRange(STATE_CHARTS);
+            }
+
             // Called even when the XML element is missing, so the spec must accept a null
             // argument.
             DiagDataDictionarySpec.Add(DIAG_DATA_DICTIONARY_SPEC);
