@@ -55,9 +55,13 @@ namespace bravelia.Diagnose.ODX
                     switch (@ref)
                     {
                         case BaseVariantRef bvr:
-                            // An unresolved base variant gives a null Parent, and the next line
-                            // then throws.
-                            Parent = odx.getValue<BaseVariant>(bvr);
+                            // An unresolved base variant is skipped and leaves Parent as it was.
+                            var parent = odx.getValue<BaseVariant>(bvr);
+                            if (parent == null)
+                            {
+                                break;
+                            }
+                            Parent = parent;
                             DiagServices.AddRange(Parent.DiagServices);
                             FunctClasses.AddRange(Parent.FunctClasses);
                             ComparamRefs.AddRange(Parent.ComparamRefs);
