@@ -42,19 +42,25 @@ namespace bravelia.Diagnose.ODX {
     internal static int SortByBytePos(ParBase p1, ParBase p2) {
       // Parameters without a byte position sort after positioned ones; two unpositioned parameters
       // both return 1, so their mutual order is not stable.
-      if (!(p1 is ParBaseDef)) {
+      if (!hasBytePos(p1)) {
         return 1;
-      } else if (!(p2 is ParBaseDef)) {
+      } else if (!hasBytePos(p2)) {
         return -1;
       }
       // Byte position decides first, with bit position breaking ties, so byte 2 bit 0 precedes
       // byte 2 bit 4.
-      int ret = ((ParBaseDef)p1).BYTE_POSITION.CompareTo(((ParBaseDef)p2).BYTE_POSITION);
+      int ret = bytePos(p1).CompareTo(bytePos(p2));
       if (ret == 0) {
-        ret = ((ParBaseDef)p1).BIT_POSITION.CompareTo(((ParBaseDef)p2).BIT_POSITION);
+        ret = bitPos(p1).CompareTo(bitPos(p2));
       }
       return ret;
     }
+
+    private static bool hasBytePos(ParBase p) => p is ParBaseDef || p is ParSystem;
+
+    private static uint bytePos(ParBase p) => p is ParSystem ? ((ParSystem)p).BYTE_POSITION : ((ParBaseDef)p).BYTE_POSITION;
+
+    private static uint bitPos(ParBase p) => p is ParSystem ? ((ParSystem)p).BIT_POSITION : ((ParBaseDef)p).BIT_POSITION;
   }
 
 
