@@ -159,8 +159,8 @@ namespace bravelia.Diagnose.ODX
             if (!string.IsNullOrEmpty(id))
                 if (!asHex && uint.TryParse(id, out canID))
                     ;
-                else
-                    uint.TryParse(id, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out canID);
+                else if (!uint.TryParse(id, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out canID))
+                    canID = uint.MaxValue;
             return canID;
         }
 
