@@ -28,18 +28,19 @@ namespace bravelia.Diagnose.ODX
         public ParBase ParBaseRef { get; set; }
 
         /// <summary>
-        /// Dictionary indexers throw KeyNotFoundException for an unknown short name, so only a
-        /// missing or null service reference reaches the warning; an absent output parameter is not
-        /// reported.
+        /// An unknown or missing service reference and an unknown output parameter short name are
+        /// reported as warnings.
         /// </summary>
         public void buildRefs(ODXRoot odx)
         {
             if (DIAG_COMM_SNREF != null && DIAG_COMM_SNREF.SHORT_NAME != null)
-                DiagCommRef = odx.mDiagCommSNDict[DIAG_COMM_SNREF.SHORT_NAME];
+                DiagCommRef = odx.mDiagCommSNDict.ContainsKey(DIAG_COMM_SNREF.SHORT_NAME) ? odx.mDiagCommSNDict[DIAG_COMM_SNREF.SHORT_NAME] : null;
             if (OUT_PARAM_IF_SNREF != null && OUT_PARAM_IF_SNREF.SHORT_NAME != null)
-                ParBaseRef = odx.mParamSNDict[OUT_PARAM_IF_SNREF.SHORT_NAME];
+                ParBaseRef = odx.mParamSNDict.ContainsKey(OUT_PARAM_IF_SNREF.SHORT_NAME) ? odx.mParamSNDict[OUT_PARAM_IF_SNREF.SHORT_NAME] : null;
             if (DiagCommRef == null)
                 odx.onFailedRefMessage(this, DIAG_COMM_SNREF, MessageType.Warning);
+            if (OUT_PARAM_IF_SNREF != null && OUT_PARAM_IF_SNREF.SHORT_NAME != null && ParBaseRef == null)
+                odx.onFailedRefMessage(this, OUT_PARAM_IF_SNREF, MessageType.Warning);
         }
     }
 
