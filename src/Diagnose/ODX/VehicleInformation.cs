@@ -9,6 +9,7 @@ namespace bravelia.Diagnose.ODX
     {
         [XmlAttribute()]
         public PinType TYPE { get; set; }
+        [XmlElement("PIN-NUMBER")]
         public int PIN_NUMBER { get; set; }
     }
 
