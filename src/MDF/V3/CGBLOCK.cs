@@ -130,11 +130,15 @@ namespace bravelia.MDF.V3
 
             if (!string.IsNullOrEmpty(Comment))
                 pointerToComment = (uint)new TXBLOCK(this.Comment).writeBlock(bw, true);
+            else
+                pointerToComment = 0;
 
             long lastPos = bw.BaseStream.Position;
 
             if (!isLast)
                 this.pointerToNextChannelGroup = (uint)lastPos;
+            else
+                this.pointerToNextChannelGroup = 0;
 
             bw.BaseStream.Position = startPos; // jump back
 
@@ -149,7 +153,9 @@ namespace bravelia.MDF.V3
             bw.Write((ushort)CNBlocks.Count);
             bw.Write((ushort)RecordSize);
             bw.Write((uint)RecordCount);
-            bw.Write(pointerToFirstSampleReductionBlock);
+            // version 3.1
+            if (bw.BaseStream.Position - startPos < this.BlockSize)
+                bw.Write(pointerToFirstSampleReductionBlock);
 
             bw.BaseStream.Position = lastPos; // restore last position
 
