@@ -546,10 +546,11 @@ namespace bravelia.MDF.V3
             long lastPos = bw.BaseStream.Position;
 
             // The next channel is written right after this channel's sub-blocks, so the current
-            // end position is its address. For the last channel the pointer keeps its previous
-            // value, which is 0 for a channel built in code.
+            // end position is its address. For the last channel the pointer is written as 0.
             if (!isLast)
                 this.pointerToNextChannelBlock = (uint)lastPos;
+            else
+                this.pointerToNextChannelBlock = 0;
 
             bw.BaseStream.Position = startPos; // jump back
 
