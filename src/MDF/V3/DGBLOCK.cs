@@ -172,8 +172,7 @@ namespace bravelia.MDF.V3
             long currentPosition = bw.BaseStream.Position;
             // The next link points past this group's raw data, where the following data group will
             // be written.
-            if (!isLast)
-                _NextDGBlock = (uint)currentPosition;
+            _NextDGBlock = isLast ? 0 : (uint)currentPosition;
             bw.BaseStream.Position = thisOffset;
 
             base.writeBlock(bw);
