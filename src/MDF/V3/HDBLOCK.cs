@@ -246,10 +246,15 @@ namespace bravelia.MDF.V3
             bw.Write(_Organization);
             bw.Write(_Project);
             bw.Write(_Subject);
-            bw.Write(_TimeStamp);
-            bw.Write(UTCOffset);
-            bw.Write((ushort)TimeQuality);
-            bw.Write(_TimerId);
+            // Like reading, the optional fields are written only while the declared block size has room.
+            if (bw.BaseStream.Position - 64 < BlockSize)
+                bw.Write(_TimeStamp);
+            if (bw.BaseStream.Position - 64 < BlockSize)
+                bw.Write(UTCOffset);
+            if (bw.BaseStream.Position - 64 < BlockSize)
+                bw.Write((ushort)TimeQuality);
+            if (bw.BaseStream.Position - 64 < BlockSize)
+                bw.Write(_TimerId);
             // The header offset is fixed at 64.
             return 64;
         }
