@@ -121,6 +121,8 @@ namespace bravelia.MDF.V3
 
             if (!string.IsNullOrEmpty(Comment))
                 pointerToComment = (uint)new TXBLOCK(this.Comment).writeBlock(bw, true);
+            else
+                pointerToComment = 0;
 
             long lastPos = bw.BaseStream.Position;
 
