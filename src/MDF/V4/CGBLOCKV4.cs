@@ -182,7 +182,7 @@ namespace bravelia.MDF.V4
             long end = bw.BaseStream.Position;
             // The next CG link points to where the following group will start, right after
             // everything this group wrote.
-            if (!isLast) pc = end; // B.1.4
+            pc = isLast ? 0 : end; // B.1.4
             bw.BaseStream.Position = o;
             // write block
             base.writeBlock(bw);
