@@ -158,8 +158,10 @@ namespace bravelia.MDF.V4
 
 	public sealed class SIcomment : BaseNames
 	{
+		[XmlElement("path", typeof(NamesType))]
 		[DefaultValue(null)]
 		public NamesBase path;
+		[XmlElement("bus", typeof(NamesType))]
 		[DefaultValue(null)]
 		public NamesBase bus;
 		[DefaultValue(null)]
