@@ -451,6 +451,14 @@ namespace bravelia.Symbols.ELF.DWARF
                 // calls reuse the element type passed in typeRef and skip the removal checks
                 // below.
                 aeEntry = getTypeRef(elfFile, this, typeAttrStack, out typeRefByteSize);
+                // A pointer nearest the variable ends the type; the pointed-to entries are dropped.
+                var ptrEntry = typeAttrStack.LastOrDefault(x => x.TAG == DW_TAG.pointer_type);
+                if (ptrEntry != null)
+                {
+                    while (typeAttrStack.Pop() != ptrEntry) { }
+                    aeEntry = ptrEntry;
+                    typeRefByteSize = ptrEntry.getByteSize();
+                }
                 // A zero size means neither bit_size nor byte_size was on the entry itself, so the
                 // size is taken from the resolved type instead.
                 if (symWithSizeZero)
