@@ -524,23 +524,35 @@ namespace bravelia.MDF.V3
             //Start with subblocks
             if (!string.IsNullOrEmpty(LongName))
                 pointerToLongNameBlock = (uint)new TXBLOCK(LongName).writeBlock(bw, true);
+            else
+                pointerToLongNameBlock = 0;
 
             if (!string.IsNullOrEmpty(DisplayName))
                 pointerToChannelDisplayNameBlock = (uint)new TXBLOCK(DisplayName).writeBlock(bw, true);
+            else
+                pointerToChannelDisplayNameBlock = 0;
 
             if (!string.IsNullOrEmpty(Comment))
                 pointerToComment = (uint)new TXBLOCK(Comment).writeBlock(bw, true);
+            else
+                pointerToComment = 0;
 
             if (CCBlock != null)
                 pointerToCompoundConversion = (uint)((IMDFBlock)CCBlock).writeBlock(bw, true);
+            else
+                pointerToCompoundConversion = 0;
 
 
             if (CEBlock != null)
                 pointerToExtendedChannel = (uint)CEBlock.writeBlock(bw, true);
+            else
+                pointerToExtendedChannel = 0;
 
 
             if (CDBlock != null)
                 pointerToDependencyBlock = (uint)CDBlock.writeBlock(bw, true);
+            else
+                pointerToDependencyBlock = 0;
 
 
             long lastPos = bw.BaseStream.Position;

@@ -219,6 +219,8 @@ namespace bravelia.MDF.V3
                 _Comment = (uint)bw.BaseStream.Position;
                 new TXBLOCK(Comment).writeBlock(bw);
             }
+            else
+                _Comment = 0;
 
             // Write Program specific data
             if (!string.IsNullOrEmpty(ProgramSpecificData))
@@ -226,6 +228,8 @@ namespace bravelia.MDF.V3
                 _PrepSession = (uint)bw.BaseStream.Position;
                 new TXBLOCK(ProgramSpecificData).writeBlock(bw);
             }
+            else
+                _PrepSession = 0;
 
             // Write DG-Blocks
             _FirstDGBlock = (uint)((DGBlocks.Count > 0) ? bw.BaseStream.Position : 0);

@@ -77,8 +77,7 @@ namespace bravelia.MDF.V3
 
             // Sample reduction blocks are written back to back with no sub-blocks, so the next one
             // starts right at this block's end.
-            if (!isLast)
-                pointerToNext = (uint)lastPos;
+            pointerToNext = isLast ? 0 : (uint)lastPos;
 
             bw.BaseStream.Position = startPos;
 
