@@ -209,13 +209,16 @@ namespace bravelia.Tests
         [Fact]
         public void UnresolvedReference_IsParserMessageNotCrash()
         {
-            var odx = ODXFile.open(S(Main)).ODX; // comparam subset not given
+            // comparam subset not given, and a second ECU variant names a base variant that no document holds
+            var odx = ODXFile.open(S(Main.Replace("</ECU-VARIANTS>",
+                "<ECU-VARIANT ID='EV2'><SHORT-NAME>ECU_B</SHORT-NAME><PARENT-REFS><PARENT-REF xsi:type='BASE-VARIANT-REF' ID-REF='BV_X'/></PARENT-REFS></ECU-VARIANT></ECU-VARIANTS>"))).ODX;
 
             Assert.Equal(CPs.Length, odx.CountErrors);
             var errors = odx.ParserEvents.Where(e => e.Type == MessageType.Error).Select(e => e.Message).ToArray();
             Assert.Contains(errors, m => m.Contains("ISO_15765_2.CP_Baudrate"));
             Assert.Null(odx.PhysicalProtocol.Parameters[0].IdRef);
             Assert.NotNull(odx.getService(0x22, (ushort)0xF190));
+            Assert.Null(odx.getVariants().Single(v => v.SHORT_NAME == "ECU_B").Parent);
         }
 
         [Fact]
