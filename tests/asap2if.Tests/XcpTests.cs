@@ -375,6 +375,9 @@ namespace bravelia.Tests
             var y = new List<double>();
             master.DAQs.getODTEntry(speed).getData(ValueObjectFormat.Physical, x, y);
             lock (samples) Assert.Equal(samples[0], y.Count);
+            // appending after the last value adds nothing, since no sample came after it
+            master.DAQs.getODTEntry(speed).getData(ValueObjectFormat.Physical, x, y, append: true);
+            lock (samples) Assert.Equal(samples[0], y.Count);
         }
 
         [Fact]
