@@ -52,7 +52,7 @@ namespace bravelia.Tests
   /end PGM
   /begin XCP_ON_UDP_IP 0x0100 5555 ADDRESS ""127.0.0.1"" /end XCP_ON_UDP_IP
   /begin XCP_ON_TCP_IP 0x0100 5556 HOST_NAME ""localhost""
-    /begin PROTOCOL_LAYER 0x0100 1000 1000 0 0 0 0 0 8 16 BYTE_ORDER_MSB_FIRST OPTIONAL_CMD DOWNLOAD_NEXT /end PROTOCOL_LAYER
+    /begin PROTOCOL_LAYER 0x0100 1000 1000 0 0 0 0 0 8 16 OPTIONAL_CMD DOWNLOAD_NEXT BYTE_ORDER_MSB_FIRST /end PROTOCOL_LAYER
   /end XCP_ON_TCP_IP
   /begin XCP_ON_CAN 0x0100 CAN_ID_MASTER 0x7E0 CAN_ID_SLAVE 0x7E1 BAUDRATE 500000
     /begin CAN_FD MAX_DLC 64 CAN_FD_DATA_TRANSFER_BAUDRATE 2000000 /end CAN_FD
@@ -133,7 +133,7 @@ namespace bravelia.Tests
             Assert.Equal(new ushort[] { 1, 0, 0 }, daq.DAQAndEvtMap.Values.Select(x => x.Evt.Id));
             Assert.Same(daq.getNode<A2LXCP_DAQ_LIST>(false), daq.DAQAndEvtMap[0].DAQList);
 
-            // the protocol layer inside the medium overrides the common one and adds its commands
+            // the protocol layer inside the medium overrides the common one and adds its commands; its byte order is its last keyword
             tcp.getSettings(out pl, out _, out _, out _, out _);
             Assert.Equal((16, BYTEORDER_TYPE.MSB_FIRST, "sk.dll"), (pl.MaxDTO, pl.ByteOrder, pl.SeedAndKeyExternalFunction));
             Assert.True(pl.OptionalCmds.SetEquals(new[] { "GET_COMM_MODE_INFO", "DOWNLOAD_NEXT" }));
