@@ -36,7 +36,7 @@ namespace bravelia.Tests
       block ""IF_DATA"" taggedunion if_data { ""XCP"" struct { uint; }; };  // /end MODULE
     /end A2ML
     /begin MOD_PAR ""modpar""
-      EPK ""E1"" ADDR_EPK 0x1000
+      EPK ""E1"" ADDR_EPK 0x1000 MEMORY_LAYOUT PRG_DATA 0x1000 0x400 -1 -1 -1 -1 -1
       /begin MEMORY_SEGMENT Cal """" DATA FLASH INTERN 0x1000 0x100 -1 -1 -1 -1 -1 /end MEMORY_SEGMENT
       /begin MEMORY_SEGMENT Code """" CODE FLASH INTERN 0x8000 0x100 -1 -1 -1 -1 -1 /end MEMORY_SEGMENT
       SYSTEM_CONSTANT ""K"" ""3""
@@ -89,6 +89,9 @@ namespace bravelia.Tests
             // MOD_PAR, MOD_COMMON wired by setRefs
             Assert.Equal("3", mod.RefModPar.SystemConstants["K"]);
             Assert.Equal(2, mod.RefModPar.getNodeList<A2LMEMORY_SEGMENT>().Count);
+            // a MEMORY_LAYOUT line, outside the standard, is read in lenient parsing
+            var layout = Assert.Single(mod.RefModPar.getNodeList<A2LMEMORY_LAYOUT>());
+            Assert.Equal((A2LType.MEMORY_LAYOUT, 0x1000u, 0x400u), (layout.Type, layout.Address, layout.Size));
             Assert.Equal(BYTEORDER_TYPE.MSB_FIRST, mod.RefModCommon.BYTE_ORDER);
 
             // dictionaries; the included measurement keeps its own line
