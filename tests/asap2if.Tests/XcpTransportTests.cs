@@ -196,6 +196,21 @@ namespace bravelia.Tests
         }
 
         /// <summary>
+        /// With 32 bit alignment (an XCP on USB endpoint) each frame is followed by the fill bytes
+        /// up to the next multiple of four, and the frames after it come out whole.
+        /// </summary>
+        [Fact]
+        public void AlignedFramesSkipTheirFillBytes()
+        {
+            var buffer = new XCPReceiveBuffer(XCP_HEADER_LEN.CTR_WORD, XCP_ALIGNMENT._32_BIT);
+            var data = new byte[] { 2, 0, 0, 0, 0xFF, 1, 0, 0, 3, 0, 1, 0, 0xFF, 2, 3, 0, 1, 0, 2, 0, 0xFF, 0, 0, 0 };
+            var frames = new List<XCPFrame>();
+            while (buffer.getFrameFromData(XCPType.USB, "usb", frames.Count == 0 ? data : null, out XCPFrame frame))
+                frames.Add(frame);
+            Assert.Equal(new[] { "0:FF-01", "1:FF-02-03", "2:FF" }, frames.Select(f => f.Ctr + ":" + BitConverter.ToString(f.Data)));
+        }
+
+        /// <summary>
         /// A response with a wrong checksum is dropped: the command times out, and the next
         /// framed response (after a fresh SYNC) is taken again.
         /// </summary>
