@@ -26,6 +26,8 @@ short gMat[2][3];
 volatile unsigned short gCal1 = 7;
 unsigned int gCal2 = 0x12345678;
 double gMeas;
+struct S *gPtr;
+char *gNames[3];
 void _start(void) { }
 ";
 		// counterVal is named twice, so gcc puts it into .debug_str (DW_FORM_strp)
@@ -105,6 +107,10 @@ void _start(void) { }
 				Assert.Equal(gMat + 10, s["gMat[5]"].Address);
 				Assert.Equal("volatile short unsigned int ", s["gCal1"].Entry.getTypeStr(elf));
 				Assert.Equal(addr(elf, "gCal1"), s["gCal1"].Address);
+				// a pointer has the pointer's size, and what it points to is not laid out at its address
+				Assert.Equal((ulong)IntPtr.Size * 8, s["gPtr"].Size);
+				Assert.False(s.ContainsKey("gPtr.a"));
+				Assert.Equal(addr(elf, "gNames") + 2 * (ulong)IntPtr.Size, s["gNames[2]"].Address);
 
 				// depth 1 stops at the first member level; non-flat arrays count every dimension
 				elf.analyzeDwarf(null, false, 1);
