@@ -83,7 +83,7 @@ namespace bravelia.ASAP2.BFLASH
             set { isEncrypted = value; }
         }
 
-        internal override bool __n31447c7e324686ad65ed0203(A2LParser parser, ref List<string> tokens, int start)
+        internal override bool process(A2LParser parser, ref List<string> tokens, int start)
         {
             int i = start;
             string s;
@@ -109,7 +109,7 @@ namespace bravelia.ASAP2.BFLASH
             return true;
         }
 
-        internal override void __nc6baa66e7ce3d90f5f568a81(StreamWriter streamWriter, int num, int depth, HashSet<string> visited)
+        internal override void write(StreamWriter streamWriter, int num, int depth, HashSet<string> visited)
         {
             string sp = avq(this, true);
             streamWriter.WriteLine();
@@ -123,7 +123,7 @@ namespace bravelia.ASAP2.BFLASH
             {
                 writeValue(streamWriter, sp, null, IsEncryptedKey);
             }
-            base.__nc6baa66e7ce3d90f5f568a81(streamWriter, num, depth, visited);
+            base.write(streamWriter, num, depth, visited);
         }
 
         public override string ToString()

@@ -113,7 +113,7 @@ namespace bravelia.ASAP2.BFLASH
         /// then follow in any order, and an unknown token is dropped unless the periodic ID list is
         /// open.
         /// </summary>
-        internal override bool __n31447c7e324686ad65ed0203(A2LParser parser, ref List<string> tokens, int start)
+        internal override bool fillData(A2LParser parser, ref List<string> tokens, int start)
         {
             int i = start;
             // The first three tokens must come in this order; a missing one throws on the index.
@@ -158,7 +158,7 @@ namespace bravelia.ASAP2.BFLASH
             return true;
         }
 
-        internal override void __nc6baa66e7ce3d90f5f568a81(StreamWriter streamWriter, int num, int depth, HashSet<string> visited)
+        internal override void writeData(StreamWriter streamWriter, int num, int depth, HashSet<string> visited)
         {
             string sp = avq(this, true);
             streamWriter.WriteLine();
@@ -189,7 +189,7 @@ namespace bravelia.ASAP2.BFLASH
                     writeArray(streamWriter, sp, PeriodicIdKey, PeriodicID, true);
                 }
             }
-            base.__nc6baa66e7ce3d90f5f568a81(streamWriter, num, depth, visited);
+            base.writeData(streamWriter, num, depth, visited);
         }
     }
 }

@@ -41,7 +41,7 @@ namespace bravelia.ASAP2.BFLASH
             set { identifier = value; }
         }
 
-        internal override bool __n31447c7e324686ad65ed0203(A2LParser parser, ref List<string> tokens, int start)
+        internal override bool fillData(A2LParser parser, ref List<string> tokens, int start)
         {
             int i = start;
             // An optional IDENTIFIER keyword is skipped; only the value token is read and any later tokens are ignored.
@@ -51,14 +51,14 @@ namespace bravelia.ASAP2.BFLASH
             return true;
         }
 
-        internal override void __nc6baa66e7ce3d90f5f568a81(StreamWriter streamWriter, int num, int depth, HashSet<string> visited)
+        internal override void writeData(StreamWriter streamWriter, int num, int depth, HashSet<string> visited)
         {
             string sp = avq(this, true);
             streamWriter.WriteLine();
             // Written in hex under the IDENTIFIER keyword, which the parser skips
             // before reading the value.
             writeValue(streamWriter, sp, IdentifierKey, toHex(Identifier));
-            base.__nc6baa66e7ce3d90f5f568a81(streamWriter, num, depth, visited);
+            base.writeData(streamWriter, num, depth, visited);
         }
     }
 }
