@@ -364,11 +364,11 @@ namespace bravelia.Comm.CCP
             if (double.IsNaN(daq.LastReceivedRelSecs))
                 return;   // first timestamp not yet received, so ignore DAQ data since its timingstamp would be unknown.
 
-            // The first data byte is the PID, so the payload starts at index 1; pos is computed
-            // but the cache receives everything after the PID byte.
+            // The first data byte is the PID, so the payload starts at index 1; the bytes after
+            // the ODT's data are unused.
             int pos = odt.DataLength + 1;	// first byte is ODT no
-            int entryLength = ccpFrame.Data.Length - pos;
-            daq.DAQCache.Add(ccpFrame.Data, 1, entryLength);
+            int unusedBytes = ccpFrame.Data.Length - pos;
+            daq.DAQCache.Add(ccpFrame.Data, 1, unusedBytes);
         }
 
         public override bool readSync(int len, byte addressExtension, uint address, out byte[] data, EventHandler<ProgressArgs> progressHandler = null)
