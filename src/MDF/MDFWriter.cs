@@ -643,7 +643,7 @@ namespace bravelia.MDF
                 if( rawDatas.Count > 1 )
                 {
                     var aPosition = ll.ToArray();
-                    dl.oq( ( UInt64 )fullDataLength, ref aPosition );
+                    dl.setDataLinks( ( UInt64 )fullDataLength, ref aPosition );
                     var end = e.Bw.BaseStream.Position;
 
                     // Rewinds to the space reserved earlier, writes HL then DL there, and returns

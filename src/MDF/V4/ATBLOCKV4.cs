@@ -5,7 +5,7 @@ namespace bravelia.MDF.V4
 {
     public sealed class ATBLOCKV4 : BLOCKBASEV4
     {
-        internal long pv;
+        internal long nextATLink;
         private readonly string fileName = string.Empty;
         private readonly string mimeType = string.Empty;
         private string comment = string.Empty;
@@ -24,7 +24,7 @@ namespace bravelia.MDF.V4
                 long link = links[index];
                 switch (index)
                 {
-                    case 0: pv = link; break;
+                    case 0: nextATLink = link; break;
                     case 1: fileNameLink = link; break;
                     case 2: mimeTypeLink = link; break;
                     case 3: commentLink = link; break;

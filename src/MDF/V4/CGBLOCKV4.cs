@@ -7,7 +7,7 @@ namespace bravelia.MDF.V4
 {
     public sealed class CGBLOCKV4 : BLOCKBASEV4, ICGBLOCK, IMDFComment, IDisposable
     {
-        internal long pc;
+        internal long nextCGLink;
         private readonly ulong recordId;
         private uint recordSize;
         private ulong recordCount;
@@ -37,7 +37,7 @@ namespace bravelia.MDF.V4
                 {
                     // The link order is next CG, first CN, acquisition name, acquisition source,
                     // first SR, comment.
-                    case 0: pc = link; break;
+                    case 0: nextCGLink = link; break;
                     case 1: nextCNLink = link; break;
                     case 2: txNameLink = link; break;
                     case 3: acqSourceLink = link; break;
@@ -182,11 +182,11 @@ namespace bravelia.MDF.V4
             long end = bw.BaseStream.Position;
             // The next CG link points to where the following group will start, right after
             // everything this group wrote.
-            pc = isLast ? 0 : end; // B.1.4
+            nextCGLink = isLast ? 0 : end; // B.1.4
             bw.BaseStream.Position = o;
             // write block
             base.writeBlock(bw);
-            bw.Write(pc);
+            bw.Write(nextCGLink);
             bw.Write(firstCNLink);
             bw.Write(acqNameLink);
             bw.Write(acqSourceLink);

@@ -9,7 +9,7 @@ namespace bravelia.MDF.V4
         /// Link to the next DL block in the list; on write it is set to the byte just past this
         /// block unless this block is the last one.
         /// </summary>
-        internal long oh;
+        internal long nextDLLink;
         private BinaryReader reader;
         private List<long> linkList;
         private readonly DataBlockFlags blockFlags;
@@ -17,15 +17,15 @@ namespace bravelia.MDF.V4
         private ulong equalLength;
 
         /// <summary>
-        /// Reads the DL header, then loads each DT or DZ block it links to. The blake3 reference is
+        /// Reads the DL header, then loads each DT or DZ block it links to. The data reader reference is
         /// created on the first DZ block, so a caller that passes null gets back a live instance
         /// when compressed data is present.
         /// </summary>
-        internal DLBLOCKV4(BinaryReader br, ref DataReader blake3)
+        internal DLBLOCKV4(BinaryReader br, ref DataReader dataReader)
         {
             reader = br;
             readData(br, out long[] links);
-            oh = links[0];
+            nextDLLink = links[0];
             blockFlags = (DataBlockFlags)br.ReadByte();
             br.ReadUInt16/*referenceCount*/();
             br.ReadByte/*reserved*/();
@@ -49,15 +49,15 @@ namespace bravelia.MDF.V4
                         {
                             DTBLOCKV4 dtblock = new DTBLOCKV4(br);
                             DataBlocks.Add(dtblock);
-                            blake3?.Add(dtblock, br);
+                            dataReader?.Add(dtblock, br);
                             break;
                         }
                     case DZ:
                         {
                             DZBLOCKV4 dzblock = new DZBLOCKV4(br, out byte[] dzdata);
                             DataBlocks.Add(dzblock);
-                            blake3 = blake3 ?? new DataReader();
-                            blake3.Add(dzblock, dzdata);
+                            dataReader = dataReader ?? new DataReader();
+                            dataReader.Add(dzblock, dzdata);
                             break;
                         }
                     default:
@@ -94,7 +94,7 @@ namespace bravelia.MDF.V4
         /// The links have to be supplied here before writeBlock is called, because the constructor
         /// only creates an empty list.
         /// </summary>
-        internal void oq(ulong equallength, ref long[] links)
+        internal void setDataLinks(ulong equallength, ref long[] links)
         {
             EqualLength = equallength;
             linkList.AddRange(links);
@@ -108,9 +108,9 @@ namespace bravelia.MDF.V4
             long pos = bw.BaseStream.Position;
             // no need to optimize DLBLOCK links (to write directly after DLBLOCK header) because
             // 16bytes DL block header are necessary anyway and it's invisible to user
-            if (!isLast) oh = bw.BaseStream.Position + BlockSize;
+            if (!isLast) nextDLLink = bw.BaseStream.Position + BlockSize;
             base.writeBlock(bw);
-            bw.Write(oh);
+            bw.Write(nextDLLink);
             foreach (long link in linkList) bw.Write(link);
             bw.Write((byte)Flags);
             bw.Write((ushort)0); // reference count
@@ -125,7 +125,7 @@ namespace bravelia.MDF.V4
         /// it. The length returned is the number of bytes left in that block. For example, with
         /// blocks of 100 and 50 bytes, offset 120 lands in the second block with 30 bytes left.
         /// </summary>
-        internal BinaryReader os(long recordPos, out long datastreamLength)
+        internal BinaryReader getReader(long recordPos, out long datastreamLength)
         {
             datastreamLength = 0; // helper to simplify code
             if (DataBlocks.Count == 0) return null;

@@ -87,7 +87,7 @@ namespace bravelia.MDF.V4
                     {
                         DLBLOCKV4 dl = new DLBLOCKV4(br, ref masterDataProvider);
                         Blocks.Add(dl);
-                        ll = dl.oh;
+                        ll = dl.nextDLLink;
                     }
                     else if (id == Resources.strDZ)
                     {
@@ -144,9 +144,9 @@ namespace bravelia.MDF.V4
                 return mBr;
             }
             if (id == Resources.strDL)
-                return ((DLBLOCKV4)Blocks[0]).os(offset, out masSize);
+                return ((DLBLOCKV4)Blocks[0]).getReader(offset, out masSize);
             if (id == Resources.strHL)
-                return ((HLBLOCKV4)Blocks[0]).DLBlocks[0].os(offset, out masSize);
+                return ((HLBLOCKV4)Blocks[0]).DLBlocks[0].getReader(offset, out masSize);
             throw new NotSupportedException(id);
         }
 
@@ -242,7 +242,7 @@ namespace bravelia.MDF.V4
                 CGBLOCKV4 cgBlock = new CGBLOCKV4(this, br, mdfBlockLookUp);
                 mdfBlockLookUp[cgLink] = cgBlock;
                 CGBlocks.Add(cgBlock);
-                cgLink = cgBlock.pc;
+                cgLink = cgBlock.nextCGLink;
             }
 
             this.comment = new TXBLOCKV4(br, comment).Text;
@@ -431,7 +431,7 @@ namespace bravelia.MDF.V4
                 br.BaseStream.Position = nextDL;
                 DLBLOCKV4 dlBlock = new DLBLOCKV4(br, ref masterDataProvider);
                 DLBlocks.Add(dlBlock);
-                nextDL = dlBlock.oh;
+                nextDL = dlBlock.nextDLLink;
             }
         }
 

@@ -133,7 +133,7 @@ namespace bravelia.MDF.V4
                 ATBLOCKV4 atBlock = new ATBLOCKV4(br);
                 mdfBlockLookUp[atLink] = atBlock;
                 ATBlocks.Add(atBlock);
-                atLink = atBlock.pv;
+                atLink = atBlock.nextATLink;
             }
 
             // EV-Blocks
