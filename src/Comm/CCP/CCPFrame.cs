@@ -30,12 +30,12 @@ namespace bravelia.Comm.CCP
         /// Slave frames whose PID is below 0xFE are DAQ data; 0xFF marks a response and 0xFE an
         /// event.
         /// </summary>
-        public bool IsDAQ => !IsMasterFrame && Data.Length > 0 && Data[0] < 0xFE;
+        public bool IsDAQ => !IsMasterFrame && Data.Length > 0 && Data[0] < (byte)PIDSlaveMaster.EV;
 
         /// <summary>
         /// Response frames with a non-zero return code in the second byte.
         /// </summary>
-        public bool IsError => !IsMasterFrame && Data.Length > 1 && Data[0] == 0xFF && Data[1] != 0;
+        public bool IsError => !IsMasterFrame && Data.Length > 1 && Data[0] == (byte)PIDSlaveMaster.ERR && Data[1] != 0;
 
         public string Ctr
         {

@@ -35,8 +35,8 @@ namespace bravelia.Comm.CCP
                 return;
             }
 
-            // Frames that pass the filter are queued with an argument of 1.
-            addFrame( frame, 1 );
+            // Frames that pass the filter are queued as CCP frames.
+            addFrame( frame, (ushort)E_TYPE.CCP );
         }
     }
 }

@@ -84,16 +84,16 @@ namespace bravelia.Comm.XCP
                 // service requests, anything lower is DAQ data.
                 switch (frame.Data[0])
                 {
-                    case 0xFD:
+                    case (byte)PIDSlaveMaster.EV:
                         if (frame.Data[1] == (byte)EventCodes.CmdPending)
                             PendingReceived.Set();
                         mMaster.onEventReceived(frame);
                         break;
-                    case 0xFC:
+                    case (byte)PIDSlaveMaster.SERV:
                         mMaster.onServiceReceived(frame);
                         break;
-                    case 0xFE:
-                    case 0xFF:
+                    case (byte)PIDSlaveMaster.ERR:
+                    case (byte)PIDSlaveMaster.RES:
                         // Replies are stored before the signal is set so the waiting thread finds
                         // them.
                         lock (mLastResponses) mLastResponses.Add(frame);

@@ -820,7 +820,7 @@ namespace bravelia.Comm.XCP {
             respCANID = UInt32.MaxValue;
             // The list number goes out in the slave's byte order, as in SetDAQID.
             byte[] bytes = BitConverter.GetBytes(ChangeEndianess ? daqListNo.changeEndianess() : daqListNo);
-            var result = TransportLayerCmd(0xFE, bytes, out Byte[] respData);
+            var result = TransportLayerCmd((byte)XCPonCANCmd.GetDAQID, bytes, out Byte[] respData);
             // Short or failed replies return the result unchanged and keep the defaults: not
             // fixed, and the MaxValue CAN id. A short reply with an OK result therefore returns OK
             // with those defaults.
@@ -840,7 +840,7 @@ namespace bravelia.Comm.XCP {
             var bytes = new List<byte>();
             bytes.AddRange(BitConverter.GetBytes(ChangeEndianess ? daqListNo.changeEndianess() : daqListNo));
             bytes.AddRange(BitConverter.GetBytes(ChangeEndianess ? CANID.changeEndianess() : CANID));
-            return TransportLayerCmd(0xFD, bytes.ToArray(), out Byte[] respData);
+            return TransportLayerCmd((byte)XCPonCANCmd.SetDAQID, bytes.ToArray(), out Byte[] respData);
         }
         #endregion
 
@@ -858,7 +858,7 @@ namespace bravelia.Comm.XCP {
             bytes.Add(counter);
             // A timeout of 0 is passed because this multicast request is not answered like an
             // ordinary command.
-            return TransportLayerCmd(0xFA, bytes.ToArray(), out _, 0);
+            return TransportLayerCmd((byte)XCPonCANCmd.GetDAQClockMulticast, bytes.ToArray(), out _, 0);
         }
         #endregion
 
