@@ -80,7 +80,7 @@ namespace bravelia.Comm
             // after earlier calls.
             mDAQPosition = reset ? 0 : mDAQPosition;
             ODTList odtList = null;
-            var IsMeasurementFitting = new List<DAQMeasurement>();
+            var fittingMeasurements = new List<DAQMeasurement>();
             foreach (var daqMeasurement in measurements)
             {
                 var m = daqMeasurement.Measurement;
@@ -98,8 +98,8 @@ namespace bravelia.Comm
                 {
                     if (odtList == null || odtList.FreeBytes == 0 || odtList.FreeEntries == 0)
                     {
-                        odtList = createODT(partDataOffset, IsMeasurementFitting, odtEntries);
-                        if (odtList == null) return IsMeasurementFitting;
+                        odtList = createODT(partDataOffset, fittingMeasurements, odtEntries);
+                        if (odtList == null) return fittingMeasurements;
                     }
                     var length = measurementSize - partDataOffset;
                     byte size = (byte)Math.Min(Math.Min(length, odtList.FreeBytes), mMaxODTEntrySize);
@@ -114,8 +114,8 @@ namespace bravelia.Comm
                     var odtEntry = new ODTEntry(this, m, elementOffset, partDataOffset, size);
                     if (!odtList.fitsIn(odtEntry))
                     {
-                        odtList = createODT(partDataOffset, IsMeasurementFitting, odtEntries);
-                        if (odtList == null) return IsMeasurementFitting;
+                        odtList = createODT(partDataOffset, fittingMeasurements, odtEntries);
+                        if (odtList == null) return fittingMeasurements;
                     }
                     odtList.Add(odtEntry);
                     // Only the first part records the sample position and address map entry, so
@@ -125,12 +125,12 @@ namespace bravelia.Comm
                         odtEntry.DAQPosition = mDAQPosition;
                         mDAQPosition += measurementSize;
                         odtEntries[address] = odtEntry;
-                        IsMeasurementFitting.Add(daqMeasurement);
+                        fittingMeasurements.Add(daqMeasurement);
                     }
                     partDataOffset += size;
                 }
             }
-            return IsMeasurementFitting;
+            return fittingMeasurements;
         }
 
         /// <summary>
@@ -150,19 +150,19 @@ namespace bravelia.Comm
                     while (partDataOffset > 0)
                     {
                         int index = odtList.Count - 1;
-                        var odt = odtList[index];
-                        partDataOffset -= odt.Size;
+                        var entry = odtList[index];
+                        partDataOffset -= entry.Size;
                         if (partDataOffset == 0) // remove measurement if last part
                         {
                             measurements.RemoveAt(measurements.Count - 1);
-                            odtEntries.Remove(odt.Address);
-                            mDAQPosition = odt.DAQPosition;
+                            odtEntries.Remove(entry.Address);
+                            mDAQPosition = entry.DAQPosition;
                         }
                         odtList.RemoveAt(index);
                         // The removed part gives back what ODTList.Add counted for it.
-                        odtList.FreeBytes += odt.Size;
+                        odtList.FreeBytes += entry.Size;
                         odtList.FreeEntries++;
-                        odtList.DataLength -= odt.Size;
+                        odtList.DataLength -= entry.Size;
                     }
                     // An ODT left empty by the rollback is discarded.
                     if (odtList.Count == 0) 
@@ -176,9 +176,9 @@ namespace bravelia.Comm
             // The first ODT reserves a different header size than later ones; e.g. maxDTO 8 minus
             // offset 1 leaves 7 bytes.
             int availableBytes = mMaxDTO - (odtListPID == FirstPID ? mDataOffsetFirstPID : mDataOffset);
-            var newOdtListList = new ODTList(odtListPID, availableBytes, mMaxODTEntries);
-            ODTs[odtListPID] = newOdtListList;
-            return newOdtListList;
+            var newOdtList = new ODTList(odtListPID, availableBytes, mMaxODTEntries);
+            ODTs[odtListPID] = newOdtList;
+            return newOdtList;
         }
     }
 

@@ -159,9 +159,9 @@ namespace bravelia.Comm.XCP
                     odtCount += tmp.ODTs.Count;
                 }
             }
-            int remainingFreeSize = fillDAQLists(measurements, false);
+            int unplacedCount = fillDAQLists(measurements, false);
             filterAndRenumber(daqAndEvtMap);
-            return remainingFreeSize;
+            return unplacedCount;
         }
         private void filterAndRenumber(IDictionary<ushort, DAQAndEvt> daqAndEvtMap)
         {
