@@ -200,9 +200,9 @@ namespace bravelia.Diagnose.Comm.DoIp
             ActivationType = activationType;
             SrcAdr = srcAdr;
             DstAdr = dstAdr;
-            // Port 13400 is fixed here; the announcement constructor takes the port from the
+            // The default port is fixed here; the announcement constructor takes the port from the
             // sender instead.
-            RemoteEp = new IPEndPoint(remoteIp, 13400);
+            RemoteEp = new IPEndPoint(remoteIp, DefaultPort);
             createSockets(localIp);
         }
 
@@ -307,7 +307,7 @@ namespace bravelia.Diagnose.Comm.DoIp
                         payload.AddRange(frame.Data);
                     }
                     SrcDstFrame ackFrame = new SrcDstFrame(diagMsg, 
-                                                           (DoIPType)0x8002, // DiagnosticMessageAck
+                                                           DoIPType.DiagnosticMessageAck,
                                                            comm.Socket.SocketType,
                                                            comm.Socket.LocalEndPoint,
                                                            payload.ToArray());
@@ -482,7 +482,7 @@ namespace bravelia.Diagnose.Comm.DoIp
         /// Replaces any previous listener without disposing it; the socket is bound to the given
         /// address and port.
         /// </summary>
-        public static void StartListenToEntityAnnouncement(IPAddress localIp, ushort port = 13400)
+        public static void StartListenToEntityAnnouncement(IPAddress localIp, ushort port = DefaultPort)
         {
             lock (mAnnouncementSync)
             {
@@ -560,11 +560,11 @@ namespace bravelia.Diagnose.Comm.DoIp
                 comm.sendTo(frame, new IPEndPoint(getBroadcastIp((IPEndPoint)comm.Socket.LocalEndPoint), remotePort));
             }
         }
-        public static void VehicleIdRequest(ProtocolVersion version, ushort remotePort = 13400) => VehicleIdRequest(version, remotePort, null, null);
+        public static void VehicleIdRequest(ProtocolVersion version, ushort remotePort = DefaultPort) => VehicleIdRequest(version, remotePort, null, null);
 
-        public static void VehicleIdRequest(ProtocolVersion version, string VIN, ushort remotePort = 13400) => VehicleIdRequest(version, remotePort, VIN, null);
+        public static void VehicleIdRequest(ProtocolVersion version, string VIN, ushort remotePort = DefaultPort) => VehicleIdRequest(version, remotePort, VIN, null);
 
-        public static void VehicleIdRequest(ProtocolVersion version, byte[] EID, ushort remotePort = 13400) => VehicleIdRequest(version, remotePort, null, EID);
+        public static void VehicleIdRequest(ProtocolVersion version, byte[] EID, ushort remotePort = DefaultPort) => VehicleIdRequest(version, remotePort, null, EID);
         #endregion
 
         /// <summary>
@@ -630,7 +630,7 @@ namespace bravelia.Diagnose.Comm.DoIp
 
             // 0x8001 is the diagnostic message payload type, matching DoIPType.DiagnosticMessage
             // checked in OnResponseReceived.
-            SrcDstFrame req = new SrcDstFrame(mVersion, (DoIPType)0x8001, SrcAdr, DstAdr, comm.Socket.SocketType, comm.Socket.LocalEndPoint, reqData.ToArray(), true);
+            SrcDstFrame req = new SrcDstFrame(mVersion, DoIPType.DiagnosticMessage, SrcAdr, DstAdr, comm.Socket.SocketType, comm.Socket.LocalEndPoint, reqData.ToArray(), true);
 
             comm.Event.AckEnds = null == resData;
             ResponseState state = sendAndWaitTcp(comm, req, p2Client, RemoteEp, out DiagnosticMessage resp);

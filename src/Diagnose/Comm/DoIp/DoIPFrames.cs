@@ -18,7 +18,7 @@ namespace bravelia.Diagnose.Comm.DoIp
         /// <summary>
         /// Payload type 0 counts as an error, together with a diagnostic message nack.
         /// </summary>
-        public bool IsError => ((ushort)Type == 0x0000 || Type == DoIPType.DiagnosticMessageNack);
+        public bool IsError => (Type == DoIPType.Nack || Type == DoIPType.DiagnosticMessageNack);
         internal const int VIN_SIZE = 17;
         #endregion PROPERTIES
 

@@ -98,7 +98,7 @@ namespace bravelia.Diagnose.Comm.DoIp
                     break;
                 case DoIPType.AliveCheckRequest: break;
                 default:
-                    if (length >= 4 && (type == DoIPType.RoutingActivationResponse || ((UInt32)type >= 0x8001 && (UInt32)type <= 0x8003)))
+                    if (length >= 4 && (type == DoIPType.RoutingActivationResponse || (type >= DoIPType.DiagnosticMessage && type <= DoIPType.DiagnosticMessageNack)))
                     {
                         var logical1 = (UInt16)comm.Buffer.arrayToNum(ref offset, 2);
                         var logical2 = (UInt16)comm.Buffer.arrayToNum(ref offset, 2);
