@@ -350,7 +350,7 @@ namespace bravelia.Diagnose.Comm.UDS
                             return (state != MsgState.Success) ? (byte)state : respTransfer.ErrorCode;
                         }
                         if (respTransfer.BlockSequenceCounter != blockCount)
-                            return (byte)115;
+                            return (byte)NegRespCode.wrongBlockSequenceCounter;
 
                         ++blockCount;
                         processedChars += txChars;
@@ -410,7 +410,7 @@ namespace bravelia.Diagnose.Comm.UDS
                             return (state != MsgState.Success) ? (byte)state : respTransfer.ErrorCode;
                         }
                         if (respTransfer.BlockSequenceCounter != blockCount)
-                            return (byte)115;
+                            return (byte)NegRespCode.wrongBlockSequenceCounter;
 
                         // Data beyond the requested length in the last block is dropped.
                         long copyLen = Math.Min(respTransfer.UploadedData.Length, len - processedChars);

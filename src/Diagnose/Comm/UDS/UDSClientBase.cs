@@ -398,7 +398,7 @@ namespace bravelia.Diagnose.Comm.UDS
 			// Setting bit 7 of the sub-function asks the unit to suppress its positive response;
 			// e.g. sub-function 0x01 with awaitResponse false is sent as 0x81. A negative response
 			// may still arrive.
-			tx.Add(awaitResponse ? subFunction : (byte)(subFunction | 0x80));
+			tx.Add(awaitResponse ? subFunction : (byte)(subFunction | IsoTp.NO_RESPONSE_MASK));
 			if (null != data)
 			{
 				tx.AddRange(data);

@@ -16,8 +16,8 @@ namespace bravelia.Diagnose.Comm.UDS
         public uint Len { get { return (uint)Data.Length; } }
         public string Address { get { return string.Format("{0} {1}",getRWIndicator(),CANProvider.toCANIDString(ID)); } }
         public uint ID { get; private set; }
-        public bool IsError { get { return !IsMasterFrame && Data[0] == 0x7F; } }
-        public SID Service { get { byte test = IsMasterFrame ? Data[0] : (Data[0] == 0x7F ? Data[1] : (byte)(Data[0] & ~0x40)); return (SID)test; } }
+        public bool IsError { get { return !IsMasterFrame && Data[0] == UDSClientBase.NEG_RESPONSE_VALUE; } }
+        public SID Service { get { byte test = IsMasterFrame ? Data[0] : (Data[0] == UDSClientBase.NEG_RESPONSE_VALUE ? Data[1] : (byte)(Data[0] & ~UDSClientBase.POS_RESPONSE_MASK)); return (SID)test; } }
         public string ServiceStr
         {
             get
@@ -27,7 +27,7 @@ namespace bravelia.Diagnose.Comm.UDS
                 return sb.ToString();
             }
         }
-        public byte Subfunction { get { return !(ServiceProperties.HasSubfunction(Service) && Data[0] != 0x7F) ? byte.MaxValue : (byte)(Data[1] & ~0x80); } }
+        public byte Subfunction { get { return !(ServiceProperties.HasSubfunction(Service) && Data[0] != UDSClientBase.NEG_RESPONSE_VALUE) ? byte.MaxValue : (byte)(Data[1] & ~IsoTp.NO_RESPONSE_MASK); } }
         public string SubfunctionStr
         {
             get
