@@ -128,7 +128,7 @@ namespace  bravelia.Diagnose.Comm
                             if (this.Request.Count > 4095)
                             {
                                 // First frame => 32 bit length
-                                frame.Add((byte)0x10); // magic identifier, first byte 0 & length in next 4 bytes
+                                frame.Add((byte)FrameType.FF); // magic identifier, first byte 0 & length in next 4 bytes
                                 frame.Add((byte)0x00); // extra pci byte
                                 frame.AddRange(this.Request.Count.numToArray(4));
                                 // Data room left after the 6 PCI bytes of the long first frame.
@@ -138,7 +138,7 @@ namespace  bravelia.Diagnose.Comm
                             {
                                 // First frame => 12 bit length
                                 // magic identifier & length is given in nibbles 1 & 2
-                                frame.Add((byte)(0x10 | ((this.Request.Count >> 8) & 0xF)));
+                                frame.Add((byte)((byte)FrameType.FF | ((this.Request.Count >> 8) & 0xF)));
                                 frame.Add((byte)(this.Request.Count & 0xFF));
                                 len = this.mFrameSize - 2;
                             }
@@ -157,7 +157,7 @@ namespace  bravelia.Diagnose.Comm
                             // Consequtive frames
                             frame = new List<byte>();
                             // Sequence number wraps every 16 frames, kept in the low nibble.
-                            frame.Add((byte)(0x20 | ((this.mCFCount) & 15)));
+                            frame.Add((byte)((byte)FrameType.CF | ((this.mCFCount) & 15)));
                             this.mCFCount += 1;
 
                             if (this.Request.Count == this.SentDataBytes + len)
@@ -182,7 +182,7 @@ namespace  bravelia.Diagnose.Comm
                     // Flow control
                     // PCI byte (high nibble of first byte), FlowStatus
                     frame = new List<byte>();
-                    frame.Add(0x30);
+                    frame.Add((byte)FrameType.FC);
                     frame.Add(this.mResponseBS);
                     frame.Add(this.mResponseSTMin);
                     this.State = MsgState.PendingRcv;
