@@ -16,9 +16,6 @@ namespace bravelia.Diagnose.Comm.UDS
     /// </summary>
     public sealed class UDSClient : UDSClientBase
     {
-        /// <summary>
-        /// One timer task is shared by all clients in mClients.
-        /// </summary>
         private static readonly ILog mLogger = LogManager.GetLogger(typeof(UDSClient));
         private static readonly AutoResetEvent mCancelEvent = new AutoResetEvent(false);
         private static HashSet<UDSClient> mClients = new HashSet<UDSClient>();
@@ -54,6 +51,9 @@ namespace bravelia.Diagnose.Comm.UDS
             }
         }
 
+        /// <summary>
+        /// One timer task is shared by all clients in mClients.
+        /// </summary>
         private static Task mTimerTask;
         private readonly object mSyncObject = new object();
         private readonly SortedList<ushort, IdentifierRequest> mIdentifierRequests = new SortedList<ushort, IdentifierRequest>();
@@ -62,7 +62,7 @@ namespace bravelia.Diagnose.Comm.UDS
         /// </summary>
         public Dictionary<byte, string> NegativeResponseCodes { get; private set; }
         /// <summary>
-        /// If true, response for tester present will be sent
+        /// If true, tester present is sent with the positive response suppressed
         /// </summary>
         public bool NoResponseTesterPresent { get; set; }
 
