@@ -840,15 +840,15 @@ namespace bravelia.MDF
                 throw new ArgumentException( String.Format( Resources.strMDFHandleRunning, handle ), nameof( handle ) );
             }
 
-            // This is a byte count, despite the variable name. It becomes the new channel's bit
-            // offset (times 8), and 8 bits or fewer still take at least one byte.
-            var noOfRecords = cg.getRecordSize();
+            // A byte count. It becomes the new channel's bit offset (times 8), and 8 bits or
+            // fewer still take at least one byte.
+            var recordSize = cg.getRecordSize();
 
             // The shift is always 0 here, because no bit mask is passed.
-            var bitCount = getNumberOfBits( dataType, out var dummy );
+            var bitCount = getNumberOfBits( dataType, out var bitShift );
             var signalType = getSignalType( byteOrderType, dataType );
 
-            if( noOfRecords > MDFSize.MaxRecordSizeV3 && Type == MDFType.V3 )
+            if( recordSize > MDFSize.MaxRecordSizeV3 && Type == MDFType.V3 )
             {
                 throw new ArgumentException( String.Format( Resources.strMDFRecordSizeExeeded, Type, MDFSize.MaxRecordSizeV3 ) );
             }
@@ -880,22 +880,22 @@ namespace bravelia.MDF
             ICNBLOCK cn;
             if( Type != MDFType.V4 )
             {
-                cn = new CNBLOCK( signalType, ChannelType.Data, name, description, ( UInt32 )noOfRecords * 8, ( UInt32 )dummy, ( UInt32 )bitCount, cc, "", "", "" );
+                cn = new CNBLOCK( signalType, ChannelType.Data, name, description, ( UInt32 )recordSize * 8, bitShift, bitCount, cc, "", "", "" );
             }
             else
             {
-                cn = new CNBLOCKV4( signalType, ChannelType.Data, name, description, ( UInt32 )noOfRecords * 8, ( UInt32 )dummy, ( UInt32 )bitCount, cc,
+                cn = new CNBLOCKV4( signalType, ChannelType.Data, name, description, ( UInt32 )recordSize * 8, bitShift, bitCount, cc,
                     SyncType.None, ChannelFlags.None, 0, 0 );
             }
 
             cg.CNBlocks.Add( cn ); // add channel to group
 
             // calculate byte size increase in user data records
-            var bByteSize = Math.Max( ( UInt32 )1, ( UInt32 )bitCount / 8 );
-            noOfRecords += bByteSize;
+            var bByteSize = Math.Max( ( UInt32 )1, bitCount / 8 );
+            recordSize += bByteSize;
             cg.RecordSize += bByteSize;
 
-            if( Type == MDFType.V3 && noOfRecords > MDFSize.MaxRecordSizeV3 )
+            if( Type == MDFType.V3 && recordSize > MDFSize.MaxRecordSizeV3 )
             {
                 throw new ArgumentException( String.Format( Resources.strMDFRecordSizeExeeded, Type, MDFSize.MaxRecordSizeV3 ) );
             }
@@ -1288,7 +1288,7 @@ namespace bravelia.MDF
                 // Without compression, the None zip type marks plain data, which is later
                 // written as DT blocks. With Deflate, the record size is passed as the zip
                 // parameter.
-                var zipType = ( ZipType )( Compress ? ZipType.Deflate : ZipType.None );
+                var zipType = Compress ? ZipType.Deflate : ZipType.None;
                 var paramBytes = ( UInt32 )( zipType == ZipType.Deflate ? cgBlock.getRecordSize() : 0 );
 
                 // add an IDG block for each channel group

@@ -457,7 +457,7 @@ namespace bravelia.MDF.V4
 				case ConversionType.ParametricLinear:
 				case ConversionType.Rational:
                     foreach (double v in Params)
-                        bw.Write((double)v);
+                        bw.Write(v);
 					break;
                 case ConversionType.Tab:
 				case ConversionType.TabInt:

@@ -198,7 +198,7 @@ namespace bravelia.MDF.V4
             bw.Write((ushort)Flags);
             bw.Write((ushort)PathSeparator);
             bw.Write((uint)0); //Reserved
-            bw.Write((uint)RecordSize);
+            bw.Write(RecordSize);
             bw.Write(InvalSize);
             bw.BaseStream.Position = end;
             return o;

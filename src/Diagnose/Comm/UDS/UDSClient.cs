@@ -344,7 +344,7 @@ namespace bravelia.Diagnose.Comm.UDS
                         byte[] tx = new byte[txChars];
                         Buffer.BlockCopy(data, processedChars, tx, 0, txChars);
                         RespTransferData respTransfer;
-                        state = TransferData(out respTransfer, (byte)blockCount, tx);
+                        state = TransferData(out respTransfer, blockCount, tx);
                         if (state != MsgState.Success || respTransfer.ErrorCode != 0x00)
                         {
                             return (state != MsgState.Success) ? (byte)state : respTransfer.ErrorCode;
