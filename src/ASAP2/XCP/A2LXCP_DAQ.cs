@@ -137,9 +137,9 @@ public sealed class A2LXCP_DAQ
         int startIndex)
     {
         int idx = startIndex;
-        // The first eleven values are positional and must appear in this order; a shorter list
+        // The first ten values are positional and must appear in this order; a shorter list
         // throws rather than returning false.
-        Mode = (XCP_DAQ_MODE)(parameterList[idx++].parseEnum<XCP_DAQ_MODE>(parser, this));
+        Mode = parameterList[idx++].parseEnum<XCP_DAQ_MODE>(parser, this);
         // Values above the field's range are clamped to its maximum instead of wrapping around
         // when cast.
         MaxDAQ = (ushort)Math.Min(parameterList[idx++].parse2IntVal(), ushort.MaxValue);
@@ -149,18 +149,18 @@ public sealed class A2LXCP_DAQ
         // after the second underscore, e.g. "OPTIMISATION_TYPE_DEFAULT" gives "DEFAULT".
         int count = parameterList[idx].IndexOf('_') + 1;
         count += parameterList[idx].Substring(count).IndexOf('_') + 1;
-        OptType = (XCP_OPTIMISATION_TYPE)(parameterList[idx++][count..].parseEnum<XCP_OPTIMISATION_TYPE>(parser, this));
+        OptType = parameterList[idx++][count..].parseEnum<XCP_OPTIMISATION_TYPE>(parser, this);
         // These tokens keep only the text after their last underscore, so a value name must not
         // contain an underscore itself.
         count = parameterList[idx].LastIndexOf('_');
-        AdrExt = (XCP_ADDRESS_EXT)(parameterList[idx++][(count + 1)..].parseEnum<XCP_ADDRESS_EXT>(parser, this));
+        AdrExt = parameterList[idx++][(count + 1)..].parseEnum<XCP_ADDRESS_EXT>(parser, this);
         count = parameterList[idx].LastIndexOf('_');
-        IDField = (XCP_ID_FIELD_TYPE)(parameterList[idx++][(count + 1)..].parseEnum<XCP_ID_FIELD_TYPE>(parser, this));
+        IDField = parameterList[idx++][(count + 1)..].parseEnum<XCP_ID_FIELD_TYPE>(parser, this);
         count = parameterList[idx].LastIndexOf('_');
         ODTEntrySize = parameterList[idx++][(count + 1)..].parseEnum<XCP_ODT_ENTRY_SIZE>(parser, this);
         MaxODTEntrySize = (byte)Math.Min(parameterList[idx++].parse2IntVal(), byte.MaxValue);
         count = parameterList[idx].LastIndexOf('_');
-        OverloadInd = (XCP_OVERLOAD_IND)(parameterList[idx++][(count + 1)..].parseEnum<XCP_OVERLOAD_IND>(parser, this));
+        OverloadInd = parameterList[idx++][(count + 1)..].parseEnum<XCP_OVERLOAD_IND>(parser, this);
         // Optional keywords may follow in any order; unknown tokens are skipped one at a time, and
         // only the listed keywords consume a following value.
         while (idx < parameterList.Count)
@@ -219,8 +219,8 @@ public sealed class A2LXCP_DAQ
     }
 
     /// <summary>
-    /// Returns one more than the byte size: 1 for ABSOLUTE, 2 for BYTE, 3 for WORD, 4 for ALIGNED,
-    /// and 0 for any other value.
+    /// Returns the byte size of the identification field: 1 for ABSOLUTE, 2 for BYTE, 3 for WORD,
+    /// 4 for ALIGNED, and 0 for any other value.
     /// </summary>
     public byte getIDFieldSize()
     {
@@ -302,7 +302,7 @@ public sealed class A2LXCP_DAQ
                     DAQNo = daqNo++,
                     IsDynamic = true,
                     DAQListType = XCP_DAQ_LIST_TYPE.DAQ,
-                    MaxODT = 252,
+                    MaxODT = A2LXCP_DAQ_LIST.MAX_ODT_COUNT,
                     MaxODTEntries = 255
                 };
                 DAQAndEvtMap[dynList.DAQNo] = new DAQAndEvt(dynList, evt);

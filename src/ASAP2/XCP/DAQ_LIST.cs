@@ -14,7 +14,7 @@ namespace bravelia.ASAP2.XCP
     public sealed class A2LXCP_DAQ_LIST : A2LXCP_NODE
     {
         /// <summary>
-        /// Upper bound on ODTs per DAQ list; not applied anywhere in this parser.
+        /// Upper bound on ODTs per DAQ list, given to the dynamic DAQ lists.
         /// </summary>
         internal const byte MAX_ODT_COUNT = 0xfc; // 252
 
