@@ -911,22 +911,21 @@ namespace bravelia.ASAP2
 
 				string str = sb.ToString();
 
-				// a holds the index of the last newline found and starts at -1, so the first
-				// search begins at index 0.
-				int a = -1;
+				// lastNewline starts at -1, so the first search begins at index 0.
+				int lastNewline = -1;
 				int i = 0;
 				for (; i < maxLines; i++)
 				{
-					int n = str.IndexOf('\n', a + 1);
+					int n = str.IndexOf('\n', lastNewline + 1);
 					if (n == -1) break;
-					a = n;
+					lastNewline = n;
 				}
 				
 				// The loop only reaches maxLines when that many newlines were found. A text with
 				// fewer newlines breaks out early and stays untrimmed.
 				if (i >= maxLines)
 				{
-					sb.Length = a + 1;
+					sb.Length = lastNewline + 1;
 					sb.Append(mTrimStr);
 				}
 			}
@@ -1025,7 +1024,7 @@ namespace bravelia.ASAP2
 
 			A2LPROJECT project = module.getParent<A2LPROJECT>();
 			//main project - remove from functions
-			void eo()
+			void removeFromReferences()
 			{
 				foreach (A2LREFBASE func in project.FuncDict.Values)
 				{
@@ -1077,7 +1076,7 @@ namespace bravelia.ASAP2
 					// removed only now, so RefMeasurement above still resolves the name
 					project.MeasDict.Remove(namedNode.Name);
 
-					eo();
+					removeFromReferences();
 					break;
 
 				case A2LType.AXIS_PTS:
@@ -1107,7 +1106,7 @@ namespace bravelia.ASAP2
 						}
 					}
 
-					eo();
+					removeFromReferences();
 					break;
 
 				case A2LType.CHARACTERISTIC:
@@ -1133,7 +1132,7 @@ namespace bravelia.ASAP2
 						}
 					}
 
-					eo();
+					removeFromReferences();
 					break;
 			}
 			return res;
