@@ -223,9 +223,7 @@ namespace bravelia.Symbols.ELF
 
                 // Read symbols
                 var symTabs = target.Sections.getSymTabs();
-                // All symbol tables resolve names against this one string table, the first
-                // non-empty STRTAB other than .shstrtab.
-                var str = target.Sections.getStrTab();
+                // Each symbol table resolves names through its linked string table (sh_link).
                 foreach (var sectVal in symTabs)
                 {
                     // This check avoids overflow: Size is compared with the remaining length
