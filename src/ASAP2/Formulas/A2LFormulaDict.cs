@@ -56,15 +56,15 @@ namespace bravelia.ASAP2.Formulas
             if (string.IsNullOrEmpty(formula))
                 return;
 
-            if (parser != null && -1 != checkBracketsCount(formula))
+            if (parser != null && -1 != findUnbalancedBracket(formula))
             {
                 parser.onParserMessage(new ParserEventArgs(parser.Project, MessageType.Error,
                     string.Format(Resources.strFailedSCBracketsCount, formula)));
                 return;
             }
 
-            if (mFormulaToIdent.TryGetValue(formula, out string itmp))
-                mTempFormulas[ident] = mTempFormulas[itmp];
+            if (mFormulaToIdent.TryGetValue(formula, out string existingIdent))
+                mTempFormulas[ident] = mTempFormulas[existingIdent];
             else
             {
                 mTempFormulas[ident] = new TempFormulaData(formula);
@@ -80,7 +80,7 @@ namespace bravelia.ASAP2.Formulas
             if (string.IsNullOrEmpty(f))
                 return;
 
-            if (-1 != checkBracketsCount(f))
+            if (-1 != findUnbalancedBracket(f))
             {
                 parser.onParserMessage(new ParserEventArgs(node, MessageType.Error,
                     string.Format(Resources.strFailedBracketsCount, string.Empty)));
@@ -94,7 +94,7 @@ namespace bravelia.ASAP2.Formulas
                 if (string.IsNullOrEmpty(finv))
                     return;
 
-                if (-1 != checkBracketsCount(finv))
+                if (-1 != findUnbalancedBracket(finv))
                 {
                     parser.onParserMessage(new ParserEventArgs(node, MessageType.Error,
                         string.Format(Resources.strFailedBracketsCount, "inverse ")));
@@ -102,12 +102,12 @@ namespace bravelia.ASAP2.Formulas
                 }
             }
 
-            if (mFormulaToIdent.TryGetValue(f, out string itmp))
+            if (mFormulaToIdent.TryGetValue(f, out string existingIdent))
             {
-                var itmpData = mTempFormulas[itmp];
-                if (itmpData.FormulaInv == null)
-                    itmpData.FormulaInv = finv;
-                mTempFormulas[ident] = itmpData;
+                var existingData = mTempFormulas[existingIdent];
+                if (existingData.FormulaInv == null)
+                    existingData.FormulaInv = finv;
+                mTempFormulas[ident] = existingData;
             }
             else
             {
@@ -230,18 +230,18 @@ namespace bravelia.ASAP2.Formulas
                     string ident = fd.Key;
                     var tfd = fd.Value;
                     //get formula instance
-                    if (formulaCache.TryGetValue(tfd.Formula, out string itmp))
+                    if (formulaCache.TryGetValue(tfd.Formula, out string classNo))
                     {
                         var func = (IEvaluator)Activator.CreateInstance(
-                            a.GetType(string.Format(strFormulaNS + strFormulaName, itmp)));
+                            a.GetType(string.Format(strFormulaNS + strFormulaName, classNo)));
                         IEvaluator funcInv = null;
 
                         //get Inverse formula instance
                         if (tfd.FormulaInv != null)
                         {
-                            formulaCache.TryGetValue(tfd.FormulaInv, out itmp);
+                            formulaCache.TryGetValue(tfd.FormulaInv, out classNo);
                             funcInv = (IEvaluator)Activator.CreateInstance(
-                                a.GetType(string.Format(strFormulaNS + strFormulaName, itmp)));
+                                a.GetType(string.Format(strFormulaNS + strFormulaName, classNo)));
                         }
                         this[ident] = new A2LFormula(func, funcInv);
                     }
@@ -308,7 +308,7 @@ namespace bravelia.ASAP2.Formulas
             return sb.ToString();
         }
 
-        private static int checkBracketsCount(string nFormula)
+        private static int findUnbalancedBracket(string nFormula)
         {
             int bCount = 0;
             for (int i = 0; i < nFormula.Length; i++)
