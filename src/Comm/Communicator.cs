@@ -225,14 +225,14 @@ namespace bravelia.Comm
             }
             // One timestamp is used for every group in this pass, so each group's LastElapsedTicks
             // reflects when the pass started.
-            var utc = TimeBase.ElapsedTicks;
+            var nowTicks = TimeBase.ElapsedTicks;
             foreach (KeyValuePair<ulong, bravelia.ASAP2.Helpers.AdaptiveState> kv in dict)
             {
                 // This reverses the key packing done in addAdaptiveCharacteristics.
                 var unit = (bravelia.ASAP2.ScalingUnits)(int)(kv.Key >> 32);
                 int rate = (int)(kv.Key & 0xFFFFFFFF);
                 var list = kv.Value;
-                if (!list.isUpdateRequired(unit, rate, utc)) { continue; }
+                if (!list.isUpdateRequired(unit, rate, nowTicks)) { continue; }
                 foreach (MemoryRange range in list.MemoryRanges)
                 {
                     // The loop stops as soon as the slave drops the connection, so no reads are
@@ -258,7 +258,7 @@ namespace bravelia.Comm
                         memSegment.setDataBytes(data, range.Start);
                     }
                 }
-                list.LastElapsedTicks = utc;
+                list.LastElapsedTicks = nowTicks;
             }
         }
 

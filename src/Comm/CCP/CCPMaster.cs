@@ -261,7 +261,7 @@ namespace bravelia.Comm.CCP
                     {
                         // The version query doubles as a handshake: if it fails, the connection is
                         // treated as not established.
-                        if (GetCCPVersions(2, 1, out RespGetCCPVersion returnIfVersion) != CmdResult.OK)
+                        if (GetCCPVersions(2, 1, out RespGetCCPVersion _) != CmdResult.OK)
                         {
                             curState = false;
                             return;

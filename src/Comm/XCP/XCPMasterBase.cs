@@ -491,22 +491,22 @@ namespace bravelia.Comm.XCP {
             int index = 0;
             CmdResult result = CmdResult.OK;
             while (index < entries.Count) {
-                var ODTs = new List<Byte>();
+                var entryBytes = new List<Byte>();
                 // Entries are sent in batches of at most maxElements. For example, with MaxCTO 64,
                 // 7 entries fit per frame, and 20 entries go out as 7, 7 and 6.
                 byte count = (byte)Math.Min(entries.Count - index, maxElements);
                 for (int i = 0; i < count; i++) {
                     ODTEntry entry = entries[index + i];
-                    ODTs.Add(entry.BitOffset);
-                    ODTs.Add(entry.Size);
+                    entryBytes.Add(entry.BitOffset);
+                    entryBytes.Add(entry.Size);
                     // Entry layout: bit offset, size, 4-byte address, address extension, then one
                     // reserved zero byte. Only the address needs an endianness swap.
-                    ODTs.AddRange(BitConverter.GetBytes(ChangeEndianess ? entry.Address.changeEndianess() : entry.Address));
-                    ODTs.Add((byte)entry.Measurement.AddressExtension);
-                    ODTs.Add(0);
+                    entryBytes.AddRange(BitConverter.GetBytes(ChangeEndianess ? entry.Address.changeEndianess() : entry.Address));
+                    entryBytes.Add((byte)entry.Measurement.AddressExtension);
+                    entryBytes.Add(0);
                 }
                 var cmd = new CmdWriteDAQMultiple(count);
-                var frame = XCPFrame.toByteArray<CmdWriteDAQMultiple>(mFrameFmt, Ctr, cmd, ODTs.ToArray());
+                var frame = XCPFrame.toByteArray<CmdWriteDAQMultiple>(mFrameFmt, Ctr, cmd, entryBytes.ToArray());
                 result = this.sendFrame(frame, out RespBase response);
                 // Stops at the first rejected batch. Earlier batches have already been written on
                 // the slave.
