@@ -338,7 +338,7 @@ namespace bravelia.Diagnose.ODX
             DataType = type;            
         }          
 
-        internal void toPhsical(byte[] data)
+        internal void toPhysical(byte[] data)
         {
             // BYTE_POSITION is added to the record's byte offset and then reduced by one.
             long offset = ByteOffset + ParValue.BYTE_POSITION - 1;
@@ -505,7 +505,7 @@ namespace bravelia.Diagnose.ODX
             // Every parameter decodes from the same response buffer, each at its own offset. A
             // parameter whose bytes lie past the end keeps its old Value.
             foreach (var rpc in ResponseParamInfo)
-                rpc.toPhsical(data);
+                rpc.toPhysical(data);
         }
 
         /// <summary>

@@ -251,7 +251,7 @@ namespace bravelia.Diagnose.ODX
             odxObjectToChangeId.ID = newIdRefValue;
             mIdDict.Add(newIdRefValue, odxObjectToChangeId);
 
-            upateIdRef(oldIdRefValue, newIdRefValue, this);
+            updateIdRef(oldIdRefValue, newIdRefValue, this);
         }
 
         /// <summary>
@@ -295,7 +295,7 @@ namespace bravelia.Diagnose.ODX
             return null;
         }
 
-        private void upateIdRef(string oldIdRefValue, string newIdRefValue, object parent)
+        private void updateIdRef(string oldIdRefValue, string newIdRefValue, object parent)
         {
             if (parent is IdRef && ((IdRef)parent).ID_REF == oldIdRefValue)
                 ((IdRef)parent).ID_REF = newIdRefValue;
@@ -307,13 +307,13 @@ namespace bravelia.Diagnose.ODX
                     {
                         var value = pi.GetValue(parent, null);
                         if (value != null)
-                            upateIdRef(oldIdRefValue, newIdRefValue, value);
+                            updateIdRef(oldIdRefValue, newIdRefValue, value);
                     }
                     else if (pi.GetValue(parent, null) is System.Collections.Generic.IEnumerable<object> odxObject)
                     {
                         foreach (var pti in odxObject)
                             if (pti != null)
-                                upateIdRef(oldIdRefValue, newIdRefValue, pti);
+                                updateIdRef(oldIdRefValue, newIdRefValue, pti);
                     }
                 }
         }

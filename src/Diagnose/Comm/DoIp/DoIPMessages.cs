@@ -92,17 +92,17 @@ namespace bravelia.Diagnose.Comm.DoIp
                 case DoIPType.RoutingActivationRequest:
                 case DoIPType.AliveCheckResponse:
                     if (length < 2) break;
-                    var empty = (UInt16)comm.Buffer.arrayToNum(ref offset, 2);
-                    frame = new SrcFrame((ProtocolVersion)ver, type, empty, comm.Socket.SocketType, sender);
+                    var srcAdr = (UInt16)comm.Buffer.arrayToNum(ref offset, 2);
+                    frame = new SrcFrame((ProtocolVersion)ver, type, srcAdr, comm.Socket.SocketType, sender);
                     length -= 2;
                     break;
                 case DoIPType.AliveCheckRequest: break;
                 default:
                     if (length >= 4 && (type == DoIPType.RoutingActivationResponse || (type >= DoIPType.DiagnosticMessage && type <= DoIPType.DiagnosticMessageNack)))
                     {
-                        var logical1 = (UInt16)comm.Buffer.arrayToNum(ref offset, 2);
-                        var logical2 = (UInt16)comm.Buffer.arrayToNum(ref offset, 2);
-                        frame = new SrcDstFrame((ProtocolVersion)ver, type, logical1, logical2, comm.Socket.SocketType, sender, (Byte[])null);
+                        var fromAdr = (UInt16)comm.Buffer.arrayToNum(ref offset, 2);
+                        var toAdr = (UInt16)comm.Buffer.arrayToNum(ref offset, 2);
+                        frame = new SrcDstFrame((ProtocolVersion)ver, type, fromAdr, toAdr, comm.Socket.SocketType, sender, (Byte[])null);
                         length -= 4;
                     }
                     break;
