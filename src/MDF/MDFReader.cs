@@ -51,7 +51,7 @@ namespace bravelia.MDF
                     progressHandler(this, new ProgressArgs(0));
 
                 this.fileReader = new DataReader(path, true);
-                this.fileReader.Position = 64L;
+                this.fileReader.Position = MDFHelper.HEADER_POS;
                 IHDBLOCK hdblock;
                 if (idblock.Type != MDFType.V4)
                     this.Header = hdblock = new bravelia.MDF.V3.HDBLOCK(idblock, this.fileReader.Reader, this.dictBlocks, ((bravelia.MDF.V3.IDBLOCK)idblock).ByteOrder);

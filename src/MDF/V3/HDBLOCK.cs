@@ -211,7 +211,7 @@ namespace bravelia.MDF.V3
         public override long writeBlock(BinaryWriter bw, bool isLast = true)
         {
             // Offset 64 plus BlockSize is the first byte after the header.
-            bw.BaseStream.Position = 64 + BlockSize;
+            bw.BaseStream.Position = MDFHelper.HEADER_POS + BlockSize;
             // Write comment
             if (!string.IsNullOrEmpty(Comment))
             {
@@ -238,7 +238,7 @@ namespace bravelia.MDF.V3
                     i == DGBlocks.Count - 1);
 
             // Write Header link
-            bw.BaseStream.Position = 64;
+            bw.BaseStream.Position = MDFHelper.HEADER_POS;
             base.writeBlock(bw);
             bw.Write(_FirstDGBlock);
             bw.Write(_Comment);
@@ -251,16 +251,16 @@ namespace bravelia.MDF.V3
             bw.Write(_Project);
             bw.Write(_Subject);
             // Like reading, the optional fields are written only while the declared block size has room.
-            if (bw.BaseStream.Position - 64 < BlockSize)
+            if (bw.BaseStream.Position - MDFHelper.HEADER_POS < BlockSize)
                 bw.Write(_TimeStamp);
-            if (bw.BaseStream.Position - 64 < BlockSize)
+            if (bw.BaseStream.Position - MDFHelper.HEADER_POS < BlockSize)
                 bw.Write(UTCOffset);
-            if (bw.BaseStream.Position - 64 < BlockSize)
+            if (bw.BaseStream.Position - MDFHelper.HEADER_POS < BlockSize)
                 bw.Write((ushort)TimeQuality);
-            if (bw.BaseStream.Position - 64 < BlockSize)
+            if (bw.BaseStream.Position - MDFHelper.HEADER_POS < BlockSize)
                 bw.Write(_TimerId);
             // The header offset is fixed at 64.
-            return 64;
+            return MDFHelper.HEADER_POS;
         }
 
         void IDisposable.Dispose()

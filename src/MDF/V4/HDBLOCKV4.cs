@@ -267,7 +267,7 @@ namespace bravelia.MDF.V4
         /// </summary>
         public override long writeBlock(BinaryWriter bw, bool isLast = true)
         {
-            bw.BaseStream.Position = 0x40 + BlockSize;
+            bw.BaseStream.Position = MDFHelper.HEADER_POS + BlockSize;
 
             long dgNext = 0, fhNext = 0, chNext = 0, atNext = 0, evNext = 0, comNext = 0;
             // COMMENT
@@ -305,7 +305,7 @@ namespace bravelia.MDF.V4
                 EVBlocks[i].writeBlock(bw, i == (EVBlocks.Count - 1));
 
             //return to HD - Block
-            bw.BaseStream.Position = 0x40;
+            bw.BaseStream.Position = MDFHelper.HEADER_POS;
             base.writeBlock(bw, true);
 
             bw.Write(dgNext);
@@ -334,7 +334,7 @@ namespace bravelia.MDF.V4
             bw.Write(double.IsNaN(StartAngle) ? 0.0 : StartAngle);
             bw.Write(double.IsNaN(StartDistance) ? 0.0 : StartDistance);
 
-            return 0x40;
+            return MDFHelper.HEADER_POS;
         }
 
         #region IDisposable Members
