@@ -78,10 +78,8 @@ namespace bravelia.Comm.XCP.SxI
 
         public override bool open()
         {
-            mCancelEvent.Set();
-            mReceiveTask?.Wait();
-            mReceiveTask?.Dispose();
-            mReceiveTask = null;
+            // A receive task of an earlier open is stopped first, so only one loop reads the port.
+            close();
             try
             {
                 mSync.EnterWriteLock();
