@@ -451,7 +451,8 @@ namespace bravelia.Symbols.ELF.DWARF
                 // calls reuse the element type passed in typeRef and skip the removal checks
                 // below.
                 aeEntry = getTypeRef(elfFile, this, typeAttrStack, out typeRefByteSize);
-                // A pointer nearest the variable ends the type; the pointed-to entries are dropped.
+                // A pointer nearest the variable ends the type; the pointed-to entries are dropped,
+                // so an unspecified type behind a pointer is accepted as that pointer.
                 var ptrEntry = typeAttrStack.LastOrDefault(x => x.TAG == DW_TAG.pointer_type);
                 if (ptrEntry != null)
                 {
@@ -573,11 +574,6 @@ namespace bravelia.Symbols.ELF.DWARF
                                 if (!splittedParents.Contains(memberName))
                                     m.getSymbols(elfFile, currAdr + (ulong)m.BitOffset / 8, symbolKey, symbols);
                             }
-                        break;
-                    case DW_TAG.unspecified_type:
-                        // An unspecified type is accepted only when reached through a pointer.
-                        if (typeAttrStack.FirstOrDefault(x => x.TAG == DW_TAG.pointer_type) == null)
-                            throw new NotSupportedException(aeEntry.TAG.ToString());
                         break;
                     case DW_TAG.enumeration_type:
                     case DW_TAG.pointer_type:
