@@ -166,8 +166,8 @@ namespace bravelia.Diagnose.ODX {
     public void buildRefs(ODXRoot odx) {
       // A reference lacking a short name or naming no known service is skipped and then reported
       // below as failed.
-      if (DIAG_COMM_SNREF != null && DIAG_COMM_SNREF.SHORT_NAME != null && odx.mDiagCommSNDict.ContainsKey(DIAG_COMM_SNREF.SHORT_NAME)) {
-        DiagCommRef = odx.mDiagCommSNDict[DIAG_COMM_SNREF.SHORT_NAME];
+      if (DIAG_COMM_SNREF != null && DIAG_COMM_SNREF.SHORT_NAME != null && odx.mDiagCommSNDict.TryGetValue(DIAG_COMM_SNREF.SHORT_NAME, out DiagService service)) {
+        DiagCommRef = service;
       }
       if (DiagCommRef == null) {
         odx.onFailedRefMessage(this, DIAG_COMM_SNREF, MessageType.Error);

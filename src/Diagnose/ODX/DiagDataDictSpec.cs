@@ -154,7 +154,7 @@ namespace bravelia.Diagnose.ODX
             // references are errors.
             if(PARAM_SNREF != null && PARAM_SNREF.SHORT_NAME != null)
             {
-                ParamRef = odx.mParamSNDict.ContainsKey(PARAM_SNREF.SHORT_NAME) ? odx.mParamSNDict[PARAM_SNREF.SHORT_NAME] : null;
+                ParamRef = odx.mParamSNDict.TryGetValue(PARAM_SNREF.SHORT_NAME, out ParBase param) ? param : null;
                 if (ParamRef == null)   
                     odx.onFailedRefMessage(this,PARAM_SNREF, MessageType.Information);
             }

@@ -34,9 +34,9 @@ namespace bravelia.Diagnose.ODX
         public void buildRefs(ODXRoot odx)
         {
             if (DIAG_COMM_SNREF != null && DIAG_COMM_SNREF.SHORT_NAME != null)
-                DiagCommRef = odx.mDiagCommSNDict.ContainsKey(DIAG_COMM_SNREF.SHORT_NAME) ? odx.mDiagCommSNDict[DIAG_COMM_SNREF.SHORT_NAME] : null;
+                DiagCommRef = odx.mDiagCommSNDict.TryGetValue(DIAG_COMM_SNREF.SHORT_NAME, out DiagService service) ? service : null;
             if (OUT_PARAM_IF_SNREF != null && OUT_PARAM_IF_SNREF.SHORT_NAME != null)
-                ParBaseRef = odx.mParamSNDict.ContainsKey(OUT_PARAM_IF_SNREF.SHORT_NAME) ? odx.mParamSNDict[OUT_PARAM_IF_SNREF.SHORT_NAME] : null;
+                ParBaseRef = odx.mParamSNDict.TryGetValue(OUT_PARAM_IF_SNREF.SHORT_NAME, out ParBase param) ? param : null;
             if (DiagCommRef == null)
                 odx.onFailedRefMessage(this, DIAG_COMM_SNREF, MessageType.Warning);
             if (OUT_PARAM_IF_SNREF != null && OUT_PARAM_IF_SNREF.SHORT_NAME != null && ParBaseRef == null)
