@@ -74,7 +74,7 @@ namespace bravelia.Tests
     /begin DEFINED_PAGES 2 ""Working"" 0 0x20000 0x1000 RAM RAM_INIT_BY_ECU /end DEFINED_PAGES
   /end TP_BLOB
 /end IF_DATA
-/begin IF_DATA ASAP1B_KWP2000 /begin TP_BLOB 0x100 16 241 0 MSB_FIRST 1 0x0 BAUD_DEF 10400 0x81 0 /end TP_BLOB /end IF_DATA
+/begin IF_DATA ASAP1B_KWP2000 /begin TP_BLOB 0x100 16 241 Stimulation_5Baud MSB_FIRST 1 0x0 BAUD_DEF 10400 0x81 0 /end TP_BLOB /end IF_DATA
 /begin IF_DATA ASAP1B_KWP2000 /begin TP_BLOB 0x200 VDA_1996 MSB_LAST K_LINE WuP 0x10 0xF1 /end TP_BLOB /end IF_DATA
 /end MODULE
 /end PROJECT
@@ -198,8 +198,8 @@ namespace bravelia.Tests
 
             var tps = Module.enumChildNodes<A2LKWP_TP_BLOB>().ToList();
             // a decimal ECU address selects the old layout, not a version
-            Assert.Equal((KWP_VERSION.NotSet, (ushort)16, (ushort)241, BYTEORDER_TYPE.MSB_FIRST, 10400u),
-                (tps[0].EVersion, tps[0].ECUAddress, tps[0].TesterAddress, tps[0].ByteOrder, tps[0].BAUD_DEFs.Single().BaudRate));
+            Assert.Equal((KWP_VERSION.NotSet, (ushort)16, (ushort)241, KWP_STIMULATION_MODE._5Baud, BYTEORDER_TYPE.MSB_FIRST, 10400u),
+                (tps[0].EVersion, tps[0].ECUAddress, tps[0].TesterAddress, tps[0].StimulationMode, tps[0].ByteOrder, tps[0].BAUD_DEFs.Single().BaudRate));
             Assert.Equal((KWP_VERSION.VDA_1996, BYTEORDER_TYPE.MSB_LAST, KWP_STIMULATION_MODE._WuP, (ushort)0xF1),
                 (tps[1].EVersion, tps[1].ByteOrder, tps[1].K_LINE.StimulationMode, tps[1].K_LINE.TesterAddress));
         }

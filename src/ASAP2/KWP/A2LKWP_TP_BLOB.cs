@@ -158,10 +158,8 @@ namespace bravelia.ASAP2.KWP
                 // In the older layout the token already read is the ECU address, not a version.
                 ECUAddress = (ushort)str.parse2IntVal();
                 TesterAddress = (ushort)parameterList[p++].parse2IntVal();
-                // The older layout always implies wake-up stimulation; the next token is skipped,
-                // not read.
-                StimulationMode = KWP_STIMULATION_MODE._WuP;
-                p++;
+                // Only the 5-baud token selects 5-baud stimulation; any other token means wake-up.
+                StimulationMode = parameterList[p++] == A2LC_STIMULATION5BAUD ? KWP_STIMULATION_MODE._5Baud : KWP_STIMULATION_MODE._WuP;
                 ByteOrder = parameterList[p++].parseEnum<BYTEORDER_TYPE>(parser, this, false);
                 StartDiagWithoutBdSwitch = parameterList[p++] == "1";
                 ProjectBaseAdress = (uint)parameterList[p++].parse2IntVal();
