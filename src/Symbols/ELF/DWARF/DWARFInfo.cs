@@ -137,13 +137,13 @@ namespace bravelia.Symbols.ELF.DWARF {
               attr.Value = (byte)readNum(br, 1, changeEndianess);
               break;
             case DW_FORM.ref1:
-              attr.Value = cuOffset + readNum(br, 1, changeEndianess) + sectionOffset;
+              attr.Value = cuOffset + readNum(br, 1, changeEndianess);
               break;
             case DW_FORM.data2:
               attr.Value = (ushort)readNum(br, 2, changeEndianess);
               break;
             case DW_FORM.ref2:
-              attr.Value = cuOffset + readNum(br, 2, changeEndianess) + sectionOffset;
+              attr.Value = cuOffset + readNum(br, 2, changeEndianess);
               break;
             case DW_FORM.data4:
               attr.Value = (uint)readNum(br, 4, changeEndianess);
@@ -347,7 +347,7 @@ namespace bravelia.Symbols.ELF.DWARF {
         shift += 7;
       }
       while ((item & 0x80) != 0);
-      if (item < 0) result |= -(1L << shift);
+      if ((item & 0x40) != 0 && shift < 64) result |= -(1L << shift);
       return result;
     }
 
