@@ -1,6 +1,7 @@
 using bravelia.ASAP2;
 using bravelia.Symbols;
 using bravelia.Symbols.ELF;
+using bravelia.Symbols.ELF.DWARF;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -28,6 +29,7 @@ unsigned int gCal2 = 0x12345678;
 double gMeas;
 struct S *gPtr;
 char *gNames[3];
+enum E { NEG = -5 } gE;
 void _start(void) { }
 ";
 		// counterVal is named twice, so gcc puts it into .debug_str (DW_FORM_strp)
@@ -111,6 +113,10 @@ void _start(void) { }
 				Assert.Equal((ulong)IntPtr.Size * 8, s["gPtr"].Size);
 				Assert.False(s.ContainsKey("gPtr.a"));
 				Assert.Equal(addr(elf, "gNames") + 2 * (ulong)IntPtr.Size, s["gNames[2]"].Address);
+				// a signed LEB128 constant keeps its sign
+				Assert.Equal(-5L, elf.Dwarf.AbbrevEntries.Values.Single(e => e.TAG == DW_TAG.enumerator).Attributes[DW_AT.const_value].Value);
+				// the copy in memory leaves the file free
+				Assert.DoesNotContain(Elf.Value, run("ls", "-l /proc/" + Process.GetCurrentProcess().Id + "/fd", "/"));
 
 				// depth 1 stops at the first member level; non-flat arrays count every dimension
 				elf.analyzeDwarf(null, false, 1);

@@ -117,6 +117,7 @@ namespace bravelia.Symbols.ELF
                 {
                     ms = new MemoryStream();
                     fs.CopyTo(ms);
+                    fs.Close();
                     ms.Position = 0;
                     br = new BinaryReader(ms, Encoding.UTF8);
                 }
@@ -280,7 +281,7 @@ namespace bravelia.Symbols.ELF
             finally
             {
                 // Close only on failure; on success the stream lives on in Reader and is released
-                // by Dispose.
+                // by Dispose. A file copied to memory is closed once copied.
                 if (target == null)
                 {
                     if (br != null)
