@@ -295,6 +295,10 @@ namespace bravelia.Tests
 			// the other formulas still compile
 			Assert.Equal(20, parser.Project.CompDict["Form"].toPhysical(5));
 
+			// a compiler warning is no error
+			(parser, messages) = parse(Text.Replace("\"sqrt(X1)\"", "\"X1 == X1 ? sqrt(X1) : 0\""));
+			Assert.Equal(3, parser.Project.CompDict["Sq"].toPhysical(9));
+
 			(parser, messages) = parse(Text.Replace("/begin FORMULA \"sqrt(X1)\" /end FORMULA", ""));
 			Assert.Contains(messages, m => m.Type == MessageType.Error && m.Source == parser.Project.CompDict["Sq"]);
 		}

@@ -135,7 +135,7 @@ namespace bravelia.ASAP2.Formulas
                 parameters.ReferencedAssemblies.AddRange(new[] { "System.dll", Path.Combine(gacPath, "asap2if.dll") });
 
                 var results = provider.CompileAssemblyFromSource(parameters, csSource);
-                if (results.Errors?.Count > 0)
+                if (results.Errors?.HasErrors == true)
                 {
                     File.WriteAllText(tempFn, csSource);
                     if (parser != null)
