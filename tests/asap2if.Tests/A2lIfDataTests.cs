@@ -110,6 +110,9 @@ namespace bravelia.Tests
             Assert.Equal((0x7E0u, 0x7E1u, 500000u), (can.CANIDCmd, can.CANIDResp, can.Baudrate));
             var fd = can.getNode<A2LXCP_CAN_FD>(false);
             Assert.Equal((64, 2000000u), (fd.MaxDLC, fd.DataTransferBaudrate));
+            // a copy has its own child list
+            new A2LXCP_ON_CAN(can).Childs.Clear();
+            Assert.Same(fd, can.getNode<A2LXCP_CAN_FD>(false));
             var sxi = (A2LXCP_ON_SxI)media[3];
             Assert.Equal((115200u, ParityType.EVEN, XCP_HEADER_LEN.CTR_WORD, ChecksumSxI.CHECKSUM_BYTE),
                 (sxi.Baudrate, sxi.DuplexMode.Parity, sxi.HeaderLen, sxi.Checksum));
