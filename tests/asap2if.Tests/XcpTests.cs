@@ -171,6 +171,13 @@ namespace bravelia.Tests
             Assert.Contains(CommandCode.ShortUpload, cmds);
             // SHORT_DOWNLOAD carries MAX_CTO - 8 bytes
             Assert.Equal(bigEndianWithBlockModes, cmds.Contains(CommandCode.ShortDownload));
+            // WRITE_DAQ_MULTIPLE fits no entry into MAX_CTO 8
+            if (!bigEndianWithBlockModes)
+            {
+                var write = System.Threading.Tasks.Task.Run(() => master.WriteDAQMultiple(new[] { new ODTEntry(null, null, 0, 0, 1) }));
+                Assert.True(write.Wait(5000));
+                Assert.Equal(CmdResult.ERR_INVALID_ARGUMENT, write.Result);
+            }
         }
 
         [Fact]

@@ -486,8 +486,10 @@ namespace bravelia.Comm.XCP {
         #region Command CmdWriteDAQMultiple
         public CmdResult WriteDAQMultiple(IList<ODTEntry> entries) {
             // Each entry takes 8 bytes and the header takes 2, so MaxCTO 8 allows no entry at all.
-            // Below MaxCTO 10, maxElements is 0 and the loop never advances on a non-empty list.
+            // Below MaxCTO 10, a non-empty list is rejected locally instead of being sent.
             int maxElements = (MaxCTO - 2) / 8; // 8 is fixed size of ODT entry
+            if (maxElements == 0 && entries.Count > 0)
+                return CmdResult.ERR_INVALID_ARGUMENT;
             int index = 0;
             CmdResult result = CmdResult.OK;
             while (index < entries.Count) {
