@@ -251,6 +251,10 @@ namespace bravelia.Tests
             foreach (var s in new[] { "DefaultSession", "ReadIdent", "RequestSeed", "SendKey", "P1234", "Sensor short", "0x123456", "CP_Baudrate", "500000" })
                 Assert.Contains(s, html);
             Assert.Contains("<tr><td>Diag</td><td>ReadIdent</td><td>0x22</td><td>PHYSICAL</td><td></td></tr>", html);
+
+            // team members without document revisions
+            var noRevisions = Main.Substring(0, Main.IndexOf("<DOC-REVISIONS>")) + Main.Substring(Main.IndexOf("</ADMIN-DATA>"));
+            Assert.Contains("<h3 id='TEAM_MEMBERS'>", ODXFile.open(S(noRevisions), new[] { S(Subset) }).getOverviewAsHtml());
         }
     }
 }

@@ -158,54 +158,54 @@ namespace bravelia.Diagnose.ODX
                                         html.Append(HTML_END_TABLE);
                                     }
                                 }
-                                if (container.COMPANY_DATAS?.Count > 0)
+                            }
+                        }
+                        if (container.COMPANY_DATAS?.Count > 0)
+                        {
+                            html.Append("<h3 id='TEAM_MEMBERS'>Team members</h3>");
+                            html.Append(Resources.strODXTeamMemberHtmlTbl);
+                            foreach (var companyData in container.COMPANY_DATAS)
+                            {
+                                if (companyData.TEAM_MEMBERS != null)
                                 {
-                                    html.Append("<h3 id='TEAM_MEMBERS'>Team members</h3>");
-                                    html.Append(Resources.strODXTeamMemberHtmlTbl);
-                                    foreach (var companyData in container.COMPANY_DATAS)
+                                    foreach (var mem in companyData.TEAM_MEMBERS)
                                     {
-                                        if (companyData.TEAM_MEMBERS != null)
+                                        html.Append(new[]
                                         {
-                                            foreach (var mem in companyData.TEAM_MEMBERS)
-                                            {
-                                                html.Append(new[]
-                                                {
-                                                    companyData.ToString(),
-                                                    string.IsNullOrEmpty(mem.EMAIL) ? mem.ToString() : string.Format("<a href='mailto://{0}'>{1}</a>", mem.EMAIL, mem.ToString()),
-                                                    mem.DEPARTMENT,
-                                                    mem.PHONE,
-                                                    mem.FAX,
-                                                    mem.ADDRESS,
-                                                    mem.ZIP,
-                                                    mem.CITY
-                                                }.buildHtmlTableLine(mem.ID));
-                                            }
-                                        }
+                                            companyData.ToString(),
+                                            string.IsNullOrEmpty(mem.EMAIL) ? mem.ToString() : string.Format("<a href='mailto://{0}'>{1}</a>", mem.EMAIL, mem.ToString()),
+                                            mem.DEPARTMENT,
+                                            mem.PHONE,
+                                            mem.FAX,
+                                            mem.ADDRESS,
+                                            mem.ZIP,
+                                            mem.CITY
+                                        }.buildHtmlTableLine(mem.ID));
                                     }
-                                    html.Append(HTML_END_TABLE);
-                                    html.Append("<h3 id='RELATED_DOCS'>Related Documents</h3>");
-                                    html.Append(Resources.strODXRelDocHtmlTbl);
-                                    foreach (var companyData in container.COMPANY_DATAS)
-                                    {
-                                        if (companyData.COMPANY_SPECIFIC_INFO?.RELATED_DOCS != null)
-                                        {
-                                            foreach (var rdoc in companyData.COMPANY_SPECIFIC_INFO.RELATED_DOCS)
-                                            {
-                                                html.Append(new[]
-                                                {
-                                                    companyData.LONG_NAME,
-                                                    rdoc.XDOC.ToString(),
-                                                    rdoc.XDOC.NUMBER,
-                                                    rdoc.XDOC.STATE,
-                                                    rdoc.XDOC.DATE.ToString(CultureInfo.InvariantCulture),
-                                                    rdoc.XDOC.PUBLISHER
-                                                }.buildHtmlTableLine());
-                                            }
-                                        }
-                                    }
-                                    html.Append(HTML_END_TABLE);
                                 }
                             }
+                            html.Append(HTML_END_TABLE);
+                            html.Append("<h3 id='RELATED_DOCS'>Related Documents</h3>");
+                            html.Append(Resources.strODXRelDocHtmlTbl);
+                            foreach (var companyData in container.COMPANY_DATAS)
+                            {
+                                if (companyData.COMPANY_SPECIFIC_INFO?.RELATED_DOCS != null)
+                                {
+                                    foreach (var rdoc in companyData.COMPANY_SPECIFIC_INFO.RELATED_DOCS)
+                                    {
+                                        html.Append(new[]
+                                        {
+                                            companyData.LONG_NAME,
+                                            rdoc.XDOC.ToString(),
+                                            rdoc.XDOC.NUMBER,
+                                            rdoc.XDOC.STATE,
+                                            rdoc.XDOC.DATE.ToString(CultureInfo.InvariantCulture),
+                                            rdoc.XDOC.PUBLISHER
+                                        }.buildHtmlTableLine());
+                                    }
+                                }
+                            }
+                            html.Append(HTML_END_TABLE);
                         }
                         if (diagLayerContainerContent != null)
                         {
