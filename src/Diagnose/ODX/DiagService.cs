@@ -357,12 +357,11 @@ namespace bravelia.Diagnose.ODX
                                         {
                                             if (ptk.TableRef.ROWS != null && Identifiers != null)
                                             {
-                                                // Each table row advances its own copy of the
-                                                // offset, so rows accumulate offsets one after
-                                                // another rather than each starting at poffset.
-                                                var offset = poffset;
+                                                // Each table row starts at poffset with its own
+                                                // copy of the offset.
                                                 foreach (var row in ptk.TableRef.ROWS)
                                                 {
+                                                    var offset = poffset;
                                                     // Rows lacking a structure or with a key that is not
                                                     // a 16-bit unsigned number are reported instead of
                                                     // added.
