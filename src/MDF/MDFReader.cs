@@ -340,7 +340,7 @@ namespace bravelia.MDF
                     var recordPos = masterChn.getReadPosition(index);
                     masterChn.CGBlock.DGBlock.readData(recordPos, record);
 
-                    float masterVal = Convert.ToSingle(readValue(masterChn, ValueObjectFormat.PHYSICAL, formulaDict, record));
+                    float masterVal = Convert.ToSingle(masterChn.NoOfBits == 0 ? getMasterValueFast(masterChn, index) : readValue(masterChn, ValueObjectFormat.PHYSICAL, formulaDict, record));
                     foreach (var c in count)
                     {
                         float value = Convert.ToSingle(readValue(c.Value, format, formulaDict, record));

@@ -307,7 +307,9 @@ namespace bravelia.Tests
             var path = Path.Combine(mDir, "hd.mf4");
             using (var w = new MDFWriter("Me", "Org", "Proj"))
             {
-                w.addDataEntry(w.createChannelGroup(), 0, new byte[0]);
+                int h = w.createChannelGroup();
+                w.addDataEntry(h, 0, new byte[0]);
+                w.addDataEntry(h, 0.5, new byte[0]);
                 Assert.True(w.save(path));
             }
             var bytes = File.ReadAllBytes(path);
@@ -319,12 +321,20 @@ namespace bravelia.Tests
             bytes[0x40 + 86] = 3;
             Array.Copy(BitConverter.GetBytes(1.5), 0, bytes, 0x40 + 88, 8);
             Array.Copy(BitConverter.GetBytes(250.0), 0, bytes, 0x40 + 96, 8);
+            // the time channel made a virtual master without bits: its values are the record indices
+            var cg = BitConverter.ToInt64(bytes, (int)BitConverter.ToInt64(bytes, 0x40 + 24) + 32);
+            var cn = (int)BitConverter.ToInt64(bytes, (int)cg + 32);
+            cn += 24 + 8 * (int)BitConverter.ToInt64(bytes, cn + 16);
+            bytes[cn] = (byte)ChannelType.VirtualMaster;
+            Array.Copy(BitConverter.GetBytes(0), 0, bytes, cn + 8, 4);
             File.WriteAllBytes(path, bytes);
             using (var r = MDFReader.open(path))
             {
                 var hd = (HDBLOCKV4)r.Header;
                 Assert.Equal((1.5, 250.0), (hd.StartAngle, hd.StartDistance));
                 Assert.Contains(">Proj</e>", hd.Comment);
+                r.getDataF(r.OpenChannels.ToList(), out var f);
+                Assert.Equal(new[] { 0f, 1 }, f[0].Select(x => x.X));
             }
         }
 
