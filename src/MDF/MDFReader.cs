@@ -541,7 +541,7 @@ namespace bravelia.MDF
                         var masterVal = chn.NoOfBits == 0 ? getMasterValueFast(chn, index) : readValue(chn, ValueObjectFormat.PHYSICAL, formulaDict, record);
                         rdRecord.Timestamp = limitsX.Max = masterVal;
 
-                        if (index == 0)
+                        if (index == minimum)
                             limitsX.Min = masterVal;
                     }
                     else

@@ -108,9 +108,9 @@ namespace bravelia.Tests
 
                 r.getDataF(new[] { ch["flt"] }, out var f);
                 Assert.Equal(new DataPointF(0.25f, 3f), f[0][2]);
-                Assert.True(r.getRawData(0, 0.25, ch["big"], out var raw, out var lx));
-                Assert.Equal(Enumerable.Reverse(BitConverter.GetBytes(-246912)), raw[2].Data); // second to last channel: its own 4 bytes
-                Assert.Equal(0.25, lx.Max);
+                Assert.True(r.getRawData(0.125, 0.25, ch["big"], out var raw, out var lx));
+                Assert.Equal(Enumerable.Reverse(BitConverter.GetBytes(-246912)), raw[1].Data); // second to last channel: its own 4 bytes
+                Assert.Equal(new DataLimits(0.125, 0.25), lx);
 
                 // unmanaged buffers: the second channel of the group takes the x values of the first
                 var chans = new[] { ch["lin"], ch["rat"] };
