@@ -644,7 +644,7 @@ namespace bravelia.MDF
                         if (x == 0)
                         {
                             v[0] = limitsX[i].Max = val;
-                            if (recordIndex == 0)
+                            if (recordIndex == minimum)
                                 limitsX[i].Min = val;
                         }
                         else

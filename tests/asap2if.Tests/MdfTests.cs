@@ -118,11 +118,12 @@ namespace bravelia.Tests
                 var pts = chans.Select(x => Marshal.AllocHGlobal(5 * DataPoint.Size)).ToArray();
                 try
                 {
-                    Assert.True(r.getData(ValueObjectFormat.Physical, double.MinValue, double.MaxValue, chans, max, pts, out var limX, out var limY));
+                    Assert.True(r.getData(ValueObjectFormat.Physical, 0.25, double.MaxValue, chans, max, pts, out var limX, out var limY));
                     Assert.Equal(5u, max[1]);
                     var p = MDFReader.getDatafromMemory(pts[1], 4);
-                    Assert.Equal(new[] { 0.5, 4.0 }, new[] { p.X, p.Y });
-                    Assert.Equal(new DataLimits(1, 21), limY[0]);
+                    Assert.Equal(new[] { 0.75, 6.0 }, new[] { p.X, p.Y });
+                    Assert.Equal(new DataLimits(11, 31), limY[0]);
+                    Assert.Equal(new DataLimits(0.25, 0.75), limX[1]);
                 }
                 finally
                 {
