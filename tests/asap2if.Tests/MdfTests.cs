@@ -133,6 +133,15 @@ namespace bravelia.Tests
 
                 var a = Assert.Single(r.getAnnotations());
                 Assert.Equal(("marker", 0.25), (a.Text, a.Timestamp));
+
+                // a channel and a data group read from the file, each written as the last of its chain, link to no next block
+                if (type == MDFType.V4)
+                    foreach (var b in new[] { (IMDFBlock)ch["big"], (IMDFBlock)r.Header.DGBlocks[0] })
+                        using (var ms = new MemoryStream())
+                        {
+                            b.writeBlock(new BinaryWriter(ms), true);
+                            Assert.Equal(0, BitConverter.ToInt64(ms.ToArray(), 24));
+                        }
             }
         }
 

@@ -608,9 +608,8 @@ public sealed class CNBLOCKV4 : BLOCKBASEV4, ICNBLOCK, IMDFComment, IMDFBlock, I
 
         // fix link positions
         long ppos = bw.BaseStream.Position;
-        // For the last channel the next link keeps whatever value it already had.
-        if (!isLast)
-            nextCNPos = ppos;
+        // The last channel links to no next channel.
+        nextCNPos = isLast ? 0 : ppos;
         bw.BaseStream.Position = currentPos;
         base.writeBlock(bw);
         // Link order must match the order used when reading: next, composition, name, source,

@@ -297,8 +297,7 @@ namespace bravelia.MDF.V4
 
             long endPos = bw.BaseStream.Position;
 
-            if (!isLast)
-                nextDataBlock = endPos;
+            nextDataBlock = isLast ? 0 : endPos;
 
             //return to DG - Block
             bw.BaseStream.Position = startingPos;

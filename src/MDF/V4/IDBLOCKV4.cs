@@ -409,8 +409,7 @@ namespace bravelia.MDF.V4
                 mdBlockStart = new TXBLOCKV4(Comment, true).writeBlock(bw);
 
             Int64 tmpPos = bw.BaseStream.Position;
-            if(!isLast)
-                mNextFHAddr = tmpPos;
+            mNextFHAddr = isLast ? 0 : tmpPos;
 
             // jump back to header
             bw.BaseStream.Position = startPos;

@@ -81,9 +81,9 @@ namespace bravelia.MDF.V4
             }
             long end = bw.BaseStream.Position;
 
-            // The next-SR link is set to the end of this block's data unless this is the last
-            // block in the chain.
-            if (!isLast) nextDataBlock = end;
+            // The next-SR link is set to the end of this block's data, or to 0 for the last block
+            // in the chain.
+            nextDataBlock = isLast ? 0 : end;
 
             bw.BaseStream.Position = o;
             // write block
