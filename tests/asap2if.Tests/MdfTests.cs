@@ -134,14 +134,23 @@ namespace bravelia.Tests
                 var a = Assert.Single(r.getAnnotations());
                 Assert.Equal(("marker", 0.25), (a.Text, a.Timestamp));
 
-                // a channel and a data group read from the file, each written as the last of its chain, link to no next block
+                // a channel and a data group read from the file, each written as the last of its chain, link to no next block;
+                // the channel keeps its own limits beside a conversion without any
                 if (type == MDFType.V4)
-                    foreach (var b in new[] { (IMDFBlock)ch["big"], (IMDFBlock)r.Header.DGBlocks[0] })
+                {
+                    var big = (CNBLOCKV4)ch["big"];
+                    (big.Min, big.Max) = (-5, 5);
+                    foreach (var b in new[] { (IMDFBlock)big, (IMDFBlock)r.Header.DGBlocks[0] })
                         using (var ms = new MemoryStream())
                         {
                             b.writeBlock(new BinaryWriter(ms), true);
-                            Assert.Equal(0, BitConverter.ToInt64(ms.ToArray(), 24));
+                            var bytes = ms.ToArray();
+                            Assert.Equal(0, BitConverter.ToInt64(bytes, 24));
+                            var at = 24 + 8 * BitConverter.ToInt32(bytes, 16) + 40;
+                            if (b == big)
+                                Assert.Equal((-5.0, 5.0), (BitConverter.ToDouble(bytes, at), BitConverter.ToDouble(bytes, at + 8)));
                         }
+                }
             }
         }
 

@@ -656,10 +656,10 @@ public sealed class CNBLOCKV4 : BLOCKBASEV4, ICNBLOCK, IMDFComment, IMDFBlock, I
         bw.Write(AddOffset);
         bw.Write(NoOfBits);
 
-        if (CCBlock != null)
+        if (CCBlock != null && !double.IsNaN(CCBlock.Min) && !double.IsNaN(CCBlock.Max))
         {
-            // Limits from the conversion overwrite the channel's own before writing, and the limit
-            // flag is set when both are numbers.
+            // Limits from a conversion that has both overwrite the channel's own before writing,
+            // and the limit flag is set when both are numbers.
             Min = CCBlock.Min;
             Max = CCBlock.Max;
         }
