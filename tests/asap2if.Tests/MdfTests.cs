@@ -346,6 +346,7 @@ namespace bravelia.Tests
             cn += 24 + 8 * (int)BitConverter.ToInt64(bytes, cn + 16);
             bytes[cn] = (byte)ChannelType.VirtualMaster;
             Array.Copy(BitConverter.GetBytes(0), 0, bytes, cn + 8, 4);
+            bytes[cg + 72] = 7; // record id
             File.WriteAllBytes(path, bytes);
             using (var r = MDFReader.open(path))
             {
@@ -354,6 +355,12 @@ namespace bravelia.Tests
                 Assert.Contains(">Proj</e>", hd.Comment);
                 r.getDataF(r.OpenChannels.ToList(), out var f);
                 Assert.Equal(new[] { 0f, 1 }, f[0].Select(x => x.X));
+                // written back, the group keeps its record id
+                using (var ms = new MemoryStream())
+                {
+                    ((IMDFBlock)hd.DGBlocks[0].CGBlocks[0]).writeBlock(new BinaryWriter(ms));
+                    Assert.Equal(7, BitConverter.ToInt64(ms.ToArray(), 72));
+                }
             }
         }
 

@@ -192,8 +192,7 @@ namespace bravelia.MDF.V4
             bw.Write(acqSourceLink);
             bw.Write(firstSRLink);
             bw.Write(commentLink);
-            // When records exist, the record id is written as 1 instead of the stored value.
-            bw.Write(RecordCount > 0 ? 1 : RecordID);
+            bw.Write(RecordID);
             bw.Write(RecordCount);
             bw.Write((ushort)Flags);
             bw.Write((ushort)PathSeparator);
