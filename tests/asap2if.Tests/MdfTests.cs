@@ -331,6 +331,13 @@ namespace bravelia.Tests
                 w.addDataEntry(h, 0.5, new byte[0]);
                 Assert.True(w.save(path));
             }
+            // the ID block alone is 64 bytes; the header follows it
+            using (var ms = new MemoryStream())
+            {
+                var id = new IDBLOCKV4("Me");
+                id.writeBlock(new BinaryWriter(ms));
+                Assert.Equal(id.BlockSize, ms.Length);
+            }
             var bytes = File.ReadAllBytes(path);
             var md = (int)BitConverter.ToInt64(bytes, 0x40 + 24 + 5 * 8);
             Assert.Equal("##MD", System.Text.Encoding.ASCII.GetString(bytes, md, 4));

@@ -91,7 +91,7 @@ namespace bravelia.MDF.V4
             bw.Write(bytes);
             bw.Write((UInt32)0); // Byte order / 0=little endian (Intel), 1=big endian
             bw.Write(Version);
-            for (Int32 i = 0; i < 32; i += 1) bw.Write((UInt16)0);
+            for (Int32 i = 0; i < 17; i += 1) bw.Write((UInt16)0); // 30 reserved bytes, unfinalized and custom flags
             return 0;
         }
 
