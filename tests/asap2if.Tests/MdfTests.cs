@@ -354,12 +354,27 @@ namespace bravelia.Tests
             bytes[cn] = (byte)ChannelType.VirtualMaster;
             Array.Copy(BitConverter.GetBytes(0), 0, bytes, cn + 8, 4);
             bytes[cg + 72] = 7; // record id
+            // an event named by a TX block, appended and linked from the header
+            var ev = new MemoryStream();
+            using (var bw = new BinaryWriter(ev))
+            {
+                bw.Write(System.Text.Encoding.ASCII.GetBytes("##EV\0\0\0\0"));
+                foreach (var l in new[] { 96L, 5, 0, 0, 0, bytes.Length + 96, 0, 0, 0, 0, 0 })
+                    bw.Write(l);
+                bw.Write(System.Text.Encoding.ASCII.GetBytes("##TX\0\0\0\0"));
+                bw.Write(30L);
+                bw.Write(0L);
+                bw.Write(System.Text.Encoding.ASCII.GetBytes("Start\0"));
+            }
+            Array.Copy(BitConverter.GetBytes((long)bytes.Length), 0, bytes, 0x40 + 24 + 4 * 8, 8);
+            bytes = bytes.Concat(ev.ToArray()).ToArray();
             File.WriteAllBytes(path, bytes);
             using (var r = MDFReader.open(path))
             {
                 var hd = (HDBLOCKV4)r.Header;
                 Assert.Equal((1.5, 250.0), (hd.StartAngle, hd.StartDistance));
                 Assert.Contains(">Proj</e>", hd.Comment);
+                Assert.Equal("Start", Assert.Single(hd.EVBlocks).Name);
                 r.getDataF(r.OpenChannels.ToList(), out var f);
                 Assert.Equal(new[] { 0f, 1 }, f[0].Select(x => x.X));
                 // written back, the group keeps its record id

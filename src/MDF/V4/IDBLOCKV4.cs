@@ -539,6 +539,7 @@ namespace bravelia.MDF.V4
         readonly UInt16 scopeIndex;
         readonly Int64 syncBaseValue;
         readonly Double syncFactor;
+        String mName = String.Empty;
         String mComment = String.Empty;
 
         internal EVBLOCKV4(BinaryReader br)
@@ -593,6 +594,8 @@ namespace bravelia.MDF.V4
         public Int64 SyncBaseValue { get { return syncBaseValue; } }
         [Category("Data"), ReadOnly(true)]
         public Double SyncFactor { get { return syncFactor; } }
+        [Category("Data")]
+        public override String Name { get { return mName; } protected set { mName = value; } }
         [Category("Data")]
         public String Comment { get { return mComment; } set { mComment = value; } }
     }
