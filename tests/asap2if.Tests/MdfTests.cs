@@ -319,6 +319,44 @@ namespace bravelia.Tests
                 Assert.Equal(tab, raws.Select((x, i) => r.getData(ValueObjectFormat.Physical, r.OpenChannels.Single(c => c.Name == "T"), i)));
         }
 
+        // uncompressed records in a chain of two data lists, the second list starting inside a record
+        [Fact]
+        public void Mdf4DataListChain()
+        {
+            var path = write(MDFType.V4, false, 8, false);
+            var bytes = File.ReadAllBytes(path);
+            int dg = (int)BitConverter.ToInt64(bytes, 0x40 + 24);
+            int dt = (int)BitConverter.ToInt64(bytes, dg + 24 + 16);
+            var data = bytes.Skip(dt + 24).Take((int)BitConverter.ToInt64(bytes, dt + 8) - 24).ToArray();
+            var file = new MemoryStream();
+            file.Write(bytes, 0, bytes.Length);
+            var bw = new BinaryWriter(file);
+            long block(string id, long[] links, byte[] body)
+            {
+                long pos = file.Position;
+                bw.Write(System.Text.Encoding.ASCII.GetBytes(id + "\0\0\0\0"));
+                bw.Write(24L + 8 * links.Length + body.Length);
+                bw.Write((long)links.Length);
+                foreach (var l in links)
+                    bw.Write(l);
+                bw.Write(body);
+                return pos;
+            }
+            long a = block("##DT", new long[0], data.Take(100).ToArray()), b = block("##DT", new long[0], data.Skip(100).ToArray());
+            var list = new byte[16]; // flags, reference count, reserved, one data block, equal length
+            list[4] = 1;
+            long dl1 = block("##DL", new[] { block("##DL", new[] { 0L, b }, list), a }, list);
+            bytes = file.ToArray();
+            Array.Copy(BitConverter.GetBytes(dl1), 0, bytes, dg + 24 + 16, 8);
+            File.WriteAllBytes(path, bytes);
+            using (var r = MDFReader.open(path))
+            {
+                var ch = r.OpenChannels.Skip(1).ToDictionary(x => x.Name);
+                for (int i = 0; i < 8; i++)
+                    Assert.Equal(expected(i), new[] { "lin", "rat", "txt", "rng", "big", "flt" }.Select(x => r.getData(ValueObjectFormat.Physical, ch[x], i)));
+            }
+        }
+
         // the MDF4 HD block has a reserved byte after hd_flags; its XML comment, organization included, is an MD block
         [Fact]
         public void Mdf4HeaderLayout()

@@ -144,10 +144,27 @@ namespace bravelia.MDF.V4
                 return mBr;
             }
             if (id == Resources.strDL)
-                return ((DLBLOCKV4)Blocks[0]).getReader(offset, out masSize);
+                return getReader(Blocks.Cast<DLBLOCKV4>(), offset, out masSize);
             if (id == Resources.strHL)
-                return ((HLBLOCKV4)Blocks[0]).DLBlocks[0].getReader(offset, out masSize);
+                return getReader(((HLBLOCKV4)Blocks[0]).DLBlocks, offset, out masSize);
             throw new NotSupportedException(id);
+        }
+
+        /// <summary>
+        /// Finds the list of a DL chain that holds the offset; each list holds the data after the
+        /// lists before it.
+        /// </summary>
+        private static BinaryReader getReader(IEnumerable<DLBLOCKV4> chain, long offset, out long masSize)
+        {
+            masSize = 0;
+            foreach (var dl in chain)
+            {
+                long size = dl.DataBlocks.Sum(x => ((DTBLOCKV4)x).Size);
+                if (offset < size)
+                    return dl.getReader(offset, out masSize);
+                offset -= size;
+            }
+            return null;
         }
 
         /// <summary>
