@@ -395,7 +395,7 @@ namespace bravelia.MDF.V4
                         // Variable-length records carry a 4-byte length after the ID and are
                         // skipped, not split out.
                         uint length2 = rdr.ReadUInt32();
-                        readerPos += 4;
+                        readerPos += recIdSize + 4;
                         if (!BitConverter.IsLittleEndian)
                             length2 = Extensions.changeEndianess(length2);
                         rdr.BaseStream.Position += length2;
