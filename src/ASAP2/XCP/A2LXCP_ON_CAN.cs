@@ -117,7 +117,6 @@ namespace bravelia.ASAP2.XCP
             MeasurementSplitAllowed = src.MeasurementSplitAllowed;
             TransportLayerInstance = src.TransportLayerInstance;
             MaxBusLoad = src.MaxBusLoad;
-            Childs = src.Childs != null ? new List<A2LNODE>(src.Childs) : null;
         }
 
         internal override bool onInitFromParameter(A2LParser parser, ref List<string> parameterList, int startIndex)
