@@ -89,6 +89,10 @@ namespace bravelia.MDF.V4
         public uint Count => blockCount;
         public ulong EqualLength { get => equalLength; private set => equalLength = value; }
         public List<BLOCKBASEV4> DataBlocks => dataBlocks;
+        /// <summary>
+        /// Data bytes in this list's blocks, known once getReader has built the range table.
+        /// </summary>
+        internal long DataSize => ranges.Count > 0 ? ranges[ranges.Count - 1].End + 1 : 0;
 
         /// <summary>
         /// The links have to be supplied here before writeBlock is called, because the constructor

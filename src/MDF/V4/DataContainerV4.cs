@@ -159,10 +159,10 @@ namespace bravelia.MDF.V4
             masSize = 0;
             foreach (var dl in chain)
             {
-                long size = dl.DataBlocks.Sum(x => ((DTBLOCKV4)x).Size);
-                if (offset < size)
-                    return dl.getReader(offset, out masSize);
-                offset -= size;
+                var reader = dl.getReader(offset, out masSize);
+                if (reader != null)
+                    return reader;
+                offset -= dl.DataSize;
             }
             return null;
         }
