@@ -464,7 +464,7 @@ namespace bravelia.MDF.V4
                     case 1: firstChildAddr = buffer; break;
                     case 2: mdNameAddr = buffer; break;
                     case 3: mdCommentAddr = buffer; break;
-                    default: if (buffer > 0) mLinks.Add(buffer); break;
+                    default: mLinks.Add(buffer); break;
                 }
             }
 
