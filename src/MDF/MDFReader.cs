@@ -622,13 +622,15 @@ namespace bravelia.MDF
                 if (masterChn == lastChannel)
                 {
                     limitsX[i] = limitsX[i - 1];
-                    Extensions.copyMemory(points[i], points[i - 1], (uint)(maxPoints[i - 1] * dataPointSize));
+                    Extensions.copyMemory(points[i], points[i - 1], (uint)(Math.Min(maxPoints[i], maxPoints[i - 1]) * dataPointSize));
                     xStart = 1;
                 }
 
                 long recordIndex = minimum, j;
                 for (j = 0; recordIndex < (long)masterChn.CGBlock.RecordCount && recordIndex <= maximum && j < maxPoints[i]; recordIndex++, j++)
                 {
+                    if (xStart == 1 && j == maxPoints[i - 1])
+                        xStart = 0; // past the x values copied from the previous channel
                     var recordPos = c.getReadPosition(recordIndex);
                     c.CGBlock.DGBlock.readData(recordPos, record);
 
@@ -824,7 +826,9 @@ namespace bravelia.MDF
             var dataBytes = new byte[channel.NoOfBits / Const.BITS_PER_BYTE];
             channel.CGBlock.DGBlock.readData(recordPos, dataBytes);
 
-            return ReadTextUTF8(dataBytes, Encoding.Default);
+            var encoding = channel.SignalType == SignalType.STRING_UTF16_LE ? Encoding.Unicode : channel.SignalType == SignalType.STRING_UTF16_BE ? Encoding.BigEndianUnicode
+                : channel.SignalType == SignalType.STRING_UTF8 ? Encoding.UTF8 : Encoding.Default;
+            return ReadTextUTF8(dataBytes, encoding);
         }
 
         /// <summary>

@@ -70,7 +70,8 @@ namespace bravelia.Tests
         {
             const int N = 40;
             var progress = new List<int>();
-            using (var r = MDFReader.open(write(type, compress, N), (s, e) => progress.Add(e.Percent)))
+            var path = write(type, compress, N);
+            using (var r = MDFReader.open(path, (s, e) => progress.Add(e.Percent)))
             {
                 Assert.Equal(type, r.ID.Type);
                 Assert.Equal(100, progress.Last());
@@ -124,6 +125,16 @@ namespace bravelia.Tests
                     Assert.Equal(new[] { 0.75, 6.0 }, new[] { p.X, p.Y });
                     Assert.Equal(new DataLimits(11, 31), limY[0]);
                     Assert.Equal(new DataLimits(0.25, 0.75), limX[1]);
+                    // a second channel with room for fewer points takes no more x values than it holds
+                    Marshal.Copy(new[] { -1.0 }, 0, IntPtr.Add(pts[1], 2 * DataPoint.Size), 1);
+                    max = new uint[] { 5, 2 };
+                    Assert.True(r.getData(ValueObjectFormat.Physical, 0.25, double.MaxValue, chans, max, pts, out limX, out limY));
+                    Assert.Equal(-1.0, MDFReader.getDatafromMemory(pts[1], 2).X);
+                    // one with room for more reads its own x values past those it takes
+                    Marshal.Copy(new[] { -1.0 }, 0, IntPtr.Add(pts[1], 4 * DataPoint.Size), 1);
+                    max = new uint[] { 2, 5 };
+                    Assert.True(r.getData(ValueObjectFormat.Physical, 0.25, double.MaxValue, chans, max, pts, out limX, out limY));
+                    Assert.Equal(new[] { 0.75, 6.0 }, new[] { MDFReader.getDatafromMemory(pts[1], 4).X, MDFReader.getDatafromMemory(pts[1], 4).Y });
                 }
                 finally
                 {
@@ -151,6 +162,19 @@ namespace bravelia.Tests
                                 Assert.Equal((-5.0, 5.0), (BitConverter.ToDouble(bytes, at), BitConverter.ToDouble(bytes, at + 8)));
                         }
                 }
+            }
+
+            // the comment channel made UTF-16 LE, with its text in that encoding
+            if (type == MDFType.V4)
+            {
+                var bytes = File.ReadAllBytes(path);
+                var cn = BitConverter.ToInt64(bytes, (int)BitConverter.ToInt64(bytes, (int)BitConverter.ToInt64(bytes, 0x40 + 24) + 32) + 32); // annotations come first
+                cn = BitConverter.ToInt64(bytes, (int)cn + 24);
+                bytes[cn + 24 + 8 * BitConverter.ToInt64(bytes, (int)cn + 16) + 2] = (byte)SignalType.STRING_UTF16_LE;
+                Array.Copy(System.Text.Encoding.Unicode.GetBytes("ma\0"), 0, bytes, System.Text.Encoding.ASCII.GetString(bytes).IndexOf("marker"), 6);
+                File.WriteAllBytes(path, bytes);
+                using (var r = MDFReader.open(path))
+                    Assert.Equal("ma", Assert.Single(r.getAnnotations()).Text);
             }
         }
 
@@ -406,6 +430,19 @@ namespace bravelia.Tests
             }
             Array.Copy(BitConverter.GetBytes((long)bytes.Length), 0, bytes, 0x40 + 24 + 4 * 8, 8);
             bytes = bytes.Concat(ev.ToArray()).ToArray();
+            // a hierarchy of two elements, the first naming no channel: each element keeps its three links
+            var dg = BitConverter.ToInt64(bytes, 0x40 + 24);
+            var ch = new MemoryStream();
+            using (var bw = new BinaryWriter(ch))
+            {
+                bw.Write(System.Text.Encoding.ASCII.GetBytes("##CH\0\0\0\0"));
+                foreach (var l in new[] { 104L, 10, 0, 0, 0, 0, dg, cg, 0, dg, cg, BitConverter.ToInt64(bytes, (int)cg + 32) })
+                    bw.Write(l);
+                bw.Write(2);
+                bw.Write(0);
+            }
+            Array.Copy(BitConverter.GetBytes((long)bytes.Length), 0, bytes, 0x40 + 24 + 2 * 8, 8);
+            bytes = bytes.Concat(ch.ToArray()).ToArray();
             File.WriteAllBytes(path, bytes);
             using (var r = MDFReader.open(path))
             {
@@ -413,6 +450,7 @@ namespace bravelia.Tests
                 Assert.Equal((1.5, 250.0), (hd.StartAngle, hd.StartDistance));
                 Assert.Contains(">Proj</e>", hd.Comment);
                 Assert.Equal("Start", Assert.Single(hd.EVBlocks).Name);
+                Assert.Same(hd.DGBlocks[0].CGBlocks[0].CNBlocks[0], Assert.Single(Assert.Single(hd.CHBlocks).Dependencies).Channel);
                 r.getDataF(r.OpenChannels.ToList(), out var f);
                 Assert.Equal(new[] { 0f, 1 }, f[0].Select(x => x.X));
                 // written back, the group keeps its record id
