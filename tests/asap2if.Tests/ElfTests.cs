@@ -116,7 +116,7 @@ void _start(void) { }
 				// a signed LEB128 constant keeps its sign
 				Assert.Equal(-5L, elf.Dwarf.AbbrevEntries.Values.Single(e => e.TAG == DW_TAG.enumerator).Attributes[DW_AT.const_value].Value);
 				// the copy in memory leaves the file free
-				Assert.DoesNotContain(Elf.Value, run("ls", "-l /proc/" + Process.GetCurrentProcess().Id + "/fd", "/"));
+				using (File.Open(Elf.Value, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
 
 				// depth 1 stops at the first member level; non-flat arrays count every dimension
 				elf.analyzeDwarf(null, false, 1);

@@ -14,6 +14,9 @@ using System.Text;
 using System.Threading;
 using Xunit;
 
+// the loopback stand-ins answer in time only when the test classes run one after another, not side by side
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace bravelia.Tests
 {
     public class XcpTests : IDisposable
