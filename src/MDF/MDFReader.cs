@@ -826,8 +826,13 @@ namespace bravelia.MDF
             var dataBytes = new byte[channel.NoOfBits / Const.BITS_PER_BYTE];
             channel.CGBlock.DGBlock.readData(recordPos, dataBytes);
 
-            var encoding = channel.SignalType == SignalType.STRING_UTF16_LE ? Encoding.Unicode : channel.SignalType == SignalType.STRING_UTF16_BE ? Encoding.BigEndianUnicode
-                : channel.SignalType == SignalType.STRING_UTF8 ? Encoding.UTF8 : Encoding.Default;
+            var encoding = channel.SignalType switch
+            {
+                SignalType.STRING_UTF8 => Encoding.UTF8,
+                SignalType.STRING_UTF16_LE => Encoding.Unicode,
+                SignalType.STRING_UTF16_BE => Encoding.BigEndianUnicode,
+                _ => Encoding.Default,
+            };
             return ReadTextUTF8(dataBytes, encoding);
         }
 
