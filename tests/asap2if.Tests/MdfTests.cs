@@ -134,7 +134,8 @@ namespace bravelia.Tests
                     Marshal.Copy(new[] { -1.0 }, 0, IntPtr.Add(pts[1], 4 * DataPoint.Size), 1);
                     max = new uint[] { 2, 5 };
                     Assert.True(r.getData(ValueObjectFormat.Physical, 0.25, double.MaxValue, chans, max, pts, out limX, out limY));
-                    Assert.Equal(new[] { 0.75, 6.0 }, new[] { MDFReader.getDatafromMemory(pts[1], 4).X, MDFReader.getDatafromMemory(pts[1], 4).Y });
+                    p = MDFReader.getDatafromMemory(pts[1], 4);
+                    Assert.Equal(new[] { 0.75, 6.0 }, new[] { p.X, p.Y });
                 }
                 finally
                 {
@@ -168,8 +169,9 @@ namespace bravelia.Tests
             if (type == MDFType.V4)
             {
                 var bytes = File.ReadAllBytes(path);
-                var cn = BitConverter.ToInt64(bytes, (int)BitConverter.ToInt64(bytes, (int)BitConverter.ToInt64(bytes, 0x40 + 24) + 32) + 32); // annotations come first
-                cn = BitConverter.ToInt64(bytes, (int)cn + 24);
+                var dg = BitConverter.ToInt64(bytes, 0x40 + 24); // the annotation group comes first
+                var cg = BitConverter.ToInt64(bytes, (int)dg + 32);
+                var cn = BitConverter.ToInt64(bytes, (int)BitConverter.ToInt64(bytes, (int)cg + 32) + 24); // the comment follows the time channel
                 bytes[cn + 24 + 8 * BitConverter.ToInt64(bytes, (int)cn + 16) + 2] = (byte)SignalType.STRING_UTF16_LE;
                 Array.Copy(System.Text.Encoding.Unicode.GetBytes("ma\0"), 0, bytes, System.Text.Encoding.ASCII.GetString(bytes).IndexOf("marker"), 6);
                 File.WriteAllBytes(path, bytes);
